@@ -1,0 +1,62 @@
+/*
+ * Builds two picker sections from the PresetCoordinate lists, waits on ListPickerWindow.PickAsync
+ * over the owner, and passes a confirmed pick to the view model.
+ */
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using GeoConverterJP.Formats;
+using GeoConverterJP.Services;
+using GeoConverterJP.ViewModels;
+using GeoConverterJP.Views.Dialogs;
+using System.Linq;
+
+namespace GeoConverterJP.Views;
+
+public partial class ConversionView : UserControl
+{
+    /// <summary>
+    /// 特別地点・都道府県庁所在地のテスト座標ポップアップを開き、選んだ座標を適用する。
+    /// </summary>
+    private async void OnTestCoordClick(object? sender, RoutedEventArgs e)
+    {
+        // Captured before the await, so ApplyPresetCoordinate goes to this view model even if Vm
+        // changes while the picker is open.
+        var vm = Vm;
+        var owner = Owner;
+        if (vm is null || owner is null) return;
+
+        // The sections show in list order: special points first, then prefectural capitals.
+        var sections = new System.Collections.Generic.List<PickerSection>
+        {
+            new()
+            {
+                Title = "特別地点（地震・補正の検証）",
+                Items = PresetCoordinate.SpecialPoints
+                    .Select(ToPickerItem)
+                    .ToList()
+            },
+            new()
+            {
+                Title = "都道府県庁所在地",
+                Items = PresetCoordinate.PrefecturePoints
+                    .Select(ToPickerItem)
+                    .ToList()
+            }
+        };
+
+        var (confirmed, picked) = await ListPickerWindow.PickAsync<PresetCoordinate>(
+            owner,
+            "テスト座標を選択",
+            sections,
+            "キャンセル");
+
+        // Both checks must pass, so a dismissed or empty pick leaves the conversion unchanged.
+        if (confirmed && picked is not null)
+        {
+            vm.ApplyPresetCoordinate(picked);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace GeoConverterJP.Views;
+
+public partial class ConversionView : UserControl
+{
+}

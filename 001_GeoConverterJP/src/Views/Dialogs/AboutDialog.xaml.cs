@@ -1,0 +1,12 @@
+/*
+ * A positional record holds both strings as init-only properties, and two instances are equal when
+ * both values match.
+ */
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+using GeoConverterJP.Core.Util;
+
+namespace GeoConverterJP.Views.Dialogs;
+
+public sealed record AboutLink(string Label, string Url);
