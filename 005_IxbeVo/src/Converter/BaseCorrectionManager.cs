@@ -9,7 +9,6 @@
  * without changing any result.
  */
 using SQLite;
-using IxbeVo.Abstractions;
 using IxbeVo.Logging;
 using Microsoft.Maui.Storage;
 using System.IO;
@@ -140,7 +139,7 @@ namespace IxbeVo.Converter
         /// <summary>
         /// 指定座標の合計補正値(度単位)を取得
         /// </summary>
-        public abstract (double, double) GetTotalCorrection(double lat, double lon);
+        public abstract (double DLatitude, double DLongitude) GetTotalCorrection(double lat, double lon);
 
         /// <summary>
         /// DBからの補正値取得処理
@@ -476,7 +475,7 @@ namespace IxbeVo.Converter
         /// <param name="lon">経度</param>
         /// <param name="yearNo">年号</param>
         /// <returns>(deltaLat, deltaLon) 度単位 補正値。データなしの場合は (0, 0)</returns>
-        protected (double, double) CalculateBilinearCorrection(double lat, double lon, int? yearNo = null)
+        protected (double DLatitude, double DLongitude) CalculateBilinearCorrection(double lat, double lon, int? yearNo = null)
         {
             // The mesh code is computed once and reused both for the corner lookup and for the
             // relative position inside the cell.

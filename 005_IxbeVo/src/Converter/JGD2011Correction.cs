@@ -136,8 +136,8 @@ namespace IxbeVo.Converter
                     // The first ToList runs the filtered table query; the projection, Distinct and
                     // sort then run in memory.
                     var years = db!.Table<JgdMerge2011Par>()
-                        .Where(p => p.MeshCode == adj.MeshTopLeft || p.MeshCode == adj.MeshTopRight ||
-                                    p.MeshCode == adj.MeshBottomLeft || p.MeshCode == adj.MeshBottomRight)
+                        .Where(p => p.MeshCode == adj.LT || p.MeshCode == adj.RT ||
+                                    p.MeshCode == adj.LB || p.MeshCode == adj.RB)
                         .ToList()
                         .Select(d => d.YearNo)
                         .Distinct()

@@ -112,7 +112,7 @@ public static class JGD2024BCorrection
             }
         }
 
-        public override (double dLat, double dLon) GetTotalCorrection(double lat, double lon)
+        public override (double DLatitude, double DLongitude) GetTotalCorrection(double lat, double lon)
         {
             string baseMesh = MeshCodeUtility.LatLonToMeshCode(lat, lon);
             var years = GetYearNosForMesh(baseMesh);

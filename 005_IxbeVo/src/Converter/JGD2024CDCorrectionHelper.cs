@@ -7,7 +7,6 @@
  * it converges. Before either conversion, InitializeDatabase or InitializeDatabaseAsync must have
  * succeeded, and a volatile last-cell cache spares repeated lookups of the same cell.
  */
-using IxbeVo.State;
 using Microsoft.Maui.Storage;
 using SQLite;
 

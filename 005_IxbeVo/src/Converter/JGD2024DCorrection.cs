@@ -5,7 +5,6 @@
  * state. Every conversion first makes sure the chosen version is initialized (the default when
  * version is null) and then delegates to its helper.
  */
-using IxbeVo.State;
 using SQLite;
 
 namespace IxbeVo.Converter;

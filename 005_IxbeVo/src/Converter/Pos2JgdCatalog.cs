@@ -287,7 +287,7 @@ public static class TokyoJGDCorrection
         /// 補正した「積み上げ量」を求める
         /// </summary>
         /// <returns>ValueTuple&lt;double, double&gt;（補正緯度(度分秒),補正経度(度分秒)）</returns>
-        public override (double dLat, double dLon) GetTotalCorrection(double lat, double lon)
+        public override (double DLatitude, double DLongitude) GetTotalCorrection(double lat, double lon)
         {
             return CalculateBilinearCorrection(lat, lon, null);
         }
