@@ -45,9 +45,9 @@ public sealed class ConversionResultSet
     public GeoidModel GeoidModel { get; set; } = GeoidModel.Geoid2024;
 
     /// <summary>
-    /// Every occurrence of "CCQ " is removed from the plain display text, not only a leading one.
+    /// The plain display text, which carries no "CCQ " label.
     /// </summary>
-    public static string CcqValue(Ccq ccq) => ccq.DisplayPlain.Replace("CCQ ", "");
+    public static string CcqValue(Ccq ccq) => ccq.DisplayPlain;
 
     /// <summary>
     /// 1点分の注記（入力座標・出力座標系ごとの座標・CCQ）をキーと値の組で返す。

@@ -201,8 +201,8 @@ public static class CrsWkt
                 // Passing z to Name puts the numeral in the name instead of "auto".
                 string s = $"PROJCS[\"{Name(r, z)}\",{geogcsWkt},";
                 s += "PROJECTION[\"Transverse_Mercator\"],";
-                s += $"PARAMETER[\"latitude_of_origin\",{Fmt(origin.LatitudeOriginDegrees)}],";
-                s += $"PARAMETER[\"central_meridian\",{Fmt(origin.CentralMeridianDegrees)}],";
+                s += $"PARAMETER[\"latitude_of_origin\",{Fmt(origin.latDeg)}],";
+                s += $"PARAMETER[\"central_meridian\",{Fmt(origin.lonDeg)}],";
                 s += "PARAMETER[\"scale_factor\",0.9999],";
                 s += "PARAMETER[\"false_easting\",0],PARAMETER[\"false_northing\",0],";
                 // Plane rectangular axes are declared X north and Y east, the reverse of the order
@@ -311,8 +311,8 @@ public static class CrsWkt
                 if (Parameter("latitude_of_origin", wkt) is double lat && lat != 0)
                 {
                     foreach (var (z, o) in GaussKrugerProjection.Origins)
-                        if (Math.Abs(o.CentralMeridianDegrees - cm) < 0.000001 &&
-                            Math.Abs(o.LatitudeOriginDegrees - lat) < 0.000001)
+                        if (Math.Abs(o.lonDeg - cm) < 0.000001 &&
+                            Math.Abs(o.latDeg - lat) < 0.000001)
                             return new CoordRef(dt, Zone.Jp(z));
                 }
                 // UTM：名称に UTM を含むか false_easting が 500000 なら中央子午線から帯番号を引く

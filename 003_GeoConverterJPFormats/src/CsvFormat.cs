@@ -7,9 +7,6 @@
  * use the same escaping, encoding step and optional BOM.
  */
 using System.Globalization;
-using GeoConverterJP.Conversion;
-using GeoConverterJP.Geometry;
-using GeoConverterJP.Model;
 
 namespace GeoConverterJP.Formats;
 
@@ -171,7 +168,7 @@ public static class CsvFormat
     // MARK: - 書き出し
 
     public static byte[] Write(ConversionResultSet result, FileWriteOptions options) =>
-        options.CsvMode == CsvExportMode.Direct
+        options.CsvMode == CsvWriteMode.Direct
             ? WriteDirect(result, options)
             : WriteAppend(result, options);
 

@@ -939,7 +939,7 @@ public sealed partial class FileConversionSession
 
     public bool InputHasLines
     {
-        get { return FeatureSet.Features.Any(f => f.Geometry.Kind is GeometryKind.LineString or GeometryKind.Polygon); }
+        get { return FeatureSet.Features.Any(f => f.Geometry.Kind is GeometryKind.Line or GeometryKind.Polygon); }
     }
 
     /// <summary>

@@ -68,7 +68,7 @@ public sealed class GeoFeatureSet
                     // Point and MultiPoint count as points, and LineString and MultiLineString
                     // count as lines.
                     case GeometryKind.Point or GeometryKind.MultiPoint: pts++; break;
-                    case GeometryKind.LineString or GeometryKind.MultiLineString: lines++; break;
+                    case GeometryKind.Line or GeometryKind.MultiLine: lines++; break;
                     // Every other kind falls through to the face count.
                     default: polys++; break;
                 }

@@ -16,9 +16,9 @@ public static class YearNoEventCatalogStore
 {
     /// <summary>JGD2011 系統。2009 宮古島三角点改測を含む。</summary>
     public static readonly YearNoEventCatalog Jgd2011 = new(
-        DatasetKey: "JGD2011",
-        DisplayName: "JGD2011 補正",
-        Entries:
+        datasetKey: "JGD2011",
+        datasetDisplayName: "JGD2011 補正",
+        entries:
         [
             new("JGD2011", 0, "十勝沖地震", "十勝沖地震", "tokachi2003.par", 33220, null, "2003年補正", YearNoEventType.Earthquake, null, null, "jgdMerge2011.db", null, null, true, null, null),
             new("JGD2011", 1, "十勝沖地震（補完）", "十勝沖補完", "tokachi2003b.par", 8602, null, "2003年補完補正", YearNoEventType.Earthquake, null, null, "jgdMerge2011.db", null, "補完データ", true, null, null),
@@ -29,14 +29,14 @@ public static class YearNoEventCatalogStore
             new("JGD2011", 6, "宮古島三角点改測（平成19・20年度）", "宮古島三角点改測", "miyakojima2008.par", 348, null, "2008年度改測", YearNoEventType.Earthquake, null, null, "jgdMerge2011.db", null, "地震ではなく宮古島市全域の三角点改測に伴う補正（2009-04-01 公開）", true, null, null),
             new("JGD2011", 7, "東北地方太平洋沖地震", "東北地方太平洋沖地震", "touhokutaiheiyouoki2011.par", 161053, null, "2011年補正", YearNoEventType.Earthquake, null, null, "jgdMerge2011.db", null, null, true, null, null)
         ],
-        IsAvailable: true,
-        Notes: "国土地理院");
+        supportsYearNo: true,
+        sourceAuthority: "国土地理院");
 
     /// <summary>jgd2024b 系統。能登半島地震は本/補完の .par を 1 件に統合。</summary>
     public static readonly YearNoEventCatalog Jgd2024B = new(
-        DatasetKey: "JGD2024B",
-        DisplayName: "jgd2024b 補正",
-        Entries:
+        datasetKey: "JGD2024B",
+        datasetDisplayName: "jgd2024b 補正",
+        entries:
         [
             new("JGD2024B", 0, "平成28年熊本地震", "平成28年熊本地震", "kumamoto2016_BL.par", 10651, null, "2016年補正", YearNoEventType.Earthquake, null, null, "jgdMerge2024.db", null, null, true, null, null),
             new("JGD2024B", 1, "令和6年能登半島地震", "能登半島地震", "noto2024_BL.par + noto2024_02BL.par", 17220, null, "2024年補正", YearNoEventType.Earthquake, null, null, "jgdMerge2024.db", null, "本・補完を1つに統合（mesh_corrections_new）", true, null, null),
@@ -44,8 +44,8 @@ public static class YearNoEventCatalogStore
             new("JGD2024B", 4, "令和7年（2025年）青森県東方沖地震", "青森県東方沖地震", "aomori2025_BL.par", 8523, "2025-12-08", "2026年補正", YearNoEventType.Earthquake, null, null, "jgdMerge2024.db", "Ver.1.0.0", "パラメータ公表日 2026-02-05", true, null, null),
             new("JGD2024B", 5, "令和8年熊本地震", "令和8年熊本地震", "kumamoto2026_BL.par", 7325, "2026-07-28", "2026年補正", YearNoEventType.Earthquake, null, null, "jgdMerge2024.db", "Ver.1.0.0", "パラメータ公表日 2026-09-25", true, null, null)
         ],
-        IsAvailable: true,
-        Notes: "国土地理院");
+        supportsYearNo: true,
+        sourceAuthority: "国土地理院");
 
     /// <summary>
     /// Static field initializers run in the order they are written, so this list must stay below

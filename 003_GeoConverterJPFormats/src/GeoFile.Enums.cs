@@ -37,7 +37,6 @@ public enum GeoFileFormat
 
 public enum ZoneKind { Geographic, JpAuto, Jp, UtmAuto, Utm }
 public enum Datum { Wgs84, Jgd2024, Jgd2024B, Jgd2024C, Jgd2024D, Jgd2024BC, Jgd2024BD, Jgd2011, Jgd2000, Tokyo }
-public enum HeightDatum { Orthometric, Ellipsoidal }
 public enum GeoidModel { Geoid2011, Geoid2024 }
 public enum CoordinateFormat { Dms, Dd, Dm }
 public enum DmsSubFormat { Compact, Space, Symbol, DegMin }

@@ -471,7 +471,7 @@ public static class GeoJsonFormat
                 properties.Set("layer", SwiftJsonValue.Str(layer));
             // 変換を経たフィールド（Annotations）を所定名で出す。
             foreach (var annotation in result.Annotations(feature))
-                properties.Set(ConversionResultSet.GisFieldName(annotation.Name), SwiftJsonValue.Str(annotation.Value));
+                properties.Set(ConversionResultSet.GisFieldName(annotation.Key), SwiftJsonValue.Str(annotation.Value));
             features.Add(new JsonSerializationObject()
                 .Set("type", SwiftJsonValue.Str("Feature"))
                 .Set("geometry", geometry)

@@ -8,6 +8,8 @@ public enum HeightDatum
 {
     Orthometric,
     Ellipsoidal,
+    /// <summary>T.P.（東京湾平均海面）からの高さ＝標高。<see cref="Orthometric"/> と同じ値。</summary>
+    Tp = Orthometric,
 }
 
 public static class HeightDatumExtensions

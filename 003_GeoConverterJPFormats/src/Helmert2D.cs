@@ -24,6 +24,8 @@ public sealed partial class Helmert2D
         public double? XPublic { get; set; }
         public double? YPublic { get; set; }
         public string Name { get; set; } = "";
+        /// <summary>図面側座標と公共座標の4値が揃っているか。</summary>
+        public bool IsComplete => X != null && Y != null && XPublic != null && YPublic != null;
     }
 
     /// <summary>

@@ -482,7 +482,7 @@ public static class KmlFormat
             {
                 // A point record carries its own name and its own copy of the attributes, apart
                 // from the feature's dictionary.
-                var p = geometry.Points[0] with { Name = name, Attributes = new(attrs) };
+                var p = geometry.Points[0] with { Name = name, Attributes = new Dictionary<string, string>(attrs) };
                 feature.Geometry = Geometry<GeoPointRecord>.Point(p);
             }
             Features.Add(feature);
