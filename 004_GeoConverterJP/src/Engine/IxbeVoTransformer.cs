@@ -34,7 +34,7 @@ public sealed class IxbeVoTransformer : ICoordinateTransformer
 
     public int ReadFailureCount => 0;
     public string? FirstReadFailure => null;
-    public (bool Success, IReadOnlyList<string> Errors) DatabaseReadiness()
+    public (bool Satisfied, IReadOnlyList<string> Missing) DatabaseReadiness()
     {
         // Success is reported only when EngineService.Initialize returns no errors, and the same
         // list is handed back so the caller can show it.
@@ -55,8 +55,8 @@ public sealed class IxbeVoTransformer : ICoordinateTransformer
         // out of range.
         if (!IxbeVoDesktop.Capabilities.Geoid) return null;
         if (!GeoMath.IsValidGeographic(lat, lon)) return null;
-        // M2011 selects the 2011 model, and any other model value falls through to the 2024 one.
-        double value = model == GeoidModel.M2011
+        // Geoid2011 selects the 2011 model, and any other model value falls through to the 2024 one.
+        double value = model == GeoidModel.Geoid2011
             ? GeoidCorrection.CalculateGeoid2011(lat, lon)
             : GeoidCorrection.CalculateGeoid2024(lat, lon);
         // For example, 36.7 is returned as is, while NaN, 0 or 999 all become null.
@@ -80,12 +80,12 @@ public sealed class IxbeVoTransformer : ICoordinateTransformer
     }
 
     // 旧日本測地系 → JGD2000 の経緯度。平面直角・UTM は経緯度に戻してから変換する。
-    public (double Latitude, double Longitude)? TokyoToJgd2000(double first, double second, CoordRef r)
+    public (double Lat, double Lon)? TokyoToJgd2000(double first, double second, CoordRef r)
     {
         double lat = first, lon = second;
         switch (r.Zone.Kind)
         {
-            case ZoneKind.PlaneRect:
+            case ZoneKind.Jp:
                 // Projected input is unprojected with r's zone number and ellipsoid, and a failed
                 // unprojection yields null. The goto then reuses the Geographic branch for the
                 // range check and the correction.
@@ -109,7 +109,7 @@ public sealed class IxbeVoTransformer : ICoordinateTransformer
     }
 
     // 入力から出力への経路上にある地震補正の空白を、表示ラベルと除外の有無で返す。
-    public IReadOnlyList<(string Label, bool Excluded)> QuakeGaps(double wgs84Lat, double wgs84Lon,
+    public IReadOnlyList<(string Area, bool BothPass)> QuakeGaps(double wgs84Lat, double wgs84Lon,
         CoordRef inputRef, CoordRef targetRef)
     {
         if (!GeoMath.IsValidGeographic(wgs84Lat, wgs84Lon)) return Array.Empty<(string, bool)>();
@@ -123,14 +123,14 @@ public sealed class IxbeVoTransformer : ICoordinateTransformer
     // ── Datum → WGS84 ──
     // 高さ補正対応の方向では高さ・ジオイド高を IxbeVo に渡し、戻った値を GSIGEO2024 のジオイド高で引き直す。
     // それ以外の方向では入力の高さをそのまま引き直す。
-    public (double Latitude, double Longitude, double? Height, double? GeoidHeight)? ToWgs84(
+    public (double Lat, double Lon, double? Height, double? GeoidHeight)? ToWgs84(
         double first, double second, double? height, double? geoidHeight, CoordRef r)
     {
         if (!r.IsValidCombination) return null;
         double lat, lon;
         switch (r.Zone.Kind)
         {
-            case ZoneKind.PlaneRect:
+            case ZoneKind.Jp:
                 if (GaussKrugerProjection.ToGeodetic(first, second, r.Zone.Number, r.Ellipsoid) is not { } pr) return null;
                 (lat, lon) = pr;
                 break;
@@ -166,7 +166,7 @@ public sealed class IxbeVoTransformer : ICoordinateTransformer
             Datum.Jgd2024BD => KonkiToGenki.BD(lat, lon, ch, cgh, Pos2JgdVersion),
             Datum.Jgd2011 => CoordinateConverter.JGD2011ToWGS84(lat, lon, ch, cgh),
             Datum.Jgd2000 => CoordinateConverter.JGD2000ToWGS84(lat, lon, ch, cgh),
-            Datum.TokyoJgd2000 => CoordinateConverter.TokyoToWGS84(lat, lon, ch, cgh),
+            Datum.Tokyo => CoordinateConverter.TokyoToWGS84(lat, lon, ch, cgh),
             _ => throw new ArgumentOutOfRangeException(nameof(r))
         };
         // A non-finite latitude or longitude from IxbeVo rejects the whole point.
@@ -180,7 +180,7 @@ public sealed class IxbeVoTransformer : ICoordinateTransformer
         double? h2 = correct ? Opt(p.Height) : height;
         double? gh2 = correct ? Opt(p.GeoidHeight) : geoidHeight;
         // Re-derivation uses the 2024 geoid at the output WGS84 position.
-        var (outH, outGh) = Reapply(h2, gh2, GeoidModel.M2024, p.Latitude, p.Longitude);
+        var (outH, outGh) = Reapply(h2, gh2, GeoidModel.Geoid2024, p.Latitude, p.Longitude);
         return (p.Latitude, p.Longitude, outH, outGh);
     }
 
@@ -196,7 +196,7 @@ public sealed class IxbeVoTransformer : ICoordinateTransformer
         // goes through the switch and the projection below.
         if (target == CoordRef.Wgs84) // WGS84（経緯度・標高）は入力/出力とも変換しない
             return new CoordinateValue { Latitude = lat, Longitude = lon, EllipsoidalHeight = height,
-                                         GeoidHeight = geoidHeight, GeoidModel = GeoidModel.M2024, Ref = target, ZoneNumber = 0 };
+                                         GeoidHeight = geoidHeight, GeoidModel = GeoidModel.Geoid2024, Ref = target, ZoneNumber = 0 };
 
         bool hasGeoid = height is not null && geoidHeight is not null;
         bool correct = hasGeoid && UsesCorrectionHeight(target.Datum);
@@ -213,7 +213,7 @@ public sealed class IxbeVoTransformer : ICoordinateTransformer
             Datum.Jgd2024BD => CoordinateConverter.WGS84ToJGD2024BD(lat, lon, ch, cgh, Pos2JgdVersion),
             Datum.Jgd2011 => CoordinateConverter.WGS84ToJGD2011(lat, lon, ch, cgh),
             Datum.Jgd2000 => CoordinateConverter.WGS84ToJGD2000(lat, lon, ch, cgh),
-            Datum.TokyoJgd2000 => CoordinateConverter.WGS84ToTokyo(lat, lon, ch, cgh),
+            Datum.Tokyo => CoordinateConverter.WGS84ToTokyo(lat, lon, ch, cgh),
             _ => throw new ArgumentOutOfRangeException(nameof(target))
         };
         if (!double.IsFinite(p.Latitude) || !double.IsFinite(p.Longitude)) return null;
@@ -229,18 +229,18 @@ public sealed class IxbeVoTransformer : ICoordinateTransformer
                 {
                     // JGD2011, like JGD2000 below, is re-derived with the 2011 geoid at the
                     // converted position.
-                    var (h2, g2) = Reapply(height, geoidHeight, GeoidModel.M2011, p.Latitude, p.Longitude);
+                    var (h2, g2) = Reapply(height, geoidHeight, GeoidModel.Geoid2011, p.Latitude, p.Longitude);
                     h = h2; gh = g2; break;
                 }
-                case Datum.TokyoJgd2000:
+                case Datum.Tokyo:
                 {
                     // JGD2000 の経緯度でジオイド高を引き直し、GRS80 の楕円体高を Bessel へ換算する
                     var j = CoordinateConverter.WGS84ToJGD2000(lat, lon, None, None);
-                    var (rh, rgh) = Reapply(height, geoidHeight, GeoidModel.M2011, j.Item1, j.Item2);
+                    var (rh, rgh) = Reapply(height, geoidHeight, GeoidModel.Geoid2011, j.Item1, j.Item2);
                     h = rh; gh = rgh;
                     // The Bessel step runs only when the re-derived pair exists and the 2011 geoid
                     // is also valid at the Tokyo position; otherwise Reapply's pair is kept.
-                    if (rh is { } hv && rgh is { } gv && ValidGeoid(GeoidModel.M2011, p.Latitude, p.Longitude) is not null)
+                    if (rh is { } hv && rgh is { } gv && ValidGeoid(GeoidModel.Geoid2011, p.Latitude, p.Longitude) is not null)
                     {
                         double bessel = EllipsoidHeight.Grs80ToBessel(j.Item1, j.Item2, hv + gv);
                         h = bessel;
@@ -252,7 +252,7 @@ public sealed class IxbeVoTransformer : ICoordinateTransformer
                 }
                 case Datum.Jgd2000:
                 {
-                    var (h2, g2) = Reapply(height, geoidHeight, GeoidModel.M2011, p.Latitude, p.Longitude);
+                    var (h2, g2) = Reapply(height, geoidHeight, GeoidModel.Geoid2011, p.Latitude, p.Longitude);
                     h = h2; gh = g2; break;
                 }
                 default: // JGD2024 系。高さ補正対応の方向は IxbeVo の高さ出力（第 3・第 4 要素）を使う
@@ -261,7 +261,7 @@ public sealed class IxbeVoTransformer : ICoordinateTransformer
                     // caller's heights are used; either way they are then reapplied with the 2024
                     // geoid.
                     var (h2, g2) = Reapply(correct ? Opt(p.Height) : height, correct ? Opt(p.GeoidHeight) : geoidHeight,
-                                           GeoidModel.M2024, p.Latitude, p.Longitude);
+                                           GeoidModel.Geoid2024, p.Latitude, p.Longitude);
                     h = h2; gh = g2; break;
                 }
             }
@@ -271,14 +271,14 @@ public sealed class IxbeVoTransformer : ICoordinateTransformer
             return new CoordinateValue { Latitude = p.Latitude, Longitude = p.Longitude, EllipsoidalHeight = h,
                                          GeoidHeight = gh,
                                          GeoidModel = target.GeoidModel, Ref = target, ZoneNumber = 0 };
-        if (target.Zone.Kind is ZoneKind.PlaneRect or ZoneKind.PlaneRectAuto)
+        if (target.Zone.Kind is ZoneKind.Jp or ZoneKind.JpAuto)
         {
             // A fixed zone wins; otherwise the zone is detected from the converted latitude and
-            // longitude. Ref is rewritten to the zone actually used, so PlaneRectAuto leaves here
+            // longitude. Ref is rewritten to the zone actually used, so JpAuto leaves here
             // already resolved.
             int zone = target.Zone.FixedNumber ?? GaussKrugerProjection.AutoDetectZone(p.Latitude, p.Longitude);
             if (GaussKrugerProjection.ToPlaneRectangular(p.Latitude, p.Longitude, zone, target.Ellipsoid) is not { } pr) return null;
-            return new CoordinateValue { Latitude = p.Latitude, Longitude = p.Longitude, X = pr.X, Y = pr.Y,
+            return new CoordinateValue { Latitude = p.Latitude, Longitude = p.Longitude, X = pr.x, Y = pr.y,
                                          EllipsoidalHeight = h, GeoidHeight = gh, GeoidModel = target.GeoidModel,
                                          Ref = target with { Zone = Zone.Jp(zone) }, ZoneNumber = zone };
         }

@@ -292,7 +292,7 @@ public static class NationalMax
                 var east = mesh.ToReal(layer.Columns[0][i]);
                 var north = mesh.ToReal(layer.Columns[1][i]);
                 var vertical = mesh.ColumnCount >= 3 ? mesh.ToReal(layer.Columns[2][i]) : 0.0;
-                var (de, dn) = QuakeLookup.Meters(lat, east, north);
+                var (dn, de) = QuakeLookup.Meters(lat, east, north);
                 var m = Math.Sqrt(de * de + dn * dn);
                 // maxVertical is the vertical value at the cell with the largest horizontal shift,
                 // not the vertical maximum.
@@ -385,10 +385,10 @@ public static class NationalMax
         {
             for (int c = grid2011.ColMin; c <= grid2011.ColMax; c++)
             {
-                if (!grid2011.TryGet(r, c, ref n1)) { continue; }
+                if (!grid2011.TryGet(r, c, out n1)) { continue; }
                 // The 2024 grid is indexed 300 rows further than the 2011 grid, so row r + 300 is
                 // compared as the same position as 2011 row r.
-                if (!grid2024.TryGet(r + 300, c, ref n2)) { continue; }
+                if (!grid2024.TryGet(r + 300, c, out n2)) { continue; }
                 var g1 = grid2011.ToReal(n1);
                 var g2 = grid2024.ToReal(n2);
                 // A point counts only when both values pass the validity check. Other points add

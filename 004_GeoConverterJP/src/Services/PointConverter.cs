@@ -61,8 +61,8 @@ public static class PointConverter
         if (IxbeVoDesktop.Capabilities.SemiDyna)
             list.Add(new(Datum.Jgd2024BC, "jgd2024bc（b→c）"));
         list.Add(new(Datum.Jgd2024BD, "jgd2024bd（b→d）"));
-        list.Add(new(Datum.PatchJgd, "JGD2011"));
-        list.Add(new(Datum.PatchJgdB, "JGD2000"));
+        list.Add(new(Datum.Jgd2011, "JGD2011"));
+        list.Add(new(Datum.Jgd2000, "JGD2000"));
         list.Add(new(Datum.Tokyo, "旧日本測地系（Tokyo）"));
         return list;
     }
@@ -72,7 +72,7 @@ public static class PointConverter
     /// looks up the 2024 model.
     /// </summary>
     public static bool UsesGeoid2011(Datum d) =>
-        d is Datum.PatchJgd or Datum.PatchJgdB or Datum.Tokyo;
+        d is Datum.Jgd2011 or Datum.Jgd2000 or Datum.Tokyo;
 
     /// <summary>座標系ごとの楕円体（平面直角の換算に効く）。旧日本測地系のみ Bessel、ほかは GRS80。</summary>
     private static Ellipsoid EllipsoidOf(Datum d) =>
@@ -160,12 +160,12 @@ public static class PointConverter
                 // row shows 40 and 30. If this recompute gives no usable heights, the values from
                 // WGS84ToTokyo are kept.
                 var viaTokyo = CoordinateConverter.WGS84ToJGD2000(wgs.Lat, wgs.Lon, wgs.H, wgs.Gh);
-                if (IsHeight(viaTokyo.H) && IsHeight(viaTokyo.Gh))
+                if (IsHeight(viaTokyo.Height) && IsHeight(viaTokyo.GeoidHeight))
                 {
                     double bes = EllipsoidHeight.Grs80ToBessel(
-                        viaTokyo.Lat, viaTokyo.Lon, viaTokyo.H + viaTokyo.Gh);
+                        viaTokyo.Lat, viaTokyo.Lon, viaTokyo.Height + viaTokyo.GeoidHeight);
                     outH = bes;
-                    outGh = bes - viaTokyo.H;
+                    outGh = bes - viaTokyo.Height;
                 }
             }
             results.Add(new PointResult(opt.Value, cla, clo, x, y, outH, outGh));
@@ -201,8 +201,8 @@ public static class PointConverter
             Datum.Jgd2024D => KonkiToGenki.D(lat, lon, h, gh, pos2jgdVersion),
             Datum.Jgd2024BC => KonkiToGenki.BC(lat, lon, h, gh),
             Datum.Jgd2024BD => KonkiToGenki.BD(lat, lon, h, gh, pos2jgdVersion),
-            Datum.PatchJgd => CoordinateConverter.JGD2011ToWGS84(lat, lon, h, gh),
-            Datum.PatchJgdB => CoordinateConverter.JGD2000ToWGS84(lat, lon, h, gh),
+            Datum.Jgd2011 => CoordinateConverter.JGD2011ToWGS84(lat, lon, h, gh),
+            Datum.Jgd2000 => CoordinateConverter.JGD2000ToWGS84(lat, lon, h, gh),
             Datum.Tokyo => CoordinateConverter.TokyoToWGS84(lat, lon, h, gh),
             _ => throw new ArgumentOutOfRangeException(nameof(d)),
         };
@@ -222,8 +222,8 @@ public static class PointConverter
             Datum.Jgd2024D => CoordinateConverter.WGS84ToJGD2024D(lat, lon, h, gh, pos2jgdVersion),
             Datum.Jgd2024BC => CoordinateConverter.WGS84ToJGD2024BC(lat, lon, h, gh),
             Datum.Jgd2024BD => CoordinateConverter.WGS84ToJGD2024BD(lat, lon, h, gh, pos2jgdVersion),
-            Datum.PatchJgd => CoordinateConverter.WGS84ToJGD2011(lat, lon, h, gh),
-            Datum.PatchJgdB => CoordinateConverter.WGS84ToJGD2000(lat, lon, h, gh),
+            Datum.Jgd2011 => CoordinateConverter.WGS84ToJGD2011(lat, lon, h, gh),
+            Datum.Jgd2000 => CoordinateConverter.WGS84ToJGD2000(lat, lon, h, gh),
             Datum.Tokyo => CoordinateConverter.WGS84ToTokyo(lat, lon, h, gh),
             _ => throw new ArgumentOutOfRangeException(nameof(d)),
         };

@@ -274,8 +274,8 @@ public static class QuakeLookup
         // Stages: Tokyo and JGD2000 are 0, the JGD2024 forms are 2, and every other datum is 1.
         int Stage(GeoConverterJP.Formats.Datum d) => d switch
         {
-            GeoConverterJP.Formats.Datum.Tokyo or GeoConverterJP.Formats.Datum.JGD2000 => 0,
-            GeoConverterJP.Formats.Datum.JGD2024 or GeoConverterJP.Formats.Datum.JGD2024PlaneRect or GeoConverterJP.Formats.Datum.JGD2024Xyz => 2,
+            GeoConverterJP.Formats.Datum.Tokyo or GeoConverterJP.Formats.Datum.Jgd2000 => 0,
+            GeoConverterJP.Formats.Datum.Jgd2024 => 2,
             _ => 1
         };
         var lo = Math.Min(Stage(from), Stage(to));

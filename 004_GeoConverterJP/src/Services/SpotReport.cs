@@ -36,20 +36,20 @@ public static class SpotReport
         var zone = Zone.JpAuto.Resolved(primary.Latitude, primary.Longitude);
         // The zone is resolved from the JGD2011 point, and a plane line is added only when a
         // plane-rectangular zone resolves.
-        if (zone.Kind == ZoneKind.JprtZone)
+        if (zone.Kind == ZoneKind.Jp)
         {
             var plane = PointConverter.ToPlane(Datum.Jgd2024, grid.Latitude, grid.Longitude, zone.Number);
             // A null result from ToPlane leaves the plane line out.
             if (plane is { } xy)
             {
-                lines.Add($"平面直角 第{zone.Number}系（jp:auto）X {F(xy.x, 3)}  Y {F(xy.y, 3)}（JGD2024）");
+                lines.Add($"平面直角 第{zone.Number}系（jp:auto）X {F(xy.X, 3)}  Y {F(xy.Y, 3)}（JGD2024）");
             }
         }
 
         // The UTM zone is taken from the grid point, and nothing is added when no UTM zone
         // resolves.
         var utm = Zone.UtmAuto.Resolved(grid.Latitude, grid.Longitude);
-        if (utm.Kind == ZoneKind.UtmZone)
+        if (utm.Kind == ZoneKind.Utm)
         {
             lines.Add($"UTM {utm.Number} 帯");
         }
@@ -65,9 +65,9 @@ public static class SpotReport
         }
 
         // 地震時の補正は JGD2011 側の点と JGD2024 側の点の両方で引く。
-        var firstDatum = all.FirstOrDefault(r => r.Datum == Datum.JapanJgd2011) ?? primary;
+        var firstDatum = all.FirstOrDefault(r => r.Datum == Datum.Jgd2000) ?? primary;
         // Both lookups get the same pair of points, and the JGD2011-side point falls back to the
-        // primary point when ConvertAll has no JapanJgd2011 result.
+        // primary point when ConvertAll has no Jgd2000 result.
         var quakes = QuakeLookup.AtAll(
             (firstDatum.Latitude, firstDatum.Longitude),
             (grid.Latitude, grid.Longitude));
@@ -79,8 +79,8 @@ public static class SpotReport
         // 同じ地点の jgd2024c・jgd2024d の補正量も JGD2024 からの差で出す。
         foreach (var (targetDatum, title) in new[]
         {
-            (Datum.Jgd2024c, "jgd2024c セミ・ダイナミック補正"),
-            (Datum.Jgd2024d, "jgd2024d 定常時地殻変動補正"),
+            (Datum.Jgd2024C, "jgd2024c セミ・ダイナミック補正"),
+            (Datum.Jgd2024D, "jgd2024d 定常時地殻変動補正"),
         })
         {
             var target = all.FirstOrDefault(r => r.Datum == targetDatum);

@@ -9,7 +9,7 @@ namespace IxbeVo.Desktop
     {
         internal const string GeneralName = "75842901166523b9";
         internal const string GeneralSha256 = "781c1131357b934999854771c13213bf8354cb06eaeb5842f5dab21be907b8ec";
-        internal const string FullName = "fd4454f3e8290195";
-        internal const string FullSha256 = "72b5e37c50304d60ad14b6ab818af2afab8690e91a41de54519d63da3d1a0735";
+        internal const string FullName = "1b5cfc234de3d80b";
+        internal const string FullSha256 = "ac27d56c1f2489d6b2527f563540a20d8bfce42f19e6bd9a2b542663dba5b048";
     }
 }
