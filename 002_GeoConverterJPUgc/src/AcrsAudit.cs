@@ -231,14 +231,12 @@ public static partial class AcrsAudit
         bool Pair(Func<double, double, bool> ok) => values.All(v => ok(v.No, v.Ea) || ok(v.Ea, v.No));
         // With no samples there is nothing to contradict, so every candidate passes.
         if (values.Count == 0) return true;
-        // UTM and local plane only bound each magnitude below 1,000,000. The other two test each
-        // point in both orders: (139.7, 35.6) fails the geographic test as given but passes
-        // swapped. Unknown kinds always pass.
+        // UTM only bounds each magnitude below 1,000,000. Geographic tests each point in both
+        // orders: (139.7, 35.6) fails the geographic test as given but passes swapped. Other
+        // kinds (the plane rectangular zones) always pass.
         return r.Zone.Kind switch
         {
             ZoneKind.Utm => values.All(v => Math.Abs(v.No) < 1_000_000 && Math.Abs(v.Ea) < 1_000_000),
-            ZoneKind.LocalPlane => values.All(v => Math.Abs(v.No) < 1_000_000 && Math.Abs(v.Ea) < 1_000_000),
-            ZoneKind.Xy or ZoneKind.Xy2024 => Pair((n, e) => In(n, 2_000_000, 5_200_000) && In(e, 100_000, 900_000)),
             ZoneKind.Geographic => Pair((la, lo) => In(la, 20, 46.5) && In(lo, 122, 154.5)),   // 両許容（Lat=No / Ea=Lon または逆）
             _ => true,
         };

@@ -114,8 +114,8 @@ public static class CrsArg
         // The suffix is checked only to confine '@' to jgd2024d and jgd2024bd. Any other datum
         // with a version is a usage error.
         if (pos2jgd != null
-            && r.Datum != Datum.Jgd2024d
-            && r.Datum != Datum.Jgd2024bd)
+            && r.Datum != Datum.Jgd2024D
+            && r.Datum != Datum.Jgd2024BD)
             throw new UsageException("@ で版を指定できるのは jgd2024d・jgd2024bd だけです: " + raw);
         return r;
     }
@@ -207,8 +207,8 @@ public static class CrsArg
     /// </summary>
     public static bool IsAvailable(Datum d) =>
         IxbeVo.Desktop.IxbeVoDesktop.Capabilities.SemiDyna
-        || (d != Datum.Jgd2024c
-            && d != Datum.Jgd2024bc);
+        || (d != Datum.Jgd2024C
+            && d != Datum.Jgd2024BC);
 
     public static string Id(CoordRef r) => r.Datum.RawValue() + ":" + r.Zone.StorageString;
 
@@ -234,11 +234,11 @@ public static class CrsArg
             case Datum.Jgd2024:
                 d.Datum = "JGD2024"; d.Jgd2024Variant = "jgd2024";
                 break;
-            case Datum.Jgd2024b:
-            case Datum.Jgd2024c:
-            case Datum.Jgd2024d:
-            case Datum.Jgd2024bc:
-            case Datum.Jgd2024bd:
+            case Datum.Jgd2024B:
+            case Datum.Jgd2024C:
+            case Datum.Jgd2024D:
+            case Datum.Jgd2024BC:
+            case Datum.Jgd2024BD:
                 // Every JGD2024 variant stores Datum "JGD2024" and keeps its exact raw name in
                 // Jgd2024Variant.
                 d.Datum = "JGD2024";
@@ -253,7 +253,7 @@ public static class CrsArg
             case ZoneKind.Geographic:
                 d.System = "geographic";
                 break;
-            case ZoneKind.JapanPlaneRectangular:
+            case ZoneKind.Jp:
                 d.System = "plane_rectangular";
                 d.Zone = r.Zone.Number;
                 break;

@@ -196,7 +196,7 @@ public static class DiffCommand
             bool sameBasis = oldKind == newKind;
             // Example: old TP and new GRS80 ellipsoidal give a common basis of TP, so only the new
             // side is converted with its geoid.
-            common2 = sameBasis ? oldKind : HeightDatum.TP;
+            common2 = sameBasis ? oldKind : HeightDatum.Tp;
             int lostOld = 0, lostNew = 0;
             GeoidModel oldGeoid = GeoidFor(oldS, oldCrs);
             GeoidModel newGeoid = GeoidFor(newS, newCrs);
@@ -208,7 +208,7 @@ public static class DiffCommand
             {
                 // Only the ellipsoidal side is converted when the kinds differ, so its geoid is
                 // the one named in the warning.
-                var used = oldKind == HeightDatum.EllipsoidalGrs80 ? oldGeoid : newGeoid;
+                var used = oldKind == HeightDatum.Ellipsoidal ? oldGeoid : newGeoid;
                 warnings.Add($"高さの基準が違います（旧 {oldKind.Value.DisplayName()}・新 {newKind.Value.DisplayName()}）。楕円体高を{GeoidName(used)}で標高にしてから ΔH を出しました（ジオイドは .acrs の height.geoid、無ければ測地系で決まるもの）");
             }
             if (lostOld + lostNew > 0)
@@ -278,8 +278,8 @@ public static class DiffCommand
             ["newCrs"] = CrsArg.Id(newCrs),
             ["heightBasis"] = common2 switch
             {
-                HeightDatum.TP => "TP",
-                HeightDatum.EllipsoidalGrs80 => "ellipsoidal",
+                HeightDatum.Tp => "TP",
+                HeightDatum.Ellipsoidal => "ellipsoidal",
                 _ => null,
             },
             ["matched"] = matched,
@@ -471,7 +471,7 @@ public static class DiffCommand
             double lat, lon;
             // Plane coordinates are turned into latitude and longitude first, because the datum
             // conversion works on geographic values.
-            if (from.Zone.Kind is ZoneKind.PlaneX or ZoneKind.PlaneY)
+            if (from.Zone.Kind is ZoneKind.Jp or ZoneKind.Utm)
             {
                 if (SurveyCalc.Unproject(from.Datum, from.Zone, p.V1, p.V2) is not (var b1, var b2))
                     throw new UsageException($"点 {p.Key} を緯度経度に直せませんでした");
@@ -490,7 +490,7 @@ public static class DiffCommand
                 (lat, lon) = (r.Latitude, r.Longitude);
             }
             // For a geographic target, V1 holds latitude and V2 holds longitude.
-            if (to.Zone.Kind is ZoneKind.PlaneX or ZoneKind.PlaneY)
+            if (to.Zone.Kind is ZoneKind.Jp or ZoneKind.Utm)
             {
                 if (SurveyCalc.Project(to.Datum, to.Zone, lat, lon) is not (var x, var y))
                     throw new UsageException($"点 {p.Key} を {CrsArg.Id(to)} に投影できませんでした");
@@ -542,7 +542,7 @@ public static class DiffCommand
             if (p.H is not { } h) { o.Add(p); continue; }
             // The TP offset is applied to every TP-based height, even when no basis change
             // follows.
-            if (kind == HeightDatum.TP) h += offsetToTP;
+            if (kind == HeightDatum.Tp) h += offsetToTP;
             if (kind != common)
             {
                 // ジオイド高が得られないときは標高を作れない。0 と書かないで、
@@ -550,7 +550,7 @@ public static class DiffCommand
                 if (GeoidAt(p, r, geoid) is not { } n) { lost++; o.Add(p with { H = null }); continue; }
                 // Ellipsoidal to orthometric subtracts the geoid height: h 80.00 with N 36.50
                 // gives 43.50. The other direction adds it.
-                h = kind == HeightDatum.EllipsoidalGrs80 ? h - n : h + n;
+                h = kind == HeightDatum.Ellipsoidal ? h - n : h + n;
             }
             o.Add(p with { H = h });
         }
@@ -563,12 +563,12 @@ public static class DiffCommand
         // change loses its height.
         if (!IxbeVoDesktop.Capabilities.Geoid) return null;
         double lat = p.V1, lon = p.V2;
-        if (r.Zone.Kind is ZoneKind.PlaneX or ZoneKind.PlaneY)
+        if (r.Zone.Kind is ZoneKind.Jp or ZoneKind.Utm)
         {
             if (SurveyCalc.Unproject(r.Datum, r.Zone, p.V1, p.V2) is not (var b1, var b2)) return null;
             (lat, lon) = (b1, b2);
         }
-        double n = geoid == GeoidModel.GSI2011 ? GeoidCorrection.CalculateGeoid2011(lat, lon)
+        double n = geoid == GeoidModel.Geoid2011 ? GeoidCorrection.CalculateGeoid2011(lat, lon)
             : GeoidCorrection.CalculateGeoid2024(lat, lon);
         // A value that fails IsValidGeoid is treated like a missing one.
         return GeoidCorrection.IsValidGeoid(n) ? n : null;
@@ -593,13 +593,13 @@ public static class DiffCommand
     {
         // A geoid named in the sidecar takes priority over the one the datum implies.
         if (s.FeatureSet.Sidecar?.GeoidModel is { } m) return m;
-        return PointConverter.UsesGeoid2011(r.Datum) ? GeoidModel.GSI2011 : GeoidModel.GSI2024GRS80JGD2024;
+        return PointConverter.UsesGeoid2011(r.Datum) ? GeoidModel.Geoid2011 : GeoidModel.Geoid2024;
     }
 
     /// <summary>
-    /// Any model other than GSI2011 is named as the 2024 geoid.
+    /// Any model other than Geoid2011 is named as the 2024 geoid.
     /// </summary>
-    private static string GeoidName(GeoidModel g) => g == GeoidModel.GSI2011 ? "ジオイド2011" : "ジオイド2024";
+    private static string GeoidName(GeoidModel g) => g == GeoidModel.Geoid2011 ? "ジオイド2011" : "ジオイド2024";
 
     /// <summary>測地系の系統。jgd2024 で始まるものは一つの系統にまとめる。</summary>
     private static string Family(Datum d)

@@ -216,7 +216,7 @@ public static class GeometryCommand
 
         // Representative coordinate for the zone estimate (only when not told).
         var probe = features
-            .Where(x => x.Geometry.Kind is not (GeometryKind.None or GeometryKind.Point))
+            .Where(x => x.Geometry.Kind is not (GeometryKind.Point or GeometryKind.MultiPoint))
             .SelectMany(x => x.Geometry.AllVertices)
             .Select(v => v.InputPair(crs))
             .FirstOrDefault(p => p is not null);
@@ -231,10 +231,10 @@ public static class GeometryCommand
         var (lat0, lon0) = ToGeo(crs, probe.Value) ?? (0, 0);
         // planeZone is the input's own zone when it is already plane rectangular. Otherwise it is
         // estimated from the probe, and every vertex is projected into it by MakeRing.
-        Zone planeZone = crs.Zone.Kind == ZoneKind.PlaneRectangular
+        Zone planeZone = crs.Zone.Kind == ZoneKind.Jp
             ? crs.Zone
             : Zone.Jp(GaussKrugerProjection.AutoDetectZone(lat0, lon0));
-        if (method == "plane" && crs.Zone.Kind != ZoneKind.PlaneRectangular)
+        if (method == "plane" && crs.Zone.Kind != ZoneKind.Jp)
             notes.Add($"入力が平面直角座標でないため、{planeZone.Number}系（{datum.DisplayName()}）に変換して座標面積・距離を出しました");
 
         var parts = new List<Part>();
@@ -244,7 +244,7 @@ public static class GeometryCommand
         {
             var f = features[i];
             var geo = f.Geometry;
-            if (geo.Kind is GeometryKind.None or GeometryKind.Point)
+            if (geo.Kind is GeometryKind.Point or GeometryKind.MultiPoint)
                 continue; // points don't carry areas
             // Unnamed features get a 1-based positional name; the third feature becomes "#3".
             string name = f.Name.Length > 0 ? f.Name : $"#{i + 1}";
@@ -280,12 +280,12 @@ public static class GeometryCommand
                         p.Polys.Add((outer, holeRings.Select(h => h!).ToList()));
                     }
                     break;
-                case GeometryKind.LineString:
+                case GeometryKind.Line:
                     // A line goes through MakeRing too, so a line whose last point equals its
                     // first loses that repeated point.
                     if (MakeRing(geo.Points, crs, datum, planeZone) is { } ring) p.Lines.Add(ring); else bad = true;
                     break;
-                case GeometryKind.MultiLineString:
+                case GeometryKind.MultiLine:
                     foreach (var l in geo.Lines)
                     {
                         if (MakeRing(l, crs, datum, planeZone) is { } r) p.Lines.Add(r); else bad = true;
@@ -455,7 +455,7 @@ public static class GeometryCommand
         if (method == "plane")
             rep["zone"] = planeZone.Number;
         else
-            rep["ellipsoid"] = datum == Datum.TokyoBessel1997 ? "Bessel" : "GRS80";
+            rep["ellipsoid"] = datum == Datum.Tokyo ? "Bessel" : "GRS80";
         rep["count"] = counted;
         rep[op] = R(sum, 3);
         if (op == "area")
@@ -495,7 +495,7 @@ public static class GeometryCommand
             geo.Add(g);
             // Plane-rectangular input keeps its own coordinates; any other input is projected into
             // planeZone from the geodetic point.
-            if (crs.Zone.Kind == ZoneKind.PlaneRectangular)
+            if (crs.Zone.Kind == ZoneKind.Jp)
                 plane.Add(pair);
             else if (SurveyCalc.Project(datum, planeZone, g.Lat, g.Lon) is { } p)
                 plane.Add(p);
@@ -519,7 +519,7 @@ public static class GeometryCommand
     /// </summary>
     private static (double Lat, double Lon)? ToGeo(CoordRef crs, (double E, double N) pair) => crs.Zone.Kind switch
     {
-        ZoneKind.PlaneRectangular or ZoneKind.Utm => SurveyCalc.Unproject(crs.Datum, crs.Zone, pair.E, pair.N),
+        ZoneKind.Jp or ZoneKind.Utm => SurveyCalc.Unproject(crs.Datum, crs.Zone, pair.E, pair.N),
         _ => (pair.E, pair.N),
     };
 

@@ -138,14 +138,14 @@ public static class ListCommand
     /// <summary>指定形式へそのまま書けるか（WGS84 固定の形式は WGS84 の地理座標系だけ）。</summary>
     public static Boolean CanWrite(GeoFileFormat f, CoordRef r)
     {
-        // The WGS84-fixed test runs first, so it decides the answer before the Pnt rule is
+        // The WGS84-fixed test runs first, so it decides the answer before the SIMA rule is
         // reached.
         if (GeoFileFormatInfo.IsWgs84Fixed(f))
         {
             return r.Datum == Datum.Wgs84 && r.Zone.Kind == ZoneKind.Geographic;
         }
-        // Pnt takes any datum but only projected zones, so geographic entries are rejected.
-        if (f == GeoFileFormat.Pnt)
+        // SIMA takes any datum but only projected zones, so geographic entries are rejected.
+        if (f == GeoFileFormat.Sima)
         {
             return r.Zone.IsProjected;
         }

@@ -2,7 +2,7 @@
  * Builds the list of tools the server offers, as JSON objects in Japanese. Small local helpers
  * produce JSON Schema fragments. The shared `crs` text and the `inputs` schema are reused across
  * many tools. Each tool entry is made by `Tool` from a name, a title, a description, a schema from
- * `SchemaObject` and three flags from `Ann`. Once the whole array is built, the `ugc_geoid` entry
+ * `Schema` and three flags from `Annotations`. Once the whole array is built, the `ugc_geoid` entry
  * is removed when `IxbeVoDesktop.Capabilities.Geoid` is false, so the returned list depends on
  * that capability at the moment of the call.
  */
@@ -104,8 +104,8 @@ public static partial class McpServer
         };
         // Each entry pairs a tool name and title with a description that tells the assistant when
         // to use the tool, when to prefer a sibling, and what it costs. The second argument of
-        // `SchemaObject` lists the required properties. `ugc_info` and `ugc_geoid` pass an empty
-        // list; `ugc_geoid` needs none because `operation=max` takes no point. The `Ann` flags
+        // `Schema` lists the required properties. `ugc_info` and `ugc_geoid` pass an empty
+        // list; `ugc_geoid` needs none because `operation=max` takes no point. The `Annotations` flags
         // differ by tool. The tools described as read-only and free get `(true, false, true)`.
         // `ugc_convert` and `ugc_acrs_apply` get `(false, true, false)`, `ugc_acrs_set` gets
         // `(false, true, true)`, and `ugc_acrs_audit`, `ugc_geometry` and `ugc_diff` get `(false,
@@ -120,25 +120,25 @@ public static partial class McpServer
                 "を返す。同梱データの版は data.datasets に、データごとの id（jgd2024d など）・人が読める名前" +
                 "（name 例 pos2jgd 202610）・年月（yearMonth）・適用期間などを返す（data.versions は前からのハッシュ）。" +
                 "読むだけ・無料。",
-                SchemaObject(new JsonObject(), []), Ann(true, false, true)),
+                Schema(new JsonObject(), []), Annotations(true, false, true)),
             Tool("ugc_list", "形式・座標系の一覧",
                 "読み書きできるファイル形式（what=formats）か、指定できる座標系（what=crs。format でその形式が書ける座標系に絞る）を返す。読むだけ・無料。",
-                SchemaObject(new JsonObject
+                Schema(new JsonObject
                 {
                     ["what"] = new JsonObject { ["type"] = "string", ["enum"] = new JsonArray { "formats", "crs" } },
                     ["format"] = Str("形式名（what=crs のときだけ。例 sima・kml）"),
-                }, ["what"]), Ann(true, false, true)),
+                }, ["what"]), Annotations(true, false, true)),
             Tool("ugc_check", "ファイルの点検",
                 "ファイルを読んで、変換に足りない情報（座標系など）が無いかを返す（ugc_convert の前に）。多数の" +
                 "ファイルの .acrs をまとめて点検するなら ugc_acrs_audit。足りなければ status=missing_parameters と missing（.acrs の項目 ID）。" +
                 "座標系・系番号は推測で埋めず、利用者に聞いてから from か in_acrs で渡し直すこと。" +
                 "何も書かない・無料。",
-                SchemaObject(new JsonObject
+                Schema(new JsonObject
                 {
                     ["inputs"] = inputs.DeepClone(),
                     ["from"] = Str("入力の座標系（足りないときだけ。利用者が答えた値）。" + crs),
                     ["in_acrs"] = Str("入力に共通の補足ファイル .acrs のパス"),
-                }, ["inputs"]), Ann(true, false, true)),
+                }, ["inputs"]), Annotations(true, false, true)),
             Tool("ugc_point", "1 点の座標変換",
                 "1 点の座標を別の座標系に変換する（補正・ジオイド込み）。1 点は value1・value2、複数の点は points でまとめて（1 回 64 点まで。もっと多い点はファイルにして ugc_convert で）。" +
                 "ジオイド高だけなら ugc_geoid、地震で動いた量なら ugc_quake、地点のまとめなら ugc_inspect を使う。" +
@@ -150,7 +150,7 @@ public static partial class McpServer
                 "jgd2024c・jgd2024d の行には dataVersion（補正パラメータの版）、海上など範囲の端なら edgeNote が付く。" +
                 "jgd2024d・jgd2024bd の行には pos2jgd（使った版 version・適用期間 validPeriod・選んだ理由 source〔指定・観測日・今日〕・note〔版の間の期間・期間の外の注意〕）が付く。note があれば利用者に必ず伝える。" +
                 "height は既定で楕円体高（height_kind=TP で標高）。結果を返すだけでファイルは書かない・無料（1 点ずつの計算の枠・合わせて 1 日 64 回で 1 回。ライセンス・試用なら無制限）。",
-                SchemaObject(new JsonObject
+                Schema(new JsonObject
                 {
                     ["value1"] = Num("緯度（度）または X・北（m）"),
                     ["value2"] = Num("経度（度）または Y・東（m）"),
@@ -170,7 +170,7 @@ public static partial class McpServer
                         "[[値1, 値2], [値1, 値2, 高さ], …]。" +
                         "点ごとに from などを変えるなら {\"value1\":…, \"value2\":…, \"from\":…} も書ける。value1／value2 の代わりに使い、ほかの引数は全部の点に共通。" +
                         "結果は items に points の順で、1 点が誤りでもほかの点は返す。無料の回数は点ごとに 1 回"),
-                }, ["from", "to"]), Ann(true, false, true)),
+                }, ["from", "to"]), Annotations(true, false, true)),
             Tool("ugc_measure", "距離・方位角・方向角",
                 "2 点の距離と角（operation=distance・bearing）か、起点と距離・角からの終点（operation=destination）" +
                 "を計算する。1 組は point1・point2、複数の組は pairs でまとめて（distance・bearing・1 回 64 組まで）。図形の面積・周長は ugc_geometry。" +
@@ -181,7 +181,7 @@ public static partial class McpServer
                 "（子午線収差角・国土地理院と同じ向き）。" +
                 "height_kind を付けると slopeDistance（3 次元の距離）。高さの基準が分からなければ利用者に聞く（推測しない）。" +
                 "結果を返すだけ・無料（1 点ずつの計算の枠・合わせて 1 日 64 回で 1 回。ライセンス・試用なら無制限）。",
-                SchemaObject(new JsonObject
+                Schema(new JsonObject
                 {
                     ["operation"] = new JsonObject
                     {
@@ -209,13 +209,13 @@ public static partial class McpServer
                         "[[点1, 点2], …]（点は [値1, 値2] か [値1, 値2, 高さ]）。" +
                         "組ごとに crs などを変えるなら {\"point1\":…, \"point2\":…, \"crs\":…} も書ける。point1／point2 の代わりに使う。" +
                         "結果は items に pairs の順で、1 組が誤りでもほかの組は返す。無料の回数は組ごとに 1 回"),
-                }, ["operation", "crs"]), Ann(true, false, true)),
+                }, ["operation", "crs"]), Annotations(true, false, true)),
             Tool("ugc_convert", "ファイル変換",
                 "ファイル（パターン可・形式の混在可）を別の形式・座標系に変換して書き出す。**有料**（ライセンス・試用キーが要る。無ければ status=license_required）。" +
                 "足りない情報があるファイルは書かずに missing_parameters を返すので、利用者に聞いて from・in_acrs で渡し直す（推測しない）。" +
                 "既にある出力は上書きしない（overwrite は利用者が明示したときだけ）。dry_run=true なら何も書かずに予定だけ返す（無料）。ファイルの中身は返さない。" +
                 "多数のファイルを 1 つのファイルにまとめるときは merge（まとめて書くファイル。kml・kmz・geojson・gpx・dxf・sima。out とは一緒に使えない。to は省略可＝merge の拡張子）。",
-            SchemaObject(new JsonObject
+            Schema(new JsonObject
             {
                 ["inputs"] = inputs.DeepClone(),
                 ["to"] = Str("出力形式（例 csv・sima・dxf・geojson・kml・shapefile・gpkg。一覧は ugc_list の what=formats）"),
@@ -231,14 +231,14 @@ public static partial class McpServer
                 ["write_out_acrs"] = Bool("出力の補足ファイル .acrs を書くか（既定 true）"),
                 ["overwrite"] = Bool("既にある出力を上書きする（既定 false。利用者が明示したときだけ true）"),
                 ["dry_run"] = Bool("何も書かずに判定と出力名だけ返す（既定 false・無料）"),
-            }, ["inputs"]), Ann(false, true, false)),
+            }, ["inputs"]), Annotations(false, true, false)),
             Tool("ugc_acrs_show", "補足ファイルを見る",
                 "入力ファイルの隣の補足ファイル .acrs（座標系・軸・高さ・文字コード）を読む。読むだけ・無料。",
-                SchemaObject(new JsonObject { ["file"] = Str("入力ファイルか .acrs のパス") }, ["file"]),
-                Ann(true, false, true)),
+                Schema(new JsonObject { ["file"] = Str("入力ファイルか .acrs のパス") }, ["file"]),
+                Annotations(true, false, true)),
             Tool("ugc_acrs_set", "補足ファイルを書く",
                 "入力ファイルの隣に補足ファイル <ファイル名>.acrs を書く。**利用者が座標系などを答え、書くことを明示したときだけ使う**（推測で書かない）。既にあれば overwrite が要る。無料。",
-                SchemaObject(new JsonObject
+                Schema(new JsonObject
                 {
                     ["file"] = Str("入力ファイルのパス"),
                     ["crs"] = Str("座標系（auto は不可）。" + crs),
@@ -256,7 +256,7 @@ public static partial class McpServer
                     },
                     ["encoding"] = Str("文字コード（例 Shift_JIS・UTF-8）"),
                     ["overwrite"] = Bool("既にある .acrs を書き換える（既定 false）"),
-                }, ["file", "crs"]), Ann(false, true, true)),
+                }, ["file", "crs"]), Annotations(false, true, true)),
             Tool("ugc_acrs_audit", "補足ファイルの一括点検",
                 "ファイル（パターン可）ごとに、変換に足りない情報（ugc_check と同じ判定）" +
                 "・ファイル本体の座標系宣言と .acrs の食い違い・.acrs の値の誤り（系番号の範囲など）を返す。" +
@@ -264,14 +264,14 @@ public static partial class McpServer
                 "suggest=true なら同じフォルダの .acrs・.prj から候補（suggestions）を返す（候補は推測なので、利用者に確かめてから使う）。" +
                 "report に .json か .csv のパスを渡すと全件をファイルに書く（ugc_acrs_apply にはその .json を渡す）。" +
                 "標準の応答は 1 回 20 件（summary は全件の数）。続きがあれば nextCursor が付く（ugc_next に渡す）。読むだけ・無料。",
-                SchemaObject(new JsonObject
+                Schema(new JsonObject
                 {
                     ["inputs"] = inputs.DeepClone(),
                     ["report"] = Str("全件を書くファイル（.json か .csv）。許可フォルダの中だけ"),
                     ["suggest"] = Bool("候補（同じフォルダの .acrs・.prj）を返す"),
                     ["offset"] = Offset("files の何件目から返すか"),
                     ["limit"] = PageLimit(),
-                }, ["inputs"]), Ann(false, false, false)),
+                }, ["inputs"]), Annotations(false, false, false)),
             Tool("ugc_acrs_apply", "補足ファイルの一括適用",
                 "ugc_acrs_audit の report（.json）と回答（answers の .json）から、回答した項目だけ .acrs に書く。**利用者が座標系などを答え、書くことを明示したときだけ使う**（推測で書かない）。" +
                 "回答の形: { \"default\": { \"crs\": \"jgd2011:jp:9\" }, " +
@@ -279,12 +279,12 @@ public static partial class McpServer
                 "\"height.datum\": \"TP\", \"height.geoid\": \"2011\", \"encoding\": \"Shift_JIS\" } ] }" +
                 "（default は missing_parameters のファイルだけに当てる）。" +
                 "書く前に .acrs.bak に控える。audit のあとでファイルや .acrs が変わった件は書かない。dry_run=true で差分だけ。無料。",
-                SchemaObject(new JsonObject
+                Schema(new JsonObject
                 {
                     ["audit"] = Str("ugc_acrs_audit の report の .json"),
                     ["answers"] = Str("回答の .json"),
                     ["dry_run"] = Bool("書かずに差分だけ返す"),
-                }, ["audit", "answers"]), Ann(false, true, false)),
+                }, ["audit", "answers"]), Annotations(false, true, false)),
             Tool("ugc_geometry", "面積・周長・長さ",
                 "ファイルの図形（面・穴・線）の面積（operation=area）・周長（perimeter）・線の長さ（length）を返す（2 点の距離は ugc_measure）。" +
                 "読み込んだ図形をそのまま使い、点の並びは推測しない（点だけのファイルは missing_parameters）。" +
@@ -293,7 +293,7 @@ public static partial class McpServer
                 "自己交差・3 点未満・穴が外周の外は invalid_input（どの図形か invalid に）。per_feature=true で図形ごとの値（1 回 20 件。合計は全図形の値。続きがあれば nextCursor が付く＝ugc_next に渡す）。" +
                 "**有料**" +
                 "（ファイルを扱う計算なのでライセンス・試用が要る。無ければ status=license_required）。",
-                SchemaObject(new JsonObject
+                Schema(new JsonObject
                 {
                     ["operation"] = new JsonObject
                     {
@@ -310,7 +310,7 @@ public static partial class McpServer
                     ["out"] = Str("全件を書くファイル（.csv か .json）"),
                     ["offset"] = Offset("per_feature の図形の何件目から返すか"),
                     ["limit"] = PageLimit(),
-                }, ["operation", "file"]), Ann(false, false, false)),
+                }, ["operation", "file"]), Annotations(false, false, false)),
             Tool("ugc_diff", "座標差分・変位量",
                 "2 つのファイルの同じ点の座標の差（測り直し・成果の比較）。地震による地殻変動の補正量は ugc_quake。" +
                 "旧と新の 2 ファイルの点を点名で対応付け、比べる座標系に変換してから " +
@@ -321,7 +321,7 @@ public static partial class McpServer
                 "地震時〔jgd2024b〕と定常時〔jgd2024d〕の補正で変換した 2 つの差など、測地系・元期の違いを差として見たいとき。省略時は旧の座標系に変換し直すので、その違いは打ち消される）。" +
                 "応答は集計（全点の数）と 1 回 20 点。続きがあれば nextCursor が付く（ugc_next に渡す）。全件をファイルにするなら out（.csv か .json）。" +
                 "**有料**（ライセンス・試用が要る）。",
-                SchemaObject(new JsonObject
+                Schema(new JsonObject
                 {
                     ["old"] = Str("旧のファイル"),
                     ["new"] = Str("新のファイル"),
@@ -333,18 +333,18 @@ public static partial class McpServer
                     ["out"] = Str("全件を書くファイル（.csv か .json）"),
                     ["offset"] = Offset("points の何点目から返すか"),
                     ["limit"] = PageLimit(),
-                }, ["old", "new", "key"]), Ann(false, false, false)),
+                }, ["old", "new", "key"]), Annotations(false, false, false)),
             Tool("ugc_inspect", "地点のまとめ",
                 "1 地点について、平面直角の系（jp:auto）と X・Y、UTM 帯、ジオイド高（2011・2024）、その地点にかかる地震時の補正の一覧と件数、今期座標の補正（jgd2024c・jgd2024d）をまとめて返す。" +
                 "「この地点について」「この現場は何系・ジオイドは・地震で動いた？」のように全体を聞かれたとき。1 つだけ聞かれたら ugc_geoid・ugc_quake を使う。" +
                 "座標を別の座標系に直すだけなら ugc_point。無料（1 点ずつの計算の枠・合わせて 1 日 64 回で 1 回）。file（点のファイル）は有料で、out に CSV を書く。",
-                SchemaObject(SpotProps(new JsonObject()), ["from"]), Ann(true, false, true)),
+                Schema(SpotProps(new JsonObject()), ["from"]), Annotations(true, false, true)),
             Tool("ugc_geoid", "ジオイド高",
                 "operation=at（既定）: 1 地点のジオイド高（日本のジオイド2011・ジオイド2024日本とその周辺）と差。標高と楕円体高の差（ジオイド高）を聞かれたとき。範囲外は null。" +
                 "operation=max: ジオイドの新旧差（2024 − 2011）の全国の最大・最小の地点と値（両方に値のある格子点。地点・file は要らない・数えない）。" +
                 "座標を変換して標高も出したいなら ugc_point（height を付ける）。" +
                 "at は無料（1 点ずつの計算の枠で 1 回）。file は有料。",
-                SchemaObject(SpotProps(new JsonObject
+                Schema(SpotProps(new JsonObject
                 {
                     ["operation"] = new JsonObject
                     {
@@ -355,7 +355,7 @@ public static partial class McpServer
                     ["points"] = BatchSchema("at で複数の地点をまとめて調べるとき（1 回 64 点まで）: " +
                         "[[値1, 値2], …]（点ごとに from を変えるなら {\"value1\":…, \"value2\":…, \"from\":…}）。value1／value2 の代わり。" +
                         "結果は items に順に。無料の回数は点ごとに 1 回"),
-                }), []), Ann(true, false, true)),
+                }), []), Annotations(true, false, true)),
             Tool("ugc_quake", "地震時の補正（地殻変動）",
                 "地震による地殻変動の補正（JGD2011 の地震時補正 PatchJGD 8 件・jgd2024b 5 件）を調べる。" +
                 "operation: list＝地震の一覧（ID・名前・時期。数えない）、at＝1 地点の補正量（event なしならその地点にかかる補正の全部と件数・合計・今期座標の補正。1 点ずつの計算の枠で 1 回）、" +
@@ -366,7 +366,7 @@ public static partial class McpServer
                 "補正量は北・東（m）・水平の大きさ・向き（上下は無い）。" +
                 "excluded（対象外の区域＝断層近傍などで国土地理院が補正パラメータを作っていない所）の地震は、補正量 0 ではない。利用者に「0」と伝えず、改定された基準点からの測量が要ることを伝える。" +
                 "file（点のファイル・at だけ）は有料で、out に CSV を書く。",
-                SchemaObject(SpotProps(new JsonObject
+                Schema(SpotProps(new JsonObject
                 {
                     ["operation"] = new JsonObject
                     {
@@ -386,12 +386,12 @@ public static partial class McpServer
                     ["points"] = BatchSchema("at で複数の地点をまとめて調べるとき（1 回 64 点まで）: " +
                         "[[値1, 値2], …]（点ごとに from・event を変えるなら {\"value1\":…, \"value2\":…, \"event\":…}）。value1／value2 の代わり。" +
                         "結果は items に順に。無料の回数は点ごとに 1 回"),
-                }), ["operation"]), Ann(true, false, true)),
+                }), ["operation"]), Annotations(true, false, true)),
             Tool("ugc_open", "画面で見る",
                 "ugc のコマンドの結果を、利用者の PC の UwGCnv の画面で開く（ugc … -open と同じ）。**利用者が画面（地図・ファイル変換の窓）で見たいと言ったときだけ使う**（勝手に窓を開かない）。" +
                 "command: check（ファイル変換の窓に読み込み・足りない情報は追加情報の窓。複数なら一覧の窓）・acrs_show・acrs_audit（一覧の窓）・convert（書き出さずに入力と予定を表示）・point（画面が計算・1 日の回数を数えない）・measure・geometry・diff（地図に表示）・info・geoid・inspect・quake_at（地点を変換タブと地図に）・quake_max（最大変動地点を地図に）・quake_map・quake_list（情報タブのヒートマップ）。" +
                 "args はそのコマンドの ugc の引数（文字列の配列。例 [\"a.dxf\", \"--from\", \"jgd2011:jp:9\"]）。ファイルは許可フォルダの中だけ。この道ではファイルを書かない（--out・--report は使えない）。画面が見つからなければ opened=false。",
-                SchemaObject(new JsonObject
+                Schema(new JsonObject
                 {
                     ["command"] = new JsonObject
                     {
@@ -408,13 +408,13 @@ public static partial class McpServer
                         ["items"] = new JsonObject { ["type"] = "string" },
                         ["description"] = "コマンドの引数（ugc と同じ）",
                     },
-                }, ["command"]), Ann(true, false, true)),
+                }, ["command"]), Annotations(true, false, true)),
             Tool(NextTool, "続きを取る",
                 "前の応答の nextCursor を渡すと、その続きを返す（返す件数に上限のある ugc_acrs_audit・ugc_geometry の per_feature・ugc_diff 共通）。応答の形は元のツールと同じ。" +
                 "使うとき: 応答に nextCursor があり、続きが要るとき。nextCursor が無くなれば最後まで取り終わっている。" +
                 "使わないとき: 最初の 1 回（元のツールを呼ぶ）・条件を変えたいとき（元のツールを呼び直す）。" +
                 "続きでは report・out のファイルは書かない。元のツールと同じ計算をもう一度行うので、有料のツールの続きにはライセンスが要る。",
-                SchemaObject(new JsonObject { ["cursor"] = Str("前の応答の nextCursor（そのまま渡す）") }, ["cursor"]), Ann(true, false, true)),
+                Schema(new JsonObject { ["cursor"] = Str("前の応答の nextCursor（そのまま渡す）") }, ["cursor"]), Annotations(true, false, true)),
         ];
         // Wraps the built nodes in one array, which becomes their parent. From here each tool
         // object belongs to this array and can't be added to another container without a copy.

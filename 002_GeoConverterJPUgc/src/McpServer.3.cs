@@ -200,7 +200,7 @@ public static partial class McpServer
                         // point1 is required and point2 is optional, so one or two positional
                         // points follow the options.
                         var points = new List<string> { PointArg(args, "point1", true)! };
-                        if (PointArg(args, "point2") is { } p2) points.Add(p2);
+                        if (PointArg(args, "point2", false) is { } p2) points.Add(p2);
                         return Positional(a, points);
                     }),
                 "ugc_acrs_audit" => Build(args,

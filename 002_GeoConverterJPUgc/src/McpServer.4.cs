@@ -9,7 +9,6 @@
  */
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using GeoConverterJP.Formats.Kpi;
 using GeoConverterJP.Services;
 
 namespace GeoConverterJP.Ugc;

@@ -56,7 +56,7 @@ public static partial class McpServer {
                             missingAny = true;
                             // Missing names drop blanks and repeats, so ["from","from",""] prints
                             // as "from".
-                            var miss = string.Join("・", ((fo["missing"] as JsonArray ?? new()).Select(m => m?.GetValue<string>() ?? "")).Where(m => m.Length > 0).Distinct());
+                            var miss = string.Join("・", ((fo["missing"] as JsonArray ?? new()).Select(m => m?["label"]?.GetValue<string>() ?? "")).Where(m => m.Length > 0).Distinct());
                             s.AppendLine($"△ {file} 足りない情報: {miss}");
                             break;
                         case "license_required":
@@ -170,12 +170,12 @@ public static partial class McpServer {
                     // Azimuths are shown only for two-point results; a result with a destination
                     // skips them.
                     if (res["destination"] is null) {
-                        s.AppendLine($"方位角 {dx("azimuth12")}（逆 {dx("azimuth21")}）");
+                        s.AppendLine($"方位角 {Degrees("azimuth12", res)}（逆 {Degrees("azimuth21", res)}）");
                     }
                     // Direction angles and scale factors are printed together, gated only on
                     // directionAngle12 being present.
                     if (res["directionAngle12"] is not null) {
-                        s.AppendLine($"方向角 {dx("directionAngle12")}（逆 {dx("directionAngle21")}）・縮尺係数 {F(res["scaleFactor1"], 9)}／{F(res["scaleFactor2"], 9)}");
+                        s.AppendLine($"方向角 {Degrees("directionAngle12", res)}（逆 {Degrees("directionAngle21", res)}）・縮尺係数 {F(res["scaleFactor1"], 9)}／{F(res["scaleFactor2"], 9)}");
                     }
                 }
                 // 高さの基準が足りないとき（変換経路と同じ声かけ）
@@ -263,7 +263,7 @@ public static partial class McpServer {
                         case "missing_parameters":
                             // Unlike the conversion branch, blank names are kept here; only exact
                             // repeats are dropped.
-                            s.AppendLine($"△ {fo["file"]} 足りない: " + string.Join("・", ((fo["missing"] as JsonArray ?? new()).Select(m => m?.GetValue<string>() ?? "")).Distinct()));
+                            s.AppendLine($"△ {fo["file"]} 足りない: " + string.Join("・", ((fo["missing"] as JsonArray ?? new()).Select(m => m?["label"]?.GetValue<string>() ?? "")).Distinct()));
                             break;
                         case "invalid_input":
                             // Conflicts come first and invalid entries after them, joined into one

@@ -58,7 +58,7 @@ public static partial class McpServer {
                 sb.AppendLine(string.Concat("ジオイド高 2011: ", Gm(geoid["geoid2011"]), "・2024: ", Gm(geoid["geoid2024"])));
             }
             if (result["quake"] is JsonObject shift) {
-                AppendShift(sb, shift);
+                AppendEvents(shift, sb);
             }
             break;
         case "list":
@@ -74,11 +74,11 @@ public static partial class McpServer {
                 // inRange must be exactly true to print the shift. False or missing prints message
                 // instead, and a null message writes only a line break.
                 sb.AppendLine(result["inRange"]?.GetValue<bool>() == true
-                    ? EventShift(ev) + (ev["note"] is { } note ? "。注意: " + note.ToString() : "")
+                    ? EventLine(ev) + (ev["note"] is { } note ? "。注意: " + note.ToString() : "")
                     : result["message"]?.ToString());
                 break;
             }
-            AppendShift(sb, result);
+            AppendEvents(result, sb);
             break;
         case "max":
             // The geoid extreme needs the tool name and both max and min objects. Any other max
@@ -130,6 +130,11 @@ public static partial class McpServer {
     /// </summary>
     private static string Gm(JsonNode v) {
         return v != null ? F(v, 4) + " m" : "範囲外";
+    }
+
+    /// <summary>あいまいな地震の候補 1 件（ID・名前・時期）。</summary>
+    private static string CandidateLabel(JsonNode c) {
+        return $"{c["id"]} {c["name"]}（{c["period"]}）";
     }
 
     /// <summary>無料の回数の残り、または使い切ったときの案内を書く。</summary>

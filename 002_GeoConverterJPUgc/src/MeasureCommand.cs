@@ -343,7 +343,7 @@ public static class MeasureCommand
         zone = crs.Zone;
         // Plane and UTM zones are unprojected. Any other zone is treated as geographic and
         // range-checked as latitude, longitude.
-        if (zone.Kind is ZoneKind.PlaneRectangular or ZoneKind.Utm)
+        if (zone.Kind is ZoneKind.Jp or ZoneKind.Utm)
         {
             var ll = SurveyCalc.Unproject(crs.Datum, crs.Zone, v1, v2)
                 ?? throw new UsageException(what + " を緯度経度に直せませんでした");

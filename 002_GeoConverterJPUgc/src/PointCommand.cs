@@ -75,7 +75,7 @@ public static class PointCommand
         double lat0, lon0;
         switch (from.Zone.Kind)
         {
-            case ZoneKind.Plane:
+            case ZoneKind.Jp:
                 var pl = PointConverter.FromPlane(from.Datum, v1, v2, from.Zone.Number)
                     ?? throw new UsageException("平面直角座標から緯度経度に直せませんでした");
                 (lat0, lon0) = pl; break;
@@ -150,11 +150,11 @@ public static class PointCommand
             var row = Row(t, r);
             row["movement"] = Movement(lat0, lon0, maybeP2D, r);
             // JGD2024 系の結果には、補正パラメータの版（長期固定の plate／定常時補正の pos2jgd）を付ける
-            if (t.Datum is Datum.Jgd2024Dynamic or Datum.Jgd2024DynamicPos2Jgd or Datum.Jgd2024StatII or Datum.Jgd2024StatIIPos2Jgd)
+            if (t.Datum is Datum.Jgd2024C or Datum.Jgd2024D or Datum.Jgd2024BC or Datum.Jgd2024BD)
             {
-                // Plain Dynamic and StatII use the jgd2024c parameter set; the pos2jgd variants
+                // jgd2024c and jgd2024bc use the jgd2024c parameter set; the pos2jgd variants
                 // use jgd2024d, and only those pass the chosen pos2jgd id.
-                string p2 = t.Datum is Datum.Jgd2024Dynamic or Datum.Jgd2024StatII ? "jgd2024c" : "jgd2024d";
+                string p2 = t.Datum is Datum.Jgd2024C or Datum.Jgd2024BC ? "jgd2024c" : "jgd2024d";
                 string? chosen = p2 == "jgd2024d" ? overrideP2J?.Id : null;
                 var dataVer = NationalMax.VersionOf(p2, chosen);
                 if (dataVer is not null) row["dataVersion"] = SpotCommands.VersionJson(dataVer);
@@ -174,7 +174,7 @@ public static class PointCommand
         }
         // Gap lookup needs both the latest JGD2011 and the JGD2000 positions. results[i] matches
         // targets[i] because the loop above adds exactly one row per target, in order.
-        var q11 = all.FirstOrDefault(x => x.Datum == Datum.Jgd2011Latest);
+        var q11 = all.FirstOrDefault(x => x.Datum == Datum.Jgd2011);
         if (q11 is not null)
         {
             var j2000 = all.FirstOrDefault(x => x.Datum == Datum.Jgd2000);
@@ -295,7 +295,7 @@ public static class PointCommand
     {
         var o = new JsonObject { ["crs"] = CrsArg.Id(t), ["name"] = t.DisplayName(), ["lat"] = r.Latitude, ["lon"] = r.Longitude };
         var z = t.Zone.Resolved(r.Latitude, r.Longitude);
-        if (z.Kind == ZoneKind.Plane && PointConverter.ToPlane(t.Datum, r.Latitude, r.Longitude, z.Number) is { } pl)
+        if (z.Kind == ZoneKind.Jp && PointConverter.ToPlane(t.Datum, r.Latitude, r.Longitude, z.Number) is { } pl)
         {
             o["zone"] = z.Number; o["x"] = pl.Item1; o["y"] = pl.Item2;
         }

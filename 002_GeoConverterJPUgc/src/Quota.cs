@@ -75,19 +75,19 @@ public static class Quota
     }
 
     /// <summary>使い始める前に上限を確かめる（1 回の呼び出しが複数件を作ることがあるため単位を指定できる）</summary>
-    public static void Check(int n = 1)
+    public static void Check(int points = 1)
     {
         if (Unlimited)
             return;
 
         int used = Used();
-        // With 62 used, n = 2 reaches exactly 64 and passes, while n = 3 gives 65 and throws.
-        if (used + n > Limit)
+        // With 62 used, points = 2 reaches exactly 64 and passes, while points = 3 gives 65 and throws.
+        if (used + points > Limit)
             throw new QuotaException(used);
     }
 
     /// <summary>成功した回数だけ足す</summary>
-    public static JsonObject Commit(int n = 1)
+    public static JsonObject Commit(int points = 1)
     {
         if (Unlimited)
             return Info();
@@ -96,7 +96,7 @@ public static class Quota
         {
             // Reading and writing under one lock keeps two commits in this process from reading
             // the same count and losing one.
-            int next = Load() + n;
+            int next = Load() + points;
             try
             {
                 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(FilePath)!);
@@ -120,7 +120,7 @@ public static class Quota
             return new JsonObject { ["kind"] = Name, ["unlimited"] = true };
         }
 
-        // remaining is clamped at 0 because Commit adds n without checking, so used can exceed
+        // remaining is clamped at 0 because Commit adds points without checking, so used can exceed
         // Limit: 66 used gives 0, not -2.
         int u = Used();
         return new JsonObject
@@ -171,6 +171,12 @@ public static class Quota
 public sealed partial class QuotaException : Exception
 {
     private int used;
+
+    public QuotaException(int used)
+        : base($"今日の無料の回数（{Quota.Label}）を使い切りました。日本時間 0 時に戻ります（ライセンス・試用なら無制限）")
+    {
+        this.used = used;
+    }
 
     /// <summary>
     /// Starts from the live Info, overwrites used with the count captured when the exception was

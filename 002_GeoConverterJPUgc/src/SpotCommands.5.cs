@@ -72,7 +72,7 @@ public static partial class SpotCommands
         // Projected input is unprojected to latitude and longitude. Geographic input is taken as
         // latitude then longitude and range-checked, so "35.68 139.76" passes while the swapped
         // "139.76 35.68" fails because 139.76 exceeds 90.
-        if (from.Zone.Kind is ZoneKind.PlaneRectangular or ZoneKind.Utm)
+        if (from.Zone.Kind is ZoneKind.Jp or ZoneKind.Utm)
         {
             var ll = Survey.SurveyCalc.Unproject(from.Datum, from.Zone, v1, v2)
                      ?? throw new UsageException("平面直角座標・UTM から緯度経度に直せませんでした");
@@ -147,7 +147,7 @@ public static partial class SpotCommands
         // The zone is chosen from the JGD2011 position. x and y in that zone are computed from
         // JGD2024, and the JGD2011 plane values are added alongside.
         var zone = Zone.JpAuto.Resolved(s.Lat11, s.Lon11);
-        if (zone.Kind == ZoneKind.PlaneRectangular)
+        if (zone.Kind == ZoneKind.Jp)
         {
             var plane = new JsonObject { ["zone"] = zone.Number, ["crs"] = $"jgd2024:jp:{zone.Number}" };
             if (PointConverter.ToPlane(Datum.Jgd2024, s.Lat24, s.Lon24, zone.Number) is { } xy)
@@ -322,8 +322,8 @@ public static partial class SpotCommands
         var offLand = !NationalMax.OnLand(s.Lat11, s.Lon11);
         foreach (var (dt, id, label) in new[]
         {
-            (Datum.Jgd2024Dyna, "jgd2024c", "セミ・ダイナミック補正（毎年更新）"),
-            (Datum.Jgd2024Pos, "jgd2024d", "定常時地殻変動補正（2 か月ごと更新）"),
+            (Datum.Jgd2024C, "jgd2024c", "セミ・ダイナミック補正（毎年更新）"),
+            (Datum.Jgd2024D, "jgd2024d", "定常時地殻変動補正（2 か月ごと更新）"),
         })
         {
             var r = s.All.FirstOrDefault(x => x.Datum == dt);
