@@ -5,9 +5,11 @@
  * the totals into a ConversionResultSet. It then writes the output body through GeoFileIO (or the
  * passthrough hook for DXF, SIMA and LandXML written back into their own format), the _ccq.csv
  * report when the format cannot embed the CCQ, and the .acrs sidecar, all committed together
- * through CommitFiles. Heights are carried as ellipsoidal height plus geoid height; an
- * orthometric input height is turned into an ellipsoidal one with the input geoid and is also
- * kept as PassedOrthometricHeight for when no geoid height is available.
+ * through CommitFiles. The engine takes and gives heights as orthometric height plus geoid height
+ * (the Tokyo result alone comes back as a Bessel ellipsoidal height); an ellipsoidal input height
+ * is turned into an orthometric one with the input geoid, the results are turned back into
+ * ellipsoidal height plus geoid height, and an orthometric input height is also kept as
+ * PassedOrthometricHeight for when no geoid height is available.
  */
 using System;
 using System.Collections.Generic;
@@ -241,18 +243,22 @@ public sealed partial class FileConversionSession
         if (height is double h)
         {
             double? geoid = _t.ValidGeoid(rule.Geoid, plain.Lat, plain.Lon);
-            double? ellipsoidal = rule.Orthometric ? (geoid is double n ? h + n : null) : h;
+            // 変換エンジンには標高とジオイド高を渡す。ジオイド高が無ければ楕円体高だけを素通しする。
+            double? engineHeight = rule.Orthometric ? (geoid is null ? null : h) : (geoid is double n ? h - n : h);
             if (rule.Orthometric) passedOrthometric = h;
-            if (_t.ToWgs84(a, b, ellipsoidal, geoid, inputRef) is { } withHeight)
+            if (_t.ToWgs84(a, b, engineHeight, geoid, inputRef) is { } withHeight)
                 wgs = withHeight;
         }
         cp.Wgs84Lat = wgs.Lat;
         cp.Wgs84Lon = wgs.Lon;
-        cp.Wgs84Height = wgs.Height;
+        cp.Wgs84Height = wgs.Height + wgs.GeoidHeight ?? wgs.Height;
         cp.Wgs84GeoidHeight = wgs.GeoidHeight;
         foreach (CoordRef r in refs)
         {
             CoordinateValue? value = _t.ConvertFromWgs84(wgs.Lat, wgs.Lon, wgs.Height, wgs.GeoidHeight, r);
+            // 戻りの高さは標高（旧日本測地系だけは Bessel の楕円体高）なので、楕円体高に直す。
+            if (value is not null && r.Datum != Datum.Tokyo)
+                value = value with { EllipsoidalHeight = value.EllipsoidalHeight + value.GeoidHeight ?? value.EllipsoidalHeight };
             if (value is not null && passedOrthometric is double po)
                 value = value with { PassedOrthometricHeight = po };
             cp.Results.Add(value!);
