@@ -54,8 +54,8 @@ public static partial class McpServer {
                             break;
                         case "missing_parameters":
                             missingAny = true;
-                            // Missing names drop blanks and repeats, so ["from","from",""] prints
-                            // as "from".
+                            // Missing labels drop blanks and repeats, so two entries labelled
+                            // "測地系" print it once.
                             var miss = string.Join("・", ((fo["missing"] as JsonArray ?? new()).Select(m => m?["label"]?.GetValue<string>() ?? "")).Where(m => m.Length > 0).Distinct());
                             s.AppendLine($"△ {file} 足りない情報: {miss}");
                             break;
@@ -138,7 +138,7 @@ public static partial class McpServer {
                 // Every allowed root folder is listed, joined with the Japanese middle dot.
                 s.AppendLine("許可フォルダ: " + string.Join("・", UgcSandbox.Roots));
                 if (o["data"]?["datasets"] is JsonArray datasets) {
-                    s.AppendLine("同梱データ: " + string.Join("・", datasets.Select(d => d?.ToString())));
+                    s.AppendLine("同梱データ: " + string.Join("・", datasets.Select(d => d?["label"]?.ToString())));
                 }
                 break;
 

@@ -93,7 +93,7 @@ public static partial class McpServer
         throw new ToolArgumentException(key + " は文字列か文字列の配列です");
     }
 
-    private static string Num(JsonObject args, string key, bool required = true)
+    private static string Num(JsonObject args, string key, bool required = false)
     {
         var n = args[key];
         if (n == null)
