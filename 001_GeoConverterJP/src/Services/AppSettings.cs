@@ -173,11 +173,11 @@ public sealed class AppSettings : ObservableObject
 
     /// <summary>座標の並び方。表示・保存だけの話（変換の中身は入れない）。</summary>
     [JsonIgnore]
-    public CoordinateFormat Format => IsDms ? CoordinateFormat.Dms : CoordinateFormat.Decimal;
+    public CoordinateFormat Format => IsDms ? CoordinateFormat.Dms : CoordinateFormat.Dd;
 
     /// <summary>ジオイド。入力側（標高 → 楕円体高）にも出力側（楕円体高 → 標高）にも使う。</summary>
     [JsonIgnore]
-    public GeoidModel Geoid => GeoidModel == "2011" ? GeoConverterJP.Formats.GeoidModel.Jgd2011 : GeoConverterJP.Formats.GeoidModel.Jgd2024;
+    public GeoidModel Geoid => GeoidModel == "2011" ? GeoConverterJP.Formats.GeoidModel.Geoid2011 : GeoConverterJP.Formats.GeoidModel.Geoid2024;
 
     /// <summary>
     /// Any MapMode other than exactly "simulation" means conversion mode.

@@ -2,7 +2,9 @@
  * Formats conversion-detail numbers with the invariant culture, so the decimal point never depends
  * on the user's locale, and builds the corner-correction lines of the detail text.
  */
+using GeoConverterJP.Engine;
 using GeoConverterJP.Formats;
+using IxbeVo.Converter;
 
 namespace GeoConverterJP.Services;
 
@@ -26,7 +28,33 @@ public static class ConversionDetailText
 
     /// <summary>ジオイドモデルの表示名</summary>
     public static string GeoidModelName(CoordRef r) =>
-        r.GeoidModel != GeoidModel.Gsigeo2011 ? "JPGEO2024" : "GSIGEO2011";
+        r.GeoidModel != GeoidModel.Geoid2011 ? "JPGEO2024" : "GSIGEO2011";
+
+    /// <summary>
+    /// 変換詳細の本文。入力・WGS84・出力の座標と、出力側の変換で通った 4隅補正ステップを並べる。
+    /// </summary>
+    public static string Build(ConversionDetailInput d, IxbeVoTransformer t)
+    {
+        var body = new List<string>
+        {
+            $"入力: {d.InputRef.DisplayName()}",
+            $"    緯度 {F8(d.InputLat)}  経度 {F8(d.InputLon)}",
+        };
+        if (d.InputX is { } ix && d.InputY is { } iy) body.Add($"    X {F3Plain(ix)}  Y {F3Plain(iy)}");
+        body.Add($"WGS84: 緯度 {F8(d.Wgs84Lat)}  経度 {F8(d.Wgs84Lon)}");
+        body.Add($"出力: {d.TargetRef.DisplayName(d.ResolvedZone)}");
+        body.Add($"    緯度 {F8(d.OutputLat)}  経度 {F8(d.OutputLon)}");
+        if (d.OutputX is { } ox && d.OutputY is { } oy) body.Add($"    X {F3Plain(ox)}  Y {F3Plain(oy)}");
+        if (d.OrthometricHeight is { } h) body.Add($"    標高 {F3Plain(h)} m（{GeoidModelName(d.TargetRef)}）");
+
+        // 出力側の変換をもう一度通し、4隅補正の段を記録する（結果の値は使わない）
+        List<int> steps;
+        CornerStepRecorder.Start();
+        try { t.ConvertFromWgs84(d.Wgs84Lat, d.Wgs84Lon, null, null, d.TargetRef); }
+        finally { steps = CornerStepRecorder.Stop(); }
+        AppendCornerSteps(body, steps);
+        return string.Join("\n", body) + "\n";
+    }
 
     /// <summary>
     /// 4隅補正ステップを本文に追記する。各段の値は変異量のある隅の数（0..4）

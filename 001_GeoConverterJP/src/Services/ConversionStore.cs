@@ -133,10 +133,10 @@ public static class ConversionStore
     public static string RefTag(CoordRef r) => r.Zone.Kind switch
     {
         ZoneKind.Geographic => r.Datum.RawValue(),
-        ZoneKind.JpUpTo => r.Datum.RawValue() + "_19",
-        ZoneKind.JpFixed => r.Datum.RawValue() + $"_19x{r.Zone.Number}",
+        ZoneKind.JpAuto => r.Datum.RawValue() + "_19",
+        ZoneKind.Jp => r.Datum.RawValue() + $"_19x{r.Zone.Number}",
         ZoneKind.UtmAuto => r.Datum.RawValue() + "_UTM",
-        ZoneKind.UtmFixed => r.Datum.RawValue() + $"_UTM{r.Zone.Number}",
+        ZoneKind.Utm => r.Datum.RawValue() + $"_UTM{r.Zone.Number}",
         _ => r.Datum.RawValue(),
     };
 }

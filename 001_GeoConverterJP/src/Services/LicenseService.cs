@@ -55,11 +55,11 @@ public sealed partial class LicenseService : ObservableObject
     public bool CanBuy => _m.CanBuy;
 
     // バインディング用の算出プロパティ（ボタンの有効・無効）
-    public bool CanActivate => State != LicenseState.NotActivated;
+    public bool CanActivate => State != LicenseState.NotRequired;
     /// <summary>
-    /// Deactivation is enabled only in these three states.
+    /// Deactivation is enabled only in these two states.
     /// </summary>
-    public bool CanDeactivate => State is LicenseState.Active or LicenseState.DeviceLimit or LicenseState.SaleEnded;
+    public bool CanDeactivate => State is LicenseState.Active or LicenseState.Inactive;
 
     /// <summary>画面の一行（ステータスバー）の文面。</summary>
     public string StatusLabel => _m.StatusLabel;

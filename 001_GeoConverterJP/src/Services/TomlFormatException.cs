@@ -10,5 +10,10 @@ namespace GeoConverterJP.Services;
 /// </summary>
 public sealed class TomlFormatException : FormatException
 {
+    public TomlFormatException(string message, int line) : base(message)
+    {
+        Line = line;
+    }
+
     public int Line { get; }
 }

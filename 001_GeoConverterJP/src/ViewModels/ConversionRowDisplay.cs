@@ -115,8 +115,8 @@ public sealed partial class ConversionRowDisplay : ObservableObject
     public static string ZoneLabelFor(CoordRef r, int resolvedZone) => r.Zone.Kind switch
     {
         ZoneKind.Geographic => "地理",
-        ZoneKind.Number => $"{r.Zone.Number}系",
-        ZoneKind.Auto => resolvedZone > 0 ? $"Auto({resolvedZone}系)" : "Auto",
+        ZoneKind.Jp => $"{r.Zone.Number}系",
+        ZoneKind.JpAuto => resolvedZone > 0 ? $"Auto({resolvedZone}系)" : "Auto",
         ZoneKind.Utm => $"UTM{r.Zone.Number}",
         ZoneKind.UtmAuto => resolvedZone > 0 ? $"UTM Auto({resolvedZone})" : "UTM Auto",
         _ => "地理",

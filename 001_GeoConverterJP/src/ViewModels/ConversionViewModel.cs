@@ -146,7 +146,7 @@ public partial class ConversionViewModel : ObservableObject
             {
                 case 1:
                     // 自動判別の系はファイルからは復元せず、系番号 12 にする。
-                    if (r.Zone.Kind == ZoneKind.JpAuto) r.Zone = Zone.Jp(12);
+                    if (r.Zone.Kind == ZoneKind.JpAuto) r = r with { Zone = Zone.Jp(12) };
                     Row1.CoordRef = Sanitized(r);
                     break;
                 case 2: Row2.CoordRef = Sanitized(r); break;
@@ -189,16 +189,10 @@ public partial class ConversionViewModel : ObservableObject
             new CoordRef(Datum.Jgd2011),
             new CoordRef(Datum.Jgd2000),
             new CoordRef(Datum.Tokyo),
-            new CoordRef(Datum.Itrf2008),
-            new CoordRef(Datum.Itrf2014),
-            new CoordRef(Datum.Itrf2020),
             new CoordRef(Datum.Jgd2024, Zone.JpAuto),
             new CoordRef(Datum.Jgd2011, Zone.JpAuto),
             new CoordRef(Datum.Jgd2000, Zone.JpAuto),
             new CoordRef(Datum.Tokyo, Zone.JpAuto),
-            new CoordRef(Datum.Itrf2008, Zone.JpAuto),
-            new CoordRef(Datum.Itrf2014, Zone.JpAuto),
-            new CoordRef(Datum.Itrf2020, Zone.JpAuto),
         }.Where(r => PointConverter.IsAvailable(r.Datum)).ToList();   // この版に無い系（セミ・ダイナミック補正）は並べない
         for (var i = 0; i < additions.Count; i++)
             AdditionalSystems.Add(new ConversionRowDisplay(3 + i, additions[i]));
@@ -502,8 +496,8 @@ public partial class ConversionViewModel : ObservableObject
     /// </summary>
     private static CoordRef Sanitized(CoordRef r)
     {
-        if (!PointConverter.IsAvailable(r.Datum)) { r.Datum = Datum.Jgd2024; }   // この版にデータがない→JGD2024
-        if (!r.IsValidCombination) { r.Zone = Zone.Geographic; }    // 組み合わせが不正なら地理系
+        if (!PointConverter.IsAvailable(r.Datum)) { r = r with { Datum = Datum.Jgd2024 }; }   // この版にデータがない→JGD2024
+        if (!r.IsValidCombination) { r = r with { Zone = Zone.Geographic }; }    // 組み合わせが不正なら地理系
         return r;
     }
 
@@ -513,7 +507,7 @@ public partial class ConversionViewModel : ObservableObject
         // Changing the input datum only updates row 1's header. The displayed results stay as they
         // are until the next Convert.
         Log.Info($"cmdConvInputDatum {datum.RawValue()}");
-        var r = InputRef; r.Datum = datum; InputRef = Sanitized(r);
+        var r = InputRef; r = r with { Datum = datum }; InputRef = Sanitized(r);
         Row1.RefreshHeader();
     }
 
@@ -523,7 +517,7 @@ public partial class ConversionViewModel : ObservableObject
         Log.Info($"cmdConvTargetDatum {datum.RawValue()}");
         // Changing a target, unlike the input, is reconverted immediately, because all targets are
         // derived from the existing base coordinate.
-        var r = SelectedRef; r.Datum = datum; SelectedRef = Sanitized(r);
+        var r = SelectedRef; r = r with { Datum = datum }; SelectedRef = Sanitized(r);
         ConvertAllCoordinates();
     }
 
@@ -533,7 +527,7 @@ public partial class ConversionViewModel : ObservableObject
         // An unknown row number is ignored without logging.
         var item = AdditionalSystems.FirstOrDefault(r => r.Row == row);
         if (item is null) return;
-        var r = item.CoordRef; r.Datum = datum; item.CoordRef = Sanitized(r);
+        var r = item.CoordRef; r = r with { Datum = datum }; item.CoordRef = Sanitized(r);
         ConvertAllCoordinates();
     }
 
@@ -560,7 +554,7 @@ public partial class ConversionViewModel : ObservableObject
                     var lon = CurrentInputLongitudeForAuto();
                     z = UtmProjection.AutoDetectZone(lon ?? 139.538) is { } n ? Zone.Utm(n) : Zone.Geographic;   // 基準の経度
                 }
-                var r = InputRef; r.Zone = z; InputRef = Sanitized(r);
+                var r = InputRef; r = r with { Zone = z }; InputRef = Sanitized(r);
                 Row1.RefreshHeader();
                 break;
             }
@@ -568,7 +562,7 @@ public partial class ConversionViewModel : ObservableObject
             {
                 // Target rows keep automatic zones as they are and are reconverted at once. Row 1,
                 // by contrast, waits for the next Convert.
-                var r = SelectedRef; r.Zone = zone; SelectedRef = Sanitized(r);
+                var r = SelectedRef; r = r with { Zone = zone }; SelectedRef = Sanitized(r);
                 ConvertAllCoordinates();
                 break;
             }
@@ -576,7 +570,7 @@ public partial class ConversionViewModel : ObservableObject
             {
                 var item = AdditionalSystems.FirstOrDefault(r => r.Row == row);
                 if (item is null) return;
-                var r = item.CoordRef; r.Zone = zone; item.CoordRef = Sanitized(r);
+                var r = item.CoordRef; r = r with { Zone = zone }; item.CoordRef = Sanitized(r);
                 ConvertAllCoordinates();
                 break;
             }
@@ -814,11 +808,11 @@ public partial class ConversionViewModel : ObservableObject
         {
             if (InputRef.Zone.IsJp)
             {
-                var r = InputRef; r.Zone = Zone.Jp(preset.DetectedZone); InputRef = r;
+                var r = InputRef; r = r with { Zone = Zone.Jp(preset.DetectedZone) }; InputRef = r;
             }
             else if (UtmProjection.AutoDetectZone(preset.Longitude) is { } utmZone)
             {
-                var r = InputRef; r.Zone = Zone.Utm(utmZone); InputRef = r;
+                var r = InputRef; r = r with { Zone = Zone.Utm(utmZone) }; InputRef = r;
             }
             (double, double)? plane = InputRef.Zone.Kind switch
             {

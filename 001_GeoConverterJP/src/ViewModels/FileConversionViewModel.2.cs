@@ -251,9 +251,9 @@ public partial class FileConversionViewModel : ObservableObject
         InputDatums = PointConverter.Options();
         // First throws if PointConverter.Options() offers no JGD2024 entry, so that datum must
         // always be in the list.
-        selectedInputDatum = InputDatums.First(o => o.Value == Datum.JGD2024);
+        selectedInputDatum = InputDatums.First(o => o.Value == Datum.Jgd2024);
 
-        ZoneKinds = new[] { new Choice<ZoneKind>(ZoneKind.Geographic, "地理座標（緯度経度）"), new Choice<ZoneKind>(ZoneKind.PlaneRectangular, "平面直角座標（系番号を指定）"), new Choice<ZoneKind>(ZoneKind.Utm, "UTM（帯番号を指定）") };   // ReferenceScreen.swift の InputReference.ZoneKind ピッカー（この並び）に合わせる
+        ZoneKinds = new[] { new Choice<ZoneKind>(ZoneKind.Geographic, "地理座標（緯度経度）"), new Choice<ZoneKind>(ZoneKind.Jp, "平面直角座標（系番号を指定）"), new Choice<ZoneKind>(ZoneKind.Utm, "UTM（帯番号を指定）") };   // ReferenceScreen.swift の InputReference.ZoneKind ピッカー（この並び）に合わせる
         // ZoneKinds[1] is the plane-rectangular entry, so a fresh screen assumes projected input
         // in the settings' default zone.
         selectedInputZoneKind = ZoneKinds[1];
@@ -266,7 +266,7 @@ public partial class FileConversionViewModel : ObservableObject
                                          .Select(f => new Choice<GeoFileFormat>(f, GeoFileFormatInfo.DisplayName(f))).ToList();   // 出力できる形式だけ（OutputCases の順）
         // Indexing [0] throws if OutputCases is empty, so at least one output format must exist.
         selectedOutputFormat = OutputFormats[0];
-        CsvModes = new[] { new Choice<CsvWriteMode>(CsvWriteMode.Location, CsvWriteMode.Location.DisplayName()), new Choice<CsvWriteMode>(CsvWriteMode.Copy, CsvWriteMode.Copy.DisplayName()) };
+        CsvModes = new[] { new Choice<CsvWriteMode>(CsvWriteMode.Append, CsvWriteMode.Append.DisplayName()), new Choice<CsvWriteMode>(CsvWriteMode.Direct, CsvWriteMode.Direct.DisplayName()) };
         selectedCsvMode = CsvModes[0];
         // Enum.GetValues returns the values sorted by their numeric value, so the picker order and
         // the default at index 0 follow the enum's numbering.
@@ -284,10 +284,10 @@ public partial class FileConversionViewModel : ObservableObject
         selectedOutputHeightRev = HeightRevChoices[0];
 
         // 既定: JGD2011 の緯度経度と JGD2024 の公共座標（既定の系）
-        OutputRefs.Add(new OutputRefItem(new CoordRef(Datum.JGD2011)));
+        OutputRefs.Add(new OutputRefItem(new CoordRef(Datum.Jgd2011)));
         // With DefaultZone 9, this adds JGD2024 zone 9 after JGD2011 geographic, giving two output
         // references.
-        OutputRefs.Add(new OutputRefItem(new CoordRef(Datum.JGD2024, Zone.Jp(settings.DefaultZone))));
+        OutputRefs.Add(new OutputRefItem(new CoordRef(Datum.Jgd2024, Zone.Jp(settings.DefaultZone))));
         // With the two default references, this reads "出力座標系 (2系)".
         outputRefCountText = $"出力座標系 ({OutputRefs.Count}系)";
 

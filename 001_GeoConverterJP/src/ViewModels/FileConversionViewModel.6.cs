@@ -16,20 +16,6 @@ namespace GeoConverterJP.ViewModels;
 
 public partial class FileConversionViewModel : ObservableObject
 {
-    // ---- 状態・結果 ----
-    [ObservableProperty] private string status = "";
-    [ObservableProperty] private string? errorMessage = "";
-    [ObservableProperty] private bool hasError;
-    [ObservableProperty] private bool errorOpensAdditionalInfo;
-    [ObservableProperty] private bool errorOpensBook;
-    [ObservableProperty] private string? lastOutputPath;
-    [ObservableProperty] private bool conversionCompleted;
-    [ObservableProperty] private string completedText = "";
-    [ObservableProperty] private string completedCcqText = "";
-    [ObservableProperty] private bool hasCompletedCcq;
-    [ObservableProperty] private string completedSidecarText = "";
-    [ObservableProperty] private bool hasCompletedSidecar;
-
     // ---- 入力 ----
 
     partial void OnSelectedInputDatumChanged(DatumOption value) => InputRefChanged();
@@ -164,14 +150,6 @@ public partial class FileConversionViewModel : ObservableObject
 
     partial void OnSelectedOutputFormatChanged(Choice<GeoFileFormat> value)
     {
-        // When a real format is picked, `AutoKeepDowngrade` is replaced by `AutoKeep`. `First`
-        // throws if `EncodingChoices` has no `AutoKeep` entry.
-        if (value.Value != GeoFileFormat.Unknown
-            && SelectedEncodingChoice.Value == OutputEncodingChoice.AutoKeepDowngrade)
-        {
-            SelectedEncodingChoice = EncodingChoices.First(e => e.Value == OutputEncodingChoice.AutoKeep);
-        }
-
         _session.OutputFormat = value.Value;
         if (HasInput)
         {

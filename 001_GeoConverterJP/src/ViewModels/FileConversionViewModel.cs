@@ -139,13 +139,13 @@ public partial class FileConversionViewModel : ObservableObject
       // When no datum option matches r.Datum, the current selection is left unchanged.
       var datum = InputDatums.FirstOrDefault(o => o.Value == r.Datum);
       if (datum is not null) SelectedInputDatum = datum;
-      // UTM and EPSG-code zones both map to the EpsgCode choice, and every other kind except None
-      // becomes PlaneRectangular. For example, a Utm zone shows the EpsgCode choice.
+      // UTM zones (fixed or auto) map to the Utm choice, and every other kind except Geographic
+      // becomes Jp. For example, a UtmAuto zone shows the Utm choice.
       var kind = r.Zone.Kind switch
       {
-        ZoneKind.None => ZoneKind.None,
-        ZoneKind.Utm or ZoneKind.EpsgCode => ZoneKind.EpsgCode,
-        _ => ZoneKind.PlaneRectangular
+        ZoneKind.Geographic => ZoneKind.Geographic,
+        ZoneKind.Utm or ZoneKind.UtmAuto => ZoneKind.Utm,
+        _ => ZoneKind.Jp
       };
       // First throws if ZoneKinds has no entry for the mapped kind. The finally block still clears
       // the flag in that case.
@@ -157,7 +157,7 @@ public partial class FileConversionViewModel : ObservableObject
       {
         InputZoneNumber = fixedNo;
       }
-      else if (kind == ZoneKind.PlaneRectangular)
+      else if (kind == ZoneKind.Jp)
       {
         InputZoneNumber = _settings.DefaultZone;
       }

@@ -21,16 +21,6 @@ using IxbeVo.Desktop;
 
 namespace GeoConverterJP.ViewModels;
 
-/// <summary>
-/// One heatmap group: a heading, an icon and one or more images.
-/// </summary>
-public sealed record HeatmapGroup(string Title, string Icon, IReadOnlyList<HeatmapItem> Items);
-
-/// <summary>One heatmap image — <see cref="Src"/> is the image file name, <see cref="Url"/> the explanatory article.</summary>
-public sealed record HeatmapItem(string Title, string Src, string Note, string Url);
-
-/// <summary>One approval line shown in the 著作権、出典、注意事項 tab.</summary>
-public sealed record ApprovalLine(string Product, string TermsUrl);
 
 /// <summary>
 /// 情報 (テクニカル情報) タブのビューモデル — バージョン、権利帰属、各機能の
@@ -214,7 +204,7 @@ public partial class InfoViewModel : ObservableObject
     /// </summary>
     public IReadOnlyList<ApprovalLine> ApprovalLines
         => GsiAttribution.Approvals
-            .Select(a => new ApprovalLine(a.Product, a.TermsUrl))
+            .Select(a => new ApprovalLine(a.ItemName, a.Citation))
             .ToList();
 
     /// <summary>
@@ -309,7 +299,6 @@ public partial class InfoViewModel : ObservableObject
         // Built fresh on each read from the current IxbeVoDesktop flags, with no caching.
         get
         {
-            var c = IxbeVoDesktop.Capabilities;
             // Maps a capability flag to 可 (available) or なし (none).
             string On(bool b) => b ? "可" : "なし";
             // The datum conversion part is always shown as available; only the geoid and
@@ -317,8 +306,8 @@ public partial class InfoViewModel : ObservableObject
             // SemiDyna false gives 版: 全変換版, then ジオイド: 可 and the semi-dynamic entry ending in なし.
             return $"版: {(IxbeVoDesktop.IsFullEdition ? "全変換版" : "限定版")}／"
                 + $"測地系変換（JGD2011・jgd2024b・jgd2024d・jgd2024bd・東京測地系）: 可／"
-                + $"ジオイド: {On(c.Geoid)}／"
-                + $"セミダイナミック補正（jgd2024c・jgd2024bc）: {On(c.SemiDyna)}";
+                + $"ジオイド: {On(IxbeVoDesktop.Capabilities.Geoid)}／"
+                + $"セミダイナミック補正（jgd2024c・jgd2024bc）: {On(IxbeVoDesktop.Capabilities.SemiDyna)}";
         }
     }
 

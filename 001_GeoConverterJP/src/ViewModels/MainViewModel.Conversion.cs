@@ -69,7 +69,7 @@ public partial class FileConversionViewModel
         {
             "utf8" => EncodingChoices.First(e => e.Value == OutputEncodingChoice.Utf8),
             "utf8bom" => EncodingChoices.First(e => e.Value == OutputEncodingChoice.Utf8Bom),
-            "sjis" => EncodingChoices.First(e => e.Value == OutputEncodingChoice.Sjis),
+            "sjis" => EncodingChoices.First(e => e.Value == OutputEncodingChoice.ShiftJis),
             _ => EncodingChoices[0],     // "auto"
         };
     }

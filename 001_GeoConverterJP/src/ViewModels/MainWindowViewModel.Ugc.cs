@@ -50,22 +50,22 @@ public partial class MainWindowViewModel
             {
                 Datum = f.Datum switch
                 {
-                    Datum.JGD2024 or Datum.JGD2024_hTP25 or Datum.JGD2024_TP25 => "JGD2024",
+                    Datum.Jgd2024 or Datum.Jgd2024B or Datum.Jgd2024C or Datum.Jgd2024D or Datum.Jgd2024BC or Datum.Jgd2024BD => "JGD2024",
                     Datum.Tokyo => "Tokyo",
-                    Datum.JGD2000 => "JGD2000",
-                    Datum.JGD2011 => "JGD2011",
-                    Datum.WGS84 => "WGS84",
+                    Datum.Jgd2000 => "JGD2000",
+                    Datum.Jgd2011 => "JGD2011",
+                    Datum.Wgs84 => "WGS84",
                     _ => "JGD2024"
                 }
             };
-            if (f.Datum is Datum.JGD2024 or Datum.JGD2024_hTP25 or Datum.JGD2024_TP25) draft.Jgd2024Variant = f.Datum.RawValue();
+            if (f.Datum is Datum.Jgd2024 or Datum.Jgd2024B or Datum.Jgd2024C or Datum.Jgd2024D or Datum.Jgd2024BC or Datum.Jgd2024BD) draft.Jgd2024Variant = f.Datum.RawValue();
             switch (f.Zone.Kind)
             {
-                case ZoneKind.PlaneRectangular:
+                case ZoneKind.Jp:
                     draft.System = "plane_rectangular";
                     draft.Zone = f.Zone.Number;
                     break;
-                case ZoneKind.UTM:
+                case ZoneKind.Utm:
                     draft.System = "utm";
                     draft.Zone = f.Zone.Number;
                     break;
@@ -109,7 +109,7 @@ public partial class MainWindowViewModel
             // Values are trimmed, and empty values and non-point features are skipped.
             if (string.IsNullOrEmpty(n = n?.Trim())) continue;
             if (rec.PointRecord.InputPair(crs) is not (var x, var y)) continue;
-            (double, double)? k = crs.Zone.Kind is ZoneKind.PlaneRectangular or ZoneKind.UTM
+            (double, double)? k = crs.Zone.Kind is ZoneKind.Jp or ZoneKind.Utm
                 ? SurveyCalc.Unproject(crs.Datum, crs.Zone, x, y)
                 : (x, y);
             // With duplicate key values the first point wins.

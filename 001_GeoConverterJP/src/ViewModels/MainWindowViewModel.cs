@@ -350,24 +350,24 @@ public partial class MainWindowViewModel : ObservableObject
         // kept separately below. Any datum not listed here also falls back to "JGD2024".
         fc.DraftDatum = r.Datum switch
         {
-            Datum.JGD2024 or Datum.JGD2024_hTP25 or Datum.JGD2024_TP25 => "JGD2024",
+            Datum.Jgd2024 or Datum.Jgd2024B or Datum.Jgd2024C or Datum.Jgd2024D or Datum.Jgd2024BC or Datum.Jgd2024BD => "JGD2024",
             Datum.Tokyo => "Tokyo",
-            Datum.JGD2000 => "JGD2000",
-            Datum.JGD2011 => "JGD2011",
-            Datum.WGS84 => "WGS84",
+            Datum.Jgd2000 => "JGD2000",
+            Datum.Jgd2011 => "JGD2011",
+            Datum.Wgs84 => "WGS84",
             _ => "JGD2024"
         };
-        if (r.Datum is Datum.JGD2024 or Datum.JGD2024_hTP25 or Datum.JGD2024_TP25)
+        if (r.Datum is Datum.Jgd2024 or Datum.Jgd2024B or Datum.Jgd2024C or Datum.Jgd2024D or Datum.Jgd2024BC or Datum.Jgd2024BD)
             fc.DraftVariant = r.Datum.RawValue();
         // Only plane rectangular and UTM carry a zone number. Every other zone kind becomes
         // geographic, and DraftZone keeps its earlier value.
         switch (r.Zone.Kind)
         {
-            case ZoneKind.PlaneRectangular:
+            case ZoneKind.Jp:
                 fc.DraftSystem = "plane_rectangular";
                 fc.DraftZone = r.Zone.Number;
                 break;
-            case ZoneKind.UTM:
+            case ZoneKind.Utm:
                 fc.DraftSystem = "utm";
                 fc.DraftZone = r.Zone.Number;
                 break;
@@ -534,7 +534,7 @@ public partial class MainWindowViewModel : ObservableObject
         try
         {
             // Clicked map coordinates are passed to the report as WGS84.
-            var s = GeoConverterJP.Services.SpotReport.Build(Datum.WGS84, lat, lon);
+            var s = GeoConverterJP.Services.SpotReport.Build(Datum.Wgs84, lat, lon);
             ShowSpotLines("この地点を調べる", lat, lon, s.Lines);
         }
         catch (Exception ex)
@@ -784,8 +784,8 @@ public partial class MainWindowViewModel : ObservableObject
                 if (status == "removed") { ov.Pins.Add(new MapPin(oo.Item1, oo.Item2, MapInk.Gray, id + ": 旧だけ", true, false, false)); continue; }
                 var dx = p["dX"]?.GetValue<double>() ?? 0;
                 var dy = p["dY"]?.GetValue<double>() ?? 0;
-                // Red when the row has an "exceeded" entry, yellow otherwise.
-                var ink = p["exceeded"] is null ? MapInk.Yellow : MapInk.Red;
+                // Red when the row has an "exceeded" entry, orange otherwise.
+                var ink = p["exceeded"] is null ? MapInk.Orange : MapInk.Red;
                 var desc = $"{id}\nΔX {dx:F4}  ΔY {dy:F4}  変位 {p["horizontal"]} m";
                 // dX is north and dY east in metres, multiplied by the factor the map passes in,
                 // so small shifts can be drawn long enough to see.

@@ -852,8 +852,8 @@ public partial class MapViewModel : ObservableObject
                 Items = [Item(Zone.JpAuto, "Auto（座標から自動判定）"), .. Enumerable.Range(1, 19).Select(JpItem)],
             },
         };
-        // The UTM section is offered only when the datum is not J2000; it lists zones 51 to 56.
-        if (SelectedRef.Datum != Datum.J2000)
+        // The UTM section is offered only when the datum is not Tokyo; it lists zones 51 to 56.
+        if (SelectedRef.Datum != Datum.Tokyo)
             sections.Add(new PickerSection
             {
                 Title = "UTM座標系",

@@ -156,7 +156,7 @@ public partial class SettingsViewModel : ObservableObject
 
     /// <summary>
     /// Lists Geographic, JpAuto and plane zones 1 to 19, then UtmAuto and zones 51 to 56 for every
-    /// datum except Datum.Jga1997, giving 21 or 28 entries. The current zone is reselected, or the
+    /// datum except Datum.Tokyo, giving 21 or 28 entries. The current zone is reselected, or the
     /// first entry if it is missing. _syncing keeps these selections out of Settings.
     /// </summary>
     private void RebuildZoneOptions(CoordRef current)
@@ -172,7 +172,7 @@ public partial class SettingsViewModel : ObservableObject
                 var zone = Zone.Jp(z);
                 ZoneOptions.Add(new MapZoneOption(zone, zone.DisplayName));
             }
-            if (current.Datum != Datum.Jga1997)
+            if (current.Datum != Datum.Tokyo)
             {
                 ZoneOptions.Add(new MapZoneOption(Zone.UtmAuto, Zone.UtmAuto.DisplayName));
                 for (var z = 51; z <= 56; z++)

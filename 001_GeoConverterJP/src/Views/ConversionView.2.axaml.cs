@@ -35,14 +35,14 @@ public partial class ConversionView : UserControl
             {
                 Title = "特別地点（地震・補正の検証）",
                 Items = PresetCoordinate.SpecialPoints
-                    .Select(ToPickerItem)
+                    .Select(Item)
                     .ToList()
             },
             new()
             {
                 Title = "都道府県庁所在地",
                 Items = PresetCoordinate.PrefecturePoints
-                    .Select(ToPickerItem)
+                    .Select(Item)
                     .ToList()
             }
         };

@@ -79,10 +79,10 @@ namespace GeoConverterJP.Views
         /// </summary>
         private static IReadOnlyList<PickerItem> DatumItems(Datum? current, bool includeWgs84, bool addMode)
             => ConversionViewModel.AvailableDatums
-                .Where(d => d != Datum.WGS84 || includeWgs84)
+                .Where(d => d != Datum.Wgs84 || includeWgs84)
                 .Select(d => new PickerItem
                 {
-                    Label = d.DisplayString(),
+                    Label = d.DisplayName(),
                     Value = d,
                     IsSelected = !addMode && current == d
                 })
@@ -142,7 +142,7 @@ namespace GeoConverterJP.Views
             { Label = label, Value = z, IsSelected = current.Zone == z };
 
             bool allowAuto = row != 1;                      // 入力行は Auto 不可
-            bool allowUtm = current.Datum != Datum.WORLD;   // 世界測地系では UTM 不可
+            bool allowUtm = current.Datum != Datum.Tokyo;   // 東京測地系では UTM 不可
 
             // The geographic (latitude and longitude) option always comes first, in a section
             // without a title.

@@ -224,11 +224,6 @@ public partial class MapView : UserControl
 
     private void OnMapInfo(object? sender, MapInfoEventArgs e) => OnMapInfo(e.MapInfo);
 
-    /// <summary>
-    /// Any property change on the view model closes the open callout.
-    /// </summary>
-    private void OnVmPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e) => HideCallout();
-
     private void OnAttached(object? sender, EventArgs e)
     {
         // Unhooking the previous view model first avoids double subscriptions and leaves it with

@@ -8,6 +8,7 @@
  */
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
@@ -69,6 +70,14 @@ public partial class MapView : UserControl
     /// </summary>
     private static Binding Path(string path, BindingMode mode = BindingMode.Default) =>
         new(path) { Mode = mode };
+
+    /// <summary>ugc の結果一覧の一行（Text をそのまま折り返して出す）</summary>
+    private static Control BuildUgcListItem(UgcListItem item) => new TextBlock
+    {
+        Text = item.Text,
+        FontSize = 12,
+        TextWrapping = TextWrapping.Wrap,
+    };
 
     /// <summary>
     /// Binds the property to the resource found under the key, looked up from the target control.
@@ -167,12 +176,12 @@ public partial class MapView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(geoidTitle, 1);
-        geoidTitle.Bind(TextBlock.TextProperty, Path("GeoidTitle"));
+        geoidTitle.Bind(TextBlock.TextProperty, Path("Row1Title"));
         geoidRow.Children.Add(geoidTitle);
 
         var geoidModel = new TextBlock { Classes = { "caption" }, VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(geoidModel, 3);
-        geoidModel.Bind(TextBlock.TextProperty, Path("GeoidModelLabel"));
+        geoidModel.Bind(TextBlock.TextProperty, Path("GeoidName"));
         geoidRow.Children.Add(geoidModel);
 
         var swapIcon = new Icon
@@ -190,7 +199,7 @@ public partial class MapView : UserControl
         // is bold and uses the blue brush so it stands out from the position.
         var geoidValues = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         var geoidPosition = new TextBlock { Classes = { "mono" }, FontSize = 14, VerticalAlignment = VerticalAlignment.Center };
-        geoidPosition.Bind(TextBlock.TextProperty, Path("GeoidPositionText"));
+        geoidPosition.Bind(TextBlock.TextProperty, Path("Wgs84PositionText"));
         geoidValues.Children.Add(geoidPosition);
         var geoidHeight = new TextBlock
         {
@@ -200,7 +209,7 @@ public partial class MapView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         BindResource(geoidHeight, TextBlock.ForegroundProperty, "GcBlueBrush");
-        geoidHeight.Bind(TextBlock.TextProperty, Path("GeoidHeightText"));
+        geoidHeight.Bind(TextBlock.TextProperty, Path("Wgs84HeightText"));
         geoidValues.Children.Add(geoidHeight);
 
         var geoidContent = new StackPanel { Spacing = 4 };
@@ -234,7 +243,7 @@ public partial class MapView : UserControl
         datumRow.Children.Add(markerIcon);
 
         var datumText = new TextBlock { Classes = { "h2" } };
-        datumText.Bind(TextBlock.TextProperty, Path("DatumLabel"));
+        datumText.Bind(TextBlock.TextProperty, Path("Row2Title"));
         var datumButton = new Button
         {
             Classes = { "plain" },
@@ -249,7 +258,7 @@ public partial class MapView : UserControl
 
         var zoneButton = new Button { Classes = { "chip-zone" }, Margin = new Thickness(4, 0, 0, 0) };
         Grid.SetColumn(zoneButton, 2);
-        zoneButton.Bind(ContentControl.ContentProperty, Path("ZoneLabel"));
+        zoneButton.Bind(ContentControl.ContentProperty, Path("ZoneChipText"));
         // The zone chip shows ZoneLabel and calls its own handler, OnPickZone, which is separate
         // from the datum picker.
         zoneButton.Click += OnPickZone;
@@ -275,7 +284,7 @@ public partial class MapView : UserControl
             Margin = new Thickness(8, 0, 0, 0),
         };
         var datumPosition = new TextBlock { Classes = { "mono" }, FontSize = 14, VerticalAlignment = VerticalAlignment.Center };
-        datumPosition.Bind(TextBlock.TextProperty, Path("DatumPositionText"));
+        datumPosition.Bind(TextBlock.TextProperty, Path("TargetPositionText"));
         datumValues.Children.Add(datumPosition);
         var datumCoord = new TextBlock
         {
@@ -285,7 +294,7 @@ public partial class MapView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         BindResource(datumCoord, TextBlock.ForegroundProperty, "GcRedBrush");
-        datumCoord.Bind(TextBlock.TextProperty, Path("DatumCoordText"));
+        datumCoord.Bind(TextBlock.TextProperty, Path("TargetHeightText"));
         datumValues.Children.Add(datumCoord);
 
         var datumSection = new StackPanel { Spacing = 4, Margin = new Thickness(4, 0, 4, 0) };
@@ -308,7 +317,7 @@ public partial class MapView : UserControl
             Margin = new Thickness(16, 12, 88, 0),
             Child = content,
         };
-        panel.Bind(Visual.IsVisibleProperty, Path("ShowPointPanel"));
+        panel.Bind(Visual.IsVisibleProperty, Path("IsPanelVisible"));
         return panel;
     }
 
@@ -322,24 +331,24 @@ public partial class MapView : UserControl
         var sideRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 14 };
         // The side selector shows only while HasBothFiles is true. The red legend entry further
         // down uses the same flag.
-        sideRow.Bind(Visual.IsVisibleProperty, Path("HasBothFiles"));
+        sideRow.Bind(Visual.IsVisibleProperty, Path("FileHasOutputs"));
 
         // The three radios share a group, so only one is checked at a time. Their IsChecked
         // bindings are OneWay, so a click never writes back to IsInputSide or the other two flags.
         // The Click handlers must report the choice, and the checked state then follows whatever
         // the view model says.
         var inputSide = new RadioButton { GroupName = "fileSide", Content = "入力" };
-        inputSide.Bind(ToggleButton.IsCheckedProperty, Path("IsInputSide", BindingMode.OneWay));
+        inputSide.Bind(ToggleButton.IsCheckedProperty, Path("FileSideIsInput", BindingMode.OneWay));
         inputSide.Click += OnFileSideInput;
         sideRow.Children.Add(inputSide);
 
         var outputSide = new RadioButton { GroupName = "fileSide", Content = "出力" };
-        outputSide.Bind(ToggleButton.IsCheckedProperty, Path("IsOutputSide", BindingMode.OneWay));
+        outputSide.Bind(ToggleButton.IsCheckedProperty, Path("FileSideIsOutput", BindingMode.OneWay));
         outputSide.Click += OnFileSideOutput;
         sideRow.Children.Add(outputSide);
 
         var bothSides = new RadioButton { GroupName = "fileSide", Content = "両方" };
-        bothSides.Bind(ToggleButton.IsCheckedProperty, Path("IsBothSides", BindingMode.OneWay));
+        bothSides.Bind(ToggleButton.IsCheckedProperty, Path("FileSideIsBoth", BindingMode.OneWay));
         bothSides.Click += OnFileSideBoth;
         sideRow.Children.Add(bothSides);
 
@@ -349,7 +358,7 @@ public partial class MapView : UserControl
 
         var points = new CheckBox();
         Grid.SetColumn(points, 0);
-        points.Bind(ContentControl.ContentProperty, Path("LayerPointsLabel"));
+        points.Bind(ContentControl.ContentProperty, Path("FilePointLabel"));
         // The layer check boxes bind TwoWay. Ticking one writes ShowPoints, ShowLines or
         // ShowPolygons directly, with no handler involved.
         points.Bind(ToggleButton.IsCheckedProperty, Path("ShowPoints", BindingMode.TwoWay));
@@ -357,13 +366,13 @@ public partial class MapView : UserControl
 
         var lines = new CheckBox { Margin = new Thickness(12, 0, 0, 0) };
         Grid.SetColumn(lines, 1);
-        lines.Bind(ContentControl.ContentProperty, Path("LayerLinesLabel"));
+        lines.Bind(ContentControl.ContentProperty, Path("FileLineLabel"));
         lines.Bind(ToggleButton.IsCheckedProperty, Path("ShowLines", BindingMode.TwoWay));
         layerRow.Children.Add(lines);
 
         var polygons = new CheckBox { Margin = new Thickness(12, 0, 0, 0) };
         Grid.SetColumn(polygons, 2);
-        polygons.Bind(ContentControl.ContentProperty, Path("LayerPolygonsLabel"));
+        polygons.Bind(ContentControl.ContentProperty, Path("FilePolygonLabel"));
         polygons.Bind(ToggleButton.IsCheckedProperty, Path("ShowPolygons", BindingMode.TwoWay));
         layerRow.Children.Add(polygons);
 
@@ -373,7 +382,7 @@ public partial class MapView : UserControl
             Margin = new Thickness(0, 0, 10, 0),
         };
         Grid.SetColumn(featureCount, 4);
-        featureCount.Bind(TextBlock.TextProperty, Path("FeatureCountText"));
+        featureCount.Bind(TextBlock.TextProperty, Path("FileCountText"));
         layerRow.Children.Add(featureCount);
 
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
@@ -457,7 +466,7 @@ public partial class MapView : UserControl
         var primaryLegend = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 };
         var solidDot = new Ellipse { Width = 10, Height = 10, VerticalAlignment = VerticalAlignment.Center };
         BindResource(solidDot, Shape.FillProperty, "GcGreenBrush");
-        solidDot.Bind(Visual.IsVisibleProperty, Path("ShowSolidLegend"));
+        solidDot.Bind(Visual.IsVisibleProperty, Path("FileInputSolid"));
         primaryLegend.Children.Add(solidDot);
         var ringDot = new Ellipse
         {
@@ -467,29 +476,29 @@ public partial class MapView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         BindResource(ringDot, Shape.StrokeProperty, "GcGreenBrush");
-        ringDot.Bind(Visual.IsVisibleProperty, Path("ShowRingLegend"));
+        ringDot.Bind(Visual.IsVisibleProperty, Path("FileOverlaid"));
         primaryLegend.Children.Add(ringDot);
         var primaryText = new TextBlock { Classes = { "caption" }, VerticalAlignment = VerticalAlignment.Center };
-        primaryText.Bind(TextBlock.TextProperty, Path("PrimaryLegendText"));
+        primaryText.Bind(TextBlock.TextProperty, Path("FileInputLegend"));
         primaryLegend.Children.Add(primaryText);
         legend.Children.Add(primaryLegend);
 
         // The red entry for the second file appears only under HasBothFiles, the same flag as the
         // side selector.
         var secondaryLegend = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 };
-        secondaryLegend.Bind(Visual.IsVisibleProperty, Path("HasBothFiles"));
+        secondaryLegend.Bind(Visual.IsVisibleProperty, Path("FileHasOutputs"));
         var redDot = new Ellipse { Width = 10, Height = 10, VerticalAlignment = VerticalAlignment.Center };
         BindResource(redDot, Shape.FillProperty, "GcRedBrush");
         secondaryLegend.Children.Add(redDot);
         var secondaryText = new TextBlock { Classes = { "caption" }, VerticalAlignment = VerticalAlignment.Center };
-        secondaryText.Bind(TextBlock.TextProperty, Path("SecondaryLegendText"));
+        secondaryText.Bind(TextBlock.TextProperty, Path("FileOutputLegend"));
         secondaryLegend.Children.Add(secondaryText);
         legend.Children.Add(secondaryLegend);
 
         // The note says the output is drawn on top and the input is shown as outlines and rings.
         // It follows ShowRingLegend, the same flag as the ring dot it explains.
         var note = new TextBlock { Classes = { "caption" }, Text = "出力を上に描き、入力は枠と輪で示します。" };
-        note.Bind(Visual.IsVisibleProperty, Path("ShowRingLegend"));
+        note.Bind(Visual.IsVisibleProperty, Path("FileOverlaid"));
 
         var content = new StackPanel { Spacing = 8 };
         content.Children.Add(sideRow);
@@ -504,7 +513,7 @@ public partial class MapView : UserControl
             Margin = new Thickness(16, 12, 88, 0),
             Child = content,
         };
-        panel.Bind(Visual.IsVisibleProperty, Path("ShowFilePanel"));
+        panel.Bind(Visual.IsVisibleProperty, Path("IsShowingFileConversion"));
         return panel;
     }
 
@@ -521,10 +530,10 @@ public partial class MapView : UserControl
         var texts = new StackPanel { Spacing = 4 };
         Grid.SetColumn(texts, 0);
         var title = new TextBlock { FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap };
-        title.Bind(TextBlock.TextProperty, Path("ResultTitle"));
+        title.Bind(TextBlock.TextProperty, Path("UgcTitle"));
         texts.Children.Add(title);
         var detail = new TextBlock { Classes = { "mono" }, TextWrapping = TextWrapping.Wrap };
-        detail.Bind(TextBlock.TextProperty, Path("ResultDetail"));
+        detail.Bind(TextBlock.TextProperty, Path("UgcSummary"));
         texts.Children.Add(detail);
         grid.Children.Add(texts);
 
@@ -538,9 +547,9 @@ public partial class MapView : UserControl
             VerticalAlignment = VerticalAlignment.Top,
         };
         Grid.SetColumn(scale, 1);
-        scale.Bind(Visual.IsVisibleProperty, Path("HasArrowScale"));
-        scale.Bind(ItemsControl.ItemsSourceProperty, Path("ArrowScaleOptions"));
-        scale.Bind(SelectingItemsControl.SelectedIndexProperty, Path("ArrowScaleIndex", BindingMode.TwoWay));
+        scale.Bind(Visual.IsVisibleProperty, Path("UgcHasArrows"));
+        scale.Bind(ItemsControl.ItemsSourceProperty, Path("UgcArrowScales"));
+        scale.Bind(SelectingItemsControl.SelectedIndexProperty, Path("UgcArrowScaleIndex", BindingMode.TwoWay));
         ToolTip.SetTip(scale, "変位は小さいので、矢印を伸ばして描きます（点の位置は旧のまま）");
         grid.Children.Add(scale);
 
@@ -554,7 +563,7 @@ public partial class MapView : UserControl
         Grid.SetColumn(close, 2);
         // Close runs ClearResultCommand through a command binding rather than a Click handler. The
         // command's can-execute state therefore also enables or disables the button.
-        close.Bind(Button.CommandProperty, Path("ClearResultCommand"));
+        close.Bind(Button.CommandProperty, Path("CloseUgcCommand"));
         ToolTip.SetTip(close, "結果の表示を閉じる");
         grid.Children.Add(close);
 
@@ -565,7 +574,7 @@ public partial class MapView : UserControl
             Margin = new Thickness(16, 12, 88, 0),
             Child = grid,
         };
-        panel.Bind(Visual.IsVisibleProperty, Path("HasResult"));
+        panel.Bind(Visual.IsVisibleProperty, Path("IsShowingUgcHeader"));
         return panel;
     }
 
@@ -594,7 +603,7 @@ public partial class MapView : UserControl
             TextWrapping = TextWrapping.Wrap,
         };
         Grid.SetColumn(title, 0);
-        title.Bind(TextBlock.TextProperty, Path("ResultTitle"));
+        title.Bind(TextBlock.TextProperty, Path("UgcTitle"));
         header.Children.Add(title);
 
         var closeContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
@@ -613,7 +622,7 @@ public partial class MapView : UserControl
             Content = closeContent,
         };
         Grid.SetColumn(close, 1);
-        close.Bind(Button.CommandProperty, Path("ClearResultCommand"));
+        close.Bind(Button.CommandProperty, Path("CloseUgcCommand"));
         ToolTip.SetTip(close, "結果の表示を消す");
         header.Children.Add(close);
 
@@ -645,7 +654,7 @@ public partial class MapView : UserControl
             Padding = new Thickness(6),
             Child = dock,
         };
-        panel.Bind(Visual.IsVisibleProperty, Path("HasUgcItems"));
+        panel.Bind(Visual.IsVisibleProperty, Path("IsShowingUgc"));
         return panel;
     }
 
@@ -662,7 +671,7 @@ public partial class MapView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         var icon = new Icon { FontSize = 20, HorizontalAlignment = HorizontalAlignment.Center };
-        icon.Bind(Icon.ValueProperty, Path("PickModeIcon"));
+        icon.Bind(Icon.ValueProperty, Path("ModeIcon"));
         BindResource(icon, TemplatedControl.ForegroundProperty, "GcTextBrush");
         content.Children.Add(icon);
         var label = new TextBlock
@@ -671,7 +680,7 @@ public partial class MapView : UserControl
             FontWeight = FontWeight.SemiBold,
             HorizontalAlignment = HorizontalAlignment.Center,
         };
-        label.Bind(TextBlock.TextProperty, Path("PickModeLabel"));
+        label.Bind(TextBlock.TextProperty, Path("ModeLabel"));
         content.Children.Add(label);
 
         // The button is 60 by 52 and sits 16 pixels from the right edge. The cards' right margins
@@ -749,12 +758,12 @@ public partial class MapView : UserControl
             FontWeight = FontWeight.Medium,
             HorizontalAlignment = HorizontalAlignment.Center,
         };
-        styleLabel.Bind(TextBlock.TextProperty, Path("MapStyleLabel"));
+        styleLabel.Bind(TextBlock.TextProperty, Path("MapStyleName"));
         styleContent.Children.Add(styleLabel);
         // The style button shows the MapStyleLabel text under a layers icon. The tooltip lists the
-        // map types on offer, and clicks call OnCycleMapStyle.
+        // map types on offer, and clicks call PromptMapStyleMenu.
         var mapStyle = new Button { Classes = { "side-round" }, Content = styleContent };
-        mapStyle.Click += OnCycleMapStyle;
+        mapStyle.Click += (_, _) => PromptMapStyleMenu();
         ToolTip.SetTip(mapStyle, "地図タイプを選ぶ（国土地理院／OpenStreetMap／Google）");
         stack.Children.Add(mapStyle);
 
@@ -792,7 +801,7 @@ public partial class MapView : UserControl
     private Border BuildStatusBar()
     {
         var text = new TextBlock { Classes = { "caption" } };
-        text.Bind(TextBlock.TextProperty, Path("StatusText"));
+        text.Bind(TextBlock.TextProperty, Path("Attribution"));
 
         var bar = new Border
         {
@@ -821,7 +830,7 @@ public partial class MapView : UserControl
             FontWeight = FontWeight.SemiBold,
             Foreground = Brushes.White,
         };
-        text.Bind(TextBlock.TextProperty, Path("ToastText"));
+        text.Bind(TextBlock.TextProperty, Path("Message"));
 
         var toast = new Border
         {
@@ -833,8 +842,8 @@ public partial class MapView : UserControl
             BoxShadow = BoxShadows.Parse("0 2 8 0 #40000000"),
             Child = text,
         };
-        toast.Bind(Border.BackgroundProperty, Path("ToastBrush"));
-        toast.Bind(Visual.IsVisibleProperty, Path("IsToastVisible"));
+        toast.Bind(Border.BackgroundProperty, Path("MessageBrush"));
+        toast.Bind(Visual.IsVisibleProperty, Path("HasMessage"));
         return toast;
     }
 }

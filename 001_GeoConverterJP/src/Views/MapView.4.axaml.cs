@@ -27,15 +27,15 @@ public partial class MapView : UserControl {
                 Title = "国土地理院（地理院タイル）",
                 Items =
                 [
-                    PickerItemFromCode("std", "標準地図"),
-                    PickerItemFromCode("pale", "淡色地図"),
-                    PickerItemFromCode("seamlessphoto", "写真（全国最新写真・シームレス）"),
+                    MapItem("std", "標準地図"),
+                    MapItem("pale", "淡色地図"),
+                    MapItem("seamlessphoto", "写真（全国最新写真・シームレス）"),
                 ],
             },
             new()
             {
                 Title = "OpenStreetMap",
-                Items = [PickerItemFromCode("osm", "OpenStreetMap")],
+                Items = [MapItem("osm", "OpenStreetMap")],
             },
             new()
             {
@@ -44,9 +44,9 @@ public partial class MapView : UserControl {
                     : "Google マップ（設定 → 地図画面の設定 に API キーを入れると使えます）",
                 Items = vm.HasGoogleKey
                     ? [
-                        PickerItemFromCode("g-road", "地図"),
-                        PickerItemFromCode("g-sat", "衛星（航空写真）"),
-                        PickerItemFromCode("g-hybrid", "衛星＋道路・地名"),
+                        MapItem("g-road", "地図"),
+                        MapItem("g-sat", "衛星（航空写真）"),
+                        MapItem("g-hybrid", "衛星＋道路・地名"),
                     ]
                     : [
                         new PickerItem

@@ -213,7 +213,7 @@ public partial class SettingsView : UserControl
                     CornerRadius = new CornerRadius(8),
                     Padding = new Thickness(10, 6),
                     Margin = new Thickness(0, 0, 10, 0),
-                    [!Visual.IsVisibleProperty] = new Binding("ShowSavedBadge"),
+                    [!Visual.IsVisibleProperty] = new Binding("IsSaveMessageVisible"),
                     Child = new StackPanel
                     {
                         Orientation = Orientation.Horizontal,
@@ -230,7 +230,7 @@ public partial class SettingsView : UserControl
                             {
                                 Classes = { "caption" },
                                 Foreground = StaticBrush("GcGreenBrush"),
-                                [!TextBlock.TextProperty] = new Binding("SavedBadgeText"),
+                                [!TextBlock.TextProperty] = new Binding("SaveMessage"),
                                 VerticalAlignment = VerticalAlignment.Center,
                             },
                         },
@@ -330,14 +330,14 @@ public partial class SettingsView : UserControl
                                 Value = "mdi-check-decagram",
                                 FontSize = 18,
                                 Foreground = StaticBrush("GcGreenBrush"),
-                                [!Visual.IsVisibleProperty] = new Binding("IsLicenseValid"),
+                                [!Visual.IsVisibleProperty] = new Binding("LicenseOk"),
                             },
                             new Icon
                             {
                                 Value = "mdi-alert-circle",
                                 FontSize = 18,
                                 Foreground = StaticBrush("GcRedBrush"),
-                                [!Visual.IsVisibleProperty] = new Binding("IsLicenseInvalid"),
+                                [!Visual.IsVisibleProperty] = new Binding("LicenseNg"),
                             },
                         },
                     },
@@ -345,7 +345,7 @@ public partial class SettingsView : UserControl
                     {
                         [Grid.ColumnProperty] = 2,
                         Classes = { "row-label" },
-                        [!TextBlock.TextProperty] = new Binding("LicenseStatusText"),
+                        [!TextBlock.TextProperty] = new Binding("LicenseLine"),
                         TextWrapping = TextWrapping.Wrap,
                     },
                 },
@@ -363,8 +363,8 @@ public partial class SettingsView : UserControl
         {
             SectionTitle("座標表示形式"),
             Section(LabeledRow("表示モード", SegmentBox(
-                Segment("度分秒 (DMS)", "IsDmsFormat", 0),
-                Segment("度 (DD)", "IsDdFormat", 1)))),
+                Segment("度分秒 (DMS)", "IsDms", 0),
+                Segment("度 (DD)", "IsDd", 1)))),
         },
     };
 
@@ -383,7 +383,7 @@ public partial class SettingsView : UserControl
                 {
                     LabeledRow("緯度経度の小数桁", NumberBox(0, 12, "Settings.LatLonDecimals")),
                     RowSeparator(),
-                    LabeledRow("平面直角座標の小数桁", NumberBox(0, 6, "Settings.PlaneDecimals")),
+                    LabeledRow("平面直角座標の小数桁", NumberBox(0, 6, "Settings.XyDecimals")),
                 },
             }),
         },
@@ -417,7 +417,7 @@ public partial class SettingsView : UserControl
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
             [!ItemsControl.ItemsSourceProperty] = new Binding("Pos2JgdOptions"),
-            [!!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedPos2JgdOption"),
+            [!!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedPos2Jgd"),
             ItemTemplate = new FuncDataTemplate<SettingsViewModel.Pos2JgdOption>((_, _) => BuildPos2JgdOptionItem()),
         });
 
@@ -435,7 +435,7 @@ public partial class SettingsView : UserControl
                         pos2jgdCombo,
                     },
                 }),
-                BoundFooter("Pos2JgdNote"),
+                BoundFooter("Pos2JgdDefaultText"),
                 Footer("自動では、ファイル変換は入力の補足ファイル（.acrs）に記録された版 → 観測日 → 今日 の順で、その日が適用期間に入る版を使います。1 点の変換は今日の版です。使った版は変換の記録と出力の .acrs（epoch.pos2jgd）に残ります。公共測量には使用できません。精度は保証されません。"),
             },
         };
@@ -466,7 +466,7 @@ public partial class SettingsView : UserControl
                         Classes = { "row-label" },
                         HorizontalAlignment = HorizontalAlignment.Right,
                         Margin = new Thickness(12, 0, 8, 0),
-                        [!TextBlock.TextProperty] = new Binding("SimPresetName"),
+                        [!TextBlock.TextProperty] = new Binding("SimulationPresetName"),
                     },
                     new Icon
                     {
@@ -489,11 +489,11 @@ public partial class SettingsView : UserControl
                     Children =
                     {
                         LabeledRow("地図モード", SegmentBox(
-                            Segment("SIM", "IsSimMode", 0, 90),
-                            Segment("CNV", "IsCnvMode", 1, 90))),
+                            Segment("SIM", "IsSimulation", 0, 90),
+                            Segment("CNV", "IsConversion", 1, 90))),
                         new StackPanel
                         {
-                            [!Visual.IsVisibleProperty] = new Binding("IsSimMode"),
+                            [!Visual.IsVisibleProperty] = new Binding("IsSimulation"),
                             Children = { RowSeparator(), presetButton },
                         },
                     },
@@ -516,9 +516,9 @@ public partial class SettingsView : UserControl
             {
                 Children =
                 {
-                    LabeledRow("第2測地系", Choice("MapDatums", "SelectedMapDatum")),
+                    LabeledRow("第2測地系", Choice("DatumOptions", "SelectedDatum")),
                     RowSeparator(),
-                    LabeledRow("系（投影）", Choice("MapZones", "SelectedMapZone")),
+                    LabeledRow("系（投影）", Choice("ZoneOptions", "SelectedZone")),
                 },
             }),
         },
@@ -533,8 +533,8 @@ public partial class SettingsView : UserControl
         Children =
         {
             SectionTitle("DXF の X 方向（既定値）"),
-            Section(LabeledRow("X 方向＝北（測量 CAD 流儀）", Switch("Settings.DxfXIsNorth"))),
-            BoundFooter("DxfNote"),
+            Section(LabeledRow("X 方向＝北（測量 CAD 流儀）", Switch("Settings.DxfXAxisNorth"))),
+            BoundFooter("DxfFooter"),
         },
     };
 
@@ -552,7 +552,7 @@ public partial class SettingsView : UserControl
                 {
                     LabeledRow("既定の平面直角座標系（系番号）", NumberBox(1, 19, "Settings.DefaultZone")),
                     RowSeparator(),
-                    LabeledRow("補足ファイル（.acrs）を出力する", Switch("Settings.WriteAcrs")),
+                    LabeledRow("補足ファイル（.acrs）を出力する", Switch("Settings.WriteSidecar")),
                 },
             }),
         },

@@ -5,7 +5,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
-using GeoConverterJP.Core.Util;
 
 namespace GeoConverterJP.Views.Dialogs;
 

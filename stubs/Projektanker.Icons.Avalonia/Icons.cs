@@ -1,0 +1,72 @@
+/*
+ * Stand-in for Projektanker.Icons.Avalonia (not served by any package registry). Holds only what
+ * GeoConverterJP calls: IconProvider.Current.Register<T>(), MaterialDesignIconProvider, and an
+ * Icon control (Value, Foreground, FontSize) that shows its icon name as text instead of a glyph.
+ * The XML namespace https://github.com/projektanker/icons.avalonia maps to this namespace.
+ */
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Layout;
+using Avalonia.Metadata;
+
+[assembly: XmlnsDefinition("https://github.com/projektanker/icons.avalonia", "Projektanker.Icons.Avalonia")]
+
+namespace Projektanker.Icons.Avalonia
+{
+    /// <summary>アイコンの出所</summary>
+    public interface IIconProvider
+    {
+        /// <summary>受け持つ名前の接頭辞（例 mdi）</summary>
+        string Prefix { get; }
+    }
+
+    /// <summary>登録された出所の一覧</summary>
+    public sealed class IconProvider
+    {
+        private readonly List<IIconProvider> _providers = new();
+
+        public static IconProvider Current { get; } = new();
+
+        public IReadOnlyList<IIconProvider> Providers => _providers;
+
+        public IconProvider Register<TIconProvider>() where TIconProvider : IIconProvider, new()
+        {
+            _providers.Add(new TIconProvider());
+            return this;
+        }
+    }
+
+    /// <summary>アイコン。代用品は名前（mdi-…）を文字で出す</summary>
+    public class Icon : TemplatedControl
+    {
+        public static readonly StyledProperty<string?> ValueProperty =
+            AvaloniaProperty.Register<Icon, string?>(nameof(Value));
+
+        public Icon()
+        {
+            Template = new FuncControlTemplate<Icon>((icon, _) => new TextBlock
+            {
+                [!TextBlock.TextProperty] = icon[!ValueProperty],
+                VerticalAlignment = VerticalAlignment.Center,
+                HorizontalAlignment = HorizontalAlignment.Center,
+            });
+        }
+
+        public string? Value
+        {
+            get => GetValue(ValueProperty);
+            set => SetValue(ValueProperty, value);
+        }
+    }
+}
+
+namespace Projektanker.Icons.Avalonia.MaterialDesign
+{
+    /// <summary>Material Design の出所（mdi-…）</summary>
+    public sealed class MaterialDesignIconProvider : IIconProvider
+    {
+        public string Prefix => "mdi";
+    }
+}
