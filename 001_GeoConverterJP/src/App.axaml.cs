@@ -115,6 +115,7 @@ public partial class App : Application
 
     Log.Initialize((ILoggerFactory?)null, "GeoConverterJP");
     FormatNotes.Register();
+    GeoPackageFormat.Register();
     Log.Info($"起動: UwGCnv {AppInfo.BuildString} / Data={IxbeVoDesktop.PackageDataDirectory}", 0);
 
     LicenseGate.Enable();

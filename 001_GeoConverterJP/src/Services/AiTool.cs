@@ -19,8 +19,8 @@ public enum AiToolState
     Installed,
     /// <summary>ツールはあり、直接の設定を書ける。</summary>
     DirectAvailable,
-    /// <summary>未設定。</summary>
-    Available,
+    /// <summary>未設定（見つかったが設定していない。StateAsync の DirectAvailable と同じ）。</summary>
+    Available = DirectAvailable,
     /// <summary>この PC に見つからない。</summary>
     Missing,
     /// <summary>手で登録した物がある（書き換えない）。</summary>

@@ -3,7 +3,7 @@
  * turning each entry's status into a state label and detail text through Describe, then counts
  * rows per label into Summary. Selected drives whether both commands are enabled. Opening a row
  * passes its file path to the callback the caller supplied. Recheck reloads the file in a fresh
- * conversion session and overwrites that row's State, Detail and Format in place.
+ * conversion session, overwrites that row's State, Detail and Format in place and recounts Summary.
  */
 using System.Collections.ObjectModel;
 using System.Text.Json.Nodes;
@@ -42,6 +42,11 @@ public partial class UgcFileListViewModel : ObservableObject
                 Detail = detail,
             });
         }
+        UpdateSummary();
+    }
+
+    private void UpdateSummary()
+    {
         // The counts compare against the exact label strings that Describe returns. A row with any
         // other label would count only toward the total.
         Summary = (string)$"{Rows.Count} 件: 合格 {Rows.Count(r => r.State == "合格")}・足りない {Rows.Count(r => r.State == "足りない")}・食い違い {Rows.Count(r => r.State == "食い違い")}・失敗 {Rows.Count(r => r.State == "失敗")}";
@@ -106,6 +111,8 @@ public partial class UgcFileListViewModel : ObservableObject
             r.State = "失敗";
             r.Detail = ex.Message;
         }
+        // 点検し直した行の状態を件数にも入れる
+        finally { UpdateSummary(); }
     }
 
     private static (string state, string detail) Describe(JsonObject f)

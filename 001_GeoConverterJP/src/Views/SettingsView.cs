@@ -188,7 +188,7 @@ public partial class SettingsView : UserControl
 
     /// <summary>
     /// Header grid: the title fills the star column, the saved badge and the save button size to
-    /// their content on the right. The badge shows only while ShowSavedBadge is true.
+    /// their content on the right. The badge shows only while IsSaveMessageVisible is true.
     /// </summary>
     private static Border BuildHeaderBar() => new Border
     {
@@ -306,8 +306,8 @@ public partial class SettingsView : UserControl
 
     /// <summary>
     /// The two status icons share one Panel cell, and their visibility comes from two separate
-    /// bindings. Exactly one icon shows only if the view model keeps IsLicenseValid and
-    /// IsLicenseInvalid opposite. The middle column of 10 is a fixed gap between icon and text.
+    /// bindings. Exactly one icon shows only if the view model keeps LicenseOk and
+    /// LicenseNg opposite. The middle column of 10 is a fixed gap between icon and text.
     /// </summary>
     private static StackPanel BuildLicenseSection() => new StackPanel
     {
@@ -443,7 +443,7 @@ public partial class SettingsView : UserControl
 
     /// <summary>
     /// The preset row is a plain button laid out as a row: label on the left, the current
-    /// SimPresetName right-aligned in the middle, and a chevron at the end. Clicking it runs
+    /// SimulationPresetName right-aligned in the middle, and a chevron at the end. Clicking it runs
     /// OnPickPreset.
     /// </summary>
     private StackPanel BuildLocationSection()
@@ -525,7 +525,7 @@ public partial class SettingsView : UserControl
     };
 
     /// <summary>
-    /// The switch writes Settings.DxfXIsNorth two-way. The footer text comes from DxfNote, so it
+    /// The switch writes Settings.DxfXAxisNorth two-way. The footer text comes from DxfFooter, so it
     /// can change with the setting.
     /// </summary>
     private static StackPanel BuildDxfSection() => new StackPanel

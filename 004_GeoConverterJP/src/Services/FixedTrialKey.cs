@@ -47,8 +47,10 @@ namespace GeoConverterJP.Services
             return new[] { folder, Path.Combine(parent, SecondSeenFolderName) };
         }
 
-        private const string UgcSalt = "<ugc-salt-hex>";
-        private const string UgcHash = "<ugc-hash-hex>";
+        // The shipped salt and hash are not in this source; empty values keep Matches working
+        // while no key can match.
+        private const string UgcSalt = "";
+        private const string UgcHash = "";
 
         // 置けば、入口のアセンブリの BuildStamp の代わりに使う
         public static string? BuildOverride { get; set; }

@@ -1,0 +1,47 @@
+using System.Text.Json.Nodes;
+using GeoConverterJP.Services;
+using GeoConverterJP.Views.Dialogs;
+
+namespace Gui.Tests;
+
+/// <summary>MCP タブの設定・解除（設定ファイルに書くツール）を、一時フォルダの HOME で動かす。</summary>
+public class AiToolSetupTests
+{
+    [Fact]
+    public async Task VsCode_setup_writes_and_removes_the_server_and_skill()
+    {
+        var home = Path.Combine(Path.GetTempPath(), "gcvd-ai-" + Guid.NewGuid().ToString("N")[..8]);
+        var user = Directory.CreateDirectory(Path.Combine(home, ".config", "Code", "User")).FullName;
+        var host = new AiToolHost { Home = home, Env = _ => null, IsWindows = false, IsMac = false, Which = _ => null };
+        var setup = new AiToolSetup("lanraro", "ugc", "gcvd", "1.0.0", typeof(SettingsWindow).Assembly, host);
+        var mcpJson = Path.Combine(user, "mcp.json");
+        var skill = Path.Combine(home, ".agents", "skills", "ugc", "SKILL.md");
+        try
+        {
+            // 許可フォルダが無いうちは何も書かない
+            var (refused, why) = await setup.InstallAsync(AiTool.VsCode);
+            Assert.False(refused);
+            Assert.Equal(setup.AllowedMissingMessage, why);
+            Assert.False(File.Exists(mcpJson));
+
+            setup.SaveAllowed([Path.Combine(home, "data")]);
+            var (ok, _) = await setup.InstallAsync(AiTool.VsCode);
+            Assert.True(ok);
+            var server = JsonNode.Parse(File.ReadAllText(mcpJson))!["servers"]!["ugc"]!;
+            Assert.Equal(setup.McpLaunch.Command, (string?)server["command"]);
+            Assert.True(File.Exists(setup.McpLaunch.Command));
+            Assert.True(File.Exists(skill));
+            Assert.Equal(AiToolState.Installed, (await setup.StatusAsync())[AiTool.VsCode]);
+
+            var (removed, _) = await setup.RemoveAsync(AiTool.VsCode);
+            Assert.True(removed);
+            Assert.Null(JsonNode.Parse(File.ReadAllText(mcpJson))!["servers"]!["ugc"]);
+            Assert.False(File.Exists(skill));
+            Assert.Equal(AiToolState.Available, (await setup.StatusAsync())[AiTool.VsCode]);
+        }
+        finally
+        {
+            Directory.Delete(home, true);
+        }
+    }
+}
