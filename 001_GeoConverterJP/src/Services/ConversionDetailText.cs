@@ -31,7 +31,7 @@ public static class ConversionDetailText
         r.GeoidModel != GeoidModel.Geoid2011 ? "JPGEO2024" : "GSIGEO2011";
 
     /// <summary>
-    /// 変換詳細の本文。入力・WGS84・出力の座標と、出力側の変換で通った 4隅補正ステップを並べる。
+    /// 変換詳細の本文。入力・WGS84・出力の座標と入力→出力の差（秒）、変換で通った 4隅補正ステップを並べる。
     /// </summary>
     public static string Build(ConversionDetailInput d, IxbeVoTransformer t)
     {
@@ -41,16 +41,22 @@ public static class ConversionDetailText
             $"    緯度 {F8(d.InputLat)}  経度 {F8(d.InputLon)}",
         };
         if (d.InputX is { } ix && d.InputY is { } iy) body.Add($"    X {F3Plain(ix)}  Y {F3Plain(iy)}");
+        if (d.OrthometricHeight is { } h) body.Add($"    標高 {F3Plain(h)} m（{GeoidModelName(d.InputRef)}）");
         body.Add($"WGS84: 緯度 {F8(d.Wgs84Lat)}  経度 {F8(d.Wgs84Lon)}");
         body.Add($"出力: {d.TargetRef.DisplayName(d.ResolvedZone)}");
         body.Add($"    緯度 {F8(d.OutputLat)}  経度 {F8(d.OutputLon)}");
         if (d.OutputX is { } ox && d.OutputY is { } oy) body.Add($"    X {F3Plain(ox)}  Y {F3Plain(oy)}");
-        if (d.OrthometricHeight is { } h) body.Add($"    標高 {F3Plain(h)} m（{GeoidModelName(d.TargetRef)}）");
+        body.Add($"差（出力−入力）: 緯度 {SignGapFmt((d.OutputLat - d.InputLat) * 3600)}  経度 {SignGapFmt((d.OutputLon - d.InputLon) * 3600)}");
 
-        // 出力側の変換をもう一度通し、4隅補正の段を記録する（結果の値は使わない）
+        // 入力 → WGS84 → 出力の変換をもう一度通し、4隅補正の段を記録する（結果の値は使わない）
+        var (first, second) = d.InputX is { } x && d.InputY is { } y ? (x, y) : (d.InputLat, d.InputLon);
         List<int> steps;
         CornerStepRecorder.Start();
-        try { t.ConvertFromWgs84(d.Wgs84Lat, d.Wgs84Lon, null, null, d.TargetRef); }
+        try
+        {
+            t.ToWgs84(first, second, null, null, d.InputRef);
+            t.ConvertFromWgs84(d.Wgs84Lat, d.Wgs84Lon, null, null, d.TargetRef);
+        }
         finally { steps = CornerStepRecorder.Stop(); }
         AppendCornerSteps(body, steps);
         return string.Join("\n", body) + "\n";

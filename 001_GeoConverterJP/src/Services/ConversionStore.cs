@@ -127,7 +127,7 @@ public static class ConversionStore
         at.ToString("yyyy-MM-dd'T'HH:mm:ssK", CultureInfo.InvariantCulture);
 
     /// <summary>
-    /// JpUpTo gives the same _19 suffix that ToCoordRef parses. A fixed zone 9 gives the raw datum
+    /// JpAuto gives the same _19 suffix that ToCoordRef parses. A fixed zone 9 gives the raw datum
     /// plus _19x9, and UTM zone 54 gives _UTM54.
     /// </summary>
     public static string RefTag(CoordRef r) => r.Zone.Kind switch

@@ -1,6 +1,7 @@
 /*
  * Builds two picker sections from the PresetCoordinate lists, waits on ListPickerWindow.PickAsync
- * over the owner, and passes a confirmed pick to the view model.
+ * over the owner, and passes a confirmed pick to the view model (a test point in manual mode, or
+ * the simulation point through the settings).
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -28,8 +29,36 @@ public partial class ConversionView : UserControl
         var owner = Owner;
         if (vm is null || owner is null) return;
 
+        var (confirmed, picked) = await ListPickerWindow.PickAsync<PresetCoordinate>(
+            owner,
+            "テスト座標を選択",
+            PresetSections(),
+            "キャンセル");
+
+        // Both checks must pass, so a dismissed or empty pick leaves the conversion unchanged.
+        if (confirmed && picked is not null)
+        {
+            vm.ApplyPresetCoordinate(picked);
+        }
+    }
+
+    /// <summary>
+    /// 現在地(SIM) の位置を同じ一覧から選び直す。設定の地点が変わると変換画面はその地点で変換し直す。
+    /// </summary>
+    private async void OnSimPresetClick(object? sender, RoutedEventArgs e)
+    {
+        var vm = Vm;
+        var owner = Owner;
+        if (vm is null || owner is null) return;
+        var (confirmed, picked) = await ListPickerWindow.PickAsync<PresetCoordinate>(
+            owner, "現在地(SIM)を選択", PresetSections(), "キャンセル");
+        if (confirmed && picked is not null) vm.Settings.SimulationPresetId = picked.Id;
+    }
+
+    private static System.Collections.Generic.List<PickerSection> PresetSections()
+    {
         // The sections show in list order: special points first, then prefectural capitals.
-        var sections = new System.Collections.Generic.List<PickerSection>
+        return new System.Collections.Generic.List<PickerSection>
         {
             new()
             {
@@ -46,17 +75,5 @@ public partial class ConversionView : UserControl
                     .ToList()
             }
         };
-
-        var (confirmed, picked) = await ListPickerWindow.PickAsync<PresetCoordinate>(
-            owner,
-            "テスト座標を選択",
-            sections,
-            "キャンセル");
-
-        // Both checks must pass, so a dismissed or empty pick leaves the conversion unchanged.
-        if (confirmed && picked is not null)
-        {
-            vm.ApplyPresetCoordinate(picked);
-        }
     }
 }

@@ -72,9 +72,9 @@ public partial class MapView : UserControl
         new(path) { Mode = mode };
 
     /// <summary>ugc の結果一覧の一行（Text をそのまま折り返して出す）</summary>
-    private static Control BuildUgcListItem(UgcListItem item) => new TextBlock
+    private static Control BuildUgcListItem(UgcListItem? item) => new TextBlock
     {
-        Text = item.Text,
+        Text = item?.Text,
         FontSize = 12,
         TextWrapping = TextWrapping.Wrap,
     };

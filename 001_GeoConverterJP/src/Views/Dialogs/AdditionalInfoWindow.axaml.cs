@@ -33,7 +33,7 @@ public partial class AdditionalInfoWindow : Window
     {
         _vm = vm;
         _mode = mode;
-        DataContext = vm;
+        DataContext = vm is null ? null : new AdditionalInfoViewModel(vm);
 
         InitializeComponent();
 

@@ -28,6 +28,8 @@ public sealed class OutputRuleWindow : Window
         var cancel = new Button { Content = "キャンセル", Classes = { "btn" }, IsCancel = true };
         ok.Click += (_, _) => { _ok = true; vm.OutputFileName = _name.Text?.Trim() ?? ""; Close(); };
         cancel.Click += (_, _) => Close();
+        // 開いたらすぐ打ち替えられるように、名前を選んでおく
+        Opened += (_, _) => { _name.Focus(); _name.SelectAll(); };
         Content = new StackPanel
         {
             Margin = new Thickness(16),
