@@ -275,7 +275,8 @@ public static class QuakeLookup
         int Stage(GeoConverterJP.Formats.Datum d) => d switch
         {
             GeoConverterJP.Formats.Datum.Tokyo or GeoConverterJP.Formats.Datum.Jgd2000 => 0,
-            GeoConverterJP.Formats.Datum.Jgd2024 => 2,
+            GeoConverterJP.Formats.Datum.Jgd2024 or GeoConverterJP.Formats.Datum.Jgd2024B or GeoConverterJP.Formats.Datum.Jgd2024C
+                or GeoConverterJP.Formats.Datum.Jgd2024D or GeoConverterJP.Formats.Datum.Jgd2024BC or GeoConverterJP.Formats.Datum.Jgd2024BD => 2,
             _ => 1
         };
         var lo = Math.Min(Stage(from), Stage(to));
