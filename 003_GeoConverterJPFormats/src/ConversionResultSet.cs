@@ -45,6 +45,32 @@ public sealed class ConversionResultSet
     public GeoidModel GeoidModel { get; set; } = GeoidModel.Geoid2024;
 
     /// <summary>
+    /// 1 ファイル 1 座標参照系の形式（Shapefile・GeoPackage）が書く出力座標系と、系を自動にしたときに固定する系番号。
+    /// </summary>
+    public (int RefIndex, CoordRef Crs, int? FixedZone) SingleCrs(FileWriteOptions options, string formatName)
+    {
+        // Clamps the index into the list. For example, 5 with two refs becomes 1, and −1 becomes
+        // 0. With no refs it stays 0, and the next line throws.
+        var refIndex = Math.Min(Math.Max(options.TargetRefIndex, 0), Math.Max(OutputRefs.Count - 1, 0));
+        if (refIndex >= OutputRefs.Count) throw new GeoFileException(GeoFileErrorKind.ParseFailed, "出力座標系が指定されていません");
+        var crs = OutputRefs[refIndex];
+        // 1 ファイル 1 座標参照系（自動で系を混ぜない）
+        int? fixedZone = null;
+        // With an automatic zone, every vertex result for this ref must share one zone number.
+        // Zero or several distinct zones throw, and exactly one is fixed for the .prj.
+        if (crs.Zone.IsAuto)
+        {
+            var zones = new HashSet<int>();
+            foreach (var f in CompleteFeatures)
+                foreach (var v in f.Geometry.AllVertices)
+                    if (refIndex < v.Results.Count && v.Results[refIndex] is { } cv && cv.ZoneNumber > 0) zones.Add(cv.ZoneNumber);
+            if (zones.Count != 1) throw new GeoFileException(GeoFileErrorKind.ParseFailed, formatName + " は 1 ファイル 1 座標参照系です。系を自動にすると頂点ごとに系が変わる（[" + string.Join(", ", zones.OrderBy(z => z).Select(z => z.ToString(CultureInfo.InvariantCulture))) + "]）ので、系を固定してください");
+            fixedZone = zones.First();
+        }
+        return (refIndex, crs, fixedZone);
+    }
+
+    /// <summary>
     /// The plain display text, which carries no "CCQ " label.
     /// </summary>
     public static string CcqValue(Ccq ccq) => ccq.DisplayPlain;

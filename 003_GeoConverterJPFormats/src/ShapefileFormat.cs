@@ -595,25 +595,8 @@ public static class ShapefileFormat
     /// <summary>Shapefile を作る（.shp/.shx/.dbf/.prj/.cpg を 1 つの ZIP で）。</summary>
     public static byte[] Write(ConversionResultSet result, FileWriteOptions options)
     {
-        // Clamps the index into the list. For example, 5 with two refs becomes 1, and −1 becomes
-        // 0. With no refs it stays 0, and the next line throws.
-        var refIndex = Math.Min(Math.Max(options.TargetRefIndex, 0), Math.Max(result.OutputRefs.Count - 1, 0));
-        if (refIndex >= result.OutputRefs.Count) throw new GeoFileException(GeoFileErrorKind.ParseFailed, "出力座標系が指定されていません");
-        var crs = result.OutputRefs[refIndex];
+        var (refIndex, crs, fixedZone) = result.SingleCrs(options, "Shapefile");
         var projected = crs.Zone.IsProjected;
-        // 1 ファイル 1 座標参照系（自動で系を混ぜない）
-        int? fixedZone = null;
-        // With an automatic zone, every vertex result for this ref must share one zone number.
-        // Zero or several distinct zones throw, and exactly one is fixed for the .prj.
-        if (crs.Zone.IsAuto)
-        {
-            var zones = new HashSet<int>();
-            foreach (var f in result.CompleteFeatures)
-                foreach (var v in f.Geometry.AllVertices)
-                    if (refIndex < v.Results.Count && v.Results[refIndex] is { } cv && cv.ZoneNumber > 0) zones.Add(cv.ZoneNumber);
-            if (zones.Count != 1) throw new GeoFileException(GeoFileErrorKind.ParseFailed, "Shapefile は 1 ファイル 1 座標参照系です。系を自動にすると頂点ごとに系が変わる（[" + string.Join(", ", zones.OrderBy(z => z).Select(z => z.ToString(Inv))) + "]）ので、系を固定してください");
-            fixedZone = zones.First();
-        }
         var prjWkt = CrsWkt.Wkt(crs, fixedZone) ?? throw new GeoFileException(GeoFileErrorKind.ParseFailed, "出力座標系 " + crs.DisplayName() + " の .prj を作れません");
         // Code page 932 gives CP932, a "SHIFT_JIS" .cpg and language byte 0x13, which LdidEncoding
         // maps back to CP932. Anything else gives UTF-8 with language byte 0.

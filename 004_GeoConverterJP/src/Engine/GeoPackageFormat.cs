@@ -36,19 +36,9 @@ public static class GeoPackageFormat
 
     public static byte[] Write(ConversionResultSet result, FileWriteOptions options)
     {
-        var refIndex = Math.Min(Math.Max(options.TargetRefIndex, 0), Math.Max(result.OutputRefs.Count - 1, 0));
-        if (refIndex >= result.OutputRefs.Count) throw new GeoFileException(GeoFileErrorKind.ParseFailed, "出力座標系が指定されていません");
-        var crs = result.OutputRefs[refIndex];
-        var projected = crs.Zone.IsProjected;
         // 1 ファイル 1 座標参照系（系を自動にしたときは 1 つの系に収まる必要がある）
-        int? fixedZone = null;
-        if (crs.Zone.IsAuto)
-        {
-            var zones = result.CompleteFeatures.SelectMany(f => f.Geometry.AllVertices)
-                .Select(v => refIndex < v.Results.Count ? v.Results[refIndex]?.ZoneNumber ?? 0 : 0).Where(z => z > 0).ToHashSet();
-            if (zones.Count != 1) throw new GeoFileException(GeoFileErrorKind.ParseFailed, "GeoPackage は 1 ファイル 1 座標参照系です。系を自動にすると頂点ごとに系が変わる（[" + string.Join(", ", zones.Order()) + "]）ので、系を固定してください");
-            fixedZone = zones.First();
-        }
+        var (refIndex, crs, fixedZone) = result.SingleCrs(options, "GeoPackage");
+        var projected = crs.Zone.IsProjected;
         var srsId = CrsWkt.Epsg(crs, fixedZone) ?? throw new GeoFileException(GeoFileErrorKind.ParseFailed, "出力座標系 " + crs.DisplayName() + " の EPSG 番号がありません");
         var wkt = CrsWkt.Wkt(crs, fixedZone) ?? "undefined";
         var srsName = CrsWkt.Name(crs, fixedZone);
