@@ -524,6 +524,7 @@ public static class UgcSandbox
                 var onward = RealPath(Path.GetFullPath(linkTarget, current), depth + 1);
                 if (onward is null) return null;
                 current = onward;
+                continue;
             }
             else if (!exists)
             {

@@ -145,4 +145,30 @@ public class McpTests
         Assert.Equal(-32601, r[5]["error"]!["code"]!.GetValue<int>());
         Assert.Equal(-32700, r[-1]["error"]!["code"]!.GetValue<int>());
     }
+
+    /// <summary>許可フォルダの中のリンクが外を指すなら、読むのも書くのも断る</summary>
+    [Fact]
+    public void RefusesLinksThatLeadOutside()
+    {
+        var dir = NewFolder("a.sim");
+        var outside = NewFolder("secret.sim");
+        File.WriteAllText(Path.Combine(outside, "victim.acrs"), "crs: jgd2011:jp:9\n");
+        File.CreateSymbolicLink(Path.Combine(dir, "link.sim"), Path.Combine(outside, "secret.sim"));
+        Directory.CreateSymbolicLink(Path.Combine(dir, "sub"), outside);
+        File.CreateSymbolicLink(Path.Combine(dir, "linked.sim.acrs"), Path.Combine(outside, "victim.acrs"));
+        File.WriteAllText(Path.Combine(dir, "linked.sim"), Sima);
+        var r = Serve(dir,
+            Call(1, "ugc_check", new JsonObject { ["inputs"] = Path.Combine(dir, "link.sim") }),
+            Call(2, "ugc_acrs_show", new JsonObject { ["file"] = Path.Combine(dir, "sub", "secret.sim") }),
+            Call(3, "ugc_acrs_set", new JsonObject { ["file"] = Path.Combine(dir, "linked.sim"), ["crs"] = "tokyo:jp:9", ["overwrite"] = true }),
+            Call(4, "ugc_acrs_set", new JsonObject { ["file"] = Path.Combine(dir, "a.sim"), ["crs"] = "jgd2011:jp:9" }));
+        foreach (var id in new[] { 1, 2, 3 })
+        {
+            Assert.Equal(2, Sc(r[id])["exit"]!.GetValue<int>());
+            Assert.Contains("許可フォルダの外", Sc(r[id])["error"]!.GetValue<string>());
+        }
+        Assert.Equal("crs: jgd2011:jp:9\n", File.ReadAllText(Path.Combine(outside, "victim.acrs")));
+        Assert.Equal(0, Sc(r[4])["exit"]!.GetValue<int>());
+        Assert.True(File.Exists(Path.Combine(dir, "a.sim.acrs")));
+    }
 }
