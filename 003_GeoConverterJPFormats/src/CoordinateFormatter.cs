@@ -3,7 +3,8 @@
  * minutes, degrees-minutes-seconds) and parses typed input back to decimal degrees. Display
  * methods pass each value to a per-style formatter, which adds an N/S/E/W letter from the sign.
  * The map variant prints magnitudes only. The DMS and map-DMS paths share Split to break an
- * absolute value into whole degrees, whole minutes and fractional seconds. All numbers use
+ * absolute value, rounded to a thousandth of a second first, into whole degrees, whole minutes
+ * and fractional seconds, so minutes and seconds never reach 60. All numbers use
  * invariant culture so the decimal separator is always a period. No state is kept between calls.
  */
 using System.Globalization;
@@ -167,16 +168,15 @@ public static class CoordinateFormatter
     #region Private helpers
 
     /// <summary>
-    /// Worked through with 35.675: a=35.675, d=35, rem=40.5, m=40, s=30.0. The result is always
-    /// non-negative.
+    /// Worked through with 35.675: total=128430000 thousandths of a second, d=35, m=40, s=30.0;
+    /// 141.35 gives d=141, m=21, s=0.0 rather than 20'60.000". The result is always non-negative.
     /// </summary>
     private static (int d, int m, double s) Split(double degrees)
     {
-        var a = Math.Abs(degrees);
-        int d = (int)a;
-        var rem = (a - d) * 60;
-        int m = (int)rem;
-        var s = (rem - m) * 60;
+        long total = (long)Math.Round(Math.Abs(degrees) * 3600 * 1000, MidpointRounding.AwayFromZero);
+        int d = (int)(total / 3600000);
+        int m = (int)(total / 60000 % 60);
+        var s = total % 60000 / 1000.0;
         return (d, m, s);
     }
 

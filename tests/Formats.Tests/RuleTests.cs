@@ -3,7 +3,7 @@ using GeoConverterJP.Formats;
 
 namespace Formats.Tests;
 
-/// <summary>読み込みが拠って立つ規則: 文字コードの判定・度分秒・列の自動判定・.acrs の読み書き。</summary>
+/// <summary>読み込みが拠って立つ規則: 文字コードの判定・度分秒（読みと表示）・列の自動判定・.acrs の読み書き。</summary>
 public class RuleTests
 {
     [Theory]
@@ -30,6 +30,13 @@ public class RuleTests
         var v = DmsFormatter.Parse(input);
         if (expected is null) Assert.Null(v);
         else Assert.Equal(expected.Value, v!.Value, 8);
+    }
+
+    [Fact]
+    public void Dms_display_carries_rounded_seconds_into_minutes()
+    {
+        Assert.Equal("43°3'36.000\"N, 141°21'0.000\"E", CoordinateFormatter.Format(43.06, 141.35, CoordinateFormat.Dms));
+        Assert.Equal("35°40'30.000\"S, 139°45'30.250\"W", CoordinateFormatter.Format(-35.675, -139.7584028, CoordinateFormat.Dms));
     }
 
     [Theory]
