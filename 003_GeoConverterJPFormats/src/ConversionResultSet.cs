@@ -71,9 +71,9 @@ public sealed class ConversionResultSet
     }
 
     /// <summary>
-    /// The plain display text, which carries no "CCQ " label.
+    /// Every occurrence of "CCQ " is removed from the plain display text, not only a leading one.
     /// </summary>
-    public static string CcqValue(Ccq ccq) => ccq.DisplayPlain;
+    public static string CcqValue(Ccq ccq) => ccq.DisplayPlain.Replace("CCQ ", "");
 
     /// <summary>
     /// 1点分の注記（入力座標・出力座標系ごとの座標・CCQ）をキーと値の組で返す。

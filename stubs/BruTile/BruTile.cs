@@ -1,15 +1,13 @@
 /*
  * Stand-in for BruTile (not served by any package registry). Holds only the tile-source types that
  * GeoConverterJP's MapView calls: HttpTileSource, GlobalSphericalMercator and Attribution. Nothing
- * here fetches tiles; the source only keeps its URL template, name and attribution.
+ * here fetches tiles; the source only keeps its schema, name and attribution.
  */
 namespace BruTile
 {
     /// <summary>タイルの並び（ズーム段の範囲）</summary>
     public interface ITileSchema
     {
-        int MinZoomLevel { get; }
-        int MaxZoomLevel { get; }
     }
 
     /// <summary>タイルの出所</summary>
@@ -39,7 +37,6 @@ namespace BruTile.Cache
     /// <summary>タイルの置き場（アプリはこの名前空間を取り込むだけ）</summary>
     public interface ITileCache<T>
     {
-        T? Find(string key);
     }
 }
 
@@ -50,12 +47,7 @@ namespace BruTile.Predefined
     {
         public GlobalSphericalMercator(int minZoomLevel = 0, int maxZoomLevel = 19)
         {
-            MinZoomLevel = minZoomLevel;
-            MaxZoomLevel = maxZoomLevel;
         }
-
-        public int MinZoomLevel { get; }
-        public int MaxZoomLevel { get; }
     }
 }
 
@@ -64,20 +56,16 @@ namespace BruTile.Web
     /// <summary>URL の型（{x}{y}{z}）で表すタイルの出所。代用品は取りに行かない</summary>
     public class HttpTileSource : ITileSource
     {
-        public HttpTileSource(ITileSchema tileSchema, string urlFormatter, IEnumerable<string>? serverNodes = null,
-            string? apiKey = null, string? name = null, Attribution? attribution = null, string? userAgent = null)
+        public HttpTileSource(ITileSchema tileSchema, string urlFormatter,
+            string? name = null, Attribution? attribution = null, string? userAgent = null)
         {
             Schema = tileSchema;
-            UrlFormatter = urlFormatter;
             Name = name ?? "";
             Attribution = attribution ?? new Attribution();
-            UserAgent = userAgent ?? "";
         }
 
         public ITileSchema Schema { get; }
-        public string UrlFormatter { get; }
         public string Name { get; }
         public Attribution Attribution { get; }
-        public string UserAgent { get; }
     }
 }

@@ -50,7 +50,7 @@ namespace Mapsui.UI.Avalonia
             var pos = e.GetPosition(this);
             var viewport = Map.Navigator.Viewport;
             var world = viewport.ScreenToWorld(pos.X, pos.Y);
-            var info = new MapInfo { ScreenPosition = new MPoint(pos.X, pos.Y), WorldPosition = world };
+            var info = new MapInfo { ScreenPosition = new MPoint(pos.X, pos.Y) };
             // 上の層から、点は 10 画素以内、形は外接矩形に入るものを拾う
             var tolerance = 10 * viewport.Resolution;
             foreach (var layer in Map.Layers.OfType<MemoryLayer>().Where(l => l.IsMapInfoLayer).Reverse())
@@ -60,7 +60,6 @@ namespace Mapsui.UI.Avalonia
                     && world.Y >= r.MinY - tolerance && world.Y <= r.MaxY + tolerance);
                 if (hit == null) continue;
                 info.Feature = hit;
-                info.Layer = layer;
                 break;
             }
             Info?.Invoke(this, new MapInfoEventArgs { MapInfo = info });

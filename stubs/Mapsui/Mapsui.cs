@@ -68,10 +68,6 @@ namespace Mapsui
         /// <summary>画面の画素 → 地図座標</summary>
         public MPoint ScreenToWorld(double screenX, double screenY)
             => new(CenterX + (screenX - Width / 2) * Resolution, CenterY - (screenY - Height / 2) * Resolution);
-
-        /// <summary>地図座標 → 画面の画素</summary>
-        public MPoint WorldToScreen(double worldX, double worldY)
-            => new(Width / 2 + (worldX - CenterX) / Resolution, Height / 2 - (worldY - CenterY) / Resolution);
     }
 
     /// <summary>視点を動かす</summary>
@@ -141,9 +137,7 @@ namespace Mapsui
     public class MapInfo
     {
         public IFeature? Feature { get; set; }
-        public ILayer? Layer { get; set; }
         public MPoint? ScreenPosition { get; set; }
-        public MPoint? WorldPosition { get; set; }
     }
 
     /// <summary>MapControl.Info の引数</summary>
@@ -190,9 +184,6 @@ namespace Mapsui.Logging
     public static class Logger
     {
         public static Action<LogLevel, string, Exception?>? LogDelegate { get; set; }
-
-        public static void Log(LogLevel level, string message, Exception? exception = null)
-            => LogDelegate?.Invoke(level, message, exception);
     }
 }
 
@@ -273,9 +264,8 @@ namespace Mapsui.Layers
         public bool IsMapInfoLayer { get; set; }
         public IEnumerable<IFeature> Features { get; set; } = Array.Empty<IFeature>();
 
-        public event EventHandler? DataChanged;
-
-        public void DataHasChanged() => DataChanged?.Invoke(this, EventArgs.Empty);
+        /// <summary>地物が変わった（代用品は描かないので何もしない）</summary>
+        public void DataHasChanged() { }
     }
 
     /// <summary>地物の土台（属性を名前で持つ）</summary>
@@ -331,7 +321,6 @@ namespace Mapsui.Providers
     /// <summary>地物の出所（アプリはこの名前空間を取り込むだけ）</summary>
     public interface IProvider
     {
-        MRect? GetExtent();
     }
 }
 
@@ -355,14 +344,11 @@ namespace Mapsui.Tiling.Layers
     {
         public TileLayer(ITileSource tileSource)
         {
-            TileSource = tileSource;
             Name = tileSource.Name;
         }
 
-        public ITileSource TileSource { get; }
         public string Name { get; set; }
         public bool Enabled { get; set; } = true;
-        public Attribution Attribution => TileSource.Attribution;
     }
 }
 
@@ -424,12 +410,10 @@ namespace Mapsui.Styles
         {
             X = x;
             Y = y;
-            IsRelative = isRelative;
         }
 
         public double X { get; set; }
         public double Y { get; set; }
-        public bool IsRelative { get; set; }
     }
 
     /// <summary>書体</summary>
@@ -450,8 +434,6 @@ namespace Mapsui.Styles
     public enum SymbolType
     {
         Ellipse,
-        Rectangle,
-        Triangle,
     }
 
     /// <summary>点の記号</summary>

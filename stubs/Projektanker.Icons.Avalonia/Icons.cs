@@ -18,8 +18,6 @@ namespace Projektanker.Icons.Avalonia
     /// <summary>アイコンの出所</summary>
     public interface IIconProvider
     {
-        /// <summary>受け持つ名前の接頭辞（例 mdi）</summary>
-        string Prefix { get; }
     }
 
     /// <summary>登録された出所の一覧</summary>
@@ -28,8 +26,6 @@ namespace Projektanker.Icons.Avalonia
         private readonly List<IIconProvider> _providers = new();
 
         public static IconProvider Current { get; } = new();
-
-        public IReadOnlyList<IIconProvider> Providers => _providers;
 
         public IconProvider Register<TIconProvider>() where TIconProvider : IIconProvider, new()
         {
@@ -67,6 +63,5 @@ namespace Projektanker.Icons.Avalonia.MaterialDesign
     /// <summary>Material Design の出所（mdi-…）</summary>
     public sealed class MaterialDesignIconProvider : IIconProvider
     {
-        public string Prefix => "mdi";
     }
 }

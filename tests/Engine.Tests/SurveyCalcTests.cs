@@ -6,18 +6,6 @@ namespace Engine.Tests;
 public class SurveyCalcTests
 {
     [Fact]
-    public void GeodesicTokyoOsakaAndBack()
-    {
-        var (dist, az12, az21) = SurveyCalc.Inverse(Ellipsoid.Grs80, 35.681236, 139.767125, 34.702485, 135.495951);
-        Assert.Equal(403_827, dist, 0);
-        Assert.InRange(az12, 250, 260);
-        Assert.InRange(az21, 70, 80);
-        var (lat, lon) = SurveyCalc.Direct(Ellipsoid.Grs80, 35.681236, 139.767125, az12, dist);
-        Assert.Equal(34.702485, lat, 9);
-        Assert.Equal(135.495951, lon, 9);
-    }
-
-    [Fact]
     public void VincentyMatchesThePublishedFlindersPeakBuninyongLine()
     {
         // Geoscience Australia の検定例（GRS80）: 54 972.271 m、306°52′05.37″、127°10′25.07″

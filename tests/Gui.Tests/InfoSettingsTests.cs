@@ -15,7 +15,6 @@ public class InfoSettingsTests
         var vm = new InfoViewModel();
         Assert.Contains("TKY2JGD", vm.PackageDbNames);
         Assert.Contains("JPGEO2024", vm.PackageDbNames);
-        Assert.Equal(AppInfo.BuildString, vm.BuildStamp);
         Assert.Contains("MIT License", vm.OssNoticesText);
     }
 

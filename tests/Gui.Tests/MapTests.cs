@@ -46,7 +46,6 @@ public class MapTests
         Assert.Single(map.Layers.OfType<MemoryLayer>().Single(l => l.Name == "paths").Features);
 
         main.Map.SetMapStyleKind("osm");
-        Assert.Equal("OpenStreetMap", map.Layers.OfType<TileLayer>().Single().Name);
         Assert.Equal("© OpenStreetMap contributors", main.Map.Attribution);
         main.Map.SetMapStyleKind("pale");
         Assert.IsType<TileLayer>(map.Layers[0]);

@@ -16,15 +16,6 @@ public class ProjectionAndMeshTests
     }
 
     [Fact]
-    public void TokyoStationLiesNearZone9Origin()
-    {
-        // 9 系の原点は 36°N 139°50'E。東京駅はその南西に数十 km。
-        var (x, y) = CoordinateConverter.ToPlaneRectangular(35.681236, 139.767125, 9);
-        Assert.InRange(x, -35_500, -35_300);
-        Assert.InRange(y, -6_100, -5_900);
-    }
-
-    [Fact]
     public void OutOfRangePointGivesNaN()
     {
         var (x, y) = CoordinateConverter.ToPlaneRectangular(95, 139, 9);

@@ -41,7 +41,7 @@ public class CommandTests
     {
         var (exit, env) = Cli.Json("measure", "distance", "35.681236,139.767125", "34.702485,135.495951", "--crs", "jgd2011");
         Assert.Equal(0, exit);
-        Assert.InRange(D(env["result"]!["geodesicDistance"]), 403_000, 404_500);
+        Assert.Equal(403_826.686, D(env["result"]!["geodesicDistance"]), 3);
         Assert.InRange(D(env["result"]!["azimuth12"]), 255, 256);
     }
 

@@ -1,8 +1,7 @@
 /*
- * Opens modal dialogs over Owner and writes the user's choice back to the view model. One path
- * turns Crs.Choices into picker rows and passes the selected value to SetCrsEpsg. The other builds
- * a small rename window in code and stores a trimmed name in _vm.OutputFileName. Both return at
- * once if _vm or Owner is null.
+ * Opens a modal picker over Owner and writes the user's choice back to the view model: it
+ * turns Crs.Choices into picker rows and passes the selected value to SetCrsEpsg, and returns at
+ * once if _vm or Owner is null. The rename window that stood here is OutputRuleWindow.ShowAsync.
  */
 using System.Linq;
 using Avalonia;
@@ -34,37 +33,4 @@ public partial class FileConversionView : UserControl
         // Nothing changes when the picker returns null.
         if (sel != null) SetCrsEpsg(sel);
     }
-
-    async void OnRenameClick(object? sender, RoutedEventArgs e)
-    {
-        if (_vm == null || Owner == null) return;
-        var box = new TextBox { Text = _vm.OutputFileName, Width = 360, FontSize = 13 };
-        // Stays null unless OK is clicked, so closing or cancelling the window leaves the name
-        // unchanged.
-        string? result = null;
-        var dialog = new Window
-        {
-            Title = "出力ファイル名", Width = 420, Height = 150, CanResize = false,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner, SizeToContent = SizeToContent.Height,
-        };
-        var ok = new Button { Content = "OK", Classes = { "btn", "btn-primary" }, MinWidth = 90, IsDefault = true };
-        var cancel = new Button { Content = "キャンセル", Classes = { "btn-soft" }, MinWidth = 90, IsCancel = true };
-        ok.Click += (_, _) => { result = box.Text; dialog.Close(); };
-        cancel.Click += (_, _) => dialog.Close();
-        dialog.Content = new StackPanel
-        {
-            Margin = new Thickness(16), Spacing = 10,
-            Children =
-            {
-                new TextBlock { Text = "拡張子は形式に合わせて付け直されます", FontSize = 12 },
-                box,
-                new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Children = { cancel, ok } },
-            },
-        };
-        // Focus and select-all run on Opened, once the box is in a shown window, so typing
-        // replaces the whole old name.
-        dialog.Opened += (_, _) => { box.Focus(); box.SelectAll(); };
-        await dialog.ShowDialog(Owner);
-        // Whitespace-only input is ignored, and "  out " is stored as "out".
-        if (result is { } name && name.Trim().Length > 0) _vm.OutputFileName = name.Trim();
-    }}
+}
