@@ -1,4 +1,7 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using GeoConverterJP.Engine;
 using GeoConverterJP.Formats;
 using GeoConverterJP.Services;
@@ -67,6 +70,27 @@ public class FileConversionTests
         Assert.True(vm.HasError);
         Assert.Equal(new LicenseLockedException().Message, vm.ErrorMessage);
         Assert.False(File.Exists(Path.Combine(dir, vm.OutputFileName)));
+    }
+
+    // ファイル名…: OK で前後の空白を除いた名前にし、拡張子は形式に合わせ直す。空白だけなら変えない
+    [AvaloniaFact]
+    public async Task Output_file_name_is_renamed_through_its_window()
+    {
+        var (vm, _) = Load(withAcrs: true);
+        var owner = new Window();
+        owner.Show();
+        foreach (var (typed, renamed, expected) in new[] { ("  renamed ", true, "renamed.csv"), ("   ", false, "renamed.csv") })
+        {
+            var shown = OutputRuleWindow.ShowAsync(owner, vm);
+            var dialog = owner.OwnedWindows.Single();
+            dialog.GetLogicalDescendants().OfType<TextBox>().Single().Text = typed;
+            dialog.GetLogicalDescendants().OfType<Button>().Single(b => b.IsDefault)
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.Equal(renamed, await shown);
+            if (renamed) vm.RefreshOutput();
+            Assert.Equal(expected, vm.OutputFileName);
+        }
+        owner.Close();
     }
 
     // .acrs の無い CSV は座標系が足りない。追加情報の画面で埋めて反映すると使える
