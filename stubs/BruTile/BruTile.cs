@@ -5,7 +5,7 @@
  */
 namespace BruTile
 {
-    /// <summary>タイルの並び（ズーム段の範囲）</summary>
+    /// <summary>タイルの並び</summary>
     public interface ITileSchema
     {
     }
