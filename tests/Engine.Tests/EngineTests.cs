@@ -118,20 +118,27 @@ public class EngineTests
         Assert.InRange(current.Azimuth, 90, 180);
     }
 
-    [Fact]
-    public void CsvConvertsToGeoJsonThroughTheSession()
+    /// <summary>JGD2011 の緯度経度の CSV を読み、座標系を追加情報に入れたセッション（反映 ApplyDraft は呼び手）。出力は CSV の隣へ</summary>
+    private static FileConversionSession LoadGeographicCsv(string text)
     {
         var dir = Directory.CreateTempSubdirectory("engine-conv-").FullName;
         var csv = Path.Combine(dir, "pts.csv");
-        File.WriteAllText(csv, "name,lat,lon\n東京駅,35.681236,139.767125\n");
+        File.WriteAllText(csv, text);
         var session = new FileConversionSession(new IxbeVoTransformer(), null);
         session.LoadFile(csv);
         session.Draft.Datum = "JGD2011";
         session.Draft.System = "geographic";
+        session.OutputFolderPath = dir;
+        return session;
+    }
+
+    [Fact]
+    public void CsvConvertsToGeoJsonThroughTheSession()
+    {
+        var session = LoadGeographicCsv("name,lat,lon\n東京駅,35.681236,139.767125\n");
         session.ApplyDraft();
         session.SelectedRef = new CoordRef(Datum.Tokyo, Zone.Geographic);
         session.OutputFormat = GeoFileFormat.Geojson;
-        session.OutputFolderPath = dir;
 
         Assert.True(session.ConvertFile(), session.ErrorMessage);
         var json = JsonNode.Parse(File.ReadAllText(session.OutputFilePath!))!;
@@ -147,20 +154,13 @@ public class EngineTests
     public void CsvOrthometricHeightMatchesPointConverterInEveryDatum()
     {
         EngineService.Initialize();
-        var dir = Directory.CreateTempSubdirectory("engine-height-").FullName;
-        var csv = Path.Combine(dir, "pts.csv");
-        File.WriteAllText(csv, "name,lat,lon,h\n東京駅,35.681236,139.767125,10.0\n");
-        var session = new FileConversionSession(new IxbeVoTransformer(), null);
-        session.LoadFile(csv);
-        session.Draft.Datum = "JGD2011";
-        session.Draft.System = "geographic";
+        var session = LoadGeographicCsv("name,lat,lon,h\n東京駅,35.681236,139.767125,10.0\n");
         session.Draft.HeightDatum = "TP";
         session.ApplyDraft();
         session.HeightColumn = "h";
         session.SelectedRef = new CoordRef(Datum.Jgd2011);
         session.AdditionalSystems = [new CoordRef(Datum.Tokyo), new CoordRef(Datum.Jgd2024)];
         session.OutputFormat = GeoFileFormat.Csv;
-        session.OutputFolderPath = dir;
 
         Assert.True(session.ConvertFile(), session.ErrorMessage);
         var results = session.LastResultSet!.Features[0].Geometry.Points[0].Results;
