@@ -153,7 +153,6 @@ public class EngineTests
     [Fact]
     public void CsvOrthometricHeightMatchesPointConverterInEveryDatum()
     {
-        EngineService.Initialize();
         var session = LoadGeographicCsv("name,lat,lon,h\n東京駅,35.681236,139.767125,10.0\n");
         session.Draft.HeightDatum = "TP";
         session.ApplyDraft();

@@ -4,7 +4,9 @@ using GeoConverterJP.Formats;
 
 namespace Formats.Tests;
 
+// FormatSettings.DxfXAxisNorth は静的なので、DXF を読む試験どうしは同時に走らせない
 /// <summary>各形式の小さなファイルを読んで、地物と座標を確かめる。</summary>
+[Collection(nameof(FormatSettings))]
 public class ReadTests
 {
     static byte[] U(string s) => Encoding.UTF8.GetBytes(s);

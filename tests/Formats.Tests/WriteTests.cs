@@ -3,7 +3,9 @@ using GeoConverterJP.Formats;
 
 namespace Formats.Tests;
 
+// FormatSettings.DxfXAxisNorth は静的なので、DXF を読む試験どうしは同時に走らせない
 /// <summary>書ける形式は、変換結果を書いて読み直し、座標・高さ・面が戻ることを確かめる。</summary>
+[Collection(nameof(FormatSettings))]
 public class WriteTests
 {
     static readonly CoordRef Zone9 = new(Datum.Jgd2011, Zone.Jp(9));

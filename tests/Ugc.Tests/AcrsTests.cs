@@ -5,14 +5,12 @@ namespace Ugc.Tests;
 /// <summary>acrs show・set・audit・apply</summary>
 public class AcrsTests
 {
-    private const string Sima = "G00,01,test,\nZ00,座標ﾃﾞｰﾀ,\nA00,\nA01,1,P1,-35363.237,-5992.919,3.500,\nA99,\n";
-
     [Fact]
     public void SetThenShow()
     {
         var dir = Directory.CreateTempSubdirectory("ugc-acrs-").FullName;
         var sim = Path.Combine(dir, "a.sim");
-        File.WriteAllText(sim, Sima);
+        File.WriteAllText(sim, Cli.Sima);
         Assert.Equal(0, Cli.Run("acrs", "set", sim, "--crs", "jgd2011:jp:9", "--height", "TP").Exit);
         // 既にあれば --overwrite が要る
         Assert.Equal(1, Cli.Run("acrs", "set", sim, "--crs", "jgd2011:jp:8").Exit);
@@ -27,7 +25,7 @@ public class AcrsTests
     public void AuditThenApply()
     {
         var dir = Directory.CreateTempSubdirectory("ugc-acrs-").FullName;
-        foreach (var n in new[] { "a", "b", "c" }) File.WriteAllText(Path.Combine(dir, n + ".sim"), Sima);
+        foreach (var n in new[] { "a", "b", "c" }) File.WriteAllText(Path.Combine(dir, n + ".sim"), Cli.Sima);
         Assert.Equal(0, Cli.Run("acrs", "set", Path.Combine(dir, "c.sim"), "--crs", "jgd2011:jp:9").Exit);
         var report = Path.Combine(dir, "audit.json");
         var (exit, env) = Cli.Json("acrs", "audit", Path.Combine(dir, "*.sim"), "--report", report);

@@ -19,6 +19,9 @@ internal static class Cli
     public static readonly string Home = Directory.CreateTempSubdirectory("ugc-tests-").FullName;
     public static readonly LicenseManager License;
 
+    /// <summary>9 系の 1 点の SIMA</summary>
+    public const string Sima = "G00,01,test,\nZ00,座標ﾃﾞｰﾀ,\nA00,\nA01,1,P1,-35363.237,-5992.919,3.500,\nA99,\n";
+
     static Cli()
     {
         IxbeVoDesktop.Configure(Path.Combine(Home, "app"), null);
@@ -41,10 +44,24 @@ internal static class Cli
         return (exit, (JsonObject)JsonNode.Parse(text)!);
     }
 
-    /// <summary>ugc を別のプロセスで起動する（HOME は毎回新しい一時フォルダ。ライセンスの記録なし）</summary>
-    public static (int Exit, string Out, string Err) Process(string home, params string[] args)
+    /// <summary>ファイルを書き、隣に .acrs を ugc acrs set で置く。パスを返す</summary>
+    public static string WriteWithAcrs(string path, string text, params string[] acrs)
     {
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        File.WriteAllText(path, text);
+        Assert.Equal(0, Run(["acrs", "set", path, .. acrs]).Exit);
+        return path;
+    }
+
+    /// <summary>別のプロセスの HOME（ライセンス・回数の記録なし）</summary>
+    public static string NewHome() => Directory.CreateTempSubdirectory("ugc-home-").FullName;
+
+    /// <summary>ugc を別のプロセスで起動する（HOME は毎回新しい一時フォルダ。ライセンスの記録なし）</summary>
+    public static (int Exit, string Out, string Err) Process(string home, params string[] args) => Process(home, [], args);
+
+    /// <summary>標準入力に行を書いてから閉じる形</summary>
+    public static (int Exit, string Out, string Err) Process(string home, IEnumerable<string> input, params string[] args)
+    {
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ugc.dll"));
         foreach (var a in args) psi.ArgumentList.Add(a);
         psi.Environment["HOME"] = home;
@@ -52,6 +69,8 @@ internal static class Cli
         psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
         using var p = System.Diagnostics.Process.Start(psi)!;
         var err = p.StandardError.ReadToEndAsync();
+        foreach (var l in input) p.StandardInput.WriteLine(l);
+        p.StandardInput.Close();
         var output = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
         return (p.ExitCode, output, err.Result);

@@ -6,7 +6,7 @@ namespace Ugc.Tests;
 public class ConvertTests
 {
     private const string Csv = "name,X,Y,H\nA,-35363.2377,-5992.9196,3.5\nB,-35300.0,-5900.0,4.0\n";
-    private const string Sima = "G00,01,test,\nZ00,座標ﾃﾞｰﾀ,\nA00,\nA01,1,P1,-35363.237,-5992.919,3.500,\nA99,\nZ00,区画ﾃﾞｰﾀ,\n";
+    private const string Sima = Cli.Sima + "Z00,区画ﾃﾞｰﾀ,\n";
 
     /// <summary>一時フォルダにファイルを作る（パス → 中身）。フォルダを返す</summary>
     private static string Files(params (string Path, string Text)[] files)
@@ -115,7 +115,7 @@ public class ConvertTests
     {
         var dir = Files(("pts.csv", Csv));
         Acrs(Path.Combine(dir, "pts.csv"));
-        var home = Directory.CreateTempSubdirectory("ugc-home-").FullName;
+        var home = Cli.NewHome();
         var pattern = Path.Combine(dir, "*.csv");
         Assert.Equal(4, Cli.Process(home, "convert", pattern, "--to", "kml", "--crs", "wgs84").Exit);
         Assert.Equal(4, Cli.Process(home, pattern, "kml", dir, "--crs", "wgs84").Exit);

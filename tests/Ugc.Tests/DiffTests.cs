@@ -10,13 +10,8 @@ public class DiffTests
     private const string Old = "name,X,Y,H,tag\nA,-35363.2377,-5992.9196,3.5,t1\nB,-35300.0,-5900.0,4.0,t2\nC,-35200.0,-5800.0,5.0,t3\n";
 
     /// <summary>一時フォルダに CSV を書き、隣に .acrs を置く。パスを返す</summary>
-    private static string Csv(string dir, string name, string text, string crs, string axis, string height)
-    {
-        var path = Path.Combine(dir, name);
-        File.WriteAllText(path, text);
-        Assert.Equal(0, Cli.Run("acrs", "set", path, "--crs", crs, "--axis", axis, "--height", height).Exit);
-        return path;
-    }
+    private static string Csv(string dir, string name, string text, string crs, string axis, string height) =>
+        Cli.WriteWithAcrs(Path.Combine(dir, name), text, "--crs", crs, "--axis", axis, "--height", height);
 
     private static string Dir() => Directory.CreateTempSubdirectory("ugc-diff-").FullName;
 

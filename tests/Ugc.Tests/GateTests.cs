@@ -7,12 +7,10 @@ namespace Ugc.Tests;
 /// </summary>
 public class GateTests
 {
-    private static string NewHome() => Directory.CreateTempSubdirectory("ugc-home-").FullName;
-
     [Fact]
     public void The65thPointOfTheDayNeedsALicence()
     {
-        var home = NewHome();
+        var home = Cli.NewHome();
         var dir = Path.Combine(home, ".local", "share", "GeoConverterJP");
         Directory.CreateDirectory(dir);
         var today = DateTimeOffset.UtcNow.ToOffset(TimeSpan.FromHours(9)).ToString("yyyy-MM-dd");
@@ -39,7 +37,7 @@ public class GateTests
     [InlineData("quake", "at")]
     public void FileFormsNeedALicence(params string[] command)
     {
-        var home = NewHome();
+        var home = Cli.NewHome();
         var csv = Path.Combine(home, "pts.csv");
         File.WriteAllText(csv, "name,lat,lon\nA,35.681236,139.767125\n");
         var r = Cli.Process(home, [.. command, "--file", csv, "--from", "jgd2011"]);
@@ -50,7 +48,7 @@ public class GateTests
     [Fact]
     public void StartRefusesWhatItCannotRun()
     {
-        var home = NewHome();
+        var home = Cli.NewHome();
         var unknown = Cli.Process(home, "point", "35.68", "139.76", "--bogus", "--json");
         Assert.Equal(2, unknown.Exit);
         Assert.Equal(2, JsonNode.Parse(unknown.Out)!["exit"]!.GetValue<int>());

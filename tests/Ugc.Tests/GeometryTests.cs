@@ -14,13 +14,8 @@ public class GeometryTests
         $"D00,2,{holeName},1,\nB01,5,H1,\nB01,6,H2,\nB01,7,H3,\nB01,8,H4,\nD99,\n";
 
     /// <summary>一時フォルダにファイルを書き、隣に .acrs を置く</summary>
-    private static string File1(string name, string text, params string[] acrs)
-    {
-        var path = Path.Combine(Directory.CreateTempSubdirectory("ugc-geometry-").FullName, name);
-        File.WriteAllText(path, text);
-        Assert.Equal(0, Cli.Run(["acrs", "set", path, .. acrs]).Exit);
-        return path;
-    }
+    private static string File1(string name, string text, params string[] acrs) =>
+        Cli.WriteWithAcrs(Path.Combine(Directory.CreateTempSubdirectory("ugc-geometry-").FullName, name), text, acrs);
 
     private static string Sim(string holeName) => File1("lot.sim", Lot(holeName), "--crs", "jgd2011:jp:9", "--height", "TP");
 
@@ -99,7 +94,7 @@ public class GeometryTests
     public void GeometryAndDiffNeedTheLicenceFromTheProgramsStart()
     {
         var sim = Sim("区画A(穴1)");
-        var home = Directory.CreateTempSubdirectory("ugc-home-").FullName;
+        var home = Cli.NewHome();
         var geometry = Cli.Process(home, "geometry", "area", sim, "--json");
         Assert.Equal(4, geometry.Exit);
         Assert.Equal("license_required", JsonNode.Parse(geometry.Out)!["status"]!.GetValue<string>());

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json.Nodes;
 
 namespace Ugc.Tests;
@@ -9,26 +8,13 @@ namespace Ugc.Tests;
 /// </summary>
 public class McpTests
 {
-    private const string Sima = "G00,01,test,\nZ00,座標ﾃﾞｰﾀ,\nA00,\nA01,1,P1,-35363.237,-5992.919,3.500,\nA99,\n";
-
     /// <summary>許可フォルダ 1 つで ugc mcp を動かし、行を送って応答の行を返す（id → 応答）</summary>
     private static Dictionary<int, JsonObject> Serve(string allow, params string[] lines)
     {
-        var home = Directory.CreateTempSubdirectory("ugc-mcp-home-").FullName;
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "ugc.dll"), "mcp", "--allow", allow }) psi.ArgumentList.Add(a);
-        psi.Environment["HOME"] = home;
-        psi.Environment["XDG_DATA_HOME"] = Path.Combine(home, ".local", "share");
-        psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
-        using var p = Process.Start(psi)!;
-        var err = p.StandardError.ReadToEndAsync();
-        foreach (var l in lines) p.StandardInput.WriteLine(l);
-        p.StandardInput.Close();
-        var replies = p.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries)
+        var (exit, output, _) = Cli.Process(Cli.NewHome(), lines, "mcp", "--allow", allow);
+        Assert.Equal(0, exit);
+        var replies = output.Split('\n', StringSplitOptions.RemoveEmptyEntries)
             .Select(l => (JsonObject)JsonNode.Parse(l)!).ToList();
-        p.WaitForExit();
-        Assert.Equal(0, p.ExitCode);
-        _ = err.Result;
         // id の無い誤り（読めない行）は -1 に置く
         return replies.ToDictionary(r => r["id"]?.GetValue<int>() ?? -1);
     }
@@ -42,7 +28,7 @@ public class McpTests
     private static string NewFolder(params string[] sims)
     {
         var dir = Directory.CreateTempSubdirectory("ugc-mcp-").FullName;
-        foreach (var n in sims) File.WriteAllText(Path.Combine(dir, n), Sima);
+        foreach (var n in sims) File.WriteAllText(Path.Combine(dir, n), Cli.Sima);
         return dir;
     }
 
@@ -156,7 +142,7 @@ public class McpTests
         File.CreateSymbolicLink(Path.Combine(dir, "link.sim"), Path.Combine(outside, "secret.sim"));
         Directory.CreateSymbolicLink(Path.Combine(dir, "sub"), outside);
         File.CreateSymbolicLink(Path.Combine(dir, "linked.sim.acrs"), Path.Combine(outside, "victim.acrs"));
-        File.WriteAllText(Path.Combine(dir, "linked.sim"), Sima);
+        File.WriteAllText(Path.Combine(dir, "linked.sim"), Cli.Sima);
         var r = Serve(dir,
             Call(1, "ugc_check", new JsonObject { ["inputs"] = Path.Combine(dir, "link.sim") }),
             Call(2, "ugc_acrs_show", new JsonObject { ["file"] = Path.Combine(dir, "sub", "secret.sim") }),
