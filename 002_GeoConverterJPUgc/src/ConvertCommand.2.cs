@@ -121,12 +121,7 @@ public static partial class ConvertCommand
             k => results[k] = ConvertOne(plans[k], format, outDir, outRefs, from, inAcrs, dryRun, false, overwrite, writeOutAcrs, null, merge is not null));
 
         JsonObject? merged = merge is not null ? Merge(results, format, merge, dryRun) : null;
-        var ok = results.Count(r => r.Status == "ok");
-        var missing = results.Count(r => r.Status == "missing_parameters");
-        var failed = results.Length - ok - missing;
-        if (merged?["error"] is not null) failed++;
-        var exit = failed == 0 ? (missing > 0 ? UgcExit.Missing : UgcExit.Ok)
-            : ok + missing > 0 ? UgcExit.Partial : UgcExit.Failed;
+        var (ok, missing, failed, exit) = Tally(results, merged?["error"] is not null);
         var json = ToJson("convert", exit, results, ok, missing, failed, dryRun);
         if (merged is not null) json["merge"] = merged;
         if (log is not null) WriteLog(log, json, results);
@@ -163,17 +158,24 @@ public static partial class ConvertCommand
         EngineService.Initialize();
         List<CoordRef> outRefs = [new CoordRef(Datum.Jgd2011)];
         var results = plans.Select(p => ConvertOne(p, null, null, outRefs, from, inAcrs, true, true, false, false, null, false)).ToArray();
-        var ok = results.Count(r => r.Status == "ok");
-        var missing = results.Count(r => r.Status == "missing_parameters");
-        var failed = results.Length - ok - missing;
-        var exit = failed == 0 ? (missing > 0 ? UgcExit.Missing : UgcExit.Ok)
-            : ok + missing > 0 ? UgcExit.Partial : UgcExit.Failed;
+        var (ok, missing, failed, exit) = Tally(results);
         // check は書かないので dryRun の印は付けない
         var json = ToJson("check", exit, results, ok, missing, failed, false);
         if (log is not null) WriteLog(log, json, results);
         if (a.Json) JsonOut.Print(json);
         else PrintHuman(results, ok, missing, failed, false);
         return exit;
+    }
+
+    /// <summary>ok・足りない情報・失敗の数と終了コード（まとめの書き出しの失敗は失敗に 1 つ足す）</summary>
+    private static (int Ok, int Missing, int Failed, UgcExit Exit) Tally(FileResult[] results, bool mergeFailed = false)
+    {
+        var ok = results.Count(r => r.Status == "ok");
+        var missing = results.Count(r => r.Status == "missing_parameters");
+        var failed = results.Length - ok - missing + (mergeFailed ? 1 : 0);
+        var exit = failed == 0 ? (missing > 0 ? UgcExit.Missing : UgcExit.Ok)
+            : ok + missing > 0 ? UgcExit.Partial : UgcExit.Failed;
+        return (ok, missing, failed, exit);
     }
 
     /// <summary>
@@ -190,7 +192,6 @@ public static partial class ConvertCommand
             if (session.ErrorMessage is not null || session.InputFormat is not GeoFileFormat inFormat)
             {
                 r.Error = session.ErrorMessage ?? "読めません";
-                r.Log = session.LogMessages;
                 return r;
             }
             // 後ほど優先: --in-acrs は隣の .acrs の上に、--from はさらにその上に重ねる
@@ -216,20 +217,17 @@ public static partial class ConvertCommand
             {
                 r.Status = "missing_parameters";
                 r.Hint = MakeHint(plan.Input, r.Missing);
-                r.Log = session.LogMessages;
                 return r;
             }
             r.InputCrs = CrsArg.Id(session.EffectiveInputRef);
             if (session.InputReadinessError() is { } notReady)
             {
                 r.Error = notReady;
-                r.Log = session.LogMessages;
                 return r;
             }
             if (checkOnly || outFormat is not GeoFileFormat format)
             {
                 r.Status = "ok";
-                r.Log = session.LogMessages;
                 return r;
             }
 
@@ -250,14 +248,12 @@ public static partial class ConvertCommand
             {
                 r.Pos2Jgd = session.ResolvePos2JgdForConversion();
                 r.Status = "ok";
-                r.Log = session.LogMessages;
                 return r;
             }
             // 前の実行で作ったファイルは --overwrite が無ければ書かない
             if (!merge && !overwrite && File.Exists(target))
             {
                 r.Error = "出力が既にあるので書きませんでした（上書きするなら --overwrite）: " + target;
-                r.Log = session.LogMessages;
                 return r;
             }
             // --merge は一時フォルダーに変換して結果だけ使う（まとめたファイルは Merge が書く）
@@ -273,7 +269,6 @@ public static partial class ConvertCommand
                 if (!session.ConvertFile())
                 {
                     r.Error = session.ErrorMessage;
-                    r.Log = session.LogMessages;
                     return r;
                 }
             }
@@ -292,15 +287,18 @@ public static partial class ConvertCommand
             r.Ccq = session.TotalCcqDisplay is { Length: > 0 } c ? c : null;
             r.Pos2Jgd = session.LastPos2Jgd;
             r.Warnings.AddRange(session.Warnings);
-            r.Log = session.LogMessages;
             return r;
         }
         catch (Exception e) when (e is GeoFileException or IOException or UnauthorizedAccessException or UsageException or ArgumentException)
         {
             r.Status = "failed";
             r.Error = e.Message;
-            r.Log = session.LogMessages;
             return r;
+        }
+        finally
+        {
+            // 読み込みは記録の一覧を作り直すので、どこで終わっても最後の一覧を持たせる
+            r.Log = session.LogMessages;
         }
     }
 }

@@ -42,10 +42,9 @@ public static class Program
                     UgcConsole.Out.WriteLine(Help.For("open"));
                     return (int)UgcExit.Ok;
                 }
-                var words = sub.Positionals;
-                if (words.FirstOrDefault() == "mcp"
-                    || (words.FirstOrDefault() == "acrs" && words.ElementAtOrDefault(1) is "set" or "apply"))
-                    throw new UsageException("-open は acrs set・acrs apply・mcp では使えません（ugc open --help）");
+                // acrs set・apply は UgcOpen.Run が断る
+                if (sub.Positionals.FirstOrDefault() == "mcp")
+                    throw new UsageException("-open は mcp では使えません（ugc open --help）");
                 return UgcOpen.Run(list, null).Code;
             }
             if (list.FirstOrDefault() == "mcp")
