@@ -31,7 +31,7 @@ public static class EllipsoidHeight
         return EcefToEllipsoidalHeight(x - Tx, y + Ty, z + Tz, Ellipsoid.Grs80);
     }
 
-    private static (double X, double Y, double Z) ToEcef(double lat, double lon, double h, Ellipsoid e)
+    public static (double X, double Y, double Z) ToEcef(double lat, double lon, double h, Ellipsoid e)
     {
         // Latitude and longitude are taken in degrees.
         var phi = lat * Math.PI / 180.0;

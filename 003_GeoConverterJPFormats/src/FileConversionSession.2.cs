@@ -35,9 +35,7 @@ public sealed partial class FileConversionSession
         CoordRef inputRef = EffectiveInputRef;
         List<CoordRef> refs = OutputRefs;
         // 書き出す座標系（補足ファイル・CCQ の対象）は MakeOutputSidecar と同じ規則で選ぶ。
-        CoordRef target = GeoFileFormatInfo.IsWgs84Fixed(OutputFormat) ? CoordRef.Wgs84
-            : RequiresSingleTargetRef && TargetRefIndex < refs.Count ? refs[TargetRefIndex]
-            : refs.Count > 0 ? refs[0] : CoordRef.Wgs84;
+        CoordRef target = WrittenOutputRefs().DefaultIfEmpty(CoordRef.Wgs84).First();
         HeightRule rule = InputHeightRule(inputRef);
 
         // CSV は選んだ列から座標を読み直す。他の形式は読み込んだ地物のまま。
@@ -225,9 +223,9 @@ public sealed partial class FileConversionSession
 
     /// <summary>
     /// 1 頂点を WGS84 経由で各出力座標系へ。変換できない出力は null のまま並びを保つ。
-    /// CCQ は <paramref name="ccqTarget"/> への経路で数える。
+    /// CCQ は <paramref name="ccqTarget"/> への経路で数える（null なら数えない）。
     /// </summary>
-    private ConvertedPoint ConvertVertex(GeoPointRecord p, CoordRef inputRef, List<CoordRef> refs, CoordRef ccqTarget, HeightRule rule)
+    private ConvertedPoint ConvertVertex(GeoPointRecord p, CoordRef inputRef, List<CoordRef> refs, CoordRef? ccqTarget, HeightRule rule)
     {
         var cp = new ConvertedPoint(p);
         if (p.InputPair(inputRef) is not { } pair)
@@ -263,7 +261,8 @@ public sealed partial class FileConversionSession
                 value = value with { PassedOrthometricHeight = po };
             cp.Results.Add(value!);
         }
-        cp.Ccq = _t.ComputeCcq(a, b, inputRef, wgs.Lat, wgs.Lon, wgs.Height, wgs.GeoidHeight, ccqTarget);
+        if (ccqTarget is CoordRef ct)
+            cp.Ccq = _t.ComputeCcq(a, b, inputRef, wgs.Lat, wgs.Lon, wgs.Height, wgs.GeoidHeight, ct);
         return cp;
     }
 
@@ -278,7 +277,8 @@ public sealed partial class FileConversionSession
             GeoPointRecord p = inputRef.Zone.IsProjected
                 ? new GeoPointRecord { X = first, Y = second, Height = height }
                 : new GeoPointRecord { Lat = first, Lon = second, Height = height };
-            ConvertedPoint cp = ConvertVertex(p, inputRef, [target], target, rule);
+            // 書き戻しは CCQ を使わないので数えない
+            ConvertedPoint cp = ConvertVertex(p, inputRef, [target], null, rule);
             if (cp.Results.Count == 0 || cp.Results[0] is not { } c)
             {
                 list.Add(null);

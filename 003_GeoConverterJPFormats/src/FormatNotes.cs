@@ -66,10 +66,7 @@ public static class FormatNotes
             case GeoFileFormat.Sima:
             {
                 var plan = SimaPassthrough.MakePlan(source);
-                var converted = convert(plan.Points, target)
-                    .Select(c => c is { } v ? (v.Item1, v.Item2, v.Item3) : ((double Lat, double Lon, double? Height)?)null)
-                    .ToList();
-                var result = SimaPassthrough.Apply(plan, converted);
+                var result = SimaPassthrough.Apply(plan, convert(plan.Points, target));
                 log($"SIMA: A01 {result.Rewritten}件を書き換えました" + (result.Failed > 0 ? $"（変換できず元のまま {result.Failed}件）" : ""));
                 return result.Data;
             }
@@ -77,10 +74,7 @@ public static class FormatNotes
             {
                 var plan = LandXmlPassthrough.MakePlan(source)
                     ?? throw new GeoFileException(GeoFileErrorKind.ParseFailed, "LandXML を読めません");
-                var converted = convert(plan.Points, target)
-                    .Select(c => c is { } v ? (v.Item1, v.Item2, v.Item3) : ((double X, double Y, double? Z)?)null)
-                    .ToList();
-                var (bytes, repl, miss) = LandXmlPassthrough.Apply(plan, converted,
+                var (bytes, repl, miss) = LandXmlPassthrough.Apply(plan, convert(plan.Points, target),
                     (CrsWkt.Name(target), CrsWkt.DatumNames(target.Datum).Item1, CrsWkt.Epsg(target)));
                 log($"LandXML: 座標 {repl}点を書き換えました" + (miss > 0 ? $"（変換できず元のまま {miss}点）" : ""));
                 return bytes;

@@ -115,12 +115,8 @@ public static class SurveyCalc
     }
 
     /// <summary>地心直交座標（m）。</summary>
-    public static (double X, double Y, double Z) Ecef(Ellipsoid e, double lat, double lon, double h)
-    {
-        double phi = lat * Deg, lam = lon * Deg, sin = Math.Sin(phi);
-        double n = e.A / Math.Sqrt(1 - e.E2 * sin * sin);
-        return ((n + h) * Math.Cos(phi) * Math.Cos(lam), (n + h) * Math.Cos(phi) * Math.Sin(lam), (n * (1 - e.E2) + h) * sin);
-    }
+    public static (double X, double Y, double Z) Ecef(Ellipsoid e, double lat, double lon, double h) =>
+        EllipsoidHeight.ToEcef(lat, lon, h, e);
 
     /// <summary>度を度分秒の文字列に（例 35°40'52.450"）。</summary>
     public static string Dms(double deg) => DmsFormatter.Format(deg, DmsSubFormat.Symbol);
