@@ -13,8 +13,6 @@ namespace Mapsui
     /// <summary>点（地図座標）</summary>
     public class MPoint
     {
-        public MPoint() { }
-
         public MPoint(double x, double y)
         {
             X = x;
@@ -225,30 +223,13 @@ namespace Mapsui.Layers
     {
         private readonly List<ILayer> _layers = new();
 
-        public int Count => _layers.Count;
-
         public ILayer this[int index] => _layers[index];
 
-        public event EventHandler? Changed;
+        public void Add(ILayer layer) => _layers.Add(layer);
 
-        public void Add(ILayer layer)
-        {
-            _layers.Add(layer);
-            Changed?.Invoke(this, EventArgs.Empty);
-        }
+        public void Insert(int index, ILayer layer) => _layers.Insert(index, layer);
 
-        public void Insert(int index, ILayer layer)
-        {
-            _layers.Insert(index, layer);
-            Changed?.Invoke(this, EventArgs.Empty);
-        }
-
-        public bool Remove(ILayer layer)
-        {
-            var removed = _layers.Remove(layer);
-            if (removed) Changed?.Invoke(this, EventArgs.Empty);
-            return removed;
-        }
+        public bool Remove(ILayer layer) => _layers.Remove(layer);
 
         public IEnumerator<ILayer> GetEnumerator() => _layers.GetEnumerator();
 
@@ -376,8 +357,6 @@ namespace Mapsui.Styles
     /// <summary>塗り</summary>
     public class Brush
     {
-        public Brush() { }
-
         public Brush(Color color)
         {
             Color = color;
@@ -389,8 +368,6 @@ namespace Mapsui.Styles
     /// <summary>線</summary>
     public class Pen
     {
-        public Pen() { }
-
         public Pen(Color color, double width = 1)
         {
             Color = color;

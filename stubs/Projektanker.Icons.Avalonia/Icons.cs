@@ -20,16 +20,13 @@ namespace Projektanker.Icons.Avalonia
     {
     }
 
-    /// <summary>登録された出所の一覧</summary>
+    /// <summary>出所の登録口（代用品は登録したものを使わない）</summary>
     public sealed class IconProvider
     {
-        private readonly List<IIconProvider> _providers = new();
-
         public static IconProvider Current { get; } = new();
 
         public IconProvider Register<TIconProvider>() where TIconProvider : IIconProvider, new()
         {
-            _providers.Add(new TIconProvider());
             return this;
         }
     }

@@ -50,7 +50,7 @@ public partial class MainWindowViewModel
             {
                 Datum = f.Datum switch
                 {
-                    Datum.Jgd2024 or Datum.Jgd2024B or Datum.Jgd2024C or Datum.Jgd2024D or Datum.Jgd2024BC or Datum.Jgd2024BD => "JGD2024",
+                    var d when d.IsJgd2024Family() => "JGD2024",
                     Datum.Tokyo => "Tokyo",
                     Datum.Jgd2000 => "JGD2000",
                     Datum.Jgd2011 => "JGD2011",
@@ -58,7 +58,7 @@ public partial class MainWindowViewModel
                     _ => "JGD2024"
                 }
             };
-            if (f.Datum is Datum.Jgd2024 or Datum.Jgd2024B or Datum.Jgd2024C or Datum.Jgd2024D or Datum.Jgd2024BC or Datum.Jgd2024BD) draft.Jgd2024Variant = f.Datum.RawValue();
+            if (f.Datum.IsJgd2024Family()) draft.Jgd2024Variant = f.Datum.RawValue();
             switch (f.Zone.Kind)
             {
                 case ZoneKind.Jp:

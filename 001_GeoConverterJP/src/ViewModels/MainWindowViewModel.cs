@@ -350,14 +350,14 @@ public partial class MainWindowViewModel : ObservableObject
         // kept separately below. Any datum not listed here also falls back to "JGD2024".
         fc.DraftDatum = r.Datum switch
         {
-            Datum.Jgd2024 or Datum.Jgd2024B or Datum.Jgd2024C or Datum.Jgd2024D or Datum.Jgd2024BC or Datum.Jgd2024BD => "JGD2024",
+            var d when d.IsJgd2024Family() => "JGD2024",
             Datum.Tokyo => "Tokyo",
             Datum.Jgd2000 => "JGD2000",
             Datum.Jgd2011 => "JGD2011",
             Datum.Wgs84 => "WGS84",
             _ => "JGD2024"
         };
-        if (r.Datum is Datum.Jgd2024 or Datum.Jgd2024B or Datum.Jgd2024C or Datum.Jgd2024D or Datum.Jgd2024BC or Datum.Jgd2024BD)
+        if (r.Datum.IsJgd2024Family())
             fc.DraftVariant = r.Datum.RawValue();
         // Only plane rectangular and UTM carry a zone number. Every other zone kind becomes
         // geographic, and DraftZone keeps its earlier value.

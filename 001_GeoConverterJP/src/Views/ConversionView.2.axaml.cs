@@ -55,7 +55,7 @@ public partial class ConversionView : UserControl
         if (confirmed && picked is not null) vm.Settings.SimulationPresetId = picked.Id;
     }
 
-    private static System.Collections.Generic.List<PickerSection> PresetSections()
+    internal static System.Collections.Generic.List<PickerSection> PresetSections()
     {
         // The sections show in list order: special points first, then prefectural capitals.
         return new System.Collections.Generic.List<PickerSection>

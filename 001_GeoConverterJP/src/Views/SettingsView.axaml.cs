@@ -60,12 +60,7 @@ public partial class SettingsView : UserControl
     private async void OnPickPreset(object? sender, RoutedEventArgs e)
     {
         if (DataContext is not SettingsViewModel vm || Owner is not { } owner) return;
-        var sections = new List<PickerSection>
-        {
-            new() { Title = "特別地点（地震・補正の検証）", Items = PresetCoordinate.SpecialPoints.Select(ConversionView.Item).ToList() },
-            new() { Title = "都道府県庁所在地", Items = PresetCoordinate.PrefecturePoints.Select(ConversionView.Item).ToList() },
-        };
-        var (confirmed, picked) = await ListPickerWindow.PickAsync<PresetCoordinate>(owner, "シミュレーションの位置", sections);
+        var (confirmed, picked) = await ListPickerWindow.PickAsync<PresetCoordinate>(owner, "シミュレーションの位置", ConversionView.PresetSections());
         if (confirmed && picked is not null) vm.SetSimulationPreset(picked);
     }
 
