@@ -16,6 +16,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using GeoConverterJP.Services;
 using IxbeVo.Desktop;
 using IxbeVo.PackedData;
 
@@ -132,8 +133,8 @@ string EventMax(List<(int YearNo, SortedDictionary<int, double[]> Rows)> layers)
     {
         var best = rows.Select(kv =>
         {
-            var (lat, lon) = MeshSouthWest(kv.Key);
-            var (n, e) = Meters(lat, kv.Value[0], kv.Value[1]);
+            var (lat, lon) = NationalMax.MeshSouthWest(kv.Key);
+            var (n, e) = QuakeLookup.Meters(lat, kv.Value[0], kv.Value[1]);
             return (Code: kv.Key, lat, lon, n, e, h: Math.Sqrt(n * n + e * e));
         }).MaxBy(x => x.h);
         list.Add(new
@@ -143,20 +144,4 @@ string EventMax(List<(int YearNo, SortedDictionary<int, double[]> Rows)> layers)
         });
     }
     return JsonSerializer.Serialize(list);
-}
-
-static (double Lat, double Lon) MeshSouthWest(int code)
-{
-    var uu = code / 1_000_000; var vv = code / 10_000 % 100;
-    int p = code / 1000 % 10, q = code / 100 % 10, r = code / 10 % 10, s = code % 10;
-    return (uu / 1.5 + p / 12.0 + r / 120.0, vv + 100.0 + q / 8.0 + s / 80.0);
-}
-
-// 秒の補正量を北・東のメートルに（GRS80）。
-static (double North, double East) Meters(double latDeg, double dbSec, double dlSec)
-{
-    const double a = 6378137.0, e2 = 0.006694380022900787, sec = Math.PI / 648000.0;
-    var phi = latDeg * Math.PI / 180.0;
-    var w = Math.Sqrt(1 - e2 * Math.Sin(phi) * Math.Sin(phi));
-    return (dbSec * sec * a * (1 - e2) / (w * w * w), dlSec * sec * a / w * Math.Cos(phi));
 }
