@@ -44,4 +44,27 @@ public class AiToolSetupTests
             Directory.Delete(home, true);
         }
     }
+
+    [Fact]
+    public async Task Codex_setup_adds_to_a_config_whose_array_elements_have_sub_tables()
+    {
+        var home = Path.Combine(Path.GetTempPath(), "gcvd-ai-" + Guid.NewGuid().ToString("N")[..8]);
+        var config = Path.Combine(Directory.CreateDirectory(Path.Combine(home, ".codex")).FullName, "config.toml");
+        // 配列の表の要素ごとに、同じ名前の子の表がある（TOML として正しい）
+        File.WriteAllText(config, "[[profiles]]\nname = \"a\"\n[profiles.env]\nX = \"1\"\n\n[[profiles]]\nname = \"b\"\n[profiles.env]\nX = \"2\"\n");
+        var host = new AiToolHost { Home = home, Env = _ => null, IsWindows = false, IsMac = false, Which = _ => null };
+        var setup = new AiToolSetup("lanraro", "ugc", "gcvd", "1.0.0", typeof(SettingsWindow).Assembly, host);
+        try
+        {
+            setup.SaveAllowed([Path.Combine(home, "data")]);
+            var (ok, log) = await setup.InstallAsync(AiTool.Codex);
+            Assert.True(ok, log);
+            Assert.Contains("[mcp_servers.ugc]", File.ReadAllText(config));
+            Assert.Equal(AiToolState.Installed, (await setup.StatusAsync())[AiTool.Codex]);
+        }
+        finally
+        {
+            Directory.Delete(home, true);
+        }
+    }
 }

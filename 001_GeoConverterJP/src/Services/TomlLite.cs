@@ -171,6 +171,7 @@ public static class TomlLite
             // raw keeps the brackets and the inner spacing exactly as written, for example "[ a .
             // b ]".
             var raw = text[start.._i];
+            path = InLatestElement(path);
             // A header may not extend a path whose prefix holds a value: after a = 1, the header
             // [a.b] fails.
             CheckNoValueAbove(path, path.Count);
@@ -223,6 +224,19 @@ public static class TomlLite
             for (var i = 1; i < upto; i++)
                 if (_values.Contains(Key(path.Take(i))))
                     throw Err("値を入れた所の下に書き足しています");
+        }
+
+        /// <summary>Places every proper prefix that names an array of tables inside its latest element.</summary>
+        private List<string> InLatestElement(List<string> path)
+        {
+            var r = new List<string>();
+            for (var i = 0; i < path.Count; i++)
+            {
+                r.Add(path[i]);
+                if (i < path.Count - 1 && _arrays.TryGetValue(Key(r), out var n))
+                    r.Add("#" + n);
+            }
+            return r;
         }
 
         /// <summary>Reads a key = value line.</summary>
