@@ -16,6 +16,12 @@ public class InfoSettingsTests
         Assert.Contains("TKY2JGD", vm.PackageDbNames);
         Assert.Contains("JPGEO2024", vm.PackageDbNames);
         Assert.Contains("MIT License", vm.OssNoticesText);
+
+        // 大きいファイルは末尾だけ。UTF-8 の字の途中で切れても、次の字から読む
+        var big = Path.GetTempFileName();
+        File.WriteAllText(big, new string('あ', 40_000));
+        Assert.EndsWith("ああ", InfoViewModel.ReadFileTail(big));
+        File.Delete(big);
     }
 
     // 設定: settings.json に保存し、次の起動（Load）で読み戻す

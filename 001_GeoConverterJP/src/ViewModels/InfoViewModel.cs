@@ -326,14 +326,17 @@ public partial class InfoViewModel : ObservableObject
         // A range on an array makes a new array, so tail is a copy of the last 100,000 bytes. The
         // cut is made by byte count, so it can fall inside a multibyte character.
         byte[] tail = bytes.Length <= max ? bytes : bytes[^max..];
+        // For the UTF-8 attempt, up to three leading continuation bytes left by the cut are skipped.
+        int skip = 0;
+        while (bytes.Length > max && skip < 3 && skip < tail.Length && (tail[skip] & 0xC0) == 0x80) skip++;
         // Notes how much was skipped. Example: a 250,000-byte file gives 244 KB in total and shows
         // the last 97 KB, because both figures are integer divisions by 1024.
         string head = bytes.Length <= max ? "" : $"… ({bytes.Length / 1024} KB、先頭を省略し末尾 {max / 1024} KB を表示)\n\n";
         // Strict UTF-8 comes first, then strict code page 932; each returns null on invalid bytes.
         // Latin-1 maps every byte to a character and never fails, so the chain always ends with a
-        // string. A tail that starts in the middle of a UTF-8 character fails the first decoder
-        // and falls through.
-        string text = TryDecode(tail, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true))
+        // string. A tail that starts in the middle of a UTF-8 character is decoded as UTF-8 from
+        // the next whole character.
+        string text = TryDecode(tail[skip..], new UTF8Encoding(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true))
             ?? TryDecode(tail, Encoding.GetEncoding(932, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback))
             ?? Encoding.Latin1.GetString(tail);
         // An empty file, or an empty tail, decodes to an empty string and is shown as （内容なし）
