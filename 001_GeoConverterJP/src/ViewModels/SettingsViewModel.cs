@@ -230,7 +230,8 @@ public partial class SettingsViewModel : ObservableObject
         _syncing = true;
         try
         {
-            SelectedDatum = DatumOptions.First(o => o.Value == target.Datum);
+            SelectedDatum = DatumOptions.FirstOrDefault(o => o.Value == target.Datum)
+                            ?? DatumOptions.First(o => o.Value == Datum.Jgd2011);
         }
         finally
         {
