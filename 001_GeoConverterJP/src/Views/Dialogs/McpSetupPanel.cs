@@ -535,7 +535,14 @@ public sealed class McpSetupPanel : UserControl
         if (picks.Count == 0) return;
         // New picks are appended to the list currently stored, not to the list on screen. Nothing
         // here removes duplicates before saving.
-        SaveFolders(_setup.LoadAllowed().Concat(picks));
+        List<string> current;
+        try { current = _setup.LoadAllowed(); }
+        catch (Exception ex)
+        {
+            Append(T("許可フォルダを読めませんでした: ", "Could not read allowed folders: ") + ex.Message);
+            return;
+        }
+        SaveFolders(current.Concat(picks));
         Append(T("許可フォルダを足しました（AI ツールで MCP を起動し直すと効きます）: ", "Added allowed folders (restart MCP in the AI tool to apply): ") + string.Join(", ", picks));
     }
 
@@ -545,7 +552,14 @@ public sealed class McpSetupPanel : UserControl
         // again from disk. A folder whose stored text differs from the shown text is kept.
         var drop = _folders.SelectedItems?.OfType<string>().ToHashSet() ?? [];
         if (drop.Count == 0) return;
-        SaveFolders(_setup.LoadAllowed().Where(f => !drop.Contains(f)));
+        List<string> current;
+        try { current = _setup.LoadAllowed(); }
+        catch (Exception ex)
+        {
+            Append(T("許可フォルダを読めませんでした: ", "Could not read allowed folders: ") + ex.Message);
+            return;
+        }
+        SaveFolders(current.Where(f => !drop.Contains(f)));
         Append(T("許可フォルダを外しました: ", "Removed allowed folders: ") + string.Join(", ", drop));
     }
 
