@@ -153,7 +153,7 @@ public static partial class McpServer
 		// Cloned because a JsonNode can belong to only one parent, and the id is attached to the
 		// reply object.
 		JsonNode id = msg["id"]?.DeepClone();
-		string method = msg["method"]?.GetValue<string>();
+		string method = msg["method"] is JsonValue mv && mv.TryGetValue(out string m) ? m : null;
 		// Messages without a method, such as replies from the client, are ignored.
 		if (method == null) return;
 		// An id that is missing and an explicit JSON null id both count as a notification, so

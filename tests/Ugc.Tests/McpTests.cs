@@ -38,6 +38,8 @@ public class McpTests
         var r = Serve(NewFolder(),
             """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-03-26"}}""",
             """{"jsonrpc":"2.0","method":"notifications/initialized"}""",
+            // method が文字列でない行は、method の無い行と同じく答えずに次へ進む
+            """{"jsonrpc":"2.0","id":9,"method":5}""",
             """{"jsonrpc":"2.0","id":2,"method":"tools/list"}""",
             Call(3, "ugc_point", new JsonObject { ["from"] = "jgd2011", ["to"] = "jgd2011:jp:9", ["value1"] = 35.681236, ["value2"] = 139.767125 }));
         // 通知には答えない
