@@ -143,7 +143,7 @@ public static class MiniZip
             // Records where this local header starts so the central entry can point back to it.
             uint offset = (uint)file.Length;
             // Local File Header
-            Le32(file, 0x04034b50); Le16(file, 20); Le16(file, 0);
+            Le32(file, 0x04034b50); Le16(file, 20); Le16(file, 0x0800);
             Le16(file, 0); Le16(file, 0); Le16(file, 33); Le32(file, crc);
             // Method 0 (stored), so the compressed and uncompressed sizes are both the data
             // length.
@@ -153,7 +153,7 @@ public static class MiniZip
             file.Write(data);
             // Central Directory Entry
             Le32(cd, 0x02014b50); Le16(cd, 20); Le16(cd, 20);
-            Le16(cd, 0); Le16(cd, 0); Le16(cd, 0); Le16(cd, 33); Le32(cd, crc);
+            Le16(cd, 0x0800); Le16(cd, 0); Le16(cd, 0); Le16(cd, 33); Le32(cd, crc);
             Le32(cd, compSize); Le32(cd, compSize);
             Le16(cd, nameBytes.Length); Le16(cd, 0); Le16(cd, 0);
             Le16(cd, 0); Le16(cd, 0); Le32(cd, 0);
