@@ -187,7 +187,7 @@ public static class ShapefileFormat
             if (t == 0) { recs.Add(new ShpRecord(0, [])); continue; } // Null Shape = 属性行に対応する空の図形
             // Examples: 13 → 3 with isZ, 23 → 3 without Z, and 18 → 8 with isZ. M values are never
             // read for any type.
-            var bt = t >= 10 ? t % 10 : t; // Z は 10、M は 20 を足した派生
+            var bt = t >= 10 && t < 30 ? t % 10 : t; // Z は 10、M は 20 を足した派生
             var isZ = t > 10 && t < 20;
             switch (bt)
             {
@@ -359,9 +359,9 @@ public static class ShapefileFormat
             var rec = new byte[recordLen];
             Array.Copy(b, o, rec, 0, recordLen);
             o += recordLen;
-            // A deleted row adds no entry, so later rows move up one index against the .shp
+            // A deleted row adds an empty entry, so later rows keep their index against the .shp
             // records.
-            if (recordLen > 0 && rec[0] == 0x2A) continue; // 削除印（'*'）の行
+            if (recordLen > 0 && rec[0] == 0x2A) { rows.Add(new Dictionary<string, string>()); continue; } // 削除印（'*'）の行
             var attrs = new Dictionary<string, string>();
             // Byte 0 of each record is the deletion flag, so field data starts at offset 1.
             var paddingOfs = 1;

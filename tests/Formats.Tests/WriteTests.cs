@@ -72,6 +72,18 @@ public class WriteTests
     }
 
     [Fact]
+    public void Shapefile_rows_after_a_deleted_dbf_row_stay_with_their_shapes()
+    {
+        var zip = GeoFileIO.Write(Result(Zone9), GeoFileFormat.Shapefile, new FileWriteOptions { OutputFileName = "out.zip" });
+        // 点の .dbf の 1 行目（A）に削除印を付ける
+        var entries = MiniZip.Unzip(zip).Select(e => (e.Name, e.Data)).ToList();
+        var dbf = entries.First(e => e.Name.EndsWith("point.dbf")).Data;
+        dbf[dbf[8] | dbf[9] << 8] = (byte)'*';
+        var set = GeoFileIO.Read(MiniZip.Zip(entries), GeoFileFormat.Shapefile);
+        Assert.Contains(set.Features, f => f.Name == "B" && f.Geometry.Points[0].X == -34990.5);
+    }
+
+    [Fact]
     public void WorldFile_is_rebuilt_from_converted_reference_points()
     {
         var read = GeoFileIO.Read(Encoding.ASCII.GetBytes("0.5\n0\n0\n-0.5\n-5000.25\n-35000.25\n"), GeoFileFormat.Worldfile);
