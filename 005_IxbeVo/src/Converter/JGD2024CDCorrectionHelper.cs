@@ -745,26 +745,26 @@ public class JGD2024CDCorrectionHelper<TParam> where TParam : JGD2024CDCorrectio
         Directory.CreateDirectory(databasePath);
 
         var dbPath = Path.Combine(databasePath, dbName);
-        // An existing file is reused as is, without comparing sizes. Only a missing file triggers
-        // the copy from the package.
-        if (!File.Exists(dbPath))
+        // As in the sync path, a missing file or one of a different size than the packaged one
+        // triggers the copy from the package. A file of the same size is kept.
+        try
         {
-            try
+            using var stream = await FileSystem.OpenAppPackageFileAsync(dbName).ConfigureAwait(false);
+            if (!File.Exists(dbPath) || new FileInfo(dbPath).Length != stream.Length)
             {
-                using var stream = await FileSystem.OpenAppPackageFileAsync(dbName).ConfigureAwait(false);
                 using var memoryStream = new MemoryStream();
                 await stream.CopyToAsync(memoryStream).ConfigureAwait(false);
                 // The file is written only after the package stream has been fully read into
                 // memory.
                 File.WriteAllBytes(dbPath, memoryStream.ToArray());
             }
-            catch (Exception ex)
-            {
-                global::IxbeVo.Logging.Log.Debug($"データベース '{dbName}' のコピーに失敗しました: {ex.Message}");
-                // A failed copy is logged at Debug level and reported as null, which makes
-                // InitializeDatabaseAsync return false.
-                return null;
-            }
+        }
+        catch (Exception ex)
+        {
+            global::IxbeVo.Logging.Log.Debug($"データベース '{dbName}' のコピーに失敗しました: {ex.Message}");
+            // A failed copy is logged at Debug level and reported as null, which makes
+            // InitializeDatabaseAsync return false.
+            return null;
         }
         return dbPath;
     }
