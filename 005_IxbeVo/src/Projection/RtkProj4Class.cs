@@ -489,7 +489,7 @@ namespace IxbeVo.Projection
             var latitude = Math.Acos(Math.Sin(p1) * Math.Sin(p2) + Math.Cos(p1) * Math.Cos(p2) * Math.Cos(lng1 - lng2));
             // The variable longitude holds a flattening correction: f/8 times a difference of two
             // terms built from the central angle and the sum and difference of sin p1 and sin p2.
-            var longitude = f / 8 * ((Math.Sin(latitude) - latitude) * Math.Pow(Math.Sin(p1) + Math.Sin(p2), 2) / Math.Pow(Math.Cos(latitude / 2), 2) - (Math.Sin(latitude) - latitude) * Math.Pow(Math.Sin(p1) - Math.Sin(p2), 2) / Math.Pow(Math.Sin(latitude), 2));
+            var longitude = f / 8 * ((Math.Sin(latitude) - latitude) * Math.Pow(Math.Sin(p1) + Math.Sin(p2), 2) / Math.Pow(Math.Cos(latitude / 2), 2) - (Math.Sin(latitude) + latitude) * Math.Pow(Math.Sin(p1) - Math.Sin(p2), 2) / Math.Pow(Math.Sin(latitude / 2), 2));
             // Distance in metres is a times (central angle + correction); a central angle of 0.001
             // rad gives about 6378 m before correction.
             dist = a * (latitude + longitude);
