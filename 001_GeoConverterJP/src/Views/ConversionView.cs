@@ -19,9 +19,9 @@ namespace GeoConverterJP.Views;
 
 public partial class ConversionView : UserControl
 {
-    private partial class XamlClosure_2
+    private partial class AdditionalSystemCard
     {
-        public static object Build_4(System.IServiceProvider serviceProvider)
+        public static object Build(System.IServiceProvider serviceProvider)
         {
             // The owning view is read from the root-object provider so that the click handlers
             // below attach to that instance. If the provider has no IRootObjectProvider,
@@ -140,12 +140,12 @@ public partial class ConversionView : UserControl
 
             // This is column 4, the one after the star column, so OFF always sits at the far right
             // of the header.
-            var resetButton = new Button();
-            Grid.SetColumn(resetButton, 4);
-            resetButton.Classes.Add("chip-off");
-            resetButton.Content = "OFF";
-            resetButton.Click += view.OnRemoveClick;
-            header.Children.Add(resetButton);
+            var removeButton = new Button();
+            Grid.SetColumn(removeButton, 4);
+            removeButton.Classes.Add("chip-off");
+            removeButton.Content = "OFF";
+            removeButton.Click += view.OnRemoveClick;
+            header.Children.Add(removeButton);
 
             // Details of the selected reference system
             var details = new StackPanel { Spacing = 4.0 };
