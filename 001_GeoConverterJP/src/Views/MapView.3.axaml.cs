@@ -57,7 +57,7 @@ public partial class MapView : UserControl
         root.Children.Add(BuildPickModeButton());
         root.Children.Add(BuildSideButtons());
         root.Children.Add(BuildSaveButton());
-        root.Children.Add(BuildStatusBar());
+        root.Children.Add(BuildAttributionBar());
         root.Children.Add(BuildToast());
 
         NameScope.SetNameScope(this, scope);
@@ -157,7 +157,7 @@ public partial class MapView : UserControl
     /// Builds the card for a single point. It has a clickable geoid section on top, a thin rule,
     /// then the datum and zone section. The whole geoid section is the content of one plain button,
     /// so a click anywhere on it calls OnToggleGeoid; the tooltip says this switches the geoid
-    /// model between 2011 and 2024. The card is visible only while ShowPointPanel is true.
+    /// model between 2011 and 2024. The card is visible only while IsPanelVisible is true.
     /// </summary>
     private Border BuildPointPanel()
     {
@@ -259,7 +259,7 @@ public partial class MapView : UserControl
         var zoneButton = new Button { Classes = { "chip-zone" }, Margin = new Thickness(4, 0, 0, 0) };
         Grid.SetColumn(zoneButton, 2);
         zoneButton.Bind(ContentControl.ContentProperty, Path("ZoneChipText"));
-        // The zone chip shows ZoneLabel and calls its own handler, OnPickZone, which is separate
+        // The zone chip shows ZoneChipText and calls its own handler, OnPickZone, which is separate
         // from the datum picker.
         zoneButton.Click += OnPickZone;
         ToolTip.SetTip(zoneButton, "系（投影）を選択");
@@ -286,16 +286,16 @@ public partial class MapView : UserControl
         var datumPosition = new TextBlock { Classes = { "mono" }, FontSize = 14, VerticalAlignment = VerticalAlignment.Center };
         datumPosition.Bind(TextBlock.TextProperty, Path("TargetPositionText"));
         datumValues.Children.Add(datumPosition);
-        var datumCoord = new TextBlock
+        var datumHeight = new TextBlock
         {
             Classes = { "mono" },
             FontSize = 14,
             FontWeight = FontWeight.SemiBold,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        BindResource(datumCoord, TextBlock.ForegroundProperty, "GcRedBrush");
-        datumCoord.Bind(TextBlock.TextProperty, Path("TargetHeightText"));
-        datumValues.Children.Add(datumCoord);
+        BindResource(datumHeight, TextBlock.ForegroundProperty, "GcRedBrush");
+        datumHeight.Bind(TextBlock.TextProperty, Path("TargetHeightText"));
+        datumValues.Children.Add(datumHeight);
 
         var datumSection = new StackPanel { Spacing = 4, Margin = new Thickness(4, 0, 4, 0) };
         datumSection.Children.Add(datumRow);
@@ -329,12 +329,12 @@ public partial class MapView : UserControl
     private Border BuildFilePanel()
     {
         var sideRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 14 };
-        // The side selector shows only while HasBothFiles is true. The red legend entry further
+        // The side selector shows only while FileHasOutputs is true. The red legend entry further
         // down uses the same flag.
         sideRow.Bind(Visual.IsVisibleProperty, Path("FileHasOutputs"));
 
         // The three radios share a group, so only one is checked at a time. Their IsChecked
-        // bindings are OneWay, so a click never writes back to IsInputSide or the other two flags.
+        // bindings are OneWay, so a click never writes back to FileSideIsInput or the other two flags.
         // The Click handlers must report the choice, and the checked state then follows whatever
         // the view model says.
         var inputSide = new RadioButton { GroupName = "fileSide", Content = "入力" };
@@ -483,7 +483,7 @@ public partial class MapView : UserControl
         primaryLegend.Children.Add(primaryText);
         legend.Children.Add(primaryLegend);
 
-        // The red entry for the second file appears only under HasBothFiles, the same flag as the
+        // The red entry for the second file appears only under FileHasOutputs, the same flag as the
         // side selector.
         var secondaryLegend = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 };
         secondaryLegend.Bind(Visual.IsVisibleProperty, Path("FileHasOutputs"));
@@ -496,7 +496,7 @@ public partial class MapView : UserControl
         legend.Children.Add(secondaryLegend);
 
         // The note says the output is drawn on top and the input is shown as outlines and rings.
-        // It follows ShowRingLegend, the same flag as the ring dot it explains.
+        // It follows FileOverlaid, the same flag as the ring dot it explains.
         var note = new TextBlock { Classes = { "caption" }, Text = "出力を上に描き、入力は枠と輪で示します。" };
         note.Bind(Visual.IsVisibleProperty, Path("FileOverlaid"));
 
@@ -519,7 +519,7 @@ public partial class MapView : UserControl
 
     /// <summary>
     /// Builds the card that shows a result title and detail text, with an arrow-scale picker and a
-    /// close button. It is visible while HasResult is true.
+    /// close button. It is visible while IsShowingUgcHeader is true.
     /// </summary>
     private Border BuildResultPanel()
     {
@@ -537,9 +537,9 @@ public partial class MapView : UserControl
         texts.Children.Add(detail);
         grid.Children.Add(texts);
 
-        // The picker takes its items from ArrowScaleOptions and binds SelectedIndex TwoWay to
-        // ArrowScaleIndex, so a choice goes straight to the view model. It is hidden unless
-        // HasArrowScale is true. The tooltip says displacements are small, so arrows are drawn
+        // The picker takes its items from UgcArrowScales and binds SelectedIndex TwoWay to
+        // UgcArrowScaleIndex, so a choice goes straight to the view model. It is hidden unless
+        // UgcHasArrows is true. The tooltip says displacements are small, so arrows are drawn
         // lengthened while the points stay at their old positions.
         var scale = new ComboBox
         {
@@ -561,7 +561,7 @@ public partial class MapView : UserControl
             Content = MakeIcon("mdi-close", 16),
         };
         Grid.SetColumn(close, 2);
-        // Close runs ClearResultCommand through a command binding rather than a Click handler. The
+        // Close runs CloseUgcCommand through a command binding rather than a Click handler. The
         // command's can-execute state therefore also enables or disables the button.
         close.Bind(Button.CommandProperty, Path("CloseUgcCommand"));
         ToolTip.SetTip(close, "結果の表示を閉じる");
@@ -579,9 +579,9 @@ public partial class MapView : UserControl
     }
 
     /// <summary>
-    /// Builds a right-hand panel that lists UgcListItem rows. Its header shows the same ResultTitle
-    /// as the result card, and its close button is bound to the same ClearResultCommand. The panel
-    /// shows only while HasUgcItems is true.
+    /// Builds a right-hand panel that lists UgcListItem rows. Its header shows the same UgcTitle
+    /// as the result card, and its close button is bound to the same CloseUgcCommand. The panel
+    /// shows only while IsShowingUgc is true.
     /// </summary>
     private Border BuildUgcPanel(NameScope scope)
     {
@@ -760,7 +760,7 @@ public partial class MapView : UserControl
         };
         styleLabel.Bind(TextBlock.TextProperty, Path("MapStyleName"));
         styleContent.Children.Add(styleLabel);
-        // The style button shows the MapStyleLabel text under a layers icon. The tooltip lists the
+        // The style button shows the MapStyleName text under a layers icon. The tooltip lists the
         // map types on offer, and clicks call PromptMapStyleMenu.
         var mapStyle = new Button { Classes = { "side-round" }, Content = styleContent };
         mapStyle.Click += (_, _) => PromptMapStyleMenu();
@@ -795,10 +795,10 @@ public partial class MapView : UserControl
     }
 
     /// <summary>
-    /// Builds the bottom-centre status strip. It shows StatusText on the GcPanelBrush resource
+    /// Builds the bottom-centre attribution strip. It shows Attribution on the GcPanelBrush resource
     /// background and is always visible.
     /// </summary>
-    private Border BuildStatusBar()
+    private Border BuildAttributionBar()
     {
         var text = new TextBlock { Classes = { "caption" } };
         text.Bind(TextBlock.TextProperty, Path("Attribution"));
