@@ -55,7 +55,7 @@ public sealed class McpSetupPanel : UserControl
         FontFamily = Mono,
         FontSize = 12,
     };
-    private readonly TextBlock _busy = new() { Opacity = 0.7, VerticalAlignment = VerticalAlignment.Center };
+    private readonly TextBlock _busyText = new() { Opacity = 0.7, VerticalAlignment = VerticalAlignment.Center };
     internal readonly TextBlock _desktopNote = new() { Opacity = 0.75, TextWrapping = TextWrapping.Wrap, FontSize = 12 };
     /// <summary>
     /// True while a check, set-up or removal is in progress. It is changed only through SetBusy, so
@@ -138,7 +138,7 @@ public sealed class McpSetupPanel : UserControl
         {
             Orientation = Orientation.Horizontal,
             Spacing = 8,
-            Children = { _install, _remove, _refresh, _busy },
+            Children = { _install, _remove, _refresh, _busyText },
         };
         _desktopNote.Text = T("Claude デスクトップの Code タブは「Claude Code」、チャットは「Claude Desktop（チャット）」で設定します（チャットにはスキルは入りません）。先に許可フォルダを足してください。どの AI ツールも、起動し直すと効きます。",
                              "The Code tab of the Claude desktop app is set up with \"Claude Code\"; its chat with \"Claude Desktop (Chat)\" (no skill for the chat). Add allowed folders first. Restart each AI tool to apply.");
@@ -463,11 +463,11 @@ public sealed class McpSetupPanel : UserControl
         if (action is not null)
         {
             // 操作のボタンがあれば、それを既定にする
-            var replace = new Button { Content = action, IsDefault = true };
+            var actionButton = new Button { Content = action, IsDefault = true };
             // acted becomes true only through this button. Closing by OK, Escape or the title bar
             // leaves it false.
-            replace.Click += (_, _) => { acted = true; win.Close(); };
-            buttons.Children.Add(replace);
+            actionButton.Click += (_, _) => { acted = true; win.Close(); };
+            buttons.Children.Add(actionButton);
         }
         buttons.Children.Add(ok);
         var body = new SelectableTextBlock { Text = message, TextWrapping = TextWrapping.Wrap, FontSize = 14 };
@@ -488,7 +488,7 @@ public sealed class McpSetupPanel : UserControl
         // The flag is set before UpdateEnabled runs so that the buttons reflect the new state
         // right away.
         _running = busy;
-        _busy.Text = text;
+        _busyText.Text = text;
         UpdateEnabled();
     }
 
