@@ -41,7 +41,7 @@ public sealed class McpManualWindow : Window
     /// string is what gets displayed.
     /// </summary>
     readonly Func<string, string, string> T;
-    readonly RadioButton _json, _vscode, _codex;
+    readonly RadioButton _mcpServers, _vscode, _codex;
     internal readonly TextBox _config;
     readonly TextBlock _where;
     internal readonly TextBlock _note;
@@ -67,7 +67,7 @@ public sealed class McpManualWindow : Window
 
         // The shared GroupName makes the three buttons exclusive, and starting with the mcpServers
         // button checked matches the fallback in Selected.
-        _json = new RadioButton { GroupName = "mcpfmt", IsChecked = true };
+        _mcpServers = new RadioButton { GroupName = "mcpfmt", IsChecked = true };
         _vscode = new RadioButton { GroupName = "mcpfmt" };
         _codex = new RadioButton { GroupName = "mcpfmt" };
 
@@ -103,18 +103,18 @@ public sealed class McpManualWindow : Window
                 : T("許可フォルダはありません（MCP タブで足すと、ここにも入ります）。", "No allowed folders (add them in the MCP tab and they appear here too).")
         };
 
-        _json.Content = T("mcpServers（Claude Desktop・Gemini CLI・Cursor など）", "mcpServers (Claude Desktop, Gemini CLI, Cursor, …)");
+        _mcpServers.Content = T("mcpServers（Claude Desktop・Gemini CLI・Cursor など）", "mcpServers (Claude Desktop, Gemini CLI, Cursor, …)");
         _vscode.Content = T("VS Code（mcp.json の servers）", "VS Code (servers in mcp.json)");
         _codex.Content = T("Codex（config.toml）", "Codex (config.toml)");
         // Checking one button also unchecks another, so a single switch can run Update more than
         // once; each run rebuilds everything from the current state.
-        foreach (var rb in new[] { _json, _vscode, _codex })
+        foreach (var rb in new[] { _mcpServers, _vscode, _codex })
             rb.IsCheckedChanged += (_, _) => Update();
 
         var formats = new StackPanel
         {
             Spacing = 2,
-            Children = { _json, _vscode, _codex }
+            Children = { _mcpServers, _vscode, _codex }
         };
 
         _copy.Content = T("写す", "Copy");
