@@ -35,19 +35,19 @@ public partial class SettingsWindow : Window
     /// revalidate button.
     /// </summary>
     public bool HasKey => License.MaskedKey.Length > 0;
-    public IBrush StatusBrush => Ok(License.IsUnlocked);
+    public IBrush StatusBrush => StateBrush(License.IsUnlocked);
     /// <summary>
     /// When locked, the seat text uses the same error color as the status; when unlocked it is
     /// plain white or black to match the current theme.
     /// </summary>
-    public IBrush EntryBrush => !License.IsUnlocked ? Ok(false)
+    public IBrush EntryBrush => !License.IsUnlocked ? StateBrush(false)
         : Application.Current?.ActualThemeVariant == ThemeVariant.Dark ? Brushes.White : Brushes.Black;
 
     /// <summary>
     /// Builds a new brush on every call, choosing a success or error color with a separate shade
     /// for the dark theme; the theme is read only when a binding asks.
     /// </summary>
-    static IBrush Ok(bool ok)
+    static IBrush StateBrush(bool ok)
     {
         var dark = Application.Current?.ActualThemeVariant == ThemeVariant.Dark;
         return new SolidColorBrush(
@@ -63,7 +63,7 @@ public partial class SettingsWindow : Window
     }
 
     /// <summary>設定を開く窓からの呼出し。ひとつの状態を共有する。</summary>
-    public SettingsWindow(SettingsViewModel general, LicenseService license)
+    public SettingsWindow(SettingsViewModel settings, LicenseService license)
     {
         License = license;
         DataContext = this;
@@ -71,10 +71,10 @@ public partial class SettingsWindow : Window
 
         // 設定の各タブは、それを開いた窓のものを共有する（二重に持たない）。
         foreach (var view in new[] { generalView, displayView, mapView, outputView })
-            view.DataContext = general;
+            view.DataContext = settings;
         // Overrides the window context because the Save command and Status live on the settings
         // view model.
-        savePanel.DataContext = general;
+        savePanel.DataContext = settings;
         // 「保存」は設定のタブにだけ意味がある。
         tabs.SelectionChanged += (_, _) => savePanel.IsVisible =
             !Equals(tabs.SelectedItem, licenseTab) && !Equals(tabs.SelectedItem, mcpTab);
@@ -119,7 +119,7 @@ public partial class SettingsWindow : Window
         // Null or empty text hides the line; the color follows the error flag.
         messageText.Text = text ?? "";
         messageText.IsVisible = !string.IsNullOrEmpty(text);
-        messageText.Foreground = Ok(!error);
+        messageText.Foreground = StateBrush(!error);
     }
 
     async void OnActivate(object? sender, RoutedEventArgs e)
