@@ -13,7 +13,7 @@ namespace GeoConverterJP.Views.Dialogs {
             this.InitializeComponent();
         }
 
-        /// <summary>ModelView(UgcFileList)の参照</summary>
+        /// <summary>ViewModel（UgcFileListViewModel）の参照</summary>
         private global::GeoConverterJP.ViewModels.UgcFileListViewModel? Vm => DataContext as global::GeoConverterJP.ViewModels.UgcFileListViewModel;
 
         private void OnClose(object sender, RoutedEventArgs e) => Close();
