@@ -51,8 +51,7 @@ public partial class InfoView : UserControl
         // identifies its own item.
         if (sender is not Button { DataContext: HeatmapItem item }) return;
 
-        var imageWindow = new HeatmapWindow(item);
-        imageWindow.Show(window);
+        new HeatmapWindow(item).Show(window);
     }
 
     private void OnLicenseClick(object? sender, RoutedEventArgs e)
@@ -62,7 +61,6 @@ public partial class InfoView : UserControl
 
         if (DataContext is not InfoViewModel vm) return;
 
-        var licenseWindow = new LicenseWindow(vm);
-        licenseWindow.Show(window);
+        new LicenseWindow(vm).Show(window);
     }
 }

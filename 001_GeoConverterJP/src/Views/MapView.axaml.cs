@@ -300,8 +300,7 @@ public partial class MapView : UserControl
         var pos = e.GetPosition(mapControl);
         // Screen pixels → spherical Mercator metres → longitude/latitude.
         var world = mapControl.Map.Navigator.Viewport.ScreenToWorld(pos.X, pos.Y);
-        var ll = SphericalMercator.ToLonLat(world.X, world.Y);
-        var (lon, lat) = (ll.lon, ll.lat);
+        var (lon, lat) = SphericalMercator.ToLonLat(world.X, world.Y);
         var item = new MenuItem { Header = $"この地点を調べる（{lat:F5}, {lon:F5}）" };
         // The coordinates are captured when the button is pressed, so the menu item inspects that
         // spot even if the map moves later.

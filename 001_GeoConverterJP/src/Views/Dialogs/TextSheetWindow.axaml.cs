@@ -61,9 +61,7 @@ public partial class TextSheetWindow : Window
     private async void OnSave(object? sender, RoutedEventArgs e)
     {
         if (!LicenseGate.IsOpen) return;   // ライセンス登録まではエクスポート不可
-        var provider = StorageProvider;
-
-        var file = await provider.SaveFilePickerAsync(new FilePickerSaveOptions
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = "名前を付けて保存",
             SuggestedFileName = _defaultFileName,
