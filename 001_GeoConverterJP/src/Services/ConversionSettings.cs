@@ -45,13 +45,13 @@ public sealed class ConversionSystemConfig
         }
         // systemType = "JGD2011_19" の形式
         var st = SystemType;
-        const string su = "_19";
+        const string autoZoneSuffix = "_19";
         // A _19 suffix marks plane-rectangular zones: JGD2011_19 with ZoneNumber 9 gives Jp(9),
         // and with 0 or 20 it gives JpAuto. A datum that does not parse returns null.
-        bool upTo = st.EndsWith(su, StringComparison.Ordinal);
-        if (upTo) st = st[..^su.Length];
+        bool hasAutoZoneSuffix = st.EndsWith(autoZoneSuffix, StringComparison.Ordinal);
+        if (hasAutoZoneSuffix) st = st[..^autoZoneSuffix.Length];
         if (DatumExtensions.FromRawValue(st) is not { } dt) return null;
-        if (!upTo) return new CoordRef(dt);
+        if (!hasAutoZoneSuffix) return new CoordRef(dt);
         return new CoordRef(dt, ZoneNumber is >= 1 and <= 19 ? Formats.Zone.Jp(ZoneNumber) : Formats.Zone.JpAuto);
     }
 }
