@@ -81,11 +81,11 @@ public static class AppInfo
             if (dash >= 0) { stage = v[(dash + 1)..]; v = v[..dash]; }
             // For "1.2.0-beta+abcdef1234567890" without BuildStamp, the result is
             // "1.2.0・beta・34567890"; an empty stage or build part is simply left out.
-            var lines = new List<string>() { v + (BuildStamp.Length>0 ? "（ビルド "+BuildStamp+"）" : "") };
-            if (stage.Length > 0) lines.Add(stage);
+            var parts = new List<string>() { v + (BuildStamp.Length>0 ? "（ビルド "+BuildStamp+"）" : "") };
+            if (stage.Length > 0) parts.Add(stage);
             if (build.Length > 0)
-                lines.Add(build.Length > 8 ? build[^8..] : build);
-            return string.Join("・", lines);
+                parts.Add(build.Length > 8 ? build[^8..] : build);
+            return string.Join("・", parts);
         }
     }
 
