@@ -269,12 +269,12 @@ public sealed class AiToolSetup(string Product, string Command, string ConfigDir
         // Counts lines that are exactly ---. Each one is dropped, and only lines after the second
         // are kept. For "---\nname: x\n---\nBody\n" the result is "Body\n". Any later --- line is
         // dropped too, and a text with fewer than two such lines yields just a newline.
-        int starts = 0;
+        int fenceCount = 0;
         // CRLF is folded to LF first, so a --- line that ended in \r still matches.
         foreach (var l in skill.Replace("\r\n", "\n").Split('\n'))
         {
-            if (l == "---") { starts++; continue; }
-            if (starts >= 2) sb.Append(l).Append('\n');
+            if (l == "---") { fenceCount++; continue; }
+            if (fenceCount >= 2) sb.Append(l).Append('\n');
         }
         // Trailing blank lines collapse to exactly one final newline.
         return sb.ToString().TrimEnd('\n') + "\n";
