@@ -27,7 +27,6 @@ using GeoConverterJP.Views.Dialogs;
 using IxbeVo;
 using IxbeVo.Desktop;
 using IxbeVo.Logging;
-using Microsoft.Extensions.Logging;
 
 namespace GeoConverterJP;
 
@@ -109,11 +108,11 @@ public partial class App : Application
   public override void OnFrameworkInitializationCompleted() {
     // Makes legacy code-page encodings available to later decoding anywhere in the process.
     Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-    IxbeVoDesktop.Configure((string?)null, (string?)null);
+    IxbeVoDesktop.Configure();
     IxbeVoContext.BuildNoProvider = () => AppInfo.BuildString;
     IxbeVoContext.AplLevelProvider = () => null;
 
-    Log.Initialize((ILoggerFactory?)null, "GeoConverterJP");
+    Log.Initialize(null, "GeoConverterJP");
     FormatNotes.Register();
     GeoPackageFormat.Register();
     Log.Info($"起動: UwGCnv {AppInfo.BuildString} / Data={IxbeVoDesktop.PackageDataDirectory}", 0);
