@@ -77,8 +77,8 @@ public static class SimaFormat
                     // and Y. For example, "A01,12,境界,100.5,200.25,3.1," gives number 12, name 境界,
                     // X 100.5, Y 200.25 and height parsed from the sixth column.
                     if (cols.Count >= 5 &&
-                        SwiftDouble.Parse(cols[3]) is { } y &&
-                        SwiftDouble.Parse(cols[4]) is { } z)
+                        SwiftDouble.Parse(cols[3]) is { } x &&
+                        SwiftDouble.Parse(cols[4]) is { } y)
                     {
                         string number = cols.Count > 1 ? cols[1] : "";
                         string name = cols.Count > 2 ? cols[2] : "";
@@ -87,7 +87,7 @@ public static class SimaFormat
                         // Name falls back to the number, then to "P" plus the 1-based count of
                         // accepted points.
                         var rec = new GeoPointRecord { Name = name.Length > 0 ? name : (number.Length == 0 ? $"P{points.Count + 1}" : number),
-                            X = y, Y = z, Height = cols.Count > 5 ? SwiftDouble.Parse(cols[5]) : null,
+                            X = x, Y = y, Height = cols.Count > 5 ? SwiftDouble.Parse(cols[5]) : null,
                             Attributes = attrs };
                         // TryAdd keeps the first point for a repeated number or name; later
                         // duplicates are still added as points, but parcel references resolve to
