@@ -17,7 +17,7 @@ using System.Text;
 namespace GeoConverterJP.Formats;
 
 /// <summary>
-/// SIMA passthrough: the latitude, longitude and height columns of each A01 record are rewritten with converted values
+/// SIMA passthrough: the X, Y and height columns of each A01 record are rewritten with converted values
 /// while every other byte, the file header and each record's line ending survive unchanged, and the rewritten fields
 /// keep the decimal scale of their original text.
 /// </summary>
@@ -33,8 +33,8 @@ public static class SimaPassthrough
     {
         /// <summary>How many A01 records were counted, including the ones whose coordinate columns were unparseable.</summary>
         public int A01Count { get; init; }
-        /// <summary>Parsed (lat, lon, height) of each distinct A01 coordinate text, in order of first appearance.</summary>
-        public List<(double Lat, double Lon, double? Height)> Points { get; init; } = new();
+        /// <summary>Parsed (x, y, height) of each distinct A01 coordinate text, in order of first appearance.</summary>
+        public List<(double X, double Y, double? Z)> Points { get; init; } = new();
         /// <summary>
         /// Source lines split on LF, each still carrying any trailing CR; the empty piece after a
         /// final LF is not kept.
@@ -100,19 +100,19 @@ public static class SimaPassthrough
             // and upper-cased first, so " a01" also counts.
             if (f.Count < 5 || Str(f[0]).ToUpperInvariant() != "A01") continue;
             ++a01Count;
-            var ls = Str(f[3]);
-            var bs = Str(f[4]);
+            var xs = Str(f[3]);
+            var ys = Str(f[4]);
             var hs = f.Count > 5 ? Str(f[5]) : "";
             // A record whose field 3 or 4 fails to parse still counts in A01Count but gets no job,
             // so Apply leaves its line untouched; a height that is missing or unparseable does not
             // skip the record.
-            if (SwiftDouble.Parse(ls) is not {} lat || SwiftDouble.Parse(bs) is not {} lon) continue;
+            if (SwiftDouble.Parse(xs) is not {} x || SwiftDouble.Parse(ys) is not {} y) continue;
             // Identical texts share one conversion; differing texts convert once apiece.
-            var key = $"{ls}|{bs}|{hs}";
+            var key = $"{xs}|{ys}|{hs}";
             if (!seen.TryGetValue(key, out var pt))
             {
                 pt = points.Count;
-                points.Add((lat, lon, SwiftDouble.Parse(hs)));
+                points.Add((x, y, SwiftDouble.Parse(hs)));
                 seen[key] = pt;
             }
             // Several jobs may point at one shared point index.
@@ -125,7 +125,7 @@ public static class SimaPassthrough
     /// converted is indexed like Plan.Points; an index past its end or a null entry counts as
     /// failed and keeps that record's original text.
     /// </summary>
-    public static ApplyResult Apply(Plan plan, IReadOnlyList<(double Lat, double Lon, double? Height)?> converted)
+    public static ApplyResult Apply(Plan plan, IReadOnlyList<(double X, double Y, double? Z)?> converted)
     {
         var lines = plan.Lines.ToList();
         var rewritten = 0;
@@ -139,12 +139,12 @@ public static class SimaPassthrough
             var hasCR = whole.Length > 0 && whole[^1] == (byte)'\r';
             if (hasCR) whole = whole[..^1];
             var fs = Split(whole, (byte)',');
-            fs[3] = FormatLike(c.Lat, fs[3]);
-            fs[4] = FormatLike(c.Lon, fs[4]);
+            fs[3] = FormatLike(c.X, fs[3]);
+            fs[4] = FormatLike(c.Y, fs[4]);
             if (fs.Count > 5)
             {
                 // Without a converted height the original text stays; a converted NaN spells empty.
-                fs[5] = c.Height is {} h
+                fs[5] = c.Z is {} h
                     ? (double.IsNaN(h) ? [] : FormatLike(h, fs[5]))
                     : fs[5];
             }
