@@ -14,7 +14,7 @@ using System.Xml;
 
 // LandXML 最小読取・書出（要件のまとめ 第4巻 9.8 章・4.4.1 節・第3巻 2.5 節・付録C 節）。
 //
-// 読むのは <CgPoints> の座標と <PlanFeatures> の線（D-56）。座標系は <CoordinateSystem> の属性と
+// 読むのは <CgPoints> の座標と <PlanFeatures> の線。座標系は <CoordinateSystem> の属性と
 // horizontalDatum から決める（epsgCode があれば最優先、CrsWkt の逆引きに回す）。
 using CoordDict = System.Collections.Generic.Dictionary<string, string>;
 
@@ -116,7 +116,7 @@ public static class LandXmlFormat
         static bool Same(GeoPointRecord a, GeoPointRecord b) =>
             a.X == b.X && a.Y == b.Y && a.Lat == b.Lat && a.Lon == b.Lon;
 
-        // <PlanFeature> は線要素。閉じたら面、開いていれば折線（D-56）。
+        // <PlanFeature> は線要素。閉じたら面、開いていれば折線。
         foreach (var pf in p.PlanFeatures)
         {
             seq++;
@@ -443,7 +443,7 @@ public static class LandXmlFormat
         // Decides whether each vertex is written as X Y or as latitude longitude.
         bool projected = target.Zone.IsProjected;
         // LandXML は 1 ファイル＝1 座標参照系。平面直角の「自動」で頂点ごとに選ばれた系が
-        // 1 つに定まらなければ中止して指定を求める（D-60）。
+        // 1 つに定まらなければ中止して指定を求める。
         int? commonZone = null;
         // For an automatic zone, every vertex result at the chosen index with a zone above zero is
         // collected, and exactly one distinct zone is required. Vertices in zones 9 and 10 throw
