@@ -279,8 +279,7 @@ public static class LandXmlFormat
             var l = new List<double>();
             foreach (string w in s.Split(null as char[], StringSplitOptions.RemoveEmptyEntries))
             {
-                var n = SwiftDouble.Parse(w);
-                if (n is double d) l.Add(d);
+                if (SwiftDouble.Parse(w) is double d) l.Add(d);
             }
             return l;
         }
