@@ -16,7 +16,7 @@ using System.Xml;
 //
 // 読むのは <CgPoints> の座標と <PlanFeatures> の線。座標系は <CoordinateSystem> の属性と
 // horizontalDatum から決める（epsgCode があれば最優先、CrsWkt の逆引きに回す）。
-using CoordDict = System.Collections.Generic.Dictionary<string, string>;
+using AttrDict = System.Collections.Generic.Dictionary<string, string>;
 
 namespace GeoConverterJP.Formats;
 
@@ -103,13 +103,13 @@ public static class LandXmlFormat
                         : cgp.Attrs.TryGetValue("oID", out var oid) ? oid : $"P{seq.ToString(Inv)}";
             // A new dictionary is built so that removing name does not alter the parser's
             // dictionary.
-            var attrs = new CoordDict(cgp.Attrs);
+            var attrs = new AttrDict(cgp.Attrs);
             attrs.Remove("name");
             foreach (var k in attrs.Keys.OrderBy(k => k, StringComparer.Ordinal))
                 if (!headers.Contains(k)) headers.Add(k);
             pt = pt with { Name = name, Attributes = attrs };
             set.Features.Add(new GeoFeatureRecord(Geometry<GeoPointRecord>.Point(pt), name,
-                new CoordDict(attrs), cgp.Layer));
+                new AttrDict(attrs), cgp.Layer));
         }
         // Requires exact equality of all four coordinates, so a chain counts as closed only when
         // its last vertex repeats the first exactly.
@@ -141,10 +141,10 @@ public static class LandXmlFormat
             // a four-vertex polygon. A closed chain of three points falls through to a line.
             if (ring.Count >= 4 && Same(ring[0], ring[^1]))
                 set.Features.Add(new GeoFeatureRecord(Geometry<GeoPointRecord>.Polygon(ring.Take(ring.Count - 1)),
-                    nm, new CoordDict(pf.Attrs)));
+                    nm, new AttrDict(pf.Attrs)));
             else if (ring.Count >= 2)
                 set.Features.Add(new GeoFeatureRecord(Geometry<GeoPointRecord>.Line(ring), nm,
-                    new CoordDict(pf.Attrs)));
+                    new AttrDict(pf.Attrs)));
             else set.SkippedCount++;
         }
 
@@ -240,7 +240,7 @@ public static class LandXmlFormat
         public bool SawRoot;
         public sealed class Point
         {
-            public CoordDict Attrs = new();
+            public AttrDict Attrs = new();
             public List<double> Nums = new();
             public string Layer;
         }
@@ -252,7 +252,7 @@ public static class LandXmlFormat
         public sealed class PlanFeature
         {
             public string Name = "";
-            public CoordDict Attrs = new();
+            public AttrDict Attrs = new();
             public List<Segment> Segments = new();
         }
 
@@ -260,7 +260,7 @@ public static class LandXmlFormat
         /// Replaced by the attributes of the last CoordinateSystem element seen. It stays empty
         /// when there is none, which CoordRefFrom turns into null.
         /// </summary>
-        public CoordDict CoordinateSystem = new();
+        public AttrDict CoordinateSystem = new();
         public List<Point> Points = new();
         public List<PlanFeature> PlanFeatures = new();
         /// <summary>
@@ -304,7 +304,7 @@ public static class LandXmlFormat
                         // IsEmptyElement is read before walking the attributes because it reports
                         // false while the reader sits on an attribute.
                         string name = r.LocalName; bool empty = r.IsEmptyElement;
-                        var attrs = new CoordDict();
+                        var attrs = new AttrDict();
                         if (r.HasAttributes)
                         {
                             while (r.MoveToNextAttribute()) attrs[r.Name] = r.Value;
@@ -346,10 +346,10 @@ public static class LandXmlFormat
         /// Attributes of the open CgPoint; null between points, so a CgPoint end with no matching
         /// start adds nothing.
         /// </summary>
-        private CoordDict pointAttrs;
+        private AttrDict pointAttrs;
         private readonly StringBuilder text = new();
 
-        private void DidStartElement(string name, CoordDict attributes)
+        private void DidStartElement(string name, AttrDict attributes)
         {
             depth++;
             // Only a depth-1 element sets SawRoot, so a LandXML element nested deeper does not
@@ -488,7 +488,7 @@ public static class LandXmlFormat
             // Annotation pairs become key=value joined by semicolons and go into desc for single
             // points and for every ring, but not for multipoint members.
             string extra = string.Join("; ", result.Annotations(feature).Select(a => a.Item1 + "=" + a.Item2));
-            string? Adr(ConvertedPoint v)
+            string? VertexText(ConvertedPoint v)
             {
                 // Returns null when the vertex has no result at the chosen index or lacks the
                 // needed coordinate pair, and the caller then drops the point or the whole ring.
@@ -515,18 +515,18 @@ public static class LandXmlFormat
             {
                 case GeometryKind.Point:
                     // A point without usable coordinates is omitted and not counted.
-                    string adr = Adr(feature.Geometry.Points[0]);
-                    if (adr is not null)
-                    { cgPoints.Add($"<CgPoint name=\"{Esc(feature.Source.Name)}\" desc=\"{Esc(extra)}\">{adr}</CgPoint>"); cgCount++; }
+                    string text = VertexText(feature.Geometry.Points[0]);
+                    if (text is not null)
+                    { cgPoints.Add($"<CgPoint name=\"{Esc(feature.Source.Name)}\" desc=\"{Esc(extra)}\">{text}</CgPoint>"); cgCount++; }
                     break;
                 case GeometryKind.MultiPoint:
                     for (int i = 0; i < feature.Geometry.Points.Count; i++)
                     {
                         // Multipoint members share the feature name with a 1-based suffix, such as
                         // name#1 and name#2.
-                        string adr2 = Adr(feature.Geometry.Points[i]);
-                        if (adr2 is not null)
-                        { cgPoints.Add($"<CgPoint name=\"{Esc(feature.Source.Name)}#{(i + 1).ToString(Inv)}\">{adr2}</CgPoint>"); cgCount++; }
+                        string text2 = VertexText(feature.Geometry.Points[i]);
+                        if (text2 is not null)
+                        { cgPoints.Add($"<CgPoint name=\"{Esc(feature.Source.Name)}#{(i + 1).ToString(Inv)}\">{text2}</CgPoint>"); cgCount++; }
                     }
                     break;
                 default:
@@ -570,15 +570,15 @@ public static class LandXmlFormat
                         }
                         foreach (var (ringName, ring, polygon) in rings)
                         {
-                            var adds = ring.Select(Adr).Where(a => a is not null).Select(a => a!).ToList();
+                            var texts = ring.Select(VertexText).Where(a => a is not null).Select(a => a!).ToList();
                             // A ring is written only if every vertex converted and it has at least
                             // two vertices, so one failed vertex drops the whole ring rather than
                             // shortening it.
-                            if (adds.Count != ring.Count || adds.Count < 2) continue;
+                            if (texts.Count != ring.Count || texts.Count < 2) continue;
                             // Polygon rings repeat the first vertex at the end, so four vertices
                             // become five points and four Line elements, which Read recognises as
                             // closed. An open line with three vertices gives two Line elements.
-                            var seq = polygon ? adds.Append(adds[0]).ToList() : adds;
+                            var seq = polygon ? texts.Append(texts[0]).ToList() : texts;
                             var sb = new StringBuilder($"<PlanFeature name=\"{Esc(ringName)}\" desc=\"{Esc(extra)}\"><CoordGeom>\n");
                             for (int i = 0; i < seq.Count - 1; i++)
                                 sb.Append($"<Line><Start>{seq[i]}</Start><End>{seq[i + 1]}</End></Line>\n");
