@@ -180,15 +180,15 @@ public static class LandXmlPassthrough
         if (tag.Success)
         {
             var attrs = tag.Groups[1].Value;
-            Ku("name", coordinateSystem.Name);
-            Ku("horizontalDatum", coordinateSystem.Datum);
-            Ku("epsgCode",
+            SetAttribute("name", coordinateSystem.Name);
+            SetAttribute("horizontalDatum", coordinateSystem.Datum);
+            SetAttribute("epsgCode",
                 coordinateSystem.EpsgCode?.ToString(CultureInfo.InvariantCulture));
             // Group 2 keeps the self-closing slash, if there was one.
             var rebuilt = "<CoordinateSystem" + attrs + tag.Groups[2].Value + ">";
             text = text[..tag.Index] + rebuilt + text[(tag.Index + tag.Length)..];
 
-            void Ku(string key, string? value)
+            void SetAttribute(string key, string? value)
             {
                 // Drops any existing double-quoted attribute with this name. A null value
                 // therefore removes the attribute instead of keeping the old one.
