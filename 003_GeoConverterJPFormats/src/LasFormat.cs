@@ -148,9 +148,7 @@ public static class LasFormat
             if (zones.Count != 1) { throw new GeoFileException(GeoFileErrorKind.ParseFailed, "LAS は 1 ファイル 1 座標参照系です。系を固定してください"); }
             zone = zones.First();
         }
-        string wkt;
-        if (CrsWkt.Wkt(crs, zone) is { } wkt1) { wkt = wkt1; }
-        else { throw new GeoFileException(GeoFileErrorKind.ParseFailed, "出力座標系の WKT を作れません"); }
+        string wkt = CrsWkt.Wkt(crs, zone) ?? throw new GeoFileException(GeoFileErrorKind.ParseFailed, "出力座標系の WKT を作れません");
 
         var pts = new List<(double X, double Y, double Z)>();
         foreach (var f in result.CompleteFeatures)
@@ -170,9 +168,9 @@ public static class LasFormat
         var mn = (X: pts.Min(t => t.X), Y: pts.Min(t => t.Y), Z: pts.Min(t => t.Z));
         var mx = (X: pts.Max(t => t.X), Y: pts.Max(t => t.Y), Z: pts.Max(t => t.Z));
         static double Rounded(double v) => Math.Round(v, MidpointRounding.AwayFromZero);
-        double AutoScale(double mx2, double mn2, double off, double baseScale)
+        double AutoScale(double min, double max, double off, double baseScale)
         {
-            double span = Math.Max(Math.Abs(mn2 - off), Math.Abs(mx2 - off));
+            double span = Math.Max(Math.Abs(max - off), Math.Abs(min - off));
             double s = baseScale;
             while (span / s > 2.0e9) { s *= 10; }
             return s;
