@@ -364,17 +364,17 @@ public static class ShapefileFormat
             if (recordLen > 0 && rec[0] == 0x2A) { rows.Add(new Dictionary<string, string>()); continue; } // 削除印（'*'）の行
             var attrs = new Dictionary<string, string>();
             // Byte 0 of each record is the deletion flag, so field data starts at offset 1.
-            var paddingOfs = 1;
+            var fieldOfs = 1;
             for (var k = 0; k < fields.Count && k < names.Count; k++)
             {
                 var f = fields[k];
                 var name = names[k];
                 // A field that runs past the record stops that row. Its remaining fields are
                 // simply absent from the dictionary.
-                if (paddingOfs + f.Len > rec.Length) break;
+                if (fieldOfs + f.Len > rec.Length) break;
                 var raw = new byte[f.Len];
-                Array.Copy(rec, paddingOfs, raw, 0, f.Len);
-                paddingOfs += f.Len;
+                Array.Copy(rec, fieldOfs, raw, 0, f.Len);
+                fieldOfs += f.Len;
                 // NULs are removed before trimming, so NUL-padded values come out like
                 // space-padded ones.
                 var text = DecodeOrLatin1(raw, enc).Replace("\0", "");
@@ -521,9 +521,9 @@ public static class ShapefileFormat
         }
 
         var allHeaders = new List<string>();
-        // skipped counts every record across all groups in order, giving default names a running
+        // recordNo counts every record across all groups in order, giving default names a running
         // 1-based index. The real skip total is set.SkippedCount.
-        var skipped = 0;
+        var recordNo = 0;
         foreach (var ent in groups)
         {
             var (shapeType, recs) = ReadShp(ent.Shp!);
@@ -546,13 +546,13 @@ public static class ShapefileFormat
 
             for (var i = 0; i < recs.Count; i++)
             {
-                skipped++;
+                recordNo++;
                 // Attributes pair with records by position. Records beyond the last row get an
                 // empty dictionary.
                 var attrs = i < rows.Count ? rows[i] : new Dictionary<string, string>();
                 var geo = GeometryFrom(recs[i], projected, projected);
                 if (geo == null) { set.SkippedCount++; continue; }
-                var nm = PickName(attrs) ?? DefaultName(geo, skipped);
+                var nm = PickName(attrs) ?? DefaultName(geo, recordNo);
                 // Layer is set only when the archive holds more than one .shp. SourceFields is a
                 // copy of this group's field list.
                 var feature = new GeoFeatureRecord(geo, nm, new Dictionary<string, string>(attrs), groups.Count > 1 ? ent.Name : null, [.. fields]);
@@ -732,7 +732,7 @@ public static class ShapefileFormat
                 minZ = Math.Min(minZ, z); maxZ = Math.Max(maxZ, z);
             }
 
-            var recordWriters = new List<byte[]>();
+            var recordBytes = new List<byte[]>();
             foreach (var (parts, feat) in geoms)
             {
                 var rw = new Writer();
@@ -751,13 +751,13 @@ public static class ShapefileFormat
                 else
                 {
                     var all = parts.SelectMany(p => p).ToList();
-                    var single = kind == Kind.Point; // 点の種別でマルチ点なら MultiPoint（8・18）で書く
-                    rw.I32le(single ? (useZ ? 18 : 8) : shpType);
+                    var multiPoint = kind == Kind.Point; // 点の種別でマルチ点なら MultiPoint（8・18）で書く
+                    rw.I32le(multiPoint ? (useZ ? 18 : 8) : shpType);
                     rw.F64le(all.Min(p => p.X));
                     rw.F64le(all.Min(p => p.Y));
                     rw.F64le(all.Max(p => p.X));
                     rw.F64le(all.Max(p => p.Y));
-                    if (!single)
+                    if (!multiPoint)
                     {
                         rw.I32le(parts.Count);
                         rw.I32le(all.Count);
@@ -785,30 +785,30 @@ public static class ShapefileFormat
                     }
                 }
 
-                recordWriters.Add(rw.Bytes());
+                recordBytes.Add(rw.Bytes());
             }
 
             var shp = new Writer();
             var shx = new Writer();
             // Each record adds its 8-byte header to its content length.
-            var recordsLen = recordWriters.Sum(rr => 8 + rr.Length);
-            shp.Data(H(100 + recordsLen, shpType, useZ, minX, minY, maxX, maxY, minZ, maxZ));
+            var recordsLen = recordBytes.Sum(rr => 8 + rr.Length);
+            shp.Data(MainHeader(100 + recordsLen, shpType, useZ, minX, minY, maxX, maxY, minZ, maxZ));
             // The .shx is the 100-byte header plus one 8-byte entry per record.
-            shx.Data(H(100 + 8 * recordWriters.Count, shpType, useZ, minX, minY, maxX, maxY, minZ, maxZ));
-            // ofsWords holds a byte offset, halved when written. For example, the first record at
+            shx.Data(MainHeader(100 + 8 * recordBytes.Count, shpType, useZ, minX, minY, maxX, maxY, minZ, maxZ));
+            // ofsBytes holds a byte offset, halved when written. For example, the first record at
             // byte 100 is stored as 50; with 20 bytes of content the next starts at 128, stored as
             // 64.
-            var ofsWords = 100;
-            for (var i = 0; i < recordWriters.Count; i++)
+            var ofsBytes = 100;
+            for (var i = 0; i < recordBytes.Count; i++)
             {
-                var rb = recordWriters[i];
+                var rb = recordBytes[i];
                 // Record numbers are 1-based, and lengths are written in 16-bit words.
                 shp.I32be(i + 1);
                 shp.I32be(rb.Length / 2);
                 shp.Data(rb);
-                shx.I32be(ofsWords / 2);
+                shx.I32be(ofsBytes / 2);
                 shx.I32be(rb.Length / 2);
-                ofsWords += 8 + rb.Length;
+                ofsBytes += 8 + rb.Length;
             }
 
             // Only written features reach the .dbf, so row i matches record i. The ref counter
@@ -894,7 +894,7 @@ public static class ShapefileFormat
     /// big-endian, then the length in 16-bit words, then version, type and the eight box doubles
     /// little-endian.
     /// </summary>
-    private static byte[] H(int totalBytes, int shapeType, bool useZ, double minX, double minY, double maxX, double maxY, double minZ, double maxZ)
+    private static byte[] MainHeader(int totalBytes, int shapeType, bool useZ, double minX, double minY, double maxX, double maxY, double minZ, double maxZ)
     {
         var w = new Writer();
         w.I32be(9994);
