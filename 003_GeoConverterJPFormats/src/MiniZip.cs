@@ -1,7 +1,7 @@
 /*
  * Reads and writes ZIP archives held wholly in byte arrays. Unzip finds the end record by scanning
  * backward and walks the central directory. For each entry it passes the local header offset and
- * sizes to Extract, which returns stored bytes or hands DEFLATE data to InflateParts. A null from
+ * sizes to Extract, which returns stored bytes or hands DEFLATE data to Inflate. A null from
  * either skips only that entry. Zip writes stored local entries into one stream while building the
  * central directory in another, then appends the directory and the end record. Both directions
  * share the little-endian helpers and the CRC table.
@@ -88,12 +88,12 @@ public static class MiniZip
         return method switch
         {
             0 => comp, // 無圧縮
-            var m when m == 8 => InflateParts(comp, uncompSize), // DEFLATE
+            var m when m == 8 => Inflate(comp, uncompSize), // DEFLATE
             _ => null
         };
     }
 
-    private static byte[]? InflateParts(byte[] comp, int uncompSize)
+    private static byte[]? Inflate(byte[] comp, int uncompSize)
     {
         if (uncompSize < 0) return null;
         try
@@ -122,9 +122,9 @@ public static class MiniZip
     private static int? FindEocd(byte[] b)
     {
         // コメントなし（22 バイト固定）の位置から始め、末尾 65,535 バイトのコメント分まで遡る。
-        int le = b.Length - 22, start = Math.Max(0, b.Length - (22 + 65535));
+        int last = b.Length - 22, start = Math.Max(0, b.Length - (22 + 65535));
         // Scanning backward returns the signature nearest the end of the data.
-        for (int i = le; i >= start; i--)
+        for (int i = last; i >= start; i--)
             if (U32(b, i) == 0x06054b50) return i;
         return null;
     }
