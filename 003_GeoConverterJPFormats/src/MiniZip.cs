@@ -88,7 +88,7 @@ public static class MiniZip
         return method switch
         {
             0 => comp, // 無圧縮
-            var m when m == 8 => Inflate(comp, uncompSize), // DEFLATE
+            8 => Inflate(comp, uncompSize), // DEFLATE
             _ => null
         };
     }
