@@ -109,7 +109,7 @@ public static class WorldFileFormat
         // Applies the affine transform, for example A = 0.5, B = 0, C = 400000 at px = 1000 gives
         // X = 400500; projected results are stored swapped, with X holding northing and Y holding
         // easting.
-        GeoPointRecord V(double px, double py)
+        GeoPointRecord PointAt(double px, double py)
         {
             double X = C + A * px + B * py, Y = F + D * px + E * py;
             return projected
@@ -141,7 +141,7 @@ public static class WorldFileFormat
                 ["px"] = sp.px.ToString("F0", Inv),
                 ["py"] = sp.py.ToString("F0", Inv),
             };
-            var v = V(sp.px, sp.py);
+            var v = PointAt(sp.px, sp.py);
             var pt = v with { Name = sp.name, Attributes = attrs };
             // The feature gets its own copy of the attributes, so it does not share a dictionary
             // with the point.
@@ -174,7 +174,7 @@ public static class WorldFileFormat
         bool projected = outRef.Zone.IsProjected;
 
         // 点の世界座標 (X, Y)。投影座標なら (y, x)、経緯度なら (経度, 緯度)
-        (double X, double Y)? V(ConvertedPoint v)
+        (double X, double Y)? WorldXY(ConvertedPoint v)
         {
             var r = refIndex < v.Results.Count ? v.Results[refIndex] : null;
             if (r is null) return null;
@@ -194,29 +194,29 @@ public static class WorldFileFormat
 
         (double X, double Y) o, plusX, plusY;
         {
-            (double X, double Y) ? t = null, px = null, py = null;
+            (double X, double Y) ? origin = null, plusXPoint = null, plusYPoint = null;
             // Points are matched only by exact px/py attribute text; if several match the same
             // pair, the last one wins.
             foreach (var feat in result.CompleteFeatures)
             {
-                if (feat.Geometry.IsPoint && V(feat.Geometry.Points[0]) is (double X, double Y) v)
+                if (feat.Geometry.IsPoint && WorldXY(feat.Geometry.Points[0]) is (double X, double Y) v)
                 {
                     feat.Source.Attributes.TryGetValue("px", out var ax);
                     feat.Source.Attributes.TryGetValue("py", out var ay);
                     switch (ax, ay)
                     {
-                        case ("0", "0"): t = v; break;
-                        case ("1000", "0"): px = v; break;
-                        case ("0", "1000"): py = v; break;
+                        case ("0", "0"): origin = v; break;
+                        case ("1000", "0"): plusXPoint = v; break;
+                        case ("0", "1000"): plusYPoint = v; break;
                     }
                 }
             }
 
-            if (t is (double tx, double ty) && px is (double px1, double py1) && py is (double px2, double py2))
+            if (origin is (double tx, double ty) && plusXPoint is (double x1, double y1) && plusYPoint is (double x2, double y2))
             {
                 o = (tx, ty);
-                plusX = (px1, py1);
-                plusY = (px2, py2);
+                plusX = (x1, y1);
+                plusY = (x2, y2);
             }
             else throw new GeoFileException(GeoFileErrorKind.ParseFailed, "ワールドファイルの出力には「原点」「+1000px x」「+1000px y」の 3 点が要ります（ワールドファイルか GeoTIFF を入力にしてください）");
         }
