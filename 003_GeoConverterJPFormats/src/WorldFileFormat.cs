@@ -141,8 +141,7 @@ public static class WorldFileFormat
                 ["px"] = sp.px.ToString("F0", Inv),
                 ["py"] = sp.py.ToString("F0", Inv),
             };
-            var v = PointAt(sp.px, sp.py);
-            var pt = v with { Name = sp.name, Attributes = attrs };
+            var pt = PointAt(sp.px, sp.py) with { Name = sp.name, Attributes = attrs };
             // The feature gets its own copy of the attributes, so it does not share a dictionary
             // with the point.
             features.Add(new GeoFeatureRecord(
@@ -233,8 +232,7 @@ public static class WorldFileFormat
         // The order A, D, B, E, C, F matches what Read expects, and every line, including the
         // last, ends with LF.
         var values = new[] { A, D, B, E, o.X, o.Y }.Select(v => v.ToString(fmt, Inv));
-        string bodyText = string.Join("\n", values) + "\n";
-        return System.Text.Encoding.UTF8.GetBytes(bodyText);
+        return System.Text.Encoding.UTF8.GetBytes(string.Join("\n", values) + "\n");
     }
 
     internal static string SwiftDescription(double d)
