@@ -64,7 +64,7 @@ public static class TileMath
     public static double PixelMeters(double lat, int z, int tilePx = 256)
 {
         // 地球周長(赤道 40075016 m) を 2^z*tilePx で割った赤道上の距離を、緯度での緯線長で調整。
-        double eq = 40075016.68557849 / (Math.Pow(2.0, z) * tilePx);
+        double eq = 2 * Math.PI * R / (Math.Pow(2.0, z) * tilePx);
         // At z = 0 with 256-pixel tiles a pixel is about 156543 m at the equator, and half of that
         // at 60° because cos 60° = 0.5.
         return eq * Math.Cos(lat * Math.PI / 180.0);
