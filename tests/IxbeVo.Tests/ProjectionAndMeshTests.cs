@@ -39,8 +39,8 @@ public class ProjectionAndMeshTests
         // 8 桁目 9 の東隣は 6 桁目が繰り上がる。
         var adj = MeshCodeUtility.GetAdjacentMeshCodes("53394619");
         Assert.Equal("53394619", adj.LB);
-        Assert.Equal("53394710", adj.LT);
-        Assert.Equal("53394629", adj.RB);
+        Assert.Equal("53394710", adj.RB);
+        Assert.Equal("53394629", adj.LT);
         Assert.Equal("53394720", adj.RT);
     }
 }

@@ -78,7 +78,7 @@ public static class MeshCodeUtility
     /// <summary>
     /// メッシュの4隅メッシュコードを取得
     /// </summary>
-    public static (string LB, string LT, string RB, string RT) GetAdjacentMeshCodes(string meshCode)
+    public static (string LB, string RB, string LT, string RT) GetAdjacentMeshCodes(string meshCode)
     {
         var first2 = int.Parse(meshCode.Substring(0, 2));
         var second2 = int.Parse(meshCode.Substring(2, 2));
@@ -90,13 +90,13 @@ public static class MeshCodeUtility
 
         // 経度方向（東）の隣接メッシュ
         var (sixthEast, fourthEast, second2East) = CarryUp(sixth1 + 1, fourth1, second2);
-        var meshLT = $"{first2:D2}{second2East:D2}{third1}{fourthEast}{fifth1}{sixthEast}";
+        var meshRB = $"{first2:D2}{second2East:D2}{third1}{fourthEast}{fifth1}{sixthEast}";
 
         // 緯度方向（北）の隣接メッシュ
         var (fifthNorth, thirdNorth, first2North) = CarryUp(fifth1 + 1, third1, first2);
-        var meshRB = $"{first2North:D2}{second2:D2}{thirdNorth}{fourth1}{fifthNorth}{sixth1}";
+        var meshLT = $"{first2North:D2}{second2:D2}{thirdNorth}{fourth1}{fifthNorth}{sixth1}";
         var meshRT = $"{first2North:D2}{second2East:D2}{thirdNorth}{fourthEast}{fifthNorth}{sixthEast}";
-        return (meshLB, meshLT, meshRB, meshRT);
+        return (meshLB, meshRB, meshLT, meshRT);
 
         static (int Digit, int Middle, int Top) CarryUp(int digit, int middle, int top)
         {
@@ -158,7 +158,7 @@ public static class MeshCodeUtility
     /// <summary>
     /// 2次メッシュの4隅メッシュコードを取得（外挿時に使用）
     /// </summary>
-    public static (string LB, string LT, string RB, string RT)
+    public static (string LB, string RB, string LT, string RT)
         GetAdjacentSecondaryMeshCodes(string meshCode)
     {
         if (meshCode.Length < 6)
@@ -185,7 +185,7 @@ public static class MeshCodeUtility
             second2RT = second2 + 1;
         }
 
-        var meshLT = $"{first2:D2}{second2RT:D2}{third1}{fourthDigitRT}00";
+        var meshRB = $"{first2:D2}{second2RT:D2}{third1}{fourthDigitRT}00";
         var thirdDigitRB = third1 + 1;
         var first2RB = first2;
 
@@ -196,9 +196,9 @@ public static class MeshCodeUtility
             first2RB = first2 + 1;
         }
 
-        var meshRB = $"{first2RB:D2}{second2:D2}{thirdDigitRB}{fourth1}00";
+        var meshLT = $"{first2RB:D2}{second2:D2}{thirdDigitRB}{fourth1}00";
         var meshRT = $"{first2RB:D2}{second2RT:D2}{thirdDigitRB}{fourthDigitRT}00";
-        return (meshLB, meshLT, meshRB, meshRT);
+        return (meshLB, meshRB, meshLT, meshRT);
     }
 
     /// <summary>
