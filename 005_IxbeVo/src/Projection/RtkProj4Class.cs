@@ -459,7 +459,6 @@ namespace IxbeVo.Projection
         /// <returns>距離（メートル）</returns>
         public static double geoDistance(double lat1, double lng1, double lat2, double lng2)
         {
-            double dist = 0;
             // Points closer than 0.00001° in both latitude and longitude (about 1.1 m of latitude)
             // return 0; identical points would otherwise give a central angle of 0 and the last
             // term would divide 0 by 0, giving NaN.
@@ -484,17 +483,16 @@ namespace IxbeVo.Projection
             // sphere of radius a.
             double p1 = Math.Atan(b / a * Math.Tan(lat1));
             double p2 = Math.Atan(b / a * Math.Tan(lat2));
-            // The variable latitude holds the central angle between the points on that sphere,
-            // from the spherical law of cosines.
-            var latitude = Math.Acos(Math.Sin(p1) * Math.Sin(p2) + Math.Cos(p1) * Math.Cos(p2) * Math.Cos(lng1 - lng2));
-            // The variable longitude holds a flattening correction: f/8 times a difference of two
-            // terms built from the central angle and the sum and difference of sin p1 and sin p2.
-            var longitude = f / 8 * ((Math.Sin(latitude) - latitude) * Math.Pow(Math.Sin(p1) + Math.Sin(p2), 2) / Math.Pow(Math.Cos(latitude / 2), 2) - (Math.Sin(latitude) + latitude) * Math.Pow(Math.Sin(p1) - Math.Sin(p2), 2) / Math.Pow(Math.Sin(latitude / 2), 2));
+            // The variable centralAngle holds the central angle between the points on that
+            // sphere, from the spherical law of cosines.
+            var centralAngle = Math.Acos(Math.Sin(p1) * Math.Sin(p2) + Math.Cos(p1) * Math.Cos(p2) * Math.Cos(lng1 - lng2));
+            // The variable flatteningCorrection holds a flattening correction: f/8 times a
+            // difference of two terms built from the central angle and the sum and difference of
+            // sin p1 and sin p2.
+            var flatteningCorrection = f / 8 * ((Math.Sin(centralAngle) - centralAngle) * Math.Pow(Math.Sin(p1) + Math.Sin(p2), 2) / Math.Pow(Math.Cos(centralAngle / 2), 2) - (Math.Sin(centralAngle) + centralAngle) * Math.Pow(Math.Sin(p1) - Math.Sin(p2), 2) / Math.Pow(Math.Sin(centralAngle / 2), 2));
             // Distance in metres is a times (central angle + correction); a central angle of 0.001
             // rad gives about 6378 m before correction.
-            dist = a * (latitude + longitude);
-
-            return dist;
+            return a * (centralAngle + flatteningCorrection);
         }
 
         /// <summary>
