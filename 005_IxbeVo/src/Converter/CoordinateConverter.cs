@@ -617,8 +617,8 @@ public static class CoordinateConverter
         // Starting estimate treats X as metres north at 111 km per degree and Y as metres east at
         // 111 km × cos(origin latitude) per degree; e.g. in zone 9, Y = 90000 m gives about 0.9 /
         // cos 36° ≈ 1.0011° east of 139.8333°.
-        double deltaLat = 111000.0 * Math.Cos(origin.OriginLat * Math.PI / 180.0);
-        double lon = origin.OriginLon + (y / deltaLat); // 経度の初期推定値
+        double metresPerDegLon = 111000.0 * Math.Cos(origin.OriginLat * Math.PI / 180.0);
+        double lon = origin.OriginLon + (y / metresPerDegLon); // 経度の初期推定値
         
         // Newton法の反復計算
         for (int iteration = 0; iteration < 20; iteration++)
@@ -855,16 +855,16 @@ public static class CoordinateConverter
             // Either value equal to the sentinel -9999 skips the whole geoid step;
             // TransformWgs84To passes the sentinel for both to convert latitude and longitude
             // only.
-            double gsca_jgd2011 = GeoidCorrection.CalculateGeoid2011(lat, lon);
+            double targetGeoid2011 = GeoidCorrection.CalculateGeoid2011(lat, lon);
 
             // The base geoid is resolved from the given geoid height and position, and must be
             // finite for the correction to be applied.
             double baseGh = GeoidCorrection.ResolveBaseGeoid(lat, lon, gh);
             // Both the model value and the base geoid must be usable; if either fails, the input
             // height and geoid are kept rather than NaN.
-            if (GeoidCorrection.IsValidGeoid(gsca_jgd2011) && double.IsFinite(baseGh))
+            if (GeoidCorrection.IsValidGeoid(targetGeoid2011) && double.IsFinite(baseGh))
             {
-                (h_jgd2011, gh_jgd2011) = GeoidCorrection.ApplyGeoid(h, baseGh, gsca_jgd2011);
+                (h_jgd2011, gh_jgd2011) = GeoidCorrection.ApplyGeoid(h, baseGh, targetGeoid2011);
             }
         }
         
@@ -910,12 +910,12 @@ public static class CoordinateConverter
         {
             // The model value is checked with IsValidGeoid before use, so an area outside the
             // model leaves height and geoid unchanged.
-            double gsca_jgd2024 = GeoidCorrection.CalculateGeoid2024(lat, lon);
+            double targetGeoid2024 = GeoidCorrection.CalculateGeoid2024(lat, lon);
 
             double baseGh = GeoidCorrection.ResolveBaseGeoid(lat, lon, gh);
-            if (GeoidCorrection.IsValidGeoid(gsca_jgd2024) && double.IsFinite(baseGh))
+            if (GeoidCorrection.IsValidGeoid(targetGeoid2024) && double.IsFinite(baseGh))
             {
-                (h_jgd2024, gh_jgd2024) = GeoidCorrection.ApplyGeoid(h, baseGh, gsca_jgd2024);
+                (h_jgd2024, gh_jgd2024) = GeoidCorrection.ApplyGeoid(h, baseGh, targetGeoid2024);
             }
         }
 
@@ -948,11 +948,8 @@ public static class CoordinateConverter
         if (!IsValidGeographic(lat, lon))
             return InvalidResult("WGS84ToJGD2024B", lat, lon);
         // Apply jgd2024 → jgd2024b correction
-        var (jgd2024bLat, jgd2024bLon, jgd2024bHeight, jgd2024bGeoid) =
-            JGD2024BCorrection.JGD2024ToJGD2024BWithCorrection(lat, lon, h, gh);
-
         // Whatever the correction returns, including any NaN, is passed back unchanged.
-        return (jgd2024bLat, jgd2024bLon, jgd2024bHeight, jgd2024bGeoid);
+        return JGD2024BCorrection.JGD2024ToJGD2024BWithCorrection(lat, lon, h, gh);
     }
     
     /// <summary>
@@ -1004,11 +1001,8 @@ public static class CoordinateConverter
         if (!IsValidGeographic(lat, lon))
             return InvalidResult("JGD2024CToWGS84", lat, lon);
         // Step 1: Apply jgd2024c → jgd2024 inverse correction
-        var (genkiLat, genkiLon, genkiHeight, genkiGeoid) =
-            JGD2024CCorrection.KonkiToGenkiWithCorrection(lat, lon, h, gh);
-
         // Step 2: Return as JGD2024
-        return (genkiLat, genkiLon, genkiHeight, genkiGeoid);
+        return JGD2024CCorrection.KonkiToGenkiWithCorrection(lat, lon, h, gh);
     }
 
     /// <summary>
@@ -1027,10 +1021,7 @@ public static class CoordinateConverter
 
         // A null version leaves the choice to the D correction; TransformWgs84To never supplies
         // one.
-        var (jgd2024dLat, jgd2024dLon, jgd2024dHeight, jgd2024dGeoid) =
-            JGD2024DCorrection.GenkiToKonkiWithCorrection(jgd2024Lat, jgd2024Lon, jgd2024Height, jgd2024Geoid, pos2jgdVersion);
-
-        return (jgd2024dLat, jgd2024dLon, jgd2024dHeight, jgd2024dGeoid);
+        return JGD2024DCorrection.GenkiToKonkiWithCorrection(jgd2024Lat, jgd2024Lon, jgd2024Height, jgd2024Geoid, pos2jgdVersion);
     }
 
     /// <summary>
@@ -1043,10 +1034,7 @@ public static class CoordinateConverter
         // called with the same value to match.
         if (!IsValidGeographic(lat, lon))
             return InvalidResult("JGD2024DToWGS84", lat, lon);
-        var (genkiLat, genkiLon, genkiHeight, genkiGeoid) =
-            JGD2024DCorrection.KonkiToGenkiWithCorrection(lat, lon, h, gh, pos2jgdVersion);
-
-        return (genkiLat, genkiLon, genkiHeight, genkiGeoid);
+        return JGD2024DCorrection.KonkiToGenkiWithCorrection(lat, lon, h, gh, pos2jgdVersion);
     }
 
     /// <summary>
@@ -1125,9 +1113,7 @@ public static class CoordinateConverter
         if (!IsValidGeographic(lat, lon))
             return InvalidResult("WGS84ToJGD2000", lat, lon);
         // Use database correction
-        var (jgd2000Lat, jgd2000Lon, jgd2000Height, jgd2000Geoid) =
-            JGD2011Correction.JGD2011ToJGD2000WithCorrection(lat, lon, h, gh);
-        return (jgd2000Lat, jgd2000Lon, jgd2000Height, jgd2000Geoid);
+        return JGD2011Correction.JGD2011ToJGD2000WithCorrection(lat, lon, h, gh);
     }
 
     /// <summary>
@@ -1141,9 +1127,7 @@ public static class CoordinateConverter
         if (!IsValidGeographic(lat, lon))
             return InvalidResult("JGD2000ToWGS84", lat, lon);
         // Use database correction
-        var (wgs84Lat, wgs84Lon, wgs84Height, wgs84Geoid) =
-            JGD2011Correction.JGD2000ToJGD2011WithCorrection(lat, lon, h, gh);
-        return (wgs84Lat, wgs84Lon, wgs84Height, wgs84Geoid);
+        return JGD2011Correction.JGD2000ToJGD2011WithCorrection(lat, lon, h, gh);
     }
     
     /// <summary>
@@ -1160,10 +1144,7 @@ public static class CoordinateConverter
         var (jgd2000Lat, jgd2000Lon, jgd2000Height, jgd2000Geoid) = WGS84ToJGD2000(lat, lon, h, gh);
 
         // Apply JGD2000 → Tokyo correction using database
-        var (tokyoLat, tokyoLon, tokyoHeight, tokyoGeoid) =
-            TokyoJGDCorrection.JGD2000ToTokyo(jgd2000Lat, jgd2000Lon, jgd2000Height, jgd2000Geoid);
-
-        return (tokyoLat, tokyoLon, tokyoHeight, tokyoGeoid);
+        return TokyoJGDCorrection.JGD2000ToTokyo(jgd2000Lat, jgd2000Lon, jgd2000Height, jgd2000Geoid);
     }
     
     /// <summary>
@@ -1177,16 +1158,13 @@ public static class CoordinateConverter
         if (!IsValidGeographic(lat, lon))
             return InvalidResult("TokyoToWGS84", lat, lon);
         // Apply Tokyo → JGD2000 correction first
-        var (tokyoToGeiLat, tokyoToGeiLon, tokyoToGeiHeight, tokyoToGeiGeoid) =
+        var (jgd2000Lat, jgd2000Lon, jgd2000Height, jgd2000Geoid) =
             TokyoJGDCorrection.TokyoToJGD2000(lat, lon, h, gh);
 
         // Then apply JGD2000 → JGD2011 correction
-        var (wgs84Lat, wgs84Lon, wgs84Height, wgs84Geoid) =
-            JGD2011Correction.JGD2000ToJGD2011WithCorrection(tokyoToGeiLat, tokyoToGeiLon, tokyoToGeiHeight, tokyoToGeiGeoid);
-        
         // The JGD2011 result is returned directly as global-frame coordinates, matching how
         // WGS84ToJGD2000 treats its input.
-        return (wgs84Lat, wgs84Lon, wgs84Height, wgs84Geoid);
+        return JGD2011Correction.JGD2000ToJGD2011WithCorrection(jgd2000Lat, jgd2000Lon, jgd2000Height, jgd2000Geoid);
     }
 
     /// <summary>
@@ -1199,9 +1177,7 @@ public static class CoordinateConverter
         // same input.
         if (!IsValidGeographic(lat, lon))
             return InvalidResult("JGD2011ToJGD2000", lat, lon);
-        var (jgd2000Lat, jgd2000Lon, jgd2000Height, jgd2000Geoid) =
-            JGD2011Correction.JGD2011ToJGD2000WithCorrection(lat, lon, h, gh);
-        return (jgd2000Lat, jgd2000Lon, jgd2000Height, jgd2000Geoid);
+        return JGD2011Correction.JGD2011ToJGD2000WithCorrection(lat, lon, h, gh);
     }
 
     /// <summary>
@@ -1213,9 +1189,7 @@ public static class CoordinateConverter
         // Makes the same correction call as JGD2000ToWGS84, so the two are interchangeable.
         if (!IsValidGeographic(lat, lon))
             return InvalidResult("JGD2000ToJGD2011", lat, lon);
-        var (jgd2011Lat, jgd2011Lon, jgd2011Height, jgd2011Geoid) =
-            JGD2011Correction.JGD2000ToJGD2011WithCorrection(lat, lon, h, gh);
-        return (jgd2011Lat, jgd2011Lon, jgd2011Height, jgd2011Geoid);
+        return JGD2011Correction.JGD2000ToJGD2011WithCorrection(lat, lon, h, gh);
     }
 
     /// <summary>
@@ -1225,7 +1199,7 @@ public static class CoordinateConverter
     /// <param name="lat">緯度</param>
     /// <param name="lon">経度</param>
     /// <returns>経度、緯度の順</returns>
-    public static (double Lat, double Lon) TransformWgs84To(
+    public static (double Lon, double Lat) TransformWgs84To(
         CoordinateSystemType toType, double lat, double lon)
     {
         // 高さ・ジオイド高は考慮外のため-9999で通す
@@ -1314,9 +1288,8 @@ public static class CoordinateConverter
             // error occurred.
             Log.Error("CoordinateConverter.TransformWgs84To エラー: " + ex.Message);
         }
-        // The tuple is built as (toLon, toLat), so the first element, named Lat, holds the
-        // longitude and the second holds the latitude, e.g. an input of (35.681, 139.767) comes
-        // back as (139.767, 35.681) under the default case.
+        // The tuple is built as (toLon, toLat), longitude first, e.g. an input of (35.681,
+        // 139.767) comes back as (139.767, 35.681) under the default case.
         return (toLon, toLat);
     }
 
