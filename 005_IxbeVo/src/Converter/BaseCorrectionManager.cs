@@ -623,8 +623,8 @@ namespace IxbeVo.Converter
         {
             // The third output of TryGet is discarded; only the two seconds values are used.
             if (meshData != null &&
-                 meshData.TryGet(meshCode, yearNo, out var dl, out var dln, out _))
-                 return new MeshCorrection { DeltaLat = dl, DeltaLon = dln };
+                 meshData.TryGet(meshCode, yearNo, out var dbSec, out var dlSec, out _))
+                 return new MeshCorrection { DeltaLat = dbSec, DeltaLon = dlSec };
             return null;
         }
 
