@@ -226,11 +226,11 @@ public class JGD2024CDCorrectionHelper<TParam> where TParam : JGD2024CDCorrectio
 
         // These values are in degrees and metres. If no corner of the cell has data, all three are
         // zero and the point comes back unchanged.
-        var (dphiSec, dlambdaSec, dh) = GetCorrectionValues(latitude, longitude);
+        var (dphiDeg, dlambdaDeg, dh) = GetCorrectionValues(latitude, longitude);
         // The shift is subtracted. GenkiToKonkiWithCorrection relies on this sign: it adds back
         // whatever difference remains.
-        double latitude1 = latitude - dphiSec;
-        double longitude1 = longitude - dlambdaSec;
+        double latitude1 = latitude - dphiDeg;
+        double longitude1 = longitude - dlambdaDeg;
         // A height of -9999 marks a missing height and is passed through unshifted. The geoid
         // height is always returned as given.
         double height1 = height == -9999 ? height : height - dh;
@@ -284,13 +284,13 @@ public class JGD2024CDCorrectionHelper<TParam> where TParam : JGD2024CDCorrectio
             // Degrees are multiplied by 3600 so the latitude and longitude test is in arc-seconds.
             // For example, a delta of 0.0000002 degrees is 0.00072 seconds, which is below the
             // limit.
-            var lattSecDiff = Math.Abs(deltaLat * 3600);
+            var latSecDiff = Math.Abs(deltaLat * 3600);
             var lonSecDiff = Math.Abs(deltaLon * 3600);
             var hDiff = Math.Abs(deltaH);
 
             // All three residuals must be below 0.001 (arc-seconds, or metres for height) at once
             // to stop early.
-            if (lattSecDiff < 0.001 && lonSecDiff < 0.001 && hDiff < 0.001)
+            if (latSecDiff < 0.001 && lonSecDiff < 0.001 && hDiff < 0.001)
             {
                 break;
             }
@@ -304,7 +304,7 @@ public class JGD2024CDCorrectionHelper<TParam> where TParam : JGD2024CDCorrectio
     /// <summary>
     /// 指定位置の補正値を取得し、度単位（標高はメートル）で返す
     /// </summary>
-    private (double DeltaLatSec, double DeltaLonSec, double DeltaHeight) GetCorrectionValues(double lat, double lon)
+    private (double DeltaLatDeg, double DeltaLonDeg, double DeltaHeight) GetCorrectionValues(double lat, double lon)
     {
         // This is reached only through the conversions, which already check the same condition, so
         // here it only guards against a missing source.
@@ -352,17 +352,13 @@ public class JGD2024CDCorrectionHelper<TParam> where TParam : JGD2024CDCorrectio
             dlat, dlon);
 
         // 秒から度へ変換（3,600で除算）
-        var deltaLatSeconds = interpolatedDeltaLat / 3600.0;
+        var deltaLatDeg = interpolatedDeltaLat / 3600.0;
         // The stored shifts are arc-seconds, so dividing by 3600 gives degrees. For example, 1.8
-        // seconds becomes 0.0005 degrees. The variable names keep "Seconds" even though the values
-        // are now degrees.
-        var deltaLonSeconds = interpolatedDeltaLon / 3600.0;
-
-        // 標高補正値
-        var deltaHeight = interpolatedDeltaHeight;
+        // seconds becomes 0.0005 degrees.
+        var deltaLonDeg = interpolatedDeltaLon / 3600.0;
 
         // The height shift is used as stored, in metres.
-        return (deltaLatSeconds, deltaLonSeconds, deltaHeight);
+        return (deltaLatDeg, deltaLonDeg, interpolatedDeltaHeight);
     }
 
     /// <summary>
@@ -700,10 +696,10 @@ public class JGD2024CDCorrectionHelper<TParam> where TParam : JGD2024CDCorrectio
     {
         // The database is kept under AppDataDirectory/Databases. The directory is created if it is
         // absent.
-        var databasePath = Path.Combine(FileSystem.AppDataDirectory, "Databases");
-        Directory.CreateDirectory(databasePath);
+        var databaseDir = Path.Combine(FileSystem.AppDataDirectory, "Databases");
+        Directory.CreateDirectory(databaseDir);
 
-        var dbPath = Path.Combine(databasePath, dbName);
+        var dbPath = Path.Combine(databaseDir, dbName);
 
         try
         {
@@ -741,10 +737,10 @@ public class JGD2024CDCorrectionHelper<TParam> where TParam : JGD2024CDCorrectio
     /// <returns>データベースファイルのパス</returns>
     private async Task<string?> GetDatabasePathAsync(string dbName)
     {
-        var databasePath = Path.Combine(FileSystem.AppDataDirectory, "Databases");
-        Directory.CreateDirectory(databasePath);
+        var databaseDir = Path.Combine(FileSystem.AppDataDirectory, "Databases");
+        Directory.CreateDirectory(databaseDir);
 
-        var dbPath = Path.Combine(databasePath, dbName);
+        var dbPath = Path.Combine(databaseDir, dbName);
         // As in the sync path, a missing file or one of a different size than the packaged one
         // triggers the copy from the package. A file of the same size is kept.
         try
