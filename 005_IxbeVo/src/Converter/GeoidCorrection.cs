@@ -178,9 +178,9 @@ namespace IxbeVo.Converter
         /// </summary>
         private static string? GetDatabasePathSync(string dbName)
         {
-            string dbPath = Path.Combine(FileSystem.AppDataDirectory, "Databases");
-            Directory.CreateDirectory(dbPath);
-            string fullDbPath = Path.Combine(dbPath, dbName);
+            string dbDir = Path.Combine(FileSystem.AppDataDirectory, "Databases");
+            Directory.CreateDirectory(dbDir);
+            string fullDbPath = Path.Combine(dbDir, dbName);
             
             try {
                 using var packageStream = FileSystem.OpenAppPackageFileAsync(dbName).GetAwaiter().GetResult();
@@ -312,9 +312,9 @@ namespace IxbeVo.Converter
             try
             {
                 Log.Info($"[Geoid] GetDatabasePathAsync: 開始 dbFileName={dbFileName}");
-                string dbPath = Path.Combine(FileSystem.AppDataDirectory, "Databases");
-                Directory.CreateDirectory(dbPath);
-                string dbPathFile = Path.Combine(dbPath, dbFileName);
+                string dbDir = Path.Combine(FileSystem.AppDataDirectory, "Databases");
+                Directory.CreateDirectory(dbDir);
+                string dbPathFile = Path.Combine(dbDir, dbFileName);
                 Log.Info($"[Geoid] GetDatabasePathAsync: dbPath={dbPathFile}");
                 
                 // パッケージ内のファイルをDBディレクトリにコピー
@@ -476,8 +476,7 @@ namespace IxbeVo.Converter
                 // 0.4.
                 double localJ = (longitude - ((double)jKey / 40 + 120)) * 40;
 
-                var interpolated = MeshCodeUtility.BilinearInterpolation(v00, v10, v01, v11, localI, localJ);
-                return interpolated;
+                return MeshCodeUtility.BilinearInterpolation(v00, v10, v01, v11, localI, localJ);
             }
             catch (Exception ex)
             {
@@ -510,14 +509,14 @@ namespace IxbeVo.Converter
                 }
 
                 // メッシュ座標計算
-                const double dIGKey = 0.016667;  // 度単位での刻み(1/60度)
-                const double dJGKey = 0.025;     // 度単位での刻み(1.5分)
+                const double latStepDeg = 0.016667;  // 度単位での刻み(1/60度)
+                const double lonStepDeg = 0.025;     // 度単位での刻み(1.5分)
 
                 // Unlike the 2024 path, the cell position comes from dividing by the step
                 // constants. Example: lat 35.51 gives 15.51 / 0.016667 ≈ 930.58, so row 930; lon
                 // 139.71 gives 19.71 / 0.025 = 788.4, so column 788.
-                double i = (latitude - 20) / dIGKey;
-                double j = (longitude - 120) / dJGKey;
+                double i = (latitude - 20) / latStepDeg;
+                double j = (longitude - 120) / lonStepDeg;
 
                 int iKey = (int)Math.Floor(i);
                 int jKey = (int)Math.Floor(j);
@@ -552,8 +551,7 @@ namespace IxbeVo.Converter
                 double localI = i - iKey;
                 double localJ = j - jKey;
 
-                var interpolated = MeshCodeUtility.BilinearInterpolation(v00, v10, v01, v11, localI, localJ);
-                return interpolated;
+                return MeshCodeUtility.BilinearInterpolation(v00, v10, v01, v11, localI, localJ);
             }
             catch (Exception ex)
             {
