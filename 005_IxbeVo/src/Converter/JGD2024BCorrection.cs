@@ -69,11 +69,11 @@ public static class JGD2024BCorrection
     {
         if (!_manager.IsInitialized) throw new InvalidOperationException("Uninitialized");
 
-        // 高さを取得する汎用ラムダ
-        Func<double, double, double> getHeightFunc = (lat, lon) => GeoidCorrection.CalculateGeoid2024(lat, lon);
+        // ジオイド高を取得する汎用ラムダ
+        Func<double, double, double> getGeoidFunc = (lat, lon) => GeoidCorrection.CalculateGeoid2024(lat, lon);
 
         // BaseCorrectionManager の ConvertInverse を使用
-        return _manager.ConvertInverse(latitude, longitude, height, geoidHeight, getHeightFunc, false);
+        return _manager.ConvertInverse(latitude, longitude, height, geoidHeight, getGeoidFunc, false);
     }
 
     // 後方との互換性を維持
