@@ -42,7 +42,7 @@ namespace IxbeVo.Converter
             double corrLon = longitude + correction.DLongitude;
 
             double adjustedHeight = height;
-            double adjustesGeoid = geoidHeight;
+            double adjustedGeoid = geoidHeight;
             // -9999 marks a value as not supplied; the height is recomputed only when both height
             // and geoid are given, otherwise both pass through unchanged.
             if (height != -9999 && geoidHeight != -9999)
@@ -51,10 +51,10 @@ namespace IxbeVo.Converter
                 // 2011 geoid grid isn't initialized; a 999 result leaves height and geoid as given
                 // through ApplyGeoid.
                 double ng = GeoidCorrection.CalculateGeoid2011(corrLat, corrLon);
-                (adjustedHeight, adjustesGeoid) = GeoidCorrection.ApplyGeoid(height, geoidHeight, ng);
+                (adjustedHeight, adjustedGeoid) = GeoidCorrection.ApplyGeoid(height, geoidHeight, ng);
             }
 
-            return (corrLat, corrLon, adjustedHeight, adjustesGeoid);
+            return (corrLat, corrLon, adjustedHeight, adjustedGeoid);
         }
 
         public static (double Latitude, double Longitude, double Height, double GeoidHeight) JGD2011ToJGD2000WithCorrection(
