@@ -219,11 +219,8 @@ public static class TokyoJGDCorrection
 
         // The inverse direction is left entirely to the manager, which receives the geoid model as
         // a latitude/longitude callback.
-        var result = 
-            _manager.ConvertInverse(latitude,longitude,height,geoidHeight, 
+        return _manager.ConvertInverse(latitude,longitude,height,geoidHeight, 
             (lat,lon)=> GeoidCorrection.CalculateGeoid2011(lat,lon), false);
-
-        return result;
 
     }
     /// <summary>

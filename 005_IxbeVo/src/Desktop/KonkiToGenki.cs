@@ -24,8 +24,7 @@ public static class KonkiToGenki
     public static (double Lat, double Lon, double H, double Gh) C(double lat, double lon, double h, double gh)
     {
         if (!CoordinateConverter.IsValidGeographic(lat, lon)) return Invalid;
-        var r = JGD2024CCorrection.KonkiToGenkiWithCorrection(lat, lon, h, gh);
-        return (r.Item1, r.Item2, r.Item3, r.Item4);
+        return JGD2024CCorrection.KonkiToGenkiWithCorrection(lat, lon, h, gh);
     }
 
     /// <summary>JGD2024D 補正（POS2JGD 方式）による今期→元期。pos2jgdVersion でパラメータの版を選ぶ</summary>
@@ -33,8 +32,7 @@ public static class KonkiToGenki
     {
         if (!CoordinateConverter.IsValidGeographic(lat, lon)) return Invalid;
         // A null pos2jgdVersion is passed to the correction unchanged.
-        var r = JGD2024DCorrection.KonkiToGenkiWithCorrection(lat, lon, h, gh, pos2jgdVersion);
-        return (r.Item1, r.Item2, r.Item3, r.Item4);
+        return JGD2024DCorrection.KonkiToGenkiWithCorrection(lat, lon, h, gh, pos2jgdVersion);
     }
 
     /// <summary>C 方式で元期へ戻したのち、B 系→世界測地系</summary>

@@ -480,11 +480,9 @@ public static class Log
                 
             // Sorted newest first by last write time; the result stays empty until Initialize has
             // set the directory.
-            var logFiles = Directory.GetFiles(_logDirectory, $"{_aplName}_*.log")
-                                  .OrderByDescending(File.GetLastWriteTime)
-                                  .ToArray();
-            
-            return logFiles;
+            return Directory.GetFiles(_logDirectory, $"{_aplName}_*.log")
+                          .OrderByDescending(File.GetLastWriteTime)
+                          .ToArray();
         }
         catch (Exception ex)
         {
