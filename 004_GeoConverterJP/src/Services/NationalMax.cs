@@ -244,17 +244,17 @@ public static class NationalMax
     /// 版ごとに一度だけ計算して持つ。</summary>
     public static CurrentMax? Current(string id, string? pos2jgdVersion = null)
     {
-        var section = id == "jgd2024d" ? id + "@" + Pos2JgdSection(pos2jgdVersion) : id;
+        var cacheKey = id == "jgd2024d" ? id + "@" + Pos2JgdSection(pos2jgdVersion) : id;
         // The computation runs inside the lock, so concurrent callers wait for the one scan
         // instead of repeating it. An ArgumentException from ComputeCurrent leaves nothing cached.
         lock (CurrentCache)
         {
-            if (CurrentCache.TryGetValue(section, out var cached))
+            if (CurrentCache.TryGetValue(cacheKey, out var cached))
             {
                 return cached;
             }
             var fresh = ComputeCurrent(id, pos2jgdVersion);
-            CurrentCache[section] = fresh;
+            CurrentCache[cacheKey] = fresh;
             return fresh;
         }
     }
@@ -278,11 +278,11 @@ public static class NationalMax
         if (opened is not (var section, var mesh, _) || mesh is null) { return null; }
 
         // 水平は東・北の補正をメートルに直した大きさ、垂直（3 列目・無ければ 0）は絶対値の最大を別に取る
-        int bestMax = -1, count = 0;
+        int maxCode = -1, count = 0;
         // Both maxima start at -1, so the first cell (magnitude ≥ 0) always sets the result. Ties
         // keep the earlier cell because the comparisons are strict.
         double max = -1, maxE = 0, maxN = 0, maxVertical = 0;
-        double vMax = -1, vE = 0; int vCode = -1;
+        double vMax = -1, vUp = 0; int vCode = -1;
         foreach (var layer in mesh.Layers)
         {
             for (int i = 0; i < layer.Count; i++)
@@ -296,22 +296,22 @@ public static class NationalMax
                 var m = Math.Sqrt(de * de + dn * dn);
                 // maxVertical is the vertical value at the cell with the largest horizontal shift,
                 // not the vertical maximum.
-                if (m > max) { max = m; bestMax = layer.Codes[i]; maxE = de; maxN = dn; maxVertical = vertical; }
-                // vMax compares absolute values, while vE keeps the signed value of that cell.
-                if (Math.Abs(vertical) > vMax) { vMax = Math.Abs(vertical); vCode = layer.Codes[i]; vE = vertical; }
+                if (m > max) { max = m; maxCode = layer.Codes[i]; maxE = de; maxN = dn; maxVertical = vertical; }
+                // vMax compares absolute values, while vUp keeps the signed value of that cell.
+                if (Math.Abs(vertical) > vMax) { vMax = Math.Abs(vertical); vCode = layer.Codes[i]; vUp = vertical; }
             }
         }
-        // bestMax stays -1 only when every layer was empty.
-        if (bestMax < 0) { return null; }
-        var (lat0, lon0) = MeshSouthWest(bestMax);
+        // maxCode stays -1 only when every layer was empty.
+        if (maxCode < 0) { return null; }
+        var (lat0, lon0) = MeshSouthWest(maxCode);
         var (lat2, lon2) = MeshSouthWest(vCode);
         // Codes are zero-padded to eight digits, and coordinates and metres are rounded to four
         // decimals. count is the number of cells across all layers.
         return new CurrentMax(id, label, Version(section),
-            bestMax.ToString("D8", Inv), Math.Round(lat0, 4), Math.Round(lon0, 4),
+            maxCode.ToString("D8", Inv), Math.Round(lat0, 4), Math.Round(lon0, 4),
             Math.Round(maxE, 4), Math.Round(maxN, 4), Math.Round(max, 4), Math.Round(maxVertical, 4),
             vCode.ToString("D8", Inv), Math.Round(lat2, 4), Math.Round(lon2, 4),
-            Math.Round(vE, 4), count);
+            Math.Round(vUp, 4), count);
     }
 
     /// <summary>3 次メッシュの番号 → 南西の角の緯度経度（度）。</summary>
