@@ -106,13 +106,13 @@ public static class PointConverter
             }
             else
             {
-                double nip = lat, nig = lon;
+                double geoidLat = lat, geoidLon = lon;
                 // A Tokyo point is shifted to JGD2000 before the geoid lookup, while other sources
                 // are looked up at the coordinates as entered.
-                if (source == Datum.Tokyo) (nip, nig) = TokyoJgd2000(lat, lon);
+                if (source == Datum.Tokyo) (geoidLat, geoidLon) = TokyoJgd2000(lat, lon);
                 var g = UsesGeoid2011(source)
-                    ? GeoidCorrection.CalculateGeoid2011(nip, nig)
-                    : GeoidCorrection.CalculateGeoid2024(nip, nig);
+                    ? GeoidCorrection.CalculateGeoid2011(geoidLat, geoidLon)
+                    : GeoidCorrection.CalculateGeoid2024(geoidLat, geoidLon);
                 // h and gh are set together and only on a valid geoid value, so when no height was
                 // given, or when the check fails, both stay None.
                 if (GeoidCorrection.IsValidGeoid(g)) { h = oh; gh = g; }
@@ -159,13 +159,13 @@ public static class PointConverter
                 // ellipsoidal height. For example, with H=10, Gh=36 and a Bessel value of 40, the
                 // row shows 40 and 30. If this recompute gives no usable heights, the values from
                 // WGS84ToTokyo are kept.
-                var viaTokyo = CoordinateConverter.WGS84ToJGD2000(wgs.Lat, wgs.Lon, wgs.H, wgs.Gh);
-                if (IsHeight(viaTokyo.Height) && IsHeight(viaTokyo.GeoidHeight))
+                var viaJgd2000 = CoordinateConverter.WGS84ToJGD2000(wgs.Lat, wgs.Lon, wgs.H, wgs.Gh);
+                if (IsHeight(viaJgd2000.Height) && IsHeight(viaJgd2000.GeoidHeight))
                 {
                     double bes = EllipsoidHeight.Grs80ToBessel(
-                        viaTokyo.Lat, viaTokyo.Lon, viaTokyo.Height + viaTokyo.GeoidHeight);
+                        viaJgd2000.Lat, viaJgd2000.Lon, viaJgd2000.Height + viaJgd2000.GeoidHeight);
                     outH = bes;
-                    outGh = bes - viaTokyo.Height;
+                    outGh = bes - viaJgd2000.Height;
                 }
             }
             results.Add(new PointResult(opt.Value, cla, clo, x, y, outH, outGh));
