@@ -35,11 +35,11 @@ public static class QuakeLookup
     private static readonly Lazy<Dictionary<string, (double, double, double, double)>> HoleBoxes = new(() =>
     {
         var r = new Dictionary<string, (double, double, double, double)>();
-        foreach (var (ds, holes) in Holes.Value)
+        foreach (var (eventId, holes) in Holes.Value)
         {
             // Start values are inverted extremes so the first mesh sets all four bounds; a dataset
             // with no mesh codes keeps them and is skipped below.
-            double a = double.MaxValue, b = double.MinValue, c = double.MaxValue, d = double.MinValue;
+            double minLat = double.MaxValue, maxLat = double.MinValue, minLon = double.MaxValue, maxLon = double.MinValue;
             foreach (var code in holes.Keys)
             {
                 // Decodes the southwest corner of an 8-digit grid square code, e.g. 53393599 gives
@@ -47,11 +47,11 @@ public static class QuakeLookup
                 // = 139.7375.
                 var lat = code / 1000000 / 1.5 + (code / 1000 % 10) * 5 / 60.0 + (code / 10 % 10) * 30 / 3600.0;
                 var lon = 100 + (code / 10000 % 100) + (code / 100 % 10) * 7.5 / 60.0 + (code % 10) * 45 / 3600.0;
-                a = Math.Min(a, lat); b = Math.Max(b, lat); c = Math.Min(c, lon); d = Math.Max(d, lon);
+                minLat = Math.Min(minLat, lat); maxLat = Math.Max(maxLat, lat); minLon = Math.Min(minLon, lon); maxLon = Math.Max(maxLon, lon);
             }
             // Keys here are event ids taken from Holes, not dataset names, so one box is stored
             // per event.
-            if (holes.Count > 0) r[ds] = (a, b, c, d);
+            if (holes.Count > 0) r[eventId] = (minLat, maxLat, minLon, maxLon);
         }
         return r;
     });
@@ -76,11 +76,11 @@ public static class QuakeLookup
     /// </summary>
     private static bool NearAnyHole(GeoConverterJP.Formats.Datum from, GeoConverterJP.Formats.Datum to, double lat, double lon)
     {
-        foreach (var (ds, b) in HoleBoxes.Value)
+        foreach (var (eventId, b) in HoleBoxes.Value)
         {
             // The event id begins with its dataset name, so the prefix picks the stage test; any
             // id not starting with jgd2011 is treated as jgd2024b.
-            if (!Crosses(ds.StartsWith("jgd2011", StringComparison.Ordinal) ? "jgd2011" : "jgd2024b", from, to)) continue;
+            if (!Crosses(eventId.StartsWith("jgd2011", StringComparison.Ordinal) ? "jgd2011" : "jgd2024b", from, to)) continue;
             // The 0.05-degree margin is larger than one grid cell (30" by 45"), so a whole cell
             // whose corner lies on the box edge is still covered.
             if (lat >= b.Item1 - 0.05 && lat <= b.Item2 + 0.05 && lon >= b.Item3 - 0.05 && lon <= b.Item4 + 0.05) return true;
@@ -216,12 +216,12 @@ public static class QuakeLookup
         // Null means none of the four corners has a record for this year number, so no shift is
         // given.
         if (!has) return null;
-        // HiCorner increments the captured corners count, so these four calls must run before the
+        // CornerShift increments the captured corners count, so these four calls must run before the
         // result is built. Absent corners contribute zero shift.
-        var s1 = HiCorner(adj.Item1);
-        var s2 = HiCorner(adj.Item2);
-        var s3 = HiCorner(adj.Item3);
-        var s4 = HiCorner(adj.Item4);
+        var s1 = CornerShift(adj.Item1);
+        var s2 = CornerShift(adj.Item2);
+        var s3 = CornerShift(adj.Item3);
+        var s4 = CornerShift(adj.Item4);
         var (hole, holeCorners) = HoleCorners(ev, adj);
         var (relLat, relLon) = MeshCodeUtility.GetRelativePosition(lat, lon, mesh);
         var dbSec = MeshCodeUtility.BilinearInterpolation(s1.db, s3.db, s2.db, s4.db, relLat, relLon);
@@ -229,7 +229,7 @@ public static class QuakeLookup
         // Converts the interpolated arcsecond shifts to north and east metres at this latitude.
         var (n, east) = Meters(lat, dbSec, dlSec);
         return new QuakeShift(ev, dbSec, dlSec, n, east, corners, hole, holeCorners);
-        (double db, double dl) HiCorner(string m)
+        (double db, double dl) CornerShift(string m)
         {
             if (view.TryGet(m, ev.YearNo, out var db, out var dl, out _))
             {
@@ -358,14 +358,14 @@ public static class QuakeLookup
 
     public static (double n, double east) Meters(double latDeg, double dbSec, double dlSec)
     {
-        // The GRS80 ellipsoid's squared eccentricity; 6378137 below is its semi-major axis.
+        // The GRS80 ellipsoid's squared eccentricity; Ellipsoid.Grs80.A below is its semi-major axis.
         const double e2 = 0.006694380022900787;
         var latRad = latDeg * Math.PI / 180.0;
         var w = Math.Sqrt(1 - e2 * Math.Sin(latRad) * Math.Sin(latRad));
         // m is the meridian radius of curvature a(1−e²)/W³ and nVal the prime-vertical radius a/W;
         // at 35° they are about 6356434 m and 6385173 m.
-        var m = 6378137.0 * (1 - e2) / (w * w * w);
-        var nVal = 6378137.0 / w;
+        var m = Ellipsoid.Grs80.A * (1 - e2) / (w * w * w);
+        var nVal = Ellipsoid.Grs80.A / w;
         // Radians per arcsecond, π/648000; at 35°, one second is about 30.8 m north and 25.4 m
         // east.
         const double sec = 4.84813681109536e-06;
