@@ -65,14 +65,14 @@ public static class SpotReport
         }
 
         // 地震時の補正は JGD2011 側の点と JGD2024 側の点の両方で引く。
-        var firstDatum = all.FirstOrDefault(r => r.Datum == Datum.Jgd2000) ?? primary;
+        var jgd2000Point = all.FirstOrDefault(r => r.Datum == Datum.Jgd2000) ?? primary;
         // Both lookups get the same pair of points, and the JGD2011-side point falls back to the
         // primary point when ConvertAll has no Jgd2000 result.
         var quakes = QuakeLookup.AtAll(
-            (firstDatum.Latitude, firstDatum.Longitude),
+            (jgd2000Point.Latitude, jgd2000Point.Longitude),
             (grid.Latitude, grid.Longitude));
         var excluded = QuakeLookup.ExcludedAll(
-            (firstDatum.Latitude, firstDatum.Longitude),
+            (jgd2000Point.Latitude, jgd2000Point.Longitude),
             (grid.Latitude, grid.Longitude));
         lines.AddRange(QuakeLines(quakes, excluded));
 
