@@ -100,7 +100,7 @@ public static partial class UgcOpenChannel
     {
         var name = PipeName(guiPath);
         // 受け手がすでに応答するなら開かない。応答しない残りのソケットは消してから開く。
-        if (TrySendProbe(name))
+        if (ReceiverResponds(name))
         {
             return false;
         }
@@ -139,7 +139,7 @@ public static partial class UgcOpenChannel
     }
 
     /// <summary>受け手がいるかを接続だけで確かめる。接続できれば true。</summary>
-    private static bool TrySendProbe(string name)
+    private static bool ReceiverResponds(string name)
     {
         var sock = UnixSocketPath(name);
         if (sock is not null && !File.Exists(sock))
