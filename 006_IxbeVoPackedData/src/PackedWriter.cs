@@ -3,7 +3,7 @@
  * Brotli-compresses it and writes one format-1 file. The public Write methods validate and
  * serialise the data through the internal Build*Body helpers, which PackWriter also reuses, and
  * then hand the body to WriteFile. WriteFile writes a plain prefix that AES-GCM authenticates
- * without encrypting (magic, version and kind bytes, a length-prefixed JSON header, the nonce),
+ * without encrypting (magic, version and kind bytes, a length-prefixed binary header, the nonce),
  * then the 16-byte tag, then the ciphertext.
  */
 using System;
@@ -33,7 +33,7 @@ public static class PackedWriter
         var (body, records) = BuildMeshBody(columnCount, layers);
         // Scale 1,000,000 matches the value BuildMeshBody writes into the body. The byte cast is
         // lossless because BuildMeshBody has already rejected any columnCount outside 1 to 3.
-        return WriteFile(path, masterKey, PackedKind.Mesh, (byte)columnCount, 1_000_000, records, body, tags);
+        return WriteFile(path, masterKey, PackedKind.Mesh, (byte)columnCount, PackedFormat.MeshScale, records, body, tags);
     }
 
     /// <summary>
@@ -53,7 +53,7 @@ public static class PackedWriter
         var (body, records) = BuildGridBody(rowMin, rowMax, colMin, colMax, values);
         // Grids store 0 as their column count and use scale 10,000, which is the value
         // BuildGridBody writes at body offset 16.
-        return WriteFile(path, masterKey, PackedKind.Grid, 0, 10_000, records, body, tags);
+        return WriteFile(path, masterKey, PackedKind.Grid, 0, PackedFormat.GridScale, records, body, tags);
     }
 
     internal static (byte[] Body, long Records) BuildMeshBody(
@@ -63,7 +63,7 @@ public static class PackedWriter
         // Body layout is the layer count, the column count and the scale, then for each layer its
         // year, its code count N, N codes and columnCount runs of N values, all Int32
         // little-endian.
-        if (columnCount is < 1 or > 3) throw new ArgumentOutOfRangeException(nameof(columnCount));
+        if (columnCount is < 1 or > PackedFormat.MaxColumns) throw new ArgumentOutOfRangeException(nameof(columnCount));
         var ms = new MemoryStream();
         var b4 = new byte[4];
         void W32(int v) { BinaryPrimitives.WriteInt32LittleEndian(b4, v); ms.Write(b4); }
@@ -71,7 +71,7 @@ public static class PackedWriter
         long records = 0;
         W32(layers.Count);
         W32(columnCount);
-        W32(1_000_000);
+        W32(PackedFormat.MeshScale);
         // Starting below every int lets the first layer pass. Each later year must be strictly
         // greater, so both duplicate and reversed years are rejected.
         var prev = int.MinValue;
@@ -110,15 +110,15 @@ public static class PackedWriter
         BinaryPrimitives.WriteInt32LittleEndian(body.AsSpan(4), rowMax);
         BinaryPrimitives.WriteInt32LittleEndian(body.AsSpan(8), colMin);
         BinaryPrimitives.WriteInt32LittleEndian(body.AsSpan(12), colMax);
-        BinaryPrimitives.WriteInt32LittleEndian(body.AsSpan(16), 10_000);
+        BinaryPrimitives.WriteInt32LittleEndian(body.AsSpan(16), PackedFormat.GridScale);
         // Offset 20 holds int.MinValue, and cells equal to it are left out of the record count
         // below.
-        BinaryPrimitives.WriteInt32LittleEndian(body.AsSpan(20), int.MinValue);
+        BinaryPrimitives.WriteInt32LittleEndian(body.AsSpan(20), PackedFormat.GridMissing);
         long records = 0;
         for (var i = 0; i < values.Length; i++)
         {
             BinaryPrimitives.WriteInt32LittleEndian(body.AsSpan(24 + i * 4), values[i]);
-            if (values[i] != int.MinValue) records++;
+            if (values[i] != PackedFormat.GridMissing) records++;
         }
         return (body, records);
     }
@@ -144,33 +144,33 @@ public static class PackedWriter
             BodyLength = body.Length, PackedLength = packed.Length,
             RecordCount = recordCount, Tags = tags,
         };
-        var headerJson = h.ToBytes();
+        var headerBytes = h.ToBytes();
 
-        // 先頭 (AAD): マジック + 版 + 種別 + 圧縮 + 鍵 + ヘッダ長 + JSON + nonce
+        // 先頭 (AAD): マジック + 版 + 種別 + 圧縮 + 鍵 + ヘッダ長 + ヘッダ + nonce
         var aad = new MemoryStream();
         aad.Write(PackedFormat.Magic);
-        aad.WriteByte(1);
+        aad.WriteByte(PackedFormat.Version);
         aad.WriteByte((byte)kind);
         aad.WriteByte(1);
         aad.WriteByte(1);
         Span<byte> len4 = stackalloc byte[4];
-        BinaryPrimitives.WriteInt32LittleEndian(len4, headerJson.Length);
+        BinaryPrimitives.WriteInt32LittleEndian(len4, headerBytes.Length);
         aad.Write(len4);
-        aad.Write(headerJson);
+        aad.Write(headerBytes);
         // A fresh 12-byte nonce for each file sits in the authenticated prefix, so altering it or
         // any header byte makes decryption fail.
-        var nonce = RandomNumberGenerator.GetBytes(12);
+        var nonce = RandomNumberGenerator.GetBytes(PackedFormat.NonceBytes);
         aad.Write(nonce);
         var aadBytes = aad.ToArray();
 
         var cipher = new byte[packed.Length];
-        var tag = new byte[16];
+        var tag = new byte[PackedFormat.TagBytes];
         // The key depends on the master key and the bare file name only. It is cleared in finally
         // even if encryption throws.
         var key = PackedFormat.FileKeyFor(masterKey, Path.GetFileName(path));
         try
         {
-            using var gcm = new AesGcm(key, 16);
+            using var gcm = new AesGcm(key, PackedFormat.TagBytes);
             gcm.Encrypt(nonce, packed, cipher, tag, aadBytes);
         }
         finally { Array.Clear(key); }
