@@ -263,7 +263,7 @@ public static class PackedReader
         }
 
         // A mesh body allows 1 to 3 columns, matching MaxColumns, and 1 to 1024 layers.
-        if (cols < 1 || cols > 3 || layerCount is < 1 or > 1024)
+        if (cols < 1 || cols > PackedFormat.MaxColumns || layerCount is < 1 or > 1024)
         {
             throw new PackedDataException("本体の値が不正です");
         }
