@@ -40,15 +40,13 @@ public static class PackWriter
     public static (byte[] Body, long Records) MeshBody(int columnCount,
         IReadOnlyList<(int YearNo, int[] MeshCodes, int[][] ColumnValues)> layers)
     {
-        var r = PackedWriter.BuildMeshBody(columnCount, layers);
-        return (r.Body, r.Records);
+        return PackedWriter.BuildMeshBody(columnCount, layers);
     }
 
     /// <summary>改定済みの網状図の未圧縮本体。</summary>
     public static (byte[] Body, long Records) GridBody(int rowMin, int rowMax, int colMin, int colMax, int[] values)
     {
-        var r = PackedWriter.BuildGridBody(rowMin, rowMax, colMin, colMax, values);
-        return (r.Body, r.Records);
+        return PackedWriter.BuildGridBody(rowMin, rowMax, colMin, colMax, values);
     }
 
     /// <summary>
@@ -84,7 +82,7 @@ public static class PackWriter
             // 917; a third pass at 917 matches and stops.
             for (var i = 0; i < 8; i++)
             {
-                var rel = (long)PackFormat.PrefixBytes + jsonLen;
+                var offset = (long)PackFormat.PrefixBytes + jsonLen;
                 var metas = new List<PackSection>();
                 for (var k = 0; k < sections.Count; k++)
                 {
@@ -97,10 +95,10 @@ public static class PackWriter
                         Index = k, Name = s.Name, DataVersion = s.DataVersion, Kind = s.Kind,
                         Columns = s.Columns, ColumnCount = s.ColumnCount, Scale = s.Scale,
                         Layers = s.Layers, Records = s.Records, BodyLength = s.Body.Length,
-                        Offset = rel, Length = l, PlainSha256 = s.PlainSha256,
+                        Offset = offset, Length = l, PlainSha256 = s.PlainSha256,
                         BodySha256 = digests[k], Tags = s.Tags,
                     });
-                    rel += l;
+                    offset += l;
                 }
                 dir = new PackDirectory { Format = PackFormat.Format, PackId = packId, Edition = edition, Created = created, Sections = metas };
                 json = dir.ToJson();
