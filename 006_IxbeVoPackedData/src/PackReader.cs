@@ -36,7 +36,7 @@ public sealed class PackReader
         if (bytes.Length < PackFormat.PrefixBytes + PackFormat.TagBytes || bytes.Length % PackFormat.Align != 0)
             throw new PackedDataException("同梱データを開けません（パックの長さ）");
         // ③ nonce の後の 4B（目次の長さ）を読む
-        var jsonLen = BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan(12, 4));
+        var jsonLen = BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan(PackFormat.NonceBytes, 4));
         // The stored length is the directory ciphertext length plus 16, so the ciphertext spans
         // bytes 16 to jsonLen and its tag follows. A 1,000-byte directory stores 1,016, its tag
         // ends at 1,032, and sections start there.
