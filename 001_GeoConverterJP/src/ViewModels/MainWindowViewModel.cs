@@ -420,12 +420,12 @@ public partial class MainWindowViewModel : ObservableObject
         // Height is optional, and a value that is not numeric is treated as absent.
         double? height = args["height"] is JsonValue hv && hv.TryGetValue<double>(out var h) ? h : null;
         // Only an explicit "TP" turns this off; a missing or other heightKind leaves it true.
-        var gsiH = args["heightKind"]?.GetValue<string>() != "TP";
+        var heightIsEllipsoidal = args["heightKind"]?.GetValue<string>() != "TP";
         // The tab switches before the readiness check, so the notice shows on the conversion tab
         // too.
         SelectedTab = 1;
         if (Conversion.IsReady)
-            Conversion.ApplyExternalPoint(from.Value, to, xy[0], xy[1], height, gsiH);
+            Conversion.ApplyExternalPoint(from.Value, to, xy[0], xy[1], height, heightIsEllipsoidal);
         else
             Notice("変換データの準備ができていません");
     }
@@ -462,19 +462,19 @@ public partial class MainWindowViewModel : ObservableObject
         // Adds the summary line for the event list (with the count of excluded areas), one line
         // per event, one per excluded area, and then the jgd2024c/jgd2024d shifts that are marked
         // available.
-        void Quakes(JsonObject y)
+        void Quakes(JsonObject quake)
         {
-            var events2 = y["events"] as JsonArray ?? new JsonArray();
-            var excluded0 = y["excluded"] as JsonArray ?? new JsonArray();
-            lines.Add((events2.Count == 0 ? "この地点の地震時の補正: ありません"
-                : $"この地点の地震時の補正（{events2.Count} 件）") +
-                (excluded0.Count > 0 ? $"・対象外の区域 {excluded0.Count} 件" : ""));
-            foreach (var ev in events2)
+            var events = quake["events"] as JsonArray ?? new JsonArray();
+            var excluded = quake["excluded"] as JsonArray ?? new JsonArray();
+            lines.Add((events.Count == 0 ? "この地点の地震時の補正: ありません"
+                : $"この地点の地震時の補正（{events.Count} 件）") +
+                (excluded.Count > 0 ? $"・対象外の区域 {excluded.Count} 件" : ""));
+            foreach (var ev in events)
                 lines.Add("  " + Shift(ev!) + (ev!["hole"] is not null
                     ? $" ※4 隅のうち {ev["holeCorners"]} 隅が対象外の区域（参考値）" : ""));
-            foreach (var ex2 in excluded0)
-                lines.Add("  " + ex2!["message"]);
-            if (y["current"] is JsonObject cur)
+            foreach (var area in excluded)
+                lines.Add("  " + area!["message"]);
+            if (quake["current"] is JsonObject cur)
                 foreach (var key in new[] { "jgd2024c", "jgd2024d" })
                     if (cur[key] is JsonObject it && (it["available"]?.GetValue<bool>() ?? false))
                         lines.Add($"{key} {it["label"]}: 水平 {FormatMeters(it["horizontal"])}");
@@ -484,16 +484,16 @@ public partial class MainWindowViewModel : ObservableObject
             case "geoid":
                 lines.Add("ジオイド高 2011 " + FormatMeters(r["geoid2011"]));
                 lines.Add("ジオイド高 2024 " + FormatMeters(r["geoid2024"]));
-                if (r["diff"] is { } diff0) lines.Add("差（2024 − 2011）" + FormatMeters(diff0));
+                if (r["diff"] is { } diff) lines.Add("差（2024 − 2011）" + FormatMeters(diff));
                 break;
             case "inspect":
                 if (r["planeRectangular"] is JsonObject pr)
                     lines.Add($"平面直角 第{pr["zone"]}系（jp:auto）X {FormatMeters(pr["x"])}  Y {FormatMeters(pr["y"])}（JGD2024）");
                 if (r["utm"] is JsonObject ut)
                     lines.Add($"UTM {ut["zone"]} 帯");
-                if (r["geoid"] is JsonObject gt)
-                    lines.Add("ジオイド高 2011 " + FormatMeters(gt["geoid2011"]) + "・2024 " + FormatMeters(gt["geoid2024"]));
-                if (r["quake"] is JsonObject qv) Quakes(qv);
+                if (r["geoid"] is JsonObject geoid)
+                    lines.Add("ジオイド高 2011 " + FormatMeters(geoid["geoid2011"]) + "・2024 " + FormatMeters(geoid["geoid2024"]));
+                if (r["quake"] is JsonObject quake) Quakes(quake);
                 break;
             // quake_at. An event inside its range shows its shift, an event out of range shows the
             // tool's message, and with no single event the whole result is read as an event list.
@@ -647,7 +647,7 @@ public partial class MainWindowViewModel : ObservableObject
         var listed = new List<UgcListItem>();
         var shapes = new List<(MapShape shape, string text, bool area)>();
         var max = Map.MaxItems;
-        var drawn = 0;
+        var featureCount = 0;
         foreach (var rr in (o["files"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
         {
             // Files whose status is not "ok" are skipped, and so are files the screen itself can't
@@ -660,7 +660,7 @@ public partial class MainWindowViewModel : ObservableObject
             {
                 // Counts every result feature, including those skipped below, and is compared with
                 // the drawn count for the "first N" note.
-                drawn++;
+                featureCount++;
                 // 結果の index は 1 始まり
                 var index = fo["index"]!.GetValue<int>() - 1;
                 if (index < 0 || index >= maps.Records.Count) continue;
@@ -685,14 +685,14 @@ public partial class MainWindowViewModel : ObservableObject
             }
         }
         var sum = o["summary"] as JsonObject;
-        string Ags(string k, int dg) => FormatFixed(sum, k, dg);
+        string SummaryValue(string key, int digits) => FormatFixed(sum, key, digits);
         // Sums come from the tool's summary object; any missing number appears as —.
         string title = op == "area"
-            ? $"合計 {Ags("area", 3)} m²（{Ags("areaHa", 4)} ha）・{sum?["features"]} 図形"
+            ? $"合計 {SummaryValue("area", 3)} m²（{SummaryValue("areaHa", 4)} ha）・{sum?["features"]} 図形"
             : op == "perimeter"
-              ? $"周長の合計 {Ags("perimeter", 3)} m・{sum?["features"]} 図形"
-              : $"長さの合計 {Ags("length", 3)} m・{sum?["features"]} 図形";
-        if (drawn > shapes.Count) title += $"（先頭 {shapes.Count} 件を表示）";
+              ? $"周長の合計 {SummaryValue("perimeter", 3)} m・{sum?["features"]} 図形"
+              : $"長さの合計 {SummaryValue("length", 3)} m・{sum?["features"]} 図形";
+        if (featureCount > shapes.Count) title += $"（先頭 {shapes.Count} 件を表示）";
         Map.ShowUgc($"ugc geometry {op}（{o["method"]}）", title, listed, a =>
         {
             var ov = new MapOverlay();
@@ -743,7 +743,7 @@ public partial class MainWindowViewModel : ObservableObject
         {
             var id = p["key"]!.GetValue<string>();
             (double, double)? pt = oldPts.TryGetValue(id, out var a) ? a
-                : newPts.TryGetValue(id, out var b) ? b : ((double, double)?)null;
+                : newPts.TryGetValue(id, out var b) ? b : null;
             // A box of ±0.0005° around the point, for zooming from the list.
             GeoBox? box = pt is { } pp ? new GeoBox(pp.Item1 - 0.0005, pp.Item2 - 0.0005, pp.Item1 + 0.0005, pp.Item2 + 0.0005) : null;
             var text = p["status"]?.GetValue<string>() switch
@@ -773,15 +773,15 @@ public partial class MainWindowViewModel : ObservableObject
                 var status = p["status"]?.GetValue<string>();
                 // An added point is pinned green at its new position. Every other row needs an old
                 // position, or it is skipped.
-                if (status == "added" && newPts.TryGetValue(id, out var nn))
+                if (status == "added" && newPts.TryGetValue(id, out var newPt))
                 {
-                    ov.Pins.Add(new MapPin(nn.Item1, nn.Item2, MapInk.Green, id + ": 新だけ", false, true, false));
-                    union = Inc(union, nn);
+                    ov.Pins.Add(new MapPin(newPt.Item1, newPt.Item2, MapInk.Green, id + ": 新だけ", false, true, false));
+                    union = Inc(union, newPt);
                     continue;
                 }
-                if (!oldPts.TryGetValue(id, out var oo)) continue;
-                union = Inc(union, oo);
-                if (status == "removed") { ov.Pins.Add(new MapPin(oo.Item1, oo.Item2, MapInk.Gray, id + ": 旧だけ", true, false, false)); continue; }
+                if (!oldPts.TryGetValue(id, out var oldPt)) continue;
+                union = Inc(union, oldPt);
+                if (status == "removed") { ov.Pins.Add(new MapPin(oldPt.Item1, oldPt.Item2, MapInk.Gray, id + ": 旧だけ", true, false, false)); continue; }
                 var dx = p["dX"]?.GetValue<double>() ?? 0;
                 var dy = p["dY"]?.GetValue<double>() ?? 0;
                 // Red when the row has an "exceeded" entry, orange otherwise.
@@ -789,19 +789,19 @@ public partial class MainWindowViewModel : ObservableObject
                 var desc = $"{id}\nΔX {dx:F4}  ΔY {dy:F4}  変位 {p["horizontal"]} m";
                 // dX is north and dY east in metres, multiplied by the factor the map passes in,
                 // so small shifts can be drawn long enough to see.
-                var to = Offset(oo, dx * scale, dy * scale);
-                ov.Pins.Add(new MapPin(oo.Item1, oo.Item2, ink, desc, false, true, false));
-                ov.Paths.Add(new MapPath(new[] { oo, to }, ink, desc, false));
+                var to = Offset(oldPt, dx * scale, dy * scale);
+                ov.Pins.Add(new MapPin(oldPt.Item1, oldPt.Item2, ink, desc, false, true, false));
+                ov.Paths.Add(new MapPath(new[] { oldPt, to }, ink, desc, false));
                 var len = Math.Sqrt(dx * dx + dy * dy) * scale;
                 if (len > 0)
                 {
                     // Each wing starts at the tip and points ±153° from the arrow's direction,
                     // which is 27° off the backward line. Its length is a quarter of the drawn
                     // arrow. A zero shift draws no head.
-                    const double halfWing = 153.0 * Math.PI / 180.0;
+                    const double wingAngle = 153.0 * Math.PI / 180.0;
                     var a0 = Math.Atan2(dy, dx);
                     var wing = len * 0.25;
-                    foreach (var da in new[] { halfWing, -halfWing })
+                    foreach (var da in new[] { wingAngle, -wingAngle })
                         ov.Paths.Add(new MapPath(new[] { to, Offset(to, wing * Math.Cos(a0 + da), wing * Math.Sin(a0 + da)) }, ink, desc, false));
                 }
             }
