@@ -97,23 +97,23 @@ public partial class MainWindowViewModel
             if (rec.PointRecord is null) continue;
             // "name" reads the point's name. Other keys try the feature's attributes, then the
             // point's attributes, then the column with that header name.
-            string? n = key == "name"
+            string? keyValue = key == "name"
                 ? rec.PointRecord.Name
                 : rec.Attributes.TryGetValue(key, out var v) || rec.PointRecord.Attributes.TryGetValue(key, out v) ? v : null;
-            if (n is null && key != "name")
+            if (keyValue is null && key != "name")
             {
                 // 属性になければ見出しの列から
                 int i = set.Headers.IndexOf(key);
-                if (i >= 0 && i < rec.SourceFields.Count) n = rec.SourceFields[i];
+                if (i >= 0 && i < rec.SourceFields.Count) keyValue = rec.SourceFields[i];
             }
             // Values are trimmed, and empty values and non-point features are skipped.
-            if (string.IsNullOrEmpty(n = n?.Trim())) continue;
+            if (string.IsNullOrEmpty(keyValue = keyValue?.Trim())) continue;
             if (rec.PointRecord.InputPair(crs) is not (var x, var y)) continue;
-            (double, double)? k = crs.Zone.Kind is ZoneKind.Jp or ZoneKind.Utm
+            (double, double)? position = crs.Zone.Kind is ZoneKind.Jp or ZoneKind.Utm
                 ? SurveyCalc.Unproject(crs.Datum, crs.Zone, x, y)
                 : (x, y);
             // With duplicate key values the first point wins.
-            if (k is { } pt) m.TryAdd(n, pt);
+            if (position is { } pt) m.TryAdd(keyValue, pt);
         }
         return m;
     }
