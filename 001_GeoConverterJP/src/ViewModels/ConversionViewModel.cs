@@ -40,7 +40,7 @@ public partial class ConversionViewModel : ObservableObject
         Row1 = new ConversionRowDisplay(1, AppSettings.DefaultInputRef);
         Row2 = new ConversionRowDisplay(2, AppSettings.DefaultSelectedRef);
         LoadConversionSettings();       // 行 3 以降（ファイルがあれば）
-        SetManualInputText(35.6745, 139.538);
+        SetManualInputText(AppSettings.DefaultManualLatitude, AppSettings.DefaultManualLongitude);
         inputHeight = "0";
         _settings.PropertyChanged += OnSettingsChanged;
         // ライセンスの状態が変わると 行 3 以降の追加の可否が変わる。
@@ -146,7 +146,7 @@ public partial class ConversionViewModel : ObservableObject
             {
                 case 1:
                     // 自動判別の系はファイルからは復元せず、系番号 12 にする。
-                    if (r.Zone.Kind == ZoneKind.JpAuto) r = r with { Zone = Zone.Jp(12) };
+                    if (r.Zone.Kind == ZoneKind.JpAuto) r = r with { Zone = Zone.Jp(AppSettings.DefaultZoneNumber) };
                     Row1.CoordRef = Sanitized(r);
                     break;
                 case 2: Row2.CoordRef = Sanitized(r); break;
@@ -217,7 +217,7 @@ public partial class ConversionViewModel : ObservableObject
         if (string.IsNullOrWhiteSpace(InputLatitude) || string.IsNullOrWhiteSpace(InputLongitude))
         {
             InputRef = CoordRef.Wgs84;
-            SetManualInputText(35.6745, 139.538);
+            SetManualInputText(AppSettings.DefaultManualLatitude, AppSettings.DefaultManualLongitude);
             InputHeight = "0";
         }
         if (IsReady) ApplyManualInput();
@@ -507,7 +507,7 @@ public partial class ConversionViewModel : ObservableObject
         // Changing the input datum only updates row 1's header. The displayed results stay as they
         // are until the next Convert.
         Log.Info($"cmdConvInputDatum {datum.RawValue()}");
-        var r = InputRef; r = r with { Datum = datum }; InputRef = Sanitized(r);
+        InputRef = Sanitized(InputRef with { Datum = datum });
         Row1.RefreshHeader();
     }
 
@@ -517,7 +517,7 @@ public partial class ConversionViewModel : ObservableObject
         Log.Info($"cmdConvTargetDatum {datum.RawValue()}");
         // Changing a target, unlike the input, is reconverted immediately, because all targets are
         // derived from the existing base coordinate.
-        var r = SelectedRef; r = r with { Datum = datum }; SelectedRef = Sanitized(r);
+        SelectedRef = Sanitized(SelectedRef with { Datum = datum });
         ConvertAllCoordinates();
     }
 
@@ -527,7 +527,7 @@ public partial class ConversionViewModel : ObservableObject
         // An unknown row number is ignored without logging.
         var item = AdditionalSystems.FirstOrDefault(r => r.Row == row);
         if (item is null) return;
-        var r = item.CoordRef; r = r with { Datum = datum }; item.CoordRef = Sanitized(r);
+        item.CoordRef = Sanitized(item.CoordRef with { Datum = datum });
         ConvertAllCoordinates();
     }
 
@@ -547,14 +547,14 @@ public partial class ConversionViewModel : ObservableObject
                 if (zone.Kind == ZoneKind.JpAuto)
                 {
                     var number = _settings.DefaultZone;
-                    z = Zone.Jp(number is >= 1 and <= 19 ? _settings.DefaultZone : 12);
+                    z = Zone.Jp(number is >= 1 and <= 19 ? _settings.DefaultZone : AppSettings.DefaultZoneNumber);
                 }
                 if (zone.Kind == ZoneKind.UtmAuto)
                 {
                     var lon = CurrentInputLongitudeForAuto();
-                    z = UtmProjection.AutoDetectZone(lon ?? 139.538) is { } n ? Zone.Utm(n) : Zone.Geographic;   // 基準の経度
+                    z = UtmProjection.AutoDetectZone(lon ?? AppSettings.DefaultManualLongitude) is { } n ? Zone.Utm(n) : Zone.Geographic;   // 基準の経度
                 }
-                var r = InputRef; r = r with { Zone = z }; InputRef = Sanitized(r);
+                InputRef = Sanitized(InputRef with { Zone = z });
                 Row1.RefreshHeader();
                 break;
             }
@@ -562,7 +562,7 @@ public partial class ConversionViewModel : ObservableObject
             {
                 // Target rows keep automatic zones as they are and are reconverted at once. Row 1,
                 // by contrast, waits for the next Convert.
-                var r = SelectedRef; r = r with { Zone = zone }; SelectedRef = Sanitized(r);
+                SelectedRef = Sanitized(SelectedRef with { Zone = zone });
                 ConvertAllCoordinates();
                 break;
             }
@@ -570,7 +570,7 @@ public partial class ConversionViewModel : ObservableObject
             {
                 var item = AdditionalSystems.FirstOrDefault(r => r.Row == row);
                 if (item is null) return;
-                var r = item.CoordRef; r = r with { Zone = zone }; item.CoordRef = Sanitized(r);
+                item.CoordRef = Sanitized(item.CoordRef with { Zone = zone });
                 ConvertAllCoordinates();
                 break;
             }
@@ -808,11 +808,11 @@ public partial class ConversionViewModel : ObservableObject
         {
             if (InputRef.Zone.IsJp)
             {
-                var r = InputRef; r = r with { Zone = Zone.Jp(preset.DetectedZone) }; InputRef = r;
+                InputRef = InputRef with { Zone = Zone.Jp(preset.DetectedZone) };
             }
             else if (UtmProjection.AutoDetectZone(preset.Longitude) is { } utmZone)
             {
-                var r = InputRef; r = r with { Zone = Zone.Utm(utmZone) }; InputRef = r;
+                InputRef = InputRef with { Zone = Zone.Utm(utmZone) };
             }
             (double, double)? plane = InputRef.Zone.Kind switch
             {
@@ -870,8 +870,8 @@ public partial class ConversionViewModel : ObservableObject
                 InputHeight = hv.ToString("F4", CultureInfo.InvariantCulture);   // 標高
             else
             {
-                var wgs = InputRef.Zone.IsProjected ? InverseProjectInput(v1, v2) : (v1, v2);
-                if (wgs is { } w && _transformer.ValidGeoid(InputRef.GeoidModel, w.lat, w.lon) is { } gh)
+                var geodetic = InputRef.Zone.IsProjected ? InverseProjectInput(v1, v2) : (v1, v2);
+                if (geodetic is { } w && _transformer.ValidGeoid(InputRef.GeoidModel, w.lat, w.lon) is { } gh)
                     InputHeight = (hv - gh).ToString("F4", CultureInfo.InvariantCulture);
                 else { InputHeight = ""; note = "（楕円体高を標高に直せないので高さは使いません）"; }
             }
@@ -988,7 +988,7 @@ public partial class ConversionViewModel : ObservableObject
                 X = SavedCoordinateData.Round(r.X, 3), Y = SavedCoordinateData.Round(r.Y, 3),
                 Altitude = SavedCoordinateData.Round(r.Height, 3),
                 GeoidHeight = SavedCoordinateData.Round(r.GeoidHeight, 4),
-                ZoneNumber = row.CoordRef.IsProjected ? r.ZoneNumber : (int?)null,
+                ZoneNumber = row.CoordRef.IsProjected ? r.ZoneNumber : null,
                 Datum = row.CoordRef.Datum.RawValue(), Zone = row.CoordRef.Zone.StorageString,
             });
         }
