@@ -194,19 +194,19 @@ public partial class FileConversionViewModel : ObservableObject
     {
         // The remembered folder is used only if it still exists; otherwise the code falls through
         // to the export folder.
-        var home = _settings.LastFolder;
-        if (home is not null && Directory.Exists(home))
+        var lastFolder = _settings.LastFolder;
+        if (lastFolder is not null && Directory.Exists(lastFolder))
         {
-            OutputFolder = home;
+            OutputFolder = lastFolder;
             return;
         }
         try
         {
-            var baseParent = Path.Combine(IxbeVoDesktop.AppDataDirectory, "export");
+            var exportFolder = Path.Combine(IxbeVoDesktop.AppDataDirectory, "export");
             // `CreateDirectory` also succeeds when the folder already exists, so reaching the
             // catch means it could not be created. Documents is then used as the last resort.
-            Directory.CreateDirectory(baseParent);
-            OutputFolder = baseParent;
+            Directory.CreateDirectory(exportFolder);
+            OutputFolder = exportFolder;
         }
         catch (Exception ex)
         {
@@ -227,7 +227,7 @@ public partial class FileConversionViewModel : ObservableObject
         var zone = kind switch
         {
             ZoneKind.Jp => Zone.Jp(Math.Clamp(n, 1, 19)),
-            ZoneKind.Utm => Zone.Utm(Math.Clamp(n, 51, 56)),
+            ZoneKind.Utm => Zone.Utm(Math.Clamp(n, UtmProjection.ZoneMin, UtmProjection.ZoneMax)),
             _ => Zone.Geographic,
         };
         return new CoordRef(SelectedInputDatum.Value, zone);
@@ -346,7 +346,7 @@ public partial class FileConversionViewModel : ObservableObject
     /// input reference was declared, and a different note when a sidecar or additional information
     /// declared one.
     /// </summary>
-    private void WGS84Note(GeoFileFormat fmt)
+    private void RefreshWgs84FixedNote(GeoFileFormat fmt)
     {
         if (!GeoFileFormatInfo.IsWgs84Fixed(fmt))
             Wgs84FixedNote = "";

@@ -84,7 +84,7 @@ public partial class FileConversionViewModel
         if (fmt is { } format)
         {
             RefreshInfoSheetFlags(format);
-            WGS84Note(format);
+            RefreshWgs84FixedNote(format);
         }
         UpdateInputMapState();
         RefreshColumnWarnings();
