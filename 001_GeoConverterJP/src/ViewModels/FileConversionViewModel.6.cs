@@ -107,7 +107,7 @@ public partial class FileConversionViewModel : ObservableObject
         OnPropertyChanged(nameof(DraftZoneLabel));
         // For example, switching to UTM while the zone is 9 sets it to 53, and switching to plane
         // while it is 53 sets it to 9. Each reset passes through `OnDraftZoneChanged` again.
-        if (DraftIsUtm && DraftZone < 51) DraftZone = 53;
+        if (DraftIsUtm && DraftZone < UtmProjection.ZoneMin) DraftZone = 53;
         if (DraftIsPlane && DraftZone > 19) DraftZone = 9;
     }
 

@@ -175,7 +175,7 @@ public partial class SettingsViewModel : ObservableObject
             if (current.Datum != Datum.Tokyo)
             {
                 ZoneOptions.Add(new MapZoneOption(Zone.UtmAuto, Zone.UtmAuto.DisplayName));
-                for (var z = 51; z <= 56; z++)
+                for (var z = UtmProjection.ZoneMin; z <= UtmProjection.ZoneMax; z++)
                 {
                     var zone = Zone.Utm(z);
                     ZoneOptions.Add(new MapZoneOption(zone, zone.DisplayName));
