@@ -303,7 +303,7 @@ public partial class MapViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(FileSideIsInput))]
     [NotifyPropertyChangedFor(nameof(FileSideIsOutput))]
     [NotifyPropertyChangedFor(nameof(FileSideIsBoth))]
-    private int fileSide = 2;
+    private int fileSide = ViewModels.FileSide.Both;
 
     /// <summary>
     /// Every side change redraws without refitting the view. ShowFileConversion sets FileSide under
@@ -316,18 +316,18 @@ public partial class MapViewModel : ObservableObject
     /// </summary>
     public bool FileSideIsInput
     {
-        get => FileSide == 0;
-        set { if (value) FileSide = 0; }
+        get => FileSide == ViewModels.FileSide.Input;
+        set { if (value) FileSide = ViewModels.FileSide.Input; }
     }
     public bool FileSideIsOutput
     {
-        get => FileSide == 1;
-        set { if (value) FileSide = 1; }
+        get => FileSide == ViewModels.FileSide.Output;
+        set { if (value) FileSide = ViewModels.FileSide.Output; }
     }
     public bool FileSideIsBoth
     {
-        get => FileSide == 2;
-        set { if (value) FileSide = 2; }
+        get => FileSide == ViewModels.FileSide.Both;
+        set { if (value) FileSide = ViewModels.FileSide.Both; }
     }
 
     [ObservableProperty] private bool fileHasOutputs;
@@ -474,8 +474,8 @@ public partial class MapViewModel : ObservableObject
 
         // FileSide 0 shows input only, 1 output only and 2 both. Output also needs at least one
         // output system, so side 1 with no outputs draws nothing.
-        var showsInput = FileSide != 1;
-        var showsOutput = FileSide != 0 && data.OutputRefs.Count > 0;
+        var showsInput = FileSide != ViewModels.FileSide.Output;
+        var showsOutput = FileSide != ViewModels.FileSide.Input && data.OutputRefs.Count > 0;
         // Clamps the chosen output, so an OutputIndex of 3 with two output systems uses index 1.
         var oi = data.OutputRefs.Count > 0 ? Math.Clamp(data.OutputIndex, 0, data.OutputRefs.Count - 1) : 0;
         var visibleKinds = new HashSet<MapFeatureKind>();
@@ -967,7 +967,7 @@ public partial class MapViewModel : ObservableObject
     {
         // Runs only in conversion mode and only while no request is stored.
         if (!IsConversionMode || _conversionRequest != null) return;
-        double lat = 35.6745, lon = 139.538;
+        double lat = AppSettings.DefaultManualLatitude, lon = AppSettings.DefaultManualLongitude;
         var wgs = new MapCoordinate(CoordRef.Wgs84, lat, lon, null, null, null, ValidGeoid(lat, lon), 0);
         var target = Convert(wgs, SelectedRef);
         // The placeholder uses the WGS84 point as its own input. ApplyRequest stores it as the
@@ -1128,7 +1128,7 @@ public partial class MapViewModel : ObservableObject
         _syncingSettings = true;
         // Setting FileSide under the sync flag blocks its change handler's redraw, so only the
         // fitted redraw below runs.
-        try { FileSide = FileHasOutputs ? 2 : 0; }   // 出力があるときだけ両方を出す
+        try { FileSide = FileHasOutputs ? ViewModels.FileSide.Both : ViewModels.FileSide.Input; }   // 出力があるときだけ両方を出す
         finally { _syncingSettings = false; }
         RebuildFileOverlay(fit: true);
     }
