@@ -49,7 +49,7 @@ public partial class UgcFileListViewModel : ObservableObject
     {
         // The counts compare against the exact label strings that Describe returns. A row with any
         // other label would count only toward the total.
-        Summary = (string)$"{Rows.Count} 件: 合格 {Rows.Count(r => r.State == "合格")}・足りない {Rows.Count(r => r.State == "足りない")}・食い違い {Rows.Count(r => r.State == "食い違い")}・失敗 {Rows.Count(r => r.State == "失敗")}";
+        Summary = $"{Rows.Count} 件: 合格 {Rows.Count(r => r.State == "合格")}・足りない {Rows.Count(r => r.State == "足りない")}・食い違い {Rows.Count(r => r.State == "食い違い")}・失敗 {Rows.Count(r => r.State == "失敗")}";
     }
 
     public string Title { get; }
@@ -101,9 +101,8 @@ public partial class UgcFileListViewModel : ObservableObject
             }
             else
             {
-                var parts = string.Join("・", missing);
                 r.State = "足りない";
-                r.Detail = parts;
+                r.Detail = string.Join("・", missing);
             }
         }
         catch (Exception ex)
