@@ -1,5 +1,4 @@
-// 変換画面（①-A ⑦）。
-// コア機能（読み込み → 変換 → 保存）を一番最初に動かす。
+// 変換画面。
 
 using System.Collections.ObjectModel;
 using System.Globalization;
