@@ -26,11 +26,11 @@ public static class KmzFormat
         // order is used. Any other KML entries are ignored.
         var doc = entries.FirstOrDefault((e) => e.Name.ToLowerInvariant().EndsWith("doc.kml")) ?? entries.FirstOrDefault()
             ?? throw new GeoFileException(GeoFileErrorKind.ParseFailed, "KMZ 内に KML が見つかりません");
-        var feature = KmlFormat.Read(doc.Data);
+        var set = KmlFormat.Read(doc.Data);
         // The summary is prefixed with the entry name so it shows which file inside the archive
         // was read.
-        feature.Info = doc.Name + " / " + feature.GeometrySummary;
-        return feature;
+        set.Info = doc.Name + " / " + set.GeometrySummary;
+        return set;
     }
 
     public static byte[] Write(ConversionResultSet result, FileWriteOptions options)
