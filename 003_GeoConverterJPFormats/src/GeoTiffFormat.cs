@@ -40,7 +40,7 @@ public static class GeoTiffFormat
         var r = new TagReader(buf, buf[0] == 'I');
         int version = r.U16(2);
 
-        long after8, n; int entry = 12, countSize = 4;
+        long entriesStart, n; int entry = 12, countSize = 4;
         bool isBig = version == 43;
         if (isBig)                                              // BigTIFF
         {
@@ -51,14 +51,14 @@ public static class GeoTiffFormat
             if (firstIfd < 0 || firstIfd > buf.Length - 8)
                 throw new GeoFileException(GeoFileErrorKind.ParseFailed, "TIFF ではありません");
             n = r.U64(firstIfd);
-            after8 = firstIfd + 8; entry = 20; countSize = 8;
+            entriesStart = firstIfd + 8; entry = 20; countSize = 8;
         }
         else if (version == 42)
         {
             long firstIfd = r.U32(4);
             if (firstIfd + 2 > buf.Length)
                 throw new GeoFileException(GeoFileErrorKind.ParseFailed, "TIFF ではありません");
-            n = r.U16(firstIfd); after8 = firstIfd + 2;
+            n = r.U16(firstIfd); entriesStart = firstIfd + 2;
         }
         else throw new GeoFileException(GeoFileErrorKind.ParseFailed, "TIFF ではありません");
 
@@ -68,7 +68,7 @@ public static class GeoTiffFormat
         // Only the first IFD is scanned; the link to the next IFD is never followed.
         for (long i = 0; i < n; i++)
         {
-            long at = after8 + i * entry;
+            long at = entriesStart + i * entry;
             // A truncated directory stops the scan without throwing, and the tags read so far are
             // kept.
             if (at + entry > buf.Length) break;
@@ -131,11 +131,11 @@ public static class GeoTiffFormat
         // GeoKey の EPSG から座標系を復元できれば、その座標系が投影座標かどうかを渡す
         bool assumeProjected = true;
         var epsgText = epsgCode?.ToString(CultureInfo.InvariantCulture);
-        var sourceCrs = new GeoFeatureSet { EncodingName = "UTF-8" };
+        var set = new GeoFeatureSet { EncodingName = "UTF-8" };
         if (epsgCode is { } e && CrsWkt.CoordRefFromEpsg(e) is { } crs)
         {
-            sourceCrs.SourceCRS = crs;
-            sourceCrs.SourceCRSOrigin = $"GeoKey EPSG:{epsgText}";
+            set.SourceCRS = crs;
+            set.SourceCRSOrigin = $"GeoKey EPSG:{epsgText}";
             assumeProjected = crs.Zone.IsProjected;
         }
         else
@@ -146,14 +146,14 @@ public static class GeoTiffFormat
             assumeProjected = !(Math.Abs(ox) <= 180 && Math.Abs(oy) <= 90);
         }
 
-        sourceCrs.Features = WorldFileFormat.Points(sx, sy, ax, by, ox, oy,
+        set.Features = WorldFileFormat.Points(sx, sy, ax, by, ox, oy,
             (int?)width, (int?)height, assumeProjected);
-        sourceCrs.Headers = ["px", "py"];
+        set.Headers = ["px", "py"];
         // A missing width or height prints as 0, and a missing EPSG code prints as a dash.
-        sourceCrs.Info = $"GeoTIFF {width.GetValueOrDefault().ToString(CultureInfo.InvariantCulture)}×{height.GetValueOrDefault().ToString(CultureInfo.InvariantCulture)} EPSG={epsgText ?? "-"} " +
+        set.Info = $"GeoTIFF {width.GetValueOrDefault().ToString(CultureInfo.InvariantCulture)}×{height.GetValueOrDefault().ToString(CultureInfo.InvariantCulture)} EPSG={epsgText ?? "-"} " +
             $"{(pixelIsPointDecl ? "PixelIsPoint" : "PixelIsArea")} A={WorldFileFormat.SwiftDescription(sx)} E={WorldFileFormat.SwiftDescription(by)} " +
             $"C={WorldFileFormat.SwiftDescription(ox)} F={WorldFileFormat.SwiftDescription(oy)}";
-        return sourceCrs;
+        return set;
     }
 
     /// <summary>
@@ -162,7 +162,7 @@ public static class GeoTiffFormat
     /// </summary>
     internal static long? FirstValue(Dictionary<int, long[]> s, Dictionary<int, long[]> l, int tag)
     { if (!s.TryGetValue(tag, out var a) || a.Length == 0)
-            return l.TryGetValue(tag, out var b) && b.Length > 0 ? b[0] : (long?)null; return a[0]; }
+            return l.TryGetValue(tag, out var b) && b.Length > 0 ? b[0] : null; return a[0]; }
 
     private sealed class TagReader
     {
