@@ -82,9 +82,9 @@ public static class FgdFormat
         else targets.Add(("", data));
 
         // Collects the features of all files and is the returned result.
-        var emptySet = new GeoFeatureSet { EncodingName = "UTF-8" };
+        var set = new GeoFeatureSet { EncodingName = "UTF-8" };
         // Set by the first file whose srsName names a known datum; later files never override it.
-        Datum? defaultDatum = null;
+        Datum? srsDatum = null;
         var counts = new Dictionary<string, int>();
         var truncated = false;
         // Attribute keys in order of first appearance, used as the result's headers.
@@ -104,11 +104,11 @@ public static class FgdFormat
             // silently and add nothing to the counts.
             if (!Encoding.UTF8.GetString(bytes, 0, Math.Min(4000, bytes.Length)).Contains("<Dataset"))
                 continue;
-            var p = new FgdParser(types, Limit - emptySet.Features.Count);
+            var p = new FgdParser(types, Limit - set.Features.Count);
             XmlSax.Parse(bytes, p);
             // Case-insensitive substring match, newest datum first; an unrecognised or missing
             // srsName leaves the datum unset for a later file to fill.
-            defaultDatum ??= p.SrsName?.ToLowerInvariant() switch
+            srsDatum ??= p.SrsName?.ToLowerInvariant() switch
             {
                 string s when s.Contains("jgd2024") => Datum.Jgd2024,
                 string s when s.Contains("jgd2011") => Datum.Jgd2011,
@@ -123,23 +123,23 @@ public static class FgdFormat
                 // Each feature's new keys are appended in ordinal order after the keys already
                 // seen.
                 AddInfoHeaders(feature.Attributes.Keys.OrderBy(k => k, StringComparer.Ordinal));
-                emptySet.Features.Add(feature);
+                set.Features.Add(feature);
             }
-            emptySet.SkippedCount += p.Skipped;
+            set.SkippedCount += p.Skipped;
             // Once one parser hits its budget, the remaining files are not parsed.
             if (p.HitLimit) { truncated = true; break; }
         }
         var inv = CultureInfo.InvariantCulture;
         // Coordinates are always latitude/longitude; with no datum found, JGD2011 is assumed and
         // the info text says so.
-        emptySet.SourceCRS = new CoordRef(defaultDatum ?? Datum.Jgd2011, Zone.Geographic);
-        emptySet.SourceCRSOrigin = "srsName";
-        emptySet.Headers = firstHeaders;
+        set.SourceCRS = new CoordRef(srsDatum ?? Datum.Jgd2011, Zone.Geographic);
+        set.SourceCRSOrigin = "srsName";
+        set.Headers = firstHeaders;
         // One part names the datum; the other lists every found type with its count, then the
         // selected types, or 全部 when there is no filter.
         List<string> infoParts =
         [
-            "srsName: " + (defaultDatum is { } d ? d.DisplayName() : "不明（JGD2011 とみなす）") + " 緯度 経度",
+            "srsName: " + (srsDatum is { } d ? d.DisplayName() : "不明（JGD2011 とみなす）") + " 緯度 経度",
             "要素: " + string.Join(", ",
                 from kv in counts.OrderBy(kv => kv.Key, StringComparer.Ordinal)
                 select kv.Key + " " + kv.Value.ToString(inv))
@@ -155,15 +155,15 @@ public static class FgdFormat
         }
         // Zero features is an error even when files were parsed; the message puts the selected
         // types beside the types present, and that list is empty if no file had "<Dataset".
-        if (emptySet.Features.Count == 0)
+        if (set.Features.Count == 0)
         {
             var typeList = string.Join("・", types.OrderBy(t => t, StringComparer.Ordinal).ToList());
             var inFile = string.Join("・", counts.Keys.OrderBy(k => k, StringComparer.Ordinal));
             throw new GeoFileException(GeoFileErrorKind.ParseFailed,
                 "読む種別（" + typeList + "）の要素がありませんでした。含まれる要素: " + inFile);
         }
-        emptySet.Info = emptySet.GeometrySummary + "（" + string.Join("・", infoParts) + "）";
-        return emptySet;
+        set.Info = set.GeometrySummary + "（" + string.Join("・", infoParts) + "）";
+        return set;
     }
 
     /// <summary>
