@@ -320,7 +320,7 @@ public static class CsvFormat
 
         // This must equal the number of per-system columns added above: three per system plus one
         // for auto zones, so two systems with one auto give 7.
-        int extraPerRef = outputs.Sum(r => 3 + (r.Zone.IsAuto ? 1 : 0));
+        int appendedColumnCount = outputs.Sum(r => 3 + (r.Zone.IsAuto ? 1 : 0));
         var rows = new List<string>
         {
             string.Join(",", headers.Select(CsvParser.EscapeField))
@@ -352,7 +352,7 @@ public static class CsvFormat
             // included, so the row stays as wide as the header.
             if (pt.Wgs84Lat is null)
             {
-                for (int i = 0; i < extraPerRef; i++) values.Add("");
+                for (int i = 0; i < appendedColumnCount; i++) values.Add("");
                 values.Add("");
                 if (options.MeshCodeDigits > 0) values.Add("");
                 rows.Add(string.Join(",", values.Select(CsvParser.EscapeField)));
@@ -429,13 +429,13 @@ public static class CsvFormat
     /// </summary>
     public static byte[] WriteCcqReport(ConversionResultSet result, FileWriteOptions options)
     {
-        bool ip0 = result.InputRef.Zone.IsProjected;
-        string f0 = ip0 ? "F3" : "F9";
+        bool inputProjected = result.InputRef.Zone.IsProjected;
+        string f0 = inputProjected ? "F3" : "F9";
         var rows = new List<string>
         {
             string.Join(",", new[]
             {
-                "点名", ip0 ? "入力X" : "入力緯度", ip0 ? "入力Y" : "入力経度",
+                "点名", inputProjected ? "入力X" : "入力緯度", inputProjected ? "入力Y" : "入力経度",
                 "CCQ", "判定"
             }.Select(CsvParser.EscapeField))
         };
@@ -466,7 +466,7 @@ public static class CsvFormat
             var rep = f.Representative?.Source.InputPair(result.InputRef);
             // The label joins the feature name, geometry kind and vertex count; coordinates come
             // from the representative vertex and are blank when there is none.
-            var fied = new[]
+            var fields = new[]
             {
                 $"{f.Source.Name}（{f.Geometry.KindName} {f.Geometry.AllVertices.Count}頂点）",
                 rep?.Item1.ToString(f0, Inv) ?? "",
@@ -474,7 +474,7 @@ public static class CsvFormat
                 CcqText(f.Ccq),
                 JudgeText(f.Ccq)
             };
-            rows.Add(string.Join(",", fied.Select(CsvParser.EscapeField)));
+            rows.Add(string.Join(",", fields.Select(CsvParser.EscapeField)));
         }
         // The total line leaves both coordinate cells empty.
         var total = result.TotalCcq;
