@@ -54,10 +54,9 @@ public static class GeoJsonFormat
         // longitude and latitude.
         if (Member(root, "crs") is { ValueKind: not JsonValueKind.Null })
             notes.Add("旧 crs メンバは無視（RFC 7946）");
-        var typeValue = Member(root, "type");
         // A missing or non-string type becomes the empty string, so such a root falls to the
         // bare-geometry branch.
-        var type = typeValue is { ValueKind: JsonValueKind.String } t ? t.GetString()! : "";
+        var type = Member(root, "type") is { ValueKind: JsonValueKind.String } t ? t.GetString()! : "";
         switch (type)
         {
             case "FeatureCollection":
@@ -524,12 +523,12 @@ public static class GeoJsonFormat
             .Set("type", SwiftJsonValue.Str(type))
             .Set("coordinates", coordinates);
 
-    private static SwiftJsonValue Pos(List<double> m) =>
-        new SwiftJsonArray(m.Select((n, t) => (SwiftJsonValue)new JsonDecimalNumber(n, t < 2 ? 9 : 3)));
+    private static SwiftJsonValue Pos(List<double> position) =>
+        new SwiftJsonArray(position.Select((value, index) => (SwiftJsonValue)new JsonDecimalNumber(value, index < 2 ? 9 : 3)));
 
     private static SwiftJsonValue PosList(List<List<double>> v) => new SwiftJsonArray(v.Select(Pos));
 
-    private static SwiftJsonValue RingList(List<List<List<double>>> by) => new SwiftJsonArray(by.Select(PosList));
+    private static SwiftJsonValue RingList(List<List<List<double>>> rings) => new SwiftJsonArray(rings.Select(PosList));
 
     internal static List<double>? ToPosition(ConvertedPoint v)
     {
