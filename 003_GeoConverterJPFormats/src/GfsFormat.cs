@@ -517,13 +517,13 @@ public static class GfsFormat
             .Set("epsg", crs.Epsg);
 
         // Jgd2011 maps to "2011", Jgd2000 and Tokyo to "2000", and every other datum to "2024".
-        string resultDatum = targetRef.Datum switch
+        string epochYear = targetRef.Datum switch
         {
             Datum.Jgd2011 => "2011",
             Datum.Jgd2000 or Datum.Tokyo => "2000",
             _ => "2024",
         };
-        var epoch = new GfsJsonObject().Set("geodetic_results", resultDatum);
+        var epoch = new GfsJsonObject().Set("geodetic_results", epochYear);
         // The survey date is only carried over from the input sidecar; it is never derived here.
         if (result.InputSidecar?.EpochInfo?.SurveyDate is { Length: > 0 } d) epoch.Set("survey_date", d);
         // The parts are joined with a full stop into the single note string at the end.
@@ -773,7 +773,7 @@ public static class GfsFormat
         /// Doubles are wrapped in GfsJsonNumber so that they are written through CFormatG with 17
         /// significant digits.
         /// </summary>
-        public GfsJsonObject Set(string key, double? value) => Set(key, value.HasValue ? (SwiftJsonValue)new GfsJsonNumber(value.Value) : null);
+        public GfsJsonObject Set(string key, double? value) => Set(key, value.HasValue ? new GfsJsonNumber(value.Value) : null);
         public GfsJsonObject Set(string key, int? value) => Set(key, value.HasValue ? Int(value.Value) : null);
 
         /// <summary>
