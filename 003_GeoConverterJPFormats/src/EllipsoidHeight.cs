@@ -60,8 +60,8 @@ public static class EllipsoidHeight
         // no convergence test.
         for (var i = 0; i < iterations; i++)
         {
-            var sinb = Math.Sqrt(1.0 - esq * Math.Sin(b) * Math.Sin(b));
-            var rn = a / sinb;
+            var w = Math.Sqrt(1.0 - esq * Math.Sin(b) * Math.Sin(b));
+            var rn = a / w;
             b = Math.Atan2(z + esq * rn * Math.Sin(b), xy);
         }
         var r = Math.Sqrt(1.0 - esq * Math.Sin(b) * Math.Sin(b));
