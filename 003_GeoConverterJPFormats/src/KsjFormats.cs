@@ -66,13 +66,13 @@ public static class ChizuXmlFormat
 
         // Only the first map supplies the coordinate system, datum and descriptive fields; later
         // maps add features and counts, but their headers are not read.
-        var root2 = maps[0];
+        var firstMap = maps[0];
         var inv = CultureInfo.InvariantCulture;
 
         var output = new GeoFeatureSet { EncodingName = "UTF-8" };
 
-        var label = root2.TextOf("座標系") ?? "";
-        var datumLabel = root2.TextOf("測地系判別") ?? "";
+        var label = firstMap.TextOf("座標系") ?? "";
+        var datumLabel = firstMap.TextOf("測地系判別") ?? "";
         // A label containing 2011 gives JGD2011, otherwise one containing 2000 gives JGD2000; an
         // empty or unrecognized label also falls back to JGD2011.
         var datum = datumLabel.Contains("2011") ? Datum.Jgd2011
@@ -120,7 +120,7 @@ public static class ChizuXmlFormat
         // Empty or absent values are left out of the info text.
         foreach (var key in new[] { "地図名", "市区町村名", "版番号" })
         {
-            var v = root2.TextOf(key);
+            var v = firstMap.TextOf(key);
             if (v is not null && v.Length > 0)
                 info.Add($"{key}: {v}");
         }
@@ -139,7 +139,7 @@ public static class ChizuXmlFormat
             foreach (var node2 in node.All("GM_Point"))
                 if (node2.Attrs.TryGetValue("id", out var i))
                 {
-                    var p = SwiftOriginalSource(node2);
+                    var p = PointFromXY(node2);
                     if (p is not null) pointsByID[i] = p;
                 }
 
@@ -155,7 +155,7 @@ public static class ChizuXmlFormat
                 foreach (var q in node2.All("GM_PointArray.column"))
                 {
                     var d = q.First("GM_Position.direct");
-                    if (d is not null && SwiftOriginalSource(d) is { } a)
+                    if (d is not null && PointFromXY(d) is { } a)
                     {
                         column.Add(a);
                         continue;
@@ -290,7 +290,7 @@ public static class ChizuXmlFormat
     }
 
     /// <summary>Reads X/Y; null unless both are present and numeric. No offset applied.</summary>
-    internal static GeoPointRecord? SwiftOriginalSource(ChizuXmlNode node)
+    internal static GeoPointRecord? PointFromXY(ChizuXmlNode node)
     {
         // X is read into X and Y into Y exactly as written, with no swapping; both child texts
         // must exist and parse, or the point is rejected.
