@@ -119,7 +119,7 @@ public static class DxfFormat
         var out_ = new List<Pair>(text.Length / 12 + 1);
         ReadOnlySpan<char> buf = text.AsSpan();
         int pos = 0;
-        // 値は消費時に切り出す（事前の string 分割を持たない：D4・§1.3）
+        // 値は消費時に切り出す（事前の string 分割を持たない）
         while (NextLine(buf, ref pos, out int cs, out int ce))
         {
             int? code = ParseCode(buf[cs..ce]);
@@ -152,7 +152,7 @@ public static class DxfFormat
     // ---------------- 読む ----------------
 
     /// <summary>
-    /// 読み取り時間の切り分け記録（記録のみ：結果には効かない／計測宣言 2026-08-18）。
+    /// 読み取り時間の切り分け記録（記録のみ：結果には効かない）。
     /// 段 ms の列。読み込みが止まったと見えるときの数字はここを見る（タイマー名をメッセージに）。
     /// </summary>
     [ThreadStatic] public static string? LastReadTimings;
@@ -372,10 +372,10 @@ public static class DxfFormat
 
         // 点名：図形から離れた文字は点名にしない（第4巻 10.5）
         double threshold = TextThreshold;
-        // th is the grid cell size; with a positive threshold it equals the threshold, so any
-        // point within the threshold of a text lies in the same or a neighbouring cell and the 3×3
-        // search below misses none; a non-positive threshold falls back to 1 m cells.
-        double th = threshold > 0 ? threshold : 1;
+        // cellSize is the grid cell size; with a positive threshold it equals the threshold, so
+        // any point within the threshold of a text lies in the same or a neighbouring cell and the
+        // 3×3 search below misses none; a non-positive threshold falls back to 1 m cells.
+        double cellSize = threshold > 0 ? threshold : 1;
         var grid = new Dictionary<Cell, List<int>>();
         for (int i = 0; i < fragments.Count; i++)
             if (XY(fragments[i].pt) is { } q && CellOf(q) is { } c)
@@ -488,7 +488,7 @@ public static class DxfFormat
 
         Cell? CellOf((double x, double y) q)
         {
-            double a = Math.Floor(q.x / th), b = Math.Floor(q.y / th);
+            double a = Math.Floor(q.x / cellSize), b = Math.Floor(q.y / cellSize);
             // NaN, infinite or very large cell indices return null, which keeps the cast to long
             // in range; such points and texts stay out of matching.
             if (!double.IsFinite(a) || !double.IsFinite(b) || Math.Abs(a) >= 1e15 || Math.Abs(b) >= 1e15) return null;
@@ -533,12 +533,12 @@ public static class DxfFormat
     private sealed class Writer(bool projected)
     {
         /// <summary>
-        /// Nh pre-increments, so the first handle is "101" and every call yields a new one; handles
-        /// follow call order, which is why Write reserves some early.
+        /// NextHandle pre-increments, so the first handle is "101" and every call yields a new one;
+        /// handles follow call order, which is why Write reserves some early.
         /// </summary>
         private int _handle = 0x100;
         public readonly StringBuilder Out = new();
-        public string Nh() => (++_handle).ToString("X");
+        public string NextHandle() => (++_handle).ToString("X");
         public void G(int code, string val)
         {
             // Codes under 100 are right-aligned to width 3 ("  0", " 10") and larger codes are
@@ -628,10 +628,10 @@ public static class DxfFormat
 
         // ---- TABLES ----
         w.G(0, "SECTION"); w.G(2, "TABLES");
-        w.G(0, "TABLE"); w.G(2, "LAYER"); w.G(5, w.Nh()); w.G(100, "AcDbSymbolTable"); w.Gi(70, layers.Count);
+        w.G(0, "TABLE"); w.G(2, "LAYER"); w.G(5, w.NextHandle()); w.G(100, "AcDbSymbolTable"); w.Gi(70, layers.Count);
         foreach (var l in layers)
         {
-            w.G(0, "LAYER"); w.G(5, w.Nh()); w.G(100, "AcDbSymbolTableRecord"); w.G(100, "AcDbLayerTableRecord");
+            w.G(0, "LAYER"); w.G(5, w.NextHandle()); w.G(100, "AcDbSymbolTableRecord"); w.G(100, "AcDbLayerTableRecord");
             w.G(2, l); w.Gi(70, 0); w.Gi(62, 7); w.G(6, "Continuous");
         }
         w.G(0, "ENDTAB");
@@ -639,10 +639,10 @@ public static class DxfFormat
         // the model-space record must name the dictionary handle in its xdictionary group while
         // the objects themselves are written later in OBJECTS.
         bool withGeoData = !refp.Zone.IsAuto || zoneOverride != null;
-        string? dictionary = withGeoData ? w.Nh() : null;
-        string? geoRecord = withGeoData ? w.Nh() : null;
-        string modelRecord = w.Nh(), paperRecord = w.Nh();
-        w.G(0, "TABLE"); w.G(2, "BLOCK_RECORD"); w.G(5, w.Nh()); w.G(100, "AcDbSymbolTable"); w.Gi(70, 2);
+        string? dictionary = withGeoData ? w.NextHandle() : null;
+        string? geoRecord = withGeoData ? w.NextHandle() : null;
+        string modelRecord = w.NextHandle(), paperRecord = w.NextHandle();
+        w.G(0, "TABLE"); w.G(2, "BLOCK_RECORD"); w.G(5, w.NextHandle()); w.G(100, "AcDbSymbolTable"); w.Gi(70, 2);
         w.G(0, "BLOCK_RECORD"); w.G(5, modelRecord);
         if (dictionary is string d) { w.G(102, "{ACAD_XDICTIONARY"); w.G(360, d); w.G(102, "}"); }
         w.G(100, "AcDbSymbolTableRecord"); w.G(100, "AcDbBlockTableRecord"); w.G(2, "*Model_Space");
@@ -656,10 +656,10 @@ public static class DxfFormat
         // One BLOCK/ENDBLK pair for each space, each owned through code 330 by its block record.
         foreach (var (bname, owner) in new[] { ("*Model_Space", modelRecord), ("*Paper_Space", paperRecord) })
         {
-            w.G(0, "BLOCK"); w.G(5, w.Nh()); w.G(330, owner); w.G(100, "AcDbEntity"); w.G(8, "0");
+            w.G(0, "BLOCK"); w.G(5, w.NextHandle()); w.G(330, owner); w.G(100, "AcDbEntity"); w.G(8, "0");
             w.G(100, "AcDbBlockBegin"); w.G(2, bname); w.Gi(70, 0);
             w.G(10, "0.0"); w.G(20, "0.0"); w.G(30, "0.0"); w.G(3, bname); w.G(1, "");
-            w.G(0, "ENDBLK"); w.G(5, w.Nh()); w.G(330, owner); w.G(100, "AcDbEntity"); w.G(8, "0");
+            w.G(0, "ENDBLK"); w.G(5, w.NextHandle()); w.G(330, owner); w.G(100, "AcDbEntity"); w.G(8, "0");
             w.G(100, "AcDbBlockEnd");
         }
         w.G(0, "ENDSEC");
@@ -709,7 +709,7 @@ public static class DxfFormat
                         // A loop with any unconvertible vertex is skipped whole rather than
                         // shortened, as is one with fewer than 2 vertices.
                         if (conv.Count != line.Count || conv.Count < 2) continue;
-                        w.G(0, "LWPOLYLINE"); w.G(5, w.Nh()); w.G(100, "AcDbEntity"); w.G(8, layer);
+                        w.G(0, "LWPOLYLINE"); w.G(5, w.NextHandle()); w.G(100, "AcDbEntity"); w.G(8, layer);
                         w.G(100, "AcDbPolyline"); w.Gi(90, conv.Count);
                         w.Gi(70, closed ? 1 : 0); // 閉じる方式は LWPOLYLINE と明示する（既定値に頼らない — 第4巻 10.4）
                         var zs = conv.Where(v => v.Z != null).Select(v => v.Z!.Value).ToList();
@@ -731,7 +731,7 @@ public static class DxfFormat
                     {
                         // The name text depends only on the first vertex of the first loop
                         // converting, on layer TEXT at height 0.5, placed at that vertex.
-                        w.G(0, "TEXT"); w.G(5, w.Nh()); w.G(100, "AcDbEntity"); w.G(8, "TEXT");
+                        w.G(0, "TEXT"); w.G(5, w.NextHandle()); w.G(100, "AcDbEntity"); w.G(8, "TEXT");
                         w.G(100, "AcDbText"); w.G(10, w.Num(tp.X)); w.G(20, w.Num(tp.Y)); w.G(30, "0.0"); w.G(40, "0.5");
                         w.G(1, f.Source.Name); w.G(100, "AcDbText");
                     }
@@ -743,7 +743,7 @@ public static class DxfFormat
         // ---- OBJECTS（座標系識別 — 第4巻 10.5）----
         w.G(0, "SECTION"); w.G(2, "OBJECTS");
         // The root dictionary is always written, owned by handle "0".
-        string rootDic = w.Nh();
+        string rootDic = w.NextHandle();
         w.G(0, "DICTIONARY"); w.G(5, rootDic); w.G(330, "0"); w.G(100, "AcDbDictionary"); w.Gi(281, 1);
         // GEODATA is written only when its handles were reserved and a WKT exists for this
         // reference and zone.
@@ -798,18 +798,18 @@ public static class DxfFormat
         // distance 0 becomes the point name and the CCQ text is left out.
         void EmitPoint((double X, double Y, double? Z) p, string name, string layer, string ccq)
         {
-            w.G(0, "POINT"); w.G(5, w.Nh()); w.G(100, "AcDbEntity"); w.G(8, layer);
+            w.G(0, "POINT"); w.G(5, w.NextHandle()); w.G(100, "AcDbEntity"); w.G(8, layer);
             w.G(100, "AcDbPoint"); w.G(10, w.Num(p.X)); w.G(20, w.Num(p.Y)); w.G(30, p.Z is double z ? z.ToString("F3", Inv) : "0.0");
             // A point with no height is written with Z "0.0" and counted in WithoutHeight.
             if (!p.Z.HasValue) sNoHeight++;
             if (name.Length > 0)
             {
-                w.G(0, "TEXT"); w.G(5, w.Nh()); w.G(100, "AcDbEntity"); w.G(8, "TEXT");
+                w.G(0, "TEXT"); w.G(5, w.NextHandle()); w.G(100, "AcDbEntity"); w.G(8, "TEXT");
                 w.G(100, "AcDbText"); w.G(10, w.Num(p.X)); w.G(20, w.Num(p.Y)); w.G(30, "0.0"); w.G(40, "0.5");
                 w.G(1, name); w.G(100, "AcDbText");
             }
             // CCQ（表示用）
-            w.G(0, "TEXT"); w.G(5, w.Nh()); w.G(100, "AcDbEntity"); w.G(8, "CCQ");
+            w.G(0, "TEXT"); w.G(5, w.NextHandle()); w.G(100, "AcDbEntity"); w.G(8, "CCQ");
             w.G(100, "AcDbText"); w.G(10, w.Num(p.X)); w.G(20, w.Num(p.Y - 0.7)); w.G(30, "0.0"); w.G(40, "0.3");
             w.G(1, "CCQ " + ccq); w.G(100, "AcDbText");
             sPoints++;
