@@ -107,10 +107,10 @@ public sealed partial class FileConversionSession
             if (farFromZone[k] > 0)
                 Warnings.Add($"{refs[k].DisplayName()} の原点から {FarFromZoneKm.ToString("F0", Inv)} km より遠い点が {farFromZone[k]}点あります。系の選択を確かめてください");
         }
-        if (rule.UsesHeight && InputHasHeight && !_t.HasGeoid)
+        if (rule.UsesHeight && InputHasHeight && !_transformer.HasGeoid)
             Warnings.Add("ジオイドを使えないため、標高と楕円体高を換算できません（換算が要る高さは書きません）");
-        if (_t.ReadFailureCount > 0)
-            Warnings.Add($"補正データを読めなかった箇所が {_t.ReadFailureCount}件あります" + (_t.FirstReadFailure is string firstFailure ? "（" + firstFailure + "）" : ""));
+        if (_transformer.ReadFailureCount > 0)
+            Warnings.Add($"補正データを読めなかった箇所が {_transformer.ReadFailureCount}件あります" + (_transformer.FirstReadFailure is string firstFailure ? "（" + firstFailure + "）" : ""));
         if (resultSet.CompleteFeatures.Count == 0)
         {
             ErrorMessage = "変換できた地物がありません（座標が範囲外か、座標の列の選択が違います）";
@@ -233,18 +233,18 @@ public sealed partial class FileConversionSession
         var (a, b) = pair;
         if (Helmert is Helmert2D helmert && inputRef.Zone.IsProjected)
             (a, b) = helmert.Apply(a, b);
-        if (_t.ToWgs84(a, b, null, null, inputRef) is not { } plain)
+        if (_transformer.ToWgs84(a, b, null, null, inputRef) is not { } plain)
             return cp;
         var wgs = plain;
         double? passedOrthometric = null;
         double? height = rule.UsesHeight ? SumOrFirst(p.Height, rule.OffsetToTP) : null;
         if (height is double h)
         {
-            double? geoid = _t.ValidGeoid(rule.Geoid, plain.Lat, plain.Lon);
+            double? geoid = _transformer.ValidGeoid(rule.Geoid, plain.Lat, plain.Lon);
             // 変換エンジンには標高とジオイド高を渡す。ジオイド高が無ければ楕円体高だけを素通しする。
             double? engineHeight = rule.Orthometric ? (geoid is null ? null : h) : (geoid is double n ? h - n : h);
             if (rule.Orthometric) passedOrthometric = h;
-            if (_t.ToWgs84(a, b, engineHeight, geoid, inputRef) is { } withHeight)
+            if (_transformer.ToWgs84(a, b, engineHeight, geoid, inputRef) is { } withHeight)
                 wgs = withHeight;
         }
         cp.Wgs84Lat = wgs.Lat;
@@ -253,7 +253,7 @@ public sealed partial class FileConversionSession
         cp.Wgs84GeoidHeight = wgs.GeoidHeight;
         foreach (CoordRef r in refs)
         {
-            CoordinateValue? value = _t.ConvertFromWgs84(wgs.Lat, wgs.Lon, wgs.Height, wgs.GeoidHeight, r);
+            CoordinateValue? value = _transformer.ConvertFromWgs84(wgs.Lat, wgs.Lon, wgs.Height, wgs.GeoidHeight, r);
             // 戻りの高さは標高（旧日本測地系だけは Bessel の楕円体高）なので、楕円体高に直す。
             if (value is not null && r.Datum != Datum.Tokyo)
                 value = value with { EllipsoidalHeight = value.EllipsoidalHeight + value.GeoidHeight ?? value.EllipsoidalHeight };
@@ -262,7 +262,7 @@ public sealed partial class FileConversionSession
             cp.Results.Add(value!);
         }
         if (ccqTarget is CoordRef ct)
-            cp.Ccq = _t.ComputeCcq(a, b, inputRef, wgs.Lat, wgs.Lon, wgs.Height, wgs.GeoidHeight, ct);
+            cp.Ccq = _transformer.ComputeCcq(a, b, inputRef, wgs.Lat, wgs.Lon, wgs.Height, wgs.GeoidHeight, ct);
         return cp;
     }
 

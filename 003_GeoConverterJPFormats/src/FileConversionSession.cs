@@ -24,7 +24,7 @@ public sealed partial class FileConversionSession
     /// Coordinate engine; ConvertFile asks it whether its databases are ready and which pos2jgd
     /// version to use, then sets that version on it before the conversion runs.
     /// </summary>
-    private readonly ICoordinateTransformer _t;
+    private readonly ICoordinateTransformer _transformer;
     /// <summary>
     /// Optional per-output-format store of sidecar defaults; when it is null, loading and saving
     /// defaults do nothing because every use goes through the null-conditional operator.
@@ -95,7 +95,7 @@ public sealed partial class FileConversionSession
 
     public FileConversionSession(ICoordinateTransformer transformer, IOutputSidecarDefaultsStore? defaultsStore = null)
     {
-        _t = transformer;
+        _transformer = transformer;
         _defaultsStore = defaultsStore;
     }
 
@@ -278,7 +278,7 @@ public sealed partial class FileConversionSession
         CrsSidecar.Epoch? epoch = CombinedSidecar()?.EpochInfo;
         string? inputPos2Jgd = UsesPos2Jgd(input.Datum) ? epoch?.Pos2Jgd : null;
         string? surveyDate = OutputSurveyDate.Length > 0 ? OutputSurveyDate : epoch?.SurveyDate;
-        return _t.ResolvePos2Jgd(Pos2JgdSelection, inputPos2Jgd, surveyDate);
+        return _transformer.ResolvePos2Jgd(Pos2JgdSelection, inputPos2Jgd, surveyDate);
     }
 
     /// <summary>
@@ -1518,7 +1518,7 @@ public sealed partial class FileConversionSession
         }
         // First item is true when the engine's data is usable; the second lists what could not be
         // read.
-        var readiness = _t.DatabaseReadiness();
+        var readiness = _transformer.DatabaseReadiness();
         if (!readiness.Item1)
         {
             ErrorMessage = string.Join("、", readiness.Item2) + " を読めないので変換を中止しました。アプリを終了して開き直してください。";
@@ -1537,7 +1537,7 @@ public sealed partial class FileConversionSession
         }
         // The chosen version is set on the engine before conversion; null clears any earlier
         // choice.
-        _t.Pos2JgdVersion = LastPos2Jgd?.Id;
+        _transformer.Pos2JgdVersion = LastPos2Jgd?.Id;
         IsConverting = true;
         CancelRequested = false;
         Progress?.Invoke(0.0);
