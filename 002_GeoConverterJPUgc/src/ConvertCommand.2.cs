@@ -205,7 +205,7 @@ public static partial class ConvertCommand
             inspect?.Invoke(session);
             r.Format = GeoFileFormatInfo.RawValue(inFormat);
             r.UsedAcrs = session.InputSidecarPath;
-            r.Features = session.PointCount;
+            r.Features = session.FeatureCount;
             r.Vertices = session.VertexCount;
             r.Warnings.AddRange(session.InputWarnings);
             foreach (var row in session.InputSidecarStatus)

@@ -167,7 +167,7 @@ public sealed partial class FileConversionSession
     /// <summary>基盤地図情報の全種別を読むか。false=GCP・ElevPt だけ。</summary>
     public bool       FgdReadAll { get; set; }
     /// <summary>地物の数。</summary>
-    public int                         PointCount    => FeatureSet.Features.Count;
+    public int                         FeatureCount  => FeatureSet.Features.Count;
     /// <summary>入力の頂点の合計。</summary>
     public int                         VertexCount   => FeatureSet.VertexCount;
     /// <summary>CCQ を属性として埋め込む形式か。</summary>
@@ -1543,7 +1543,7 @@ public sealed partial class FileConversionSession
         Progress?.Invoke(0.0);
         ConversionCompleted = false;
         LastResultSet = null;
-        AddLog($"変換開始: {PointCount}点, {GeoFileFormatInfo.DisplayName(inputFormat)} → {GeoFileFormatInfo.DisplayName(OutputFormat)}, 出力座標系{OutputRefs.Count}系");
+        AddLog($"変換開始: {FeatureCount}点, {GeoFileFormatInfo.DisplayName(inputFormat)} → {GeoFileFormatInfo.DisplayName(OutputFormat)}, 出力座標系{OutputRefs.Count}系");
         if (LastPos2Jgd is Pos2JgdChoice pos2Jgd)
         {
             AddLog($"定常時地殻変動補正（jgd2024d）: {pos2Jgd.Label}・{pos2Jgd.Source}から");
