@@ -330,7 +330,7 @@ public sealed partial class FileConversionSession
                 : RequiresSingleTargetRef && TargetRefIndex < refs.Count ? refs[TargetRefIndex]
                 : refs.Count > 0 ? refs[0] : CoordRef.Wgs84;
             CrsSidecar sc = CrsSidecar.ForOutput(OutputFileName, OutputFormat, target, null,
-                InputHasHeight ? GeoFileFormatInfo.HeightDatum(OutputFormat) : (HeightDatum?)null,
+                InputHasHeight ? GeoFileFormatInfo.HeightDatum(OutputFormat) : null,
                 CrsSidecar.Wgs84HeightGeoid(EffectiveInputRef, InputGeoidModel, GeoidModel),
                 GeoFileFormatInfo.AllowsEncodingChoice(OutputFormat) ? OutputEncodingChoiceExtensions.Resolve(OutputEncodingChoice, DetectedEncoding, OutputFormat).Item2 : null,
                 null, DxfXAxisNorth);
@@ -613,7 +613,7 @@ public sealed partial class FileConversionSession
                 {
                     FileSidecar = found.Item1;
                     InputSidecarPath = found.Item2;
-                    if (Path.GetFileName(found.Item2).EndsWith(".crs.json", StringComparison.Ordinal))
+                    if (Path.GetFileName(found.Item2).EndsWith(CrsSidecarIO.LegacySuffix, StringComparison.Ordinal))
                         AddLog("⚠\uFE0F 旧拡張子の補足ファイル " + Path.GetFileName(found.Item2) + " を読みました。拡張子は .acrs に変わりました（名前を変えてください）");
                     foreach (string mixedKey in CrsSidecarIO.LastMixedKeyWarnings)
                         AddLog("⚠\uFE0F 補足ファイルの項目名が英語・日本語で重複: " + mixedKey);
@@ -826,8 +826,7 @@ public sealed partial class FileConversionSession
                     // can be restored later.
                     _loadedAutoColumns = (LatitudeColumn, LongitudeColumn, HeightColumn);
                     ApplyOutputColumns();
-                    string? autoColumnNote = AutoColumnNote;
-                    if (autoColumnNote != null) AddLog(autoColumnNote);
+                    if (AutoColumnNote is string note) AddLog(note);
                 }
                 else
                 {
@@ -1153,7 +1152,7 @@ public sealed partial class FileConversionSession
         {
             if (InputFormat is not GeoFileFormat format) return [];
             CrsSidecar? effective = FeatureSet.Sidecar;
-            CrsSidecar? fileHas = FileSidecar;
+            CrsSidecar? fileSidecar = FileSidecar;
             CrsSidecar? draftSidecar = Draft.IsEmpty ? null : Draft.MakeSidecar();
 
             bool IsShown(AdditionalInfoItem shown) =>
@@ -1165,9 +1164,9 @@ public sealed partial class FileConversionSession
             {
                 if (sourceItem == AdditionalInfoItem.Crs && _formatDeclaredCRS.HasValue) return "形式";
                 bool inDraft = draftSidecar != null && draftSidecar.Holds(sourceItem);
-                if (fileHas != null && fileHas.Holds(sourceItem))
+                if (fileSidecar != null && fileSidecar.Holds(sourceItem))
                 {
-                    if (inDraft && !draftSidecar!.SameItem(fileHas, sourceItem)) return "入力";
+                    if (inDraft && !draftSidecar!.SameItem(fileSidecar, sourceItem)) return "入力";
                     return InputSidecarPath == null ? "形式" : "補足ファイル";
                 }
                 return inDraft ? "入力" : "未設定";
@@ -1265,14 +1264,14 @@ public sealed partial class FileConversionSession
         get
         {
             if (InputFormat is not GeoFileFormat format) return [];
-            CrsSidecar? hasInFile = FileSidecar;
+            CrsSidecar? fileSidecar = FileSidecar;
             return Enum.GetValues<AdditionalInfoItem>().Where(item =>
             {
                 if (!GeoFileFormatInfo.InputItemsNeedingInfo(format).Contains(item)
                     && (item != AdditionalInfoItem.Crs || !NeedsCRSInfo(format)))
                     return false;
                 if (item == AdditionalInfoItem.Crs && _formatDeclaredCRS.HasValue) return false;
-                return !(hasInFile?.Holds(item) ?? false);
+                return !(fileSidecar?.Holds(item) ?? false);
             }).ToList();
         }
     }
