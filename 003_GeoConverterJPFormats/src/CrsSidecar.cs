@@ -125,7 +125,7 @@ public sealed class CrsSidecar : IEquatable<CrsSidecar>
     {
         // The Axis block is copied inline because it has no Clone. KnownPoints gets a new list,
         // but the KnownPoint objects in it are shared with the source.
-        var c = new CrsSidecar
+        return new CrsSidecar
         {
             File = File,
             Crs = Crs?.Clone(),
@@ -139,7 +139,6 @@ public sealed class CrsSidecar : IEquatable<CrsSidecar>
             KnownPoints = KnownPoints?.ToList(),
             Note = Note
         };
-        return c;
     }
 
     /// <summary>
@@ -317,12 +316,12 @@ public sealed class CrsSidecar : IEquatable<CrsSidecar>
             "", RegexOptions.IgnoreCase).Trim();
         // Base JGD2024 and datums outside the JGD2024 family add no line, so the call then only
         // removes an old one.
-        var note2 = datum.IsJgd2024Family() && datum != Datum.Jgd2024
+        var variantLine = datum.IsJgd2024Family() && datum != Datum.Jgd2024
             ? "補正系: " + datum.DisplayName()
             : null;
         // The new variant line goes first, joined with "。", which is where VariantFromNote's
         // pattern can find it again on a later read.
-        var combined = note2 is null ? stripped : stripped.Length == 0 ? note2 : note2 + "。" + stripped;
+        var combined = variantLine is null ? stripped : stripped.Length == 0 ? variantLine : variantLine + "。" + stripped;
         // An empty result becomes null so an empty note is not written.
         return combined.Length == 0 ? null : combined;
     }
