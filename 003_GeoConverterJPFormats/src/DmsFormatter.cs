@@ -28,8 +28,7 @@ public static class DmsFormatter
         // 35.5 is reported as Space.
         if (num is double v)
         {
-            int? preNumDigits = IntegerDigits(t);
-            if (preNumDigits is int nd)
+            if (IntegerDigits(t) is int nd)
             {
                 if (nd >= 6) return DmsSubFormat.Compact;       // DDDMMSS.ssss
                 if (nd >= 4) return DmsSubFormat.DegMin;        // DDDMM.mmmm(NMEA)
@@ -69,8 +68,7 @@ public static class DmsFormatter
             // Inputs such as inf, nan and exponent forms like 1e5 parse as numbers but are
             // rejected here rather than read as separated text.
             if (!double.IsFinite(v)) return null;
-            int? preNumDigits = IntegerDigits(t);
-            if (preNumDigits is not int preNum) return null;
+            if (IntegerDigits(t) is not int preNum) return null;
             if (preNum > 7) return null;
             bool preNegative = t.StartsWith('-');
             double pu = Math.Abs(v);
@@ -88,11 +86,11 @@ public static class DmsFormatter
                 // Example 1394530.25: seconds 30.25, minutes 45 and degrees 139 give 139.7584028;
                 // minutes or seconds of 60 or more fail.
                 long pu2 = (long)pu;
-                double pFrac = pu2 % 100 + (pu - pu2);
+                double pSec = pu2 % 100 + (pu - pu2);
                 long pMin = (pu2 / 100) % 100;
                 long pDeg = pu2 / 10000;
-                if (pMin >= 60 || pFrac >= 60) return null;
-                double pDec = pDeg + pMin / 60.0 + pFrac / 3600.0;
+                if (pMin >= 60 || pSec >= 60) return null;
+                double pDec = pDeg + pMin / 60.0 + pSec / 3600.0;
                 return preNegative ? -pDec : pDec;
             }
             // 整数部 3 桁以下は 10 進度として扱う
