@@ -15,8 +15,8 @@ public sealed record GeoPointRecord{
 	public IReadOnlyList<string> SourceFields            { get; init; } = [];
 
 	// IEEE 754 非有限（NaN / ±∞）の座標を null に正規化
-	public GeoPointRecord WithoutNonFinite() => this with{ Lat = F(Lat), Lon = F(Lon), X = F(X), Y = F(Y), Height = F(Height) };
-	private static double? F(double? v) => v is double d && double.IsFinite(d) ? d : null;
+	public GeoPointRecord WithoutNonFinite() => this with{ Lat = FiniteOrNull(Lat), Lon = FiniteOrNull(Lon), X = FiniteOrNull(X), Y = FiniteOrNull(Y), Height = FiniteOrNull(Height) };
+	private static double? FiniteOrNull(double? v) => v is double d && double.IsFinite(d) ? d : null;
 
 	/// <summary>
 	/// Prefers X/Y when the reference zone is projected and Lat/Lon otherwise, falling back to the
