@@ -137,14 +137,14 @@ public sealed class ConversionMapData
     };
 
     /// <summary>
-    /// C converts one point list, drops points for which f returns null, and as a side effect
-    /// appends each kept point to s.Vertices and s.VertexTexts. Vertex order therefore follows the
-    /// geometry's point, line and ring order.
+    /// ConvertList converts one point list, drops points for which f returns null, and as a side
+    /// effect appends each kept point to s.Vertices and s.VertexTexts. Vertex order therefore
+    /// follows the geometry's point, line and ring order.
     /// </summary>
     private static MapShape Shape<T>(Geometry<T> g, Func<T, ((double Lat, double Lon) Pos, string Text)?> f)
     {
         var s = new MapShape();
-        List<(double, double)> C(IEnumerable<T> list)
+        List<(double, double)> ConvertList(IEnumerable<T> list)
         {
             var out_ = new List<(double, double)>();
             foreach (var p in list)
@@ -161,16 +161,16 @@ public sealed class ConversionMapData
         switch (g.Kind)
         {
             case GeometryKind.Point or GeometryKind.MultiPoint:
-                s.Points = C(g.Points);
+                s.Points = ConvertList(g.Points);
                 break;
             case GeometryKind.Line:
-                s.Lines = [C(g.Points)];
+                s.Lines = [ConvertList(g.Points)];
                 break;
             case GeometryKind.MultiLine:
-                s.Lines = g.Lines.Select(C).ToList();
+                s.Lines = g.Lines.Select(ConvertList).ToList();
                 break;
             default:
-                s.Polygons = g.Polygons.Select(r => (C(r.Outer), r.Holes.Select(C).ToList())).ToList();
+                s.Polygons = g.Polygons.Select(r => (ConvertList(r.Outer), r.Holes.Select(ConvertList).ToList())).ToList();
                 break;
         }
         // Filtering happens after conversion: a three-point line with two skipped points keeps one
