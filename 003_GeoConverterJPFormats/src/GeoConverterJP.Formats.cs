@@ -561,7 +561,7 @@ public sealed class FileWriteOptions {
     public string EncodingLabel { get; set; } = "UTF-8";
 
     /// <summary>出力ファイルの BOM の有無（選択したラベルから導く）。</summary>
-    public bool WritesBom => EncodingLabel == "UTF-8 (BOM 付き)";
+    public bool WritesBom => EncodingLabel == OutputEncodingChoiceExtensions.Utf8BomLabel;
 
     /// <summary>出力の対象とする座標系の番号。</summary>
     public int TargetRefIndex { get; set; }
