@@ -169,7 +169,7 @@ public sealed class AdditionalInfoDraft : IEquatable<AdditionalInfoDraft>
             "jgd2024d" => GeoConverterJP.Formats.Datum.Jgd2024D,
             "jgd2024bc" => GeoConverterJP.Formats.Datum.Jgd2024BC,
             "jgd2024bd" => GeoConverterJP.Formats.Datum.Jgd2024BD,
-            _ => (Datum?)null,
+            _ => null,
         };
     }
 

@@ -212,7 +212,7 @@ public static class DxfPassthrough
             if (SwiftDouble.Parse(xs) is not { } x || SwiftDouble.Parse(ys) is not { } y) return j;
             // An unreadable Z does not drop the point: X and Y are still converted, and Z is
             // stored as null, so Apply has no Z value to write.
-            var zv = zs is null ? (double?)null : SwiftDouble.Parse(zs);
+            var zv = zs is null ? null : SwiftDouble.Parse(zs);
 
             // 集約は X, Y, Z の表記で行う。表記が違う（例: 0.1 と .1）場合は別点になる。
             var key = $"{xs}|{ys}|{zs ?? ""}";
