@@ -11,7 +11,7 @@ namespace GeoConverterJP.Formats;
 /// <summary>地理ファイルの読み書きディスパッチャ（読込直後に非有限座標を除去）。</summary>
 public static class GeoFileIO
 {
-    /// <summary>S-5 で読み書きを移植した外部形式のレジストリ。循環依存を避けるため Core 側から委譲で登録する。</summary>
+    /// <summary>読み書きを移植した外部形式のレジストリ。循環依存を避けるため Core 側から委譲で登録する。</summary>
     private static readonly Dictionary<GeoFileFormat, Func<byte[], GeoFeatureSet>> ExternalReaders = [];
     /// <summary>
     /// Writer registry, kept apart from the readers so a format can be registered as read-only; it
