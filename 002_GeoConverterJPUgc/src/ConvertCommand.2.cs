@@ -85,7 +85,7 @@ public static partial class ConvertCommand
         var inputs = ExpandInputs(patterns, a.Json, "convert");
         if (inputs is null) return UgcExit.Usage;
         // まとめるときは 1 ファイルずつの出力名は要らない
-        var (plans, collision) = merge is not null ? (inputs.Select(i => new Plan(i, dd(i) + "." + GeoFileFormatInfo.FileExtension(format))).ToList(), null)
+        var (plans, collision) = merge is not null ? (inputs.Select(i => new Plan(i, InputStem(i) + "." + GeoFileFormatInfo.FileExtension(format))).ToList(), null)
             : PlanOutputNames(inputs, format, outDir, writeOutAcrs);
         if (collision is not null)
         {

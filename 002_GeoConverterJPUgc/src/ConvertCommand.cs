@@ -261,7 +261,7 @@ public static partial class ConvertCommand
         }
         // The first attempt is the input stem plus the format extension, e.g. f.csv becomes
         // f.<ext>.
-        var names = inputs.Select(i => dd(i) + "." + ext).ToArray();
+        var names = inputs.Select(i => InputStem(i) + "." + ext).ToArray();
         // The key is the full output folder plus name, so inputs in different folders collide only
         // when --out-dir sends them to the same place.
         string Key(int k) => Path.Combine(ToDir(inputs[k]), names[k]);
@@ -277,14 +277,14 @@ public static partial class ConvertCommand
         // f_txt.<ext>; Colliding is recomputed afterwards, so only names still clashing reach step
         // two.
         foreach (var k in Colliding())
-            names[k] = $"{dd(inputs[k])}_{SrcExt(inputs[k])}.{ext}";
+            names[k] = $"{InputStem(inputs[k])}_{SrcExt(inputs[k])}.{ext}";
         foreach (var k in Colliding())
         {
             var prefix = Disambiguated(inputs[k]);
             // An empty prefix keeps the name from step one, leaving any remaining clash to the
             // numbering step.
             if (prefix.Length > 0)
-                names[k] = $"{prefix}_{dd(inputs[k])}_{SrcExt(inputs[k])}.{ext}";
+                names[k] = $"{prefix}_{InputStem(inputs[k])}_{SrcExt(inputs[k])}.{ext}";
         }
         // 前置きを足しても重なるものには番号を付ける。
         var sameKey = new HashSet<string>(cmp);
@@ -616,5 +616,5 @@ public static partial class ConvertCommand
     private static string Csv(string s) => s.IndexOfAny([',', '"', '\n']) < 0 ? s : "\"" + s.Replace("\"", "\"\"") + "\"";
 
     /// <summary>拡張子を外した入力ファイル名（出力名はこれに変換形式の拡張子を付けて作る）。</summary>
-    internal static string dd(string i) => Path.GetFileNameWithoutExtension(i);
+    internal static string InputStem(string i) => Path.GetFileNameWithoutExtension(i);
 }
