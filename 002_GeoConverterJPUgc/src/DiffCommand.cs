@@ -181,7 +181,7 @@ public static class DiffCommand
         // そのまま引くとジオイド高の分だけ ΔH がずれて見える。
         var (oldKind, oldOff, oldNote) = HeightBasis(oldS);
         var (newKind, newOff, newNote) = HeightBasis(newS);
-        HeightDatum? common2 = null;
+        HeightDatum? commonHeightBasis = null;
         string? skip = null;
         if (oldKind is null || newKind is null)
         {
@@ -196,14 +196,14 @@ public static class DiffCommand
             bool sameBasis = oldKind == newKind;
             // Example: old TP and new GRS80 ellipsoidal give a common basis of TP, so only the new
             // side is converted with its geoid.
-            common2 = sameBasis ? oldKind : HeightDatum.Tp;
+            commonHeightBasis = sameBasis ? oldKind : HeightDatum.Tp;
             int lostOld = 0, lostNew = 0;
             GeoidModel oldGeoid = GeoidFor(oldS, oldCrs);
             GeoidModel newGeoid = GeoidFor(newS, newCrs);
             // Heights are normalized while points are still in their own file's system, because
             // GeoidAt unprojects with that system's zone and datum.
-            oldPts = NormalizeHeights(oldPts, oldCrs, oldKind.Value, oldOff, common2.Value, oldGeoid, ref lostOld);
-            newPts = NormalizeHeights(newPts, newCrs, newKind.Value, newOff, common2.Value, newGeoid, ref lostNew);
+            oldPts = NormalizeHeights(oldPts, oldCrs, oldKind.Value, oldOff, commonHeightBasis.Value, oldGeoid, ref lostOld);
+            newPts = NormalizeHeights(newPts, newCrs, newKind.Value, newOff, commonHeightBasis.Value, newGeoid, ref lostNew);
             if (oldKind != newKind)
             {
                 // Only the ellipsoidal side is converted when the kinds differ, so its geoid is
@@ -246,7 +246,7 @@ public static class DiffCommand
                 ["new"] = Xyh(n, common),
                 ["dX"] = R(dx, 4),
                 ["dY"] = R(dy, 4),
-                ["dH"] = common2 != null && o.H is { } oh && n.H is { } nh ? R(nh - oh, 4) : null,
+                ["dH"] = commonHeightBasis != null && o.H is { } oh && n.H is { } nh ? R(nh - oh, 4) : null,
                 ["horizontal"] = R(h, 4),
             };
             // The test is strict: with a threshold of 0.05, a shift of exactly 0.05 is not
@@ -276,7 +276,7 @@ public static class DiffCommand
             ["asIs"] = asIs,
             ["oldCrs"] = CrsArg.Id(oldCrs),
             ["newCrs"] = CrsArg.Id(newCrs),
-            ["heightBasis"] = common2 switch
+            ["heightBasis"] = commonHeightBasis switch
             {
                 HeightDatum.Tp => "TP",
                 HeightDatum.Ellipsoidal => "ellipsoidal",
@@ -328,21 +328,21 @@ public static class DiffCommand
                 var all = ptsArr.Select(p => (JsonObject)p!).ToList();
                 // しきい値があれば超えた点だけ、無ければ対応の無い点と、
                 // 水平変位の大きい順の対応点を出す。
-                var exceededPts = all.Where(p => p["exceeded"] is not null).ToList();
+                var listedPts = all.Where(p => p["exceeded"] is not null).ToList();
                 if (threshold is null)
-                    exceededPts = exceededPts
+                    listedPts = listedPts
                         .Concat(all.Where(p => S(p) != "matched"))
                         .Concat(all.Where(p => S(p) == "matched").OrderByDescending(p => p["horizontal"]!.GetValue<double>()))
                         .ToList();
-                var slice = exceededPts.Skip(offset).Take(limit).ToList();
+                var slice = listedPts.Skip(offset).Take(limit).ToList();
                 jr["points"] = new JsonArray(slice.Select(p => p.DeepClone()).ToArray());
                 // 切ったときは件数を添え、続きがあるときだけ nextOffset を出す。
-                if (exceededPts.Count > limit || ptsArr.Count > limit || offset > 0)
+                if (listedPts.Count > limit || ptsArr.Count > limit || offset > 0)
                 {
                     jr["pointsShown"] = slice.Count;
-                    jr["pointsTotal"] = exceededPts.Count;
+                    jr["pointsTotal"] = listedPts.Count;
                     jr["pointsOffset"] = offset;
-                    if (offset + slice.Count < exceededPts.Count)
+                    if (offset + slice.Count < listedPts.Count)
                         jr["nextOffset"] = offset + slice.Count;
                 }
             }
@@ -481,10 +481,9 @@ public static class DiffCommand
             if (from.Datum != to.Datum)
             {
                 // 高さは渡さない（高さの基準は別にそろえる）。
-                string? note = null;
                 // ConvertAll returns candidates for several datums, and the one matching the
                 // target is taken. If the target is not among them, an EditionException is thrown.
-                var r = PointConverter.ConvertAll(from.Datum, lat, lon, null, null, out note)
+                var r = PointConverter.ConvertAll(from.Datum, lat, lon, null, null, out _)
                     .FirstOrDefault(x => x.Datum == to.Datum)
                     ?? throw new EditionException("この版では使えません: " + to.Datum.RawValue());
                 (lat, lon) = (r.Latitude, r.Longitude);
@@ -614,11 +613,11 @@ public static class DiffCommand
     /// </summary>
     private static void WriteOut(string path, JsonObject full, JsonObject result)
     {
-        string full2 = Path.GetFullPath(path);
-        Directory.CreateDirectory(Path.GetDirectoryName(full2)!);
-        if (full2.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
+        string fullPath = Path.GetFullPath(path);
+        Directory.CreateDirectory(Path.GetDirectoryName(fullPath)!);
+        if (fullPath.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
         {
-            File.WriteAllText(full2, JsonOut.Serialize(full), new UTF8Encoding(false));
+            File.WriteAllText(fullPath, JsonOut.Serialize(full), new UTF8Encoding(false));
             return;
         }
         // 比べる座標系が緯度経度なら、座標の列は緯度・経度になる。
@@ -631,27 +630,27 @@ public static class DiffCommand
             var o = (JsonObject)r!;
             // Removed rows have no "new" object and added rows have no "old" object, so those
             // cells come out empty.
-            string Side(string side, string k) => df(o[side]?[k]);
+            string Side(string side, string k) => Cell(o[side]?[k]);
             string k1 = geographic ? "lat" : "x", k2 = geographic ? "lon" : "y";
             sb.Append(string.Join(",", new[]
             {
                 o["key"]!.GetValue<string>(), S(o),
                 Side("old", k1), Side("old", k2), Side("old", "h"),
                 Side("new", k1), Side("new", k2), Side("new", "h"),
-                df(o["dX"]), df(o["dY"]), df(o["dH"]), df(o["horizontal"]),
+                Cell(o["dX"]), Cell(o["dY"]), Cell(o["dH"]), Cell(o["horizontal"]),
                 o["exceeded"] is not null ? "1" : "",
             }.Select(Csv)));
             sb.Append('\n');
         }
         // Excel で開く前提なので UTF-8 BOM を付ける。
-        File.WriteAllText(full2, sb.ToString(), new UTF8Encoding(true));
+        File.WriteAllText(fullPath, sb.ToString(), new UTF8Encoding(true));
     }
 
     private static JsonArray Arr(IEnumerable<string> xs) => new(xs.Select(x => (JsonNode?)x).ToArray());
     /// <summary>
     /// Any node that is not a plain JSON value, including null, becomes an empty cell.
     /// </summary>
-    internal static string df(JsonNode? x) => x is JsonValue v ? v.ToString() : "";
+    internal static string Cell(JsonNode? x) => x is JsonValue v ? v.ToString() : "";
     /// <summary>
     /// Midpoints round away from zero, so 0.00005 at 4 digits becomes 0.0001.
     /// </summary>
