@@ -110,11 +110,10 @@ public static class GeometryCommand
         // Only ok reports feed the summary, so features and the total ignore files that were
         // invalid, missing or failed.
         summary["features"] = good.Sum(x => x["count"]?.GetValue<int>() ?? 0);
-        var valueKey = op;
         // The total is read from the key named after the operation, such as "area". One writes
         // that same key in each ok report.
-        double total = good.Sum(x => x[valueKey]?.GetValue<double>() ?? 0d);
-        summary[valueKey] = R(total, 3);
+        double total = good.Sum(x => x[op]?.GetValue<double>() ?? 0d);
+        summary[op] = R(total, 3);
         // Hectares are m² / 10000. For example, 12345.678 m² gives 1.2345678 ha, rounded to 7
         // digits.
         if (op == "area")
@@ -207,9 +206,9 @@ public static class GeometryCommand
             return rep; // missing_parameters / failed pass through as-is
 
         var crs = session.EffectiveInputRef;
-        // doc is true only for SIMA input. It turns on hole-row merging, and it lets parcels count
+        // isSima is true only for SIMA input. It turns on hole-row merging, and it lets parcels count
         // as lines for the length operation.
-        bool doc = session.InputFormat == GeoFileFormat.Sima;
+        bool isSima = session.InputFormat == GeoFileFormat.Sima;
         var notes = new List<string>();
         var invalid = new JsonArray();
         var features = session.InputFeatureSetForMap().Features;
@@ -251,7 +250,7 @@ public static class GeometryCommand
             // A SIMA polygon named like "X(穴1)" is kept aside as a hole of X. If its ring does not
             // read, it drops through and is handled as an ordinary feature, where it is then
             // reported as invalid.
-            if (doc && geo.Kind == GeometryKind.Polygon && HoleName.Match(name) is { Success: true } m)
+            if (isSima && geo.Kind == GeometryKind.Polygon && HoleName.Match(name) is { Success: true } m)
             {
                 var hole = MakeRing(geo.Polygons[0].Outer, crs, datum, planeZone);
                 if (hole is not null)
@@ -320,7 +319,7 @@ public static class GeometryCommand
         }
         if (holes.Count > 0 && op != "length")
             notes.Add("SIMA の「名前(穴n)」の区画は、同じ名前の区画の穴として引きました");
-        if (doc && op != "length" && parts.Any(p => p.Polys.Count > 0))
+        if (isSima && op != "length" && parts.Any(p => p.Polys.Count > 0))
             notes.Add("SIMA の区画（3 点以上）はすべて面として扱いました（線として書かれた区画も面積・周長に入ります）");
 
         // Loose holes are appended after the loop, so sorting by the 1-based feature index
@@ -329,7 +328,7 @@ public static class GeometryCommand
         var values = new JsonArray();
         double sum = 0;
         int counted = 0;
-        bool docPolys = false;
+        bool simaParcelsAsLength = false;
         // The ellipsoid follows the input datum and is used only by the geodesic method.
         var ell = datum.Ellipsoid();
         foreach (var p in parts)
@@ -401,9 +400,9 @@ public static class GeometryCommand
                         }
                         value = len;
                     }
-                    else if (doc && p.Polys.Count > 0)
+                    else if (isSima && p.Polys.Count > 0)
                     {
-                        docPolys = true; // SIMA parcels are treated as areas here too
+                        simaParcelsAsLength = true; // SIMA parcels are treated as areas here too
                         double len = 0;
                         foreach (var (outer, outerHoles) in p.Polys)
                         {
@@ -429,9 +428,9 @@ public static class GeometryCommand
                 values.Add(o);
             }
         }
-        if (docPolys)
+        if (simaParcelsAsLength)
             notes.Add("SIMA の区画は面として扱いました（length には区画の周長を返しています）");
-        if (op == "length" && !doc && parts.Any(p => p.Polys.Count > 0))
+        if (op == "length" && !isSima && parts.Any(p => p.Polys.Count > 0))
             notes.Add("面は length に入れていません（面の周りの長さは perimeter で）");
         // Any invalid feature makes the whole file invalid_input. No count or total is emitted,
         // and warnings gathered so far are kept.
@@ -657,14 +656,14 @@ public static class GeometryCommand
 
     private static void WriteOut(string path, JsonObject full, List<JsonObject> files)
     {
-        string name = Path.GetFullPath(path);
+        string fullPath = Path.GetFullPath(path);
         // The full path always has a directory part here, so the parent folders can be created
         // before writing.
-        Directory.CreateDirectory(Path.GetDirectoryName(name)!);
-        if (name.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
+        Directory.CreateDirectory(Path.GetDirectoryName(fullPath)!);
+        if (fullPath.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
         {
             // JSON is written as UTF-8 without a byte order mark.
-            File.WriteAllText(name, JsonOut.Serialize(full), new UTF8Encoding(false));
+            File.WriteAllText(fullPath, JsonOut.Serialize(full), new UTF8Encoding(false));
             return;
         }
         var sb = new StringBuilder("ファイル,番号,名前,種類,レイヤ,面積(m2),面積(ha),周長(m),長さ(m),穴\n");
@@ -681,7 +680,7 @@ public static class GeometryCommand
             }
         }
         // The CSV gets a UTF-8 byte order mark, unlike the JSON export.
-        File.WriteAllText(name, sb.ToString(), new UTF8Encoding(true));
+        File.WriteAllText(fullPath, sb.ToString(), new UTF8Encoding(true));
     }
 
     private static JsonArray Arr(IEnumerable<string> xs) => new(xs.Select(x => (JsonNode)JsonValue.Create(x)!).ToArray());
