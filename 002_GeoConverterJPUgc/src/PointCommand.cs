@@ -93,15 +93,15 @@ public static class PointCommand
         // row is built, so an exception thrown in between never reaches Commit.
         Quota.Check(1);
         GeoConverterJP.Services.EngineService.Initialize();
-        double? maybeP2D = null;
+        double? orthoHeight = null;
         string heightNote = "";
         // A TP height passes through unchanged; an ellipsoidal height becomes orthometric as h
-        // minus the geoid height, e.g. 50.0 − 36.7 = 13.3. When no height can be derived, maybeP2D
+        // minus the geoid height, e.g. 50.0 − 36.7 = 13.3. When no height can be derived, orthoHeight
         // stays null and ConvertAll gets no height.
         if (height is double h)
         {
             if (hk == "tp")
-                maybeP2D = h;
+                orthoHeight = h;
             else
             {
                 if (from.Datum == Datum.Tokyo)
@@ -112,16 +112,15 @@ public static class PointCommand
                 }
                 else
                 {
-                    double lat = lat0, lon = lon0;
                     // The geoid model follows the source datum: GEOID2011 where UsesGeoid2011 says
                     // so, otherwise GEOID2024.
                     double nt = PointConverter.UsesGeoid2011(from.Datum)
-                        ? IxbeVo.Converter.GeoidCorrection.CalculateGeoid2011(lat, lon)
-                        : IxbeVo.Converter.GeoidCorrection.CalculateGeoid2024(lat, lon);
+                        ? IxbeVo.Converter.GeoidCorrection.CalculateGeoid2011(lat0, lon0)
+                        : IxbeVo.Converter.GeoidCorrection.CalculateGeoid2024(lat0, lon0);
                     // An invalid geoid value means the point is outside the model; the height is
                     // then dropped with a note rather than guessed.
                     if (IxbeVo.Converter.GeoidCorrection.IsValidGeoid(nt))
-                        maybeP2D = h - nt;
+                        orthoHeight = h - nt;
                     else
                         heightNote = "この地点はジオイド・モデルの範囲外のため、高さは換算しません。";
                 }
@@ -132,7 +131,7 @@ public static class PointCommand
         // other bad argument.
         try { overrideP2J = needsP2J ? Pos2JgdChooser.Resolve(pos2Flag, null, dateFlag) : null; }
         catch (ArgumentException ex) { throw new UsageException(ex.Message); }
-        var all = PointConverter.ConvertAll(from.Datum, lat0, lon0, maybeP2D,
+        var all = PointConverter.ConvertAll(from.Datum, lat0, lon0, orthoHeight,
             null, out string dropped, overrideP2J?.Id);
         // Notes are joined with one space, e.g. a geoid note followed by ConvertAll's
         // dropped-height message.
@@ -140,7 +139,7 @@ public static class PointCommand
         var results = new List<JsonObject>();
         // These cache the JGD2011 latitude and longitude, so they are looked up at most once
         // however many JGD2024 targets there are.
-        double? np2d = null, np2l = null;
+        double? jgd2011Lat = null, jgd2011Lon = null;
         foreach (var t in targets)
         {
             // A target datum missing from ConvertAll's results is treated as unavailable in this
@@ -148,24 +147,24 @@ public static class PointCommand
             var r = all.FirstOrDefault(x => x.Datum == t.Datum)
                 ?? throw new EditionException("この版では使えません: " + CrsArg.Id(t));
             var row = Row(t, r);
-            row["movement"] = Movement(lat0, lon0, maybeP2D, r);
+            row["movement"] = Movement(lat0, lon0, orthoHeight, r);
             // JGD2024 系の結果には、補正パラメータの版（長期固定の plate／定常時補正の pos2jgd）を付ける
             if (t.Datum is Datum.Jgd2024C or Datum.Jgd2024D or Datum.Jgd2024BC or Datum.Jgd2024BD)
             {
                 // jgd2024c and jgd2024bc use the jgd2024c parameter set; the pos2jgd variants
                 // use jgd2024d, and only those pass the chosen pos2jgd id.
-                string p2 = t.Datum is Datum.Jgd2024C or Datum.Jgd2024BC ? "jgd2024c" : "jgd2024d";
-                string? chosen = p2 == "jgd2024d" ? overrideP2J?.Id : null;
-                var dataVer = NationalMax.VersionOf(p2, chosen);
+                string dataset = t.Datum is Datum.Jgd2024C or Datum.Jgd2024BC ? "jgd2024c" : "jgd2024d";
+                string? chosen = dataset == "jgd2024d" ? overrideP2J?.Id : null;
+                var dataVer = NationalMax.VersionOf(dataset, chosen);
                 if (dataVer is not null) row["dataVersion"] = SpotCommands.VersionJson(dataVer);
                 // どの版が選ばれたか・観測日・その根拠を付ける
-                var p2dInfo = (p2 == "jgd2024d" && overrideP2J is not null)
+                var p2dInfo = (dataset == "jgd2024d" && overrideP2J is not null)
                     ? SpotCommands.Pos2JgdJson(overrideP2J) : null;
                 if (p2dInfo is not null) row["pos2jgd"] = p2dInfo;
                 // The first JGD2024 target fills the cache; without a JGD2011 result the input
                 // latitude and longitude stand in.
-                double jLat = np2d ??= Jgd2011Of(all, lat0);
-                double jLon = np2l ??= Jgd2011LonOf(all, lon0);
+                double jLat = jgd2011Lat ??= Jgd2011LatOf(all, lat0);
+                double jLon = jgd2011Lon ??= Jgd2011LonOf(all, lon0);
                 if (!NationalMax.OnLand(jLat, jLon))
                     row["edgeNote"] = "この地点は陸のメッシュ（TKY2JGD の 3 次メッシュ）の外（海上など）で、補正パラメータの範囲の端です。" +
                                       "値は誤りではありませんが、近くの陸の点と同じ大きさになることがあります";
@@ -188,7 +187,7 @@ public static class PointCommand
                 }
         }
         // First requires a WGS84 entry in ConvertAll's results for the summary.
-        var last = all.First(x => x.Datum == Datum.Wgs84);
+        var wgs84 = all.First(x => x.Datum == Datum.Wgs84);
         // The committed quota object goes into the JSON output and supplies "remaining" for text
         // output.
         var quota = Quota.Commit(1);
@@ -196,7 +195,7 @@ public static class PointCommand
         {
             var env = JsonOut.Envelope("point", UgcExit.Ok);
             env["input"] = new JsonObject { ["crs"] = CrsArg.Id(from), ["values"] = new JsonArray(v1, v2), ["height"] = height, ["heightKind"] = hk == "tp" ? "TP" : "ellipsoidal" };
-            env["wgs84"] = new JsonObject { ["lat"] = last.Latitude, ["lon"] = last.Longitude, ["ellipsoidalHeight"] = Ellipsoidal(last) };
+            env["wgs84"] = new JsonObject { ["lat"] = wgs84.Latitude, ["lon"] = wgs84.Longitude, ["ellipsoidalHeight"] = Ellipsoidal(wgs84) };
             env["results"] = new JsonArray(results.Select(x => (JsonNode)x).ToArray());
             if (heightNote.Length > 0) env["note"] = heightNote;
             env["quota"] = quota;
@@ -223,7 +222,7 @@ public static class PointCommand
     }
 
     /// <summary>JGD2011 の結果の緯度。なければ代わりの値を使う。</summary>
-    static double Jgd2011Of(IReadOnlyList<PointResult> all, double fallback) =>
+    static double Jgd2011LatOf(IReadOnlyList<PointResult> all, double fallback) =>
         all.FirstOrDefault(x => x.Datum == Datum.Jgd2011)?.Latitude ?? fallback;
 
     static double Jgd2011LonOf(IReadOnlyList<PointResult> all, double fallback) =>
