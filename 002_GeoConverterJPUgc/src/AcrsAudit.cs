@@ -362,7 +362,7 @@ public static partial class AcrsAudit
 
         // Falls back to the plain full path when RealPath gives null, so differently spelled paths
         // to one file share a key.
-        static string Key(string lo) => UgcSandbox.RealPath(Path.GetFullPath(lo)) ?? Path.GetFullPath(lo);
+        static string Key(string path) => UgcSandbox.RealPath(Path.GetFullPath(path)) ?? Path.GetFullPath(path);
 
         var done = new List<JsonObject>();
         foreach (var x in results)

@@ -163,8 +163,8 @@ public static partial class McpServer {
                         s.AppendLine($"平面距離 {F(gg, 3)} m");
                     }
 
-                    if (res["slopeDistance"] is { } gss) {
-                        s.AppendLine($"3 次元の距離 {F(gss, 3)} m");
+                    if (res["slopeDistance"] is { } slope) {
+                        s.AppendLine($"3 次元の距離 {F(slope, 3)} m");
                     }
 
                     // Azimuths are shown only for two-point results; a result with a destination

@@ -205,11 +205,11 @@ public static partial class SpotCommands
                 {
                     // Covers quake without --event and every inspect run, since RunFile receives a
                     // null event for inspect.
-                    var list = ((JsonArray?)q["events"])?.Select(x => (JsonObject)x!).ToDictionary(x => x["id"]!.GetValue<string>()) ?? [];
-                    if (list.Count > 0) inside++;
-                    row.Add(list.Count.ToString(Inv));
+                    var byId = ((JsonArray?)q["events"])?.Select(x => (JsonObject)x!).ToDictionary(x => x["id"]!.GetValue<string>()) ?? [];
+                    if (byId.Count > 0) inside++;
+                    row.Add(byId.Count.ToString(Inv));
                     foreach (var id in events)
-                        row.AddRange(list.TryGetValue(id, out var x)
+                        row.AddRange(byId.TryGetValue(id, out var x)
                             ? [Gn(x["north"]), Gn(x["east"]), Gn(x["horizontal"])]
                             : ["", "", ""]);
                     var outsiders = (q["excluded"] as JsonArray)?.Select(x => x!["id"]!.GetValue<string>()).ToList() ?? [];
