@@ -24,10 +24,10 @@ public static partial class McpServer
         // Creates a string property holding only a type and the given description. Each call
         // returns a new `JsonObject`. This matters because in System.Text.Json a node can have
         // only one parent, so one instance can't be placed under two properties.
-        static JsonObject Str(string v) => new() { ["type"] = "string", ["description"] = v };
+        static JsonObject Str(string description) => new() { ["type"] = "string", ["description"] = description };
         // Creates a boolean property in the same way. The schema records no default; the defaults
         // the tools use appear only in the description text, for example "既定 false".
-        static JsonObject Bool(string w) => new() { ["type"] = "boolean", ["description"] = w };
+        static JsonObject Bool(string description) => new() { ["type"] = "boolean", ["description"] = description };
         // Creates a number property with no range limits. Any bounds, such as the metre value for
         // `threshold` or a `distance`, are not enforced by the schema and are left to the code
         // that reads the arguments.
@@ -58,9 +58,9 @@ public static partial class McpServer
         // outer object, so it applies whichever `anyOf` branch matches. `"wgs84"` and
         // `["wgs84","jgd2011:jp:9"]` are both valid, while `[]` fails because of `minItems` 1. It
         // is used where several output coordinate systems may be given.
-        static JsonObject StrOrList(string @as) => new()
+        static JsonObject StrOrList(string description) => new()
         {
-            ["description"] = @as,
+            ["description"] = description,
             ["anyOf"] = new JsonArray
             {
                 new JsonObject { ["type"] = "string" },
@@ -83,13 +83,13 @@ public static partial class McpServer
         // optional height order the tools' descriptions give. `[35.6, 139.7]` and `[35.6, 139.7,
         // 40.0]` are valid, while a single number or four numbers fail `minItems` or `maxItems`.
         // The caller's text becomes the description.
-        static JsonObject PointSchema(string on) => new()
+        static JsonObject PointSchema(string description) => new()
         {
             ["type"] = "array",
             ["items"] = new JsonObject { ["type"] = "number" },
             ["minItems"] = 2,
             ["maxItems"] = 3,
-            ["description"] = on,
+            ["description"] = description,
         };
         // The file-pattern list shared by `ugc_check`, `ugc_convert` and `ugc_acrs_audit`. It
         // requires at least one string. Within this method it is only ever inserted as
