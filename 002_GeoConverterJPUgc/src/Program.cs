@@ -13,7 +13,6 @@ using GeoConverterJP.Formats;
 using GeoConverterJP.Services;
 using IxbeVo.Desktop;
 using IxbeVo.Logging;
-using Microsoft.Extensions.Logging;
 
 namespace GeoConverterJP.Ugc;
 
@@ -88,8 +87,8 @@ public static class Program
     {
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         // 補正データの供給元（同梱の Data）を登録する。これが無いとエンジンはデータを読めない
-        IxbeVoDesktop.Configure((string?)null, (string?)null);
-        Log.Initialize((ILoggerFactory?)null, "ugc");
+        IxbeVoDesktop.Configure();
+        Log.Initialize(null, "ugc");
         FormatNotes.Register();
         GeoPackageFormat.Register();
 
@@ -116,8 +115,8 @@ public static class Program
             UgcExit exit = command switch
             {
                 "" => throw new UsageException("コマンドがありません（ugc --help）"),
-                "convert" => (UgcExit)ConvertCommand.Run(a, rest, license),
-                "check" => (UgcExit)ConvertCommand.RunCheck(a, rest),
+                "convert" => ConvertCommand.Run(a, rest, license),
+                "check" => ConvertCommand.RunCheck(a, rest),
                 "point" => PointCommand.Run(a, rest),
                 "measure" => MeasureCommand.Run(a, rest),
                 "geometry" => GeometryCommand.Run(a, rest, license),
@@ -129,7 +128,7 @@ public static class Program
                 "acrs" => AcrsCommand.Run(a, rest),
                 "info" => InfoCommand.Run(a, rest, license),
                 "mcp" => throw new UsageException("mcp は ugc mcp --allow <フォルダ> で始めます（ugc mcp --help）"),
-                _ => (UgcExit)ConvertCommand.Run(a, a.Positionals, license),
+                _ => ConvertCommand.Run(a, a.Positionals, license),
             };
             return (int)exit;
         }
