@@ -125,10 +125,10 @@ public static class UgcOpen
             body = JsonOut.Envelope("point", UgcExit.Ok);
             args["from"] = CrsArg.Id(p.From);
             args["to"] = new JsonArray(p.Targets.Select(t => (JsonNode?)JsonValue.Create(CrsArg.Id(t))).ToArray());
-            args["values"] = new JsonArray((JsonNode?)p.V1, (JsonNode?)p.V2);
+            args["values"] = new JsonArray(p.V1, p.V2);
             args["height"] = p.Height;
             args["heightKind"] = p.HeightKind == "tp" ? "TP" : "ellipsoidal";
-            code = 0;
+            code = (int)UgcExit.Ok;
         }
         else
         {
@@ -159,8 +159,8 @@ public static class UgcOpen
         }
 
         // 使い方・ライセンスの誤り（2・4）と、監査以外のコマンドの失敗（1・3）では画面を開かない
-        if (code is 2 or 4
-            || code is 1 or 3 && viewer is not ("check" or "convert" or "acrs_show" or "acrs_audit"))
+        if (code is (int)UgcExit.Usage or (int)UgcExit.License
+            || code is (int)UgcExit.Failed or (int)UgcExit.Missing && viewer is not ("check" or "convert" or "acrs_show" or "acrs_audit"))
         {
             // Takes the top-level error first, then the first per-file error, then a message
             // quoting the exit code.
@@ -176,7 +176,7 @@ public static class UgcOpen
             if (body["quota"] is { } q) result["quota"] = q.DeepClone();
             if (body["status"] is { } st) result["status"] = st.DeepClone();
             // 画面を開かない理由を標準エラーにも出す
-            if (!forMcp) Console.Error.WriteLine((code == 4 ? "ugc: 🔒 " : "ugc: ") + error + "（画面は開きませんでした）");
+            if (!forMcp) Console.Error.WriteLine((code == (int)UgcExit.License ? "ugc: 🔒 " : "ugc: ") + error + "（画面は開きませんでした）");
             // Returns without Finish, so the exit is the command's own code and the stderr line
             // already carries the not-opened note.
             return (code, result);
