@@ -184,8 +184,7 @@ public static class AcrsCommand
             crs.Epsg = CrsSidecar.Epsg(resolved.Datum, crs.System ?? "", crs.Zone);
         }
         // The existing note is replaced by whatever WithVariantNote returns for this datum.
-        String? variantNote = CrsSidecar.WithVariantNote(sidecar.Note, resolved.Datum);
-        sidecar.Note = variantNote;
+        sidecar.Note = CrsSidecar.WithVariantNote(sidecar.Note, resolved.Datum);
 
         String sidecarPath = Path.Combine(Path.GetDirectoryName(path)!, CrsSidecarIO.SidecarFileName(Path.GetFileName(path)));
         // The existing-file check comes before the sandbox check on the sidecar path, so a refusal

@@ -108,7 +108,6 @@ public static class CrsArg
     /// </summary>
     public static CoordRef Parse(string text)
     {
-        string raw = text;
         (string body, string? pos2jgd) = SplitPos2Jgd(text);
         CoordRef r = ParseCore(body);
         // The suffix is checked only to confine '@' to jgd2024d and jgd2024bd. Any other datum
@@ -116,7 +115,7 @@ public static class CrsArg
         if (pos2jgd != null
             && r.Datum != Datum.Jgd2024D
             && r.Datum != Datum.Jgd2024BD)
-            throw new UsageException("@ で版を指定できるのは jgd2024d・jgd2024bd だけです: " + raw);
+            throw new UsageException("@ で版を指定できるのは jgd2024d・jgd2024bd だけです: " + text);
         return r;
     }
 

@@ -340,7 +340,6 @@ public static class MeasureCommand
             (v1, v2) = (v2, v1);
         }
         double lat, lon;
-        zone = crs.Zone;
         // Plane and UTM zones are unprojected. Any other zone is treated as geographic and
         // range-checked as latitude, longitude.
         if (zone.Kind is ZoneKind.Jp or ZoneKind.Utm)
