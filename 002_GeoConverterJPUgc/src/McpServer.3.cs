@@ -394,7 +394,7 @@ public static partial class McpServer
 
         // Only a successful map operation gets an image. If the event id is missing, cannot be
         // resolved, or the heat map returns null, the text result is returned alone.
-        if (name == "ugc_quake" && exit == 0 && payload?["operation"]?.GetValue<string>() == "map")
+        if (name == "ugc_quake" && exit == (int)UgcExit.Ok && payload?["operation"]?.GetValue<string>() == "map")
         {
             var id = payload["result"]?["id"]?.GetValue<string>();
             if (id is not null && QuakeLookup.Resolve(id, out _) is { } quakeEvent && SpotCommands.Heatmap(quakeEvent) is { } png)

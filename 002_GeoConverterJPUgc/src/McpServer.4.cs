@@ -111,8 +111,7 @@ public static partial class McpServer
                     }
                 }
                 else throw new ToolArgumentException(key == "events" ? "events は地震の ID の文字列の配列です（例 [\"jgd2011:7\", \"jgd2024d\"]）" : key == "points" ? "点は [値1, 値2]（高さを付けるなら [値1, 値2, 高さ]）か、引数のオブジェクトです" : "組は [点1, 点2] か、引数のオブジェクト（point1・point2 など）です");
-                var r = CallTool(new JsonObject { ["name"] = name, ["arguments"] = q });
-                item = r;
+                item = CallTool(new JsonObject { ["name"] = name, ["arguments"] = q });
             }
             catch (ToolArgumentException tae)
             {
@@ -131,7 +130,7 @@ public static partial class McpServer
             // back to 1 for an error and 0 otherwise.
             var sc = item["structuredContent"] as JsonObject ?? new JsonObject();
             bool isErr = item["isError"]?.GetValue<bool>() ?? false;
-            int exit = sc["exit"]?.GetValue<int>() ?? (isErr ? 1 : 0);
+            int exit = sc["exit"]?.GetValue<int>() ?? (isErr ? (int)UgcExit.Failed : (int)UgcExit.Ok);
             exits.Add(exit);
             if (isErr) errN++; else okN++;
             // Quota is overwritten by every element that reports one, so the last such element
@@ -234,7 +233,7 @@ public static partial class McpServer
                     var ru2 = JsonOut.Envelope("open", UgcExit.Usage);
                     ru2["opened"] = false;
                     ru2["error"] = ue.Message;
-                    res = (2, ru2);
+                    res = ((int)UgcExit.Usage, ru2);
                 }
             }
             // MCP の応答には handoff を載せない。
@@ -272,7 +271,7 @@ public static partial class McpServer
                 {
                     var ru = JsonOut.Envelope(tool, UgcExit.Usage);
                     ru["error"] = e.Message;
-                    return (2, ru);
+                    return ((int)UgcExit.Usage, ru);
                 }
                 // Whatever Dispatch prints goes into capture, and its return value becomes the
                 // exit code.

@@ -73,7 +73,7 @@ public static partial class McpServer {
                 }
                 // The licence hint appears when any file was blocked or when the exit code is 4,
                 // even if no file reported license_required.
-                if (licenseBlocked || o["exit"]?.GetValue<int>() == 4) {
+                if (licenseBlocked || o["exit"]?.GetValue<int>() == (int)UgcExit.License) {
                     s.AppendLine("ファイル変換の書き出しは有料の機能です（ライセンスか試用キーが要ります）。UwGCnv の設定の「ライセンス」から登録できます。1 点ずつの計算（1 日 64 回まで）・点検は無料です。");
                 }
                 break;

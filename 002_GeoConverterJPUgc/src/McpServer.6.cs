@@ -227,8 +227,8 @@ public static partial class McpServer {
             Kept.Insert(0, (key, exit, json));
             // Only indices 0 and 1 are kept. A third distinct key evicts the entry that was least
             // recently stored or looked up.
-            if (Kept.Count > 2) {
-                Kept.RemoveRange(2, Kept.Count - 2);
+            if (Kept.Count > RememberedResults) {
+                Kept.RemoveRange(RememberedResults, Kept.Count - RememberedResults);
             }
         }
     }

@@ -99,16 +99,16 @@ public static partial class McpServer
 			if (args[i] == "--max-items" &&
 				i + 1 < args.Count && int.TryParse(args[i + 1], System.Globalization.NumberStyles.None,
 				System.Globalization.CultureInfo.InvariantCulture, out int n) && n >= 1) { _maxItems = n; i++; continue; }
-			if (args[i] is "--help" or "-h") { UgcConsole.Out.WriteLine(Help.For("mcp")); return 0; }
+			if (args[i] is "--help" or "-h") { UgcConsole.Out.WriteLine(Help.For("mcp")); return (int)UgcExit.Ok; }
 			Console.Error.WriteLine("ugc mcp: 知らない引数か、値が正しくありません: " + args[i]
 				+ "（ugc mcp --allow <フォルダ> [--allow <フォルダ>…] [--allow-file <ファイル>] [--max-items N]）");
-			return 2;
+			return (int)UgcExit.Usage;
 		}
 		// Allow files are read after all arguments are parsed, so their position on the command
 		// line does not matter. Empty entries are dropped before the sandbox sees them.
 		allowFiles.ForEach(f => allowed.AddRange(ReadAllowFile(f)));
 		try { UgcSandbox.Configure(allowed.Where(p => p.Length > 0)); }
-		catch (UsageException e) { Console.Error.WriteLine("ugc mcp: " + e.Message); return 2; }
+		catch (UsageException e) { Console.Error.WriteLine("ugc mcp: " + e.Message); return (int)UgcExit.Usage; }
 		_license = Program.Init();
 		_rpc = UgcConsole.Out;
 		// The server still runs with no allowed folders. Only tools that use files are refused.
@@ -140,7 +140,7 @@ public static partial class McpServer
 			// A top-level value that is not an object becomes null here and gets the -32600 error.
 			Handle(node as JsonObject);
 		}
-		return 0;
+		return (int)UgcExit.Ok;
 	}
 
 	private static void Handle(JsonObject msg)
