@@ -1,6 +1,6 @@
 /*
  * The rename window of the file conversion screen, moved from OnRenameClick in
- * FileConversionView.2.axaml.cs: a small window built in code that stores a trimmed name in
+ * FileConversionView.CrsPicker.axaml.cs: a small window built in code that stores a trimmed name in
  * vm.OutputFileName and returns true when it did, so the caller refreshes the output preview.
  */
 using System.Threading.Tasks;
