@@ -983,11 +983,8 @@ public static class CoordinateConverter
         var (jgd2024Lat, jgd2024Lon, jgd2024Height, jgd2024Geoid) = WGS84ToJGD2024(lat, lon, h, gh);
 
         // Step 2: Apply jgd2024 → jgd2024c correction
-        var (jgd2024cLat, jgd2024cLon, jgd2024cHeight, jgd2024cGeoid) =
-            JGD2024CCorrection.GenkiToKonkiWithCorrection(jgd2024Lat, jgd2024Lon, jgd2024Height, jgd2024Geoid);
-
         // All four values come from the C correction, including height and geoid.
-        return (jgd2024cLat, jgd2024cLon, jgd2024cHeight, jgd2024cGeoid);
+        return JGD2024CCorrection.GenkiToKonkiWithCorrection(jgd2024Lat, jgd2024Lon, jgd2024Height, jgd2024Geoid);
     }
 
     /// <summary>
