@@ -37,7 +37,7 @@ public static class QuakeLookup
         var r = new Dictionary<string, (double, double, double, double)>();
         foreach (var (eventId, holes) in Holes.Value)
         {
-            // Start values are inverted extremes so the first mesh sets all four bounds; a dataset
+            // Start values are inverted extremes so the first mesh sets all four bounds; an event
             // with no mesh codes keeps them and is skipped below.
             double minLat = double.MaxValue, maxLat = double.MinValue, minLon = double.MaxValue, maxLon = double.MinValue;
             foreach (var code in holes.Keys)
