@@ -324,7 +324,7 @@ public partial class MapView : UserControl
     /// <summary>
     /// Builds the card used when files are on the map. It holds a side selector (input, output or
     /// both), layer check boxes with a feature count and action buttons, a colour legend and a
-    /// note. The whole card follows ShowFilePanel.
+    /// note. The whole card follows IsShowingFileConversion.
     /// </summary>
     private Border BuildFilePanel()
     {
@@ -773,7 +773,7 @@ public partial class MapView : UserControl
     /// <summary>
     /// Builds the bottom-left camera button, which calls OnSaveMap; the tooltip says it saves the
     /// map as a PNG with coordinate information. Its bottom margin of 60 matches the side column
-    /// and lifts it clear of the status bar, which sits 8 pixels from the bottom.
+    /// and lifts it clear of the attribution bar, which sits 8 pixels from the bottom.
     /// </summary>
     private Button BuildSaveButton()
     {

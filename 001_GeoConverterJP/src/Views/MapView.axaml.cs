@@ -96,7 +96,7 @@ public partial class MapView : UserControl
         map.Navigator.OverrideZoomBounds = new MMinMax(ResolutionForZoom(23), ResolutionForZoom(0));
 
         // 初期視点は z13（出力面と同じ見立て）
-        var (cx, cy) = SphericalMercator.FromLonLat(139.538, 35.6745);
+        var (cx, cy) = SphericalMercator.FromLonLat(AppSettings.DefaultManualLongitude, AppSettings.DefaultManualLatitude);
         // 156543.034 / 2^13 is about 19.11 m per pixel.
         var res = ResolutionForZoom(13);
         // Home is stored for OnFit to reuse; the next line applies the same view now.
