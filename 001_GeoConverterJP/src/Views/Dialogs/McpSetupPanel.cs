@@ -505,15 +505,19 @@ public sealed class McpSetupPanel : UserControl
 
     private void LoadFolders()
     {
-        try
-        {
-            // Assigning a fresh list replaces the old items and clears the selection. If reading
-            // fails, the old list stays on screen and only the log shows the error.
-            _folders.ItemsSource = _setup.LoadAllowed();
-        }
+        // Assigning a fresh list replaces the old items and clears the selection. If reading
+        // fails, the old list stays on screen and only the log shows the error.
+        if (ReadAllowed() is { } folders) _folders.ItemsSource = folders;
+    }
+
+    /// <summary>The stored allowed folders, or null after logging why they could not be read.</summary>
+    private List<string>? ReadAllowed()
+    {
+        try { return _setup.LoadAllowed(); }
         catch (Exception ex)
         {
             Append(T("許可フォルダを読めませんでした: ", "Could not read allowed folders: ") + ex.Message);
+            return null;
         }
     }
 
@@ -535,13 +539,7 @@ public sealed class McpSetupPanel : UserControl
         if (picks.Count == 0) return;
         // New picks are appended to the list currently stored, not to the list on screen. Nothing
         // here removes duplicates before saving.
-        List<string> current;
-        try { current = _setup.LoadAllowed(); }
-        catch (Exception ex)
-        {
-            Append(T("許可フォルダを読めませんでした: ", "Could not read allowed folders: ") + ex.Message);
-            return;
-        }
+        if (ReadAllowed() is not { } current) return;
         SaveFolders(current.Concat(picks));
         Append(T("許可フォルダを足しました（AI ツールで MCP を起動し直すと効きます）: ", "Added allowed folders (restart MCP in the AI tool to apply): ") + string.Join(", ", picks));
     }
@@ -552,13 +550,7 @@ public sealed class McpSetupPanel : UserControl
         // again from disk. A folder whose stored text differs from the shown text is kept.
         var drop = _folders.SelectedItems?.OfType<string>().ToHashSet() ?? [];
         if (drop.Count == 0) return;
-        List<string> current;
-        try { current = _setup.LoadAllowed(); }
-        catch (Exception ex)
-        {
-            Append(T("許可フォルダを読めませんでした: ", "Could not read allowed folders: ") + ex.Message);
-            return;
-        }
+        if (ReadAllowed() is not { } current) return;
         SaveFolders(current.Where(f => !drop.Contains(f)));
         Append(T("許可フォルダを外しました: ", "Removed allowed folders: ") + string.Join(", ", drop));
     }
