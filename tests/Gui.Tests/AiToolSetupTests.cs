@@ -7,13 +7,17 @@ namespace Gui.Tests;
 /// <summary>MCP タブの設定・解除（設定ファイルに書くツール）を、一時フォルダの HOME で動かす。</summary>
 public class AiToolSetupTests
 {
+    /// <summary>home を HOME とし、どのコマンドも見つからない Linux として組む</summary>
+    private static AiToolSetup Setup(string home) =>
+        new("lanraro", "ugc", "gcvd", "1.0.0", typeof(SettingsWindow).Assembly,
+            new AiToolHost { Home = home, Env = _ => null, IsWindows = false, IsMac = false, Which = _ => null });
+
     [Fact]
     public async Task VsCode_setup_writes_and_removes_the_server_and_skill()
     {
         var home = Path.Combine(Path.GetTempPath(), "gcvd-ai-" + Guid.NewGuid().ToString("N")[..8]);
         var user = Directory.CreateDirectory(Path.Combine(home, ".config", "Code", "User")).FullName;
-        var host = new AiToolHost { Home = home, Env = _ => null, IsWindows = false, IsMac = false, Which = _ => null };
-        var setup = new AiToolSetup("lanraro", "ugc", "gcvd", "1.0.0", typeof(SettingsWindow).Assembly, host);
+        var setup = Setup(home);
         var mcpJson = Path.Combine(user, "mcp.json");
         var skill = Path.Combine(home, ".agents", "skills", "ugc", "SKILL.md");
         try
@@ -52,8 +56,7 @@ public class AiToolSetupTests
         var config = Path.Combine(Directory.CreateDirectory(Path.Combine(home, ".codex")).FullName, "config.toml");
         // 配列の表の要素ごとに、同じ名前の子の表がある（TOML として正しい）
         File.WriteAllText(config, "[[profiles]]\nname = \"a\"\n[profiles.env]\nX = \"1\"\n\n[[profiles]]\nname = \"b\"\n[profiles.env]\nX = \"2\"\n");
-        var host = new AiToolHost { Home = home, Env = _ => null, IsWindows = false, IsMac = false, Which = _ => null };
-        var setup = new AiToolSetup("lanraro", "ugc", "gcvd", "1.0.0", typeof(SettingsWindow).Assembly, host);
+        var setup = Setup(home);
         try
         {
             setup.SaveAllowed([Path.Combine(home, "data")]);
