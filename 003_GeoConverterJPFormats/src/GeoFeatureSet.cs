@@ -65,8 +65,8 @@ public sealed class GeoFeatureSet
             {
                 switch (f.Geometry.Kind)
                 {
-                    // Point and MultiPoint count as points, and LineString and MultiLineString
-                    // count as lines.
+                    // Point and MultiPoint count as points, and Line and MultiLine count as
+                    // lines.
                     case GeometryKind.Point or GeometryKind.MultiPoint: pts++; break;
                     case GeometryKind.Line or GeometryKind.MultiLine: lines++; break;
                     // Every other kind falls through to the face count.

@@ -151,7 +151,7 @@ public partial class FileConversionViewModel : ObservableObject
       // the flag in that case.
       SelectedInputZoneKind = ZoneKinds.First(z => z.Value == kind);
       // A fixed zone number wins. A plane-rectangular reference without one falls back to the
-      // default zone from settings. For None or EpsgCode without a fixed number, InputZoneNumber
+      // default zone from settings. For Geographic or Utm without a fixed number, InputZoneNumber
       // keeps its previous value.
       if (r.Zone.FixedNumber is { } fixedNo)
       {
